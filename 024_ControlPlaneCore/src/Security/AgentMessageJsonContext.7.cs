@@ -1,0 +1,27 @@
+using System.Text.Json.Serialization;
+using ControlPlane.Core.Commands;
+
+namespace ControlPlane.Core.Security;
+
+/// <summary>
+/// Source-generated <see cref="System.Text.Json.Serialization.JsonSerializerContext"/> for the agent
+/// command messages and their results.
+/// </summary>
+[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = false)]
+[JsonSerializable(typeof(AgentCommand))]
+[JsonSerializable(typeof(GenerateCsrCommand))]
+[JsonSerializable(typeof(DeployCertificateCommand))]
+[JsonSerializable(typeof(StoreTargetConnectionCommand))]
+[JsonSerializable(typeof(ScanEndpointsCommand))]
+[JsonSerializable(typeof(TestTargetConnectionCommand))]
+[JsonSerializable(typeof(EnumerateTargetEndpointsCommand))]
+[JsonSerializable(typeof(DiscoverTargetCommand))]
+[JsonSerializable(typeof(ReleaseSiteCommand))]
+[JsonSerializable(typeof(ReprofilePackageCommand))]
+[JsonSerializable(typeof(EnumerateVmsCommand))]
+[JsonSerializable(typeof(PublishHttpChallengeCommand))]
+[JsonSerializable(typeof(IssueFromInternalCaCommand))]
+[JsonSerializable(typeof(RevokeFromInternalCaCommand))]
+[JsonSerializable(typeof(PingInternalCaCommand))]
+[JsonSerializable(typeof(AgentCommandResult))]
+internal partial class AgentMessageJsonContext : JsonSerializerContext;
