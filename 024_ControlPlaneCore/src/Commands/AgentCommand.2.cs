@@ -41,7 +41,7 @@ public sealed record IdentityKeyProposal(
 public sealed record AgentStepResult(
     string StepName,
     bool Success,
-    string Detail);
+    string? Detail = null);
 
 /// <summary>
 /// Endpoint metadata observed on the wire: a point-in-time snapshot, not proof of authenticity.

@@ -1,8 +1,5 @@
 using System.Text.Json.Serialization;
-using ControlPlane.Core.Agents;
 using ControlPlane.Core.Contracts.Models;
-using ControlPlane.Core.Deployment;
-using ControlPlane.Core.Discovery;
 using ControlPlane.Core.Security;
 
 namespace ControlPlane.Core.Commands;

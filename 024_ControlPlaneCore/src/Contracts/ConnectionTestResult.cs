@@ -16,12 +16,17 @@ namespace ControlPlane.Core.Contracts;
 /// falle. Distinguirlo es el único motivo de que esto no se deduzca del
 /// <paramref name="Message"/>.
 /// </param>
+/// <param name="EndpointPruebaOperativa">
+/// La prueba operativa (la sesión con el servidor) pasó y lo que falló es el endpoint TLS del sitio,
+/// que <paramref name="Message"/> dice. <see langword="null"/> cuando no se distingue.
+/// </param>
 public sealed record ConnectionTestResult(
     bool Ok,
     string Message,
     bool? Supported = null,
     bool? FaltaElDespliegue = null,
-    string? TlsVersion = null)
+    string? TlsVersion = null,
+    bool? EndpointPruebaOperativa = null)
 {
     /// <summary>
     /// La excepción cruda de lo que falló, si la hubo, sin perderla al decirla en

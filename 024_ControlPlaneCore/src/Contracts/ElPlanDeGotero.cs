@@ -14,6 +14,12 @@ public sealed class ElDestinoNoCambioException(string mensaje) : InvalidOperatio
 /// </summary>
 public sealed class ElRollbackDejaElNuevoException : InvalidOperationException
 {
+    public ElRollbackDejaElNuevoException(TargetOperationFailedException inner)
+        : base(inner.Message, inner)
+    {
+        this.inner = inner;
+    }
+
     /// <summary>
     /// Published reads this field, which nothing shown here assigns.
     /// </summary>

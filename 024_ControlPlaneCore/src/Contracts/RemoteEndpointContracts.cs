@@ -14,10 +14,10 @@ namespace ControlPlane.Core.Contracts;
 // holds the normalized logical location of the block.
 // </remarks>
 public sealed record DiscoveredVirtualHost(
-    string Name,
+    string? Name,
     int Port,
     IReadOnlyList<string> Aliases,
-    string ConfigFile,
+    string? ConfigFile = null,
     DirectivasTls? Tls = null,
     IReadOnlyDictionary<string, string>? Ubicacion = null);
 
@@ -82,7 +82,7 @@ public static class ServidorAdministrado
 
     // ManagementHost de la conexión cuando la ejecución es remota; en otro caso, local.
     public static string? DireccionDe(IConexionRemotaDelDestino? conexion) =>
-        ConexionRemotaDelDestino.ResolverModoDeEjecucion(conexion) == ModoConexionDelDestino.Remota
+        ConexionRemotaDelDestino.ResolverModoDeEjecucion(conexion) != ModoDeEjecucion.Local
             ? Limpia(conexion!.ManagementHost)
             : Local;
 

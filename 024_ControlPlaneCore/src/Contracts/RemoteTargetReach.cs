@@ -21,10 +21,16 @@ public sealed record RemoteEndpoint(
 /// </summary>
 public sealed partial class SshHostKeyMismatchException : Exception
 {
+    public SshHostKeyMismatchException(string host, string? presentedFingerprint, Exception? inner = null)
+        : base($"La llave de host de «{host}» no es la fijada (se presentó {presentedFingerprint ?? "ninguna"}): no se mandó nada.", inner)
+    {
+        PresentedFingerprint = presentedFingerprint;
+    }
+
     /// <summary>
     /// La huella SHA-256 que se presentó.
     /// </summary>
-    public string PresentedFingerprint { get; }
+    public string? PresentedFingerprint { get; }
 }
 
 /// <summary>

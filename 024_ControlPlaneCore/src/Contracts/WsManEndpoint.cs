@@ -49,6 +49,12 @@ public sealed record WsManEndpoint
 
 public sealed class WsManCertificateMismatchException : Exception
 {
+    public WsManCertificateMismatchException(string? host, string? presentedFingerprint)
+        : base($"El certificado de WinRM de «{host}» no es el fijado (se presentó {presentedFingerprint ?? "ninguno"}): no se mandó nada.")
+    {
+        PresentedFingerprint = presentedFingerprint;
+    }
+
     public string? PresentedFingerprint { get; }
 }
 

@@ -1,3 +1,5 @@
+using ControlPlane.Core.Contracts;
+
 namespace ControlPlane.Core.Infrastructure;
 
 /// <summary>

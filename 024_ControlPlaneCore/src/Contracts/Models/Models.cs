@@ -79,7 +79,7 @@ public sealed record DeployEndpoint(string SiteName, string Hostname, int Port);
 /// </summary>
 public sealed record ExpectedCertificate(string SerialNumber, string Sha256Thumbprint);
 /// <summary>
-/// Aviso defaults to null, so three-argument construction yields no warning. Records compare by
+/// Error and Aviso default to null, so two-argument construction yields no warning. Records compare by
 /// value, so two results with the same strings are equal.
 /// </summary>
-public sealed record VerifyResult(bool Success, string ServedThumbprint, string Error, string? Aviso = null);
+public sealed record VerifyResult(bool Success, string? ServedThumbprint, string? Error = null, string? Aviso = null);
