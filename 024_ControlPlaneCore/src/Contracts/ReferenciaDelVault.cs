@@ -8,7 +8,7 @@ namespace ControlPlane.Core.Contracts;
 public static class ReferenciaDelVault
 {
     /// <summary>El prefijo de una referencia aleatoria; un nombre nunca empieza así.</summary>
-    public const string Prefijo = "vault-ref:";
+    public const string Prefijo = "vault:";
 
     private const int LargoDelId = 32;
 
