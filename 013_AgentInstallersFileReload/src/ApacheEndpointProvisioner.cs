@@ -115,7 +115,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
 
         // The first marker write happens only after mod_ssl is handled, so a failed a2enmod leaves
         // no marker and undo has nothing to revert.
-        await du.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", append: false, ct);
+        await du.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
 
         // The chain directive is emitted only when a chain path is given and its file has
         // non-blank content; an empty chain file is treated as absent.
@@ -127,7 +127,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         await du.WriteFileAsync(
             vhostPath,
             VhostContent(hostname, port, files, await NeedsListenAsync(port, ct), chainPresent, copia),
-            append: false,
+            restrictPermissions: false,
             ct);
 
         var enabled = await du.RunProbeAsync($"a2ensite {name}.conf", ct);
@@ -141,7 +141,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         marker.Add(SiteEnabledByUs);
         // The marker is rewritten whole rather than appended, so it always lists exactly the steps
         // finished so far; site=enabled is added only after a2ensite succeeds.
-        await du.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", append: false, ct);
+        await du.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
         return true;
     }
 

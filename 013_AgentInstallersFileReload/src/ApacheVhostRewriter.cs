@@ -1,5 +1,3 @@
-using Agent.Ports;
-
 namespace Agent.Installers.FileReload;
 
 /// <summary>

@@ -159,7 +159,7 @@ public sealed class FileReloadTargetInstaller(
         {
             // Outside a container, WinRM execution mode takes precedence over the connection's own
             // reload command.
-            return conn.ResolvedExecutionMode == ModoDeEjecucion.WindowsRmm
+            return conn.ResolvedExecutionMode == ModoDeEjecucion.WinRm
                 ? ConexionPorWinRm.Recarga(conn)
                 : conn.ReloadCommand;
         }
@@ -360,12 +360,12 @@ public sealed class FileReloadTargetInstaller(
                 if (!string.IsNullOrEmpty(chainPem))
                     presente.Add(chainPem);
                 presente.Add(keyPem);
-                await ops.WriteFileAsync(files.CertPath, string.Join("\n", presente), secret: true, ct);
+                await ops.WriteFileAsync(files.CertPath, string.Join("\n", presente), restrictPermissions: true, ct);
             }
             else
             {
                 // The key is written before the certificate.
-                await ops.WriteFileAsync(files.KeyPath, keyPem, secret: true, ct);
+                await ops.WriteFileAsync(files.KeyPath, keyPem, restrictPermissions: true, ct);
 
                 // Sin ruta aparte el intermedio se concatena al certificado y se escribe en ese mismo archivo.
                 // Con ruta aparte va solo en el suyo.
@@ -376,15 +376,15 @@ public sealed class FileReloadTargetInstaller(
                     var leaf = string.IsNullOrEmpty(chainPem)
                         ? material.CertificatePem
                         : material.CertificatePem + "\n" + chainPem;
-                    await ops.WriteFileAsync(files.CertPath, leaf, secret: false, ct);
+                    await ops.WriteFileAsync(files.CertPath, leaf, restrictPermissions: false, ct);
                 }
                 else
                 {
-                    await ops.WriteFileAsync(files.CertPath, material.CertificatePem, secret: false, ct);
+                    await ops.WriteFileAsync(files.CertPath, material.CertificatePem, restrictPermissions: false, ct);
                     // With a separate chain path and no intermediates, the chain file is not
                     // written at all. Any previous content stays.
                     if (!string.IsNullOrEmpty(chainPem))
-                        await ops.WriteFileAsync(files.ChainPath, chainPem, secret: false, ct);
+                        await ops.WriteFileAsync(files.ChainPath, chainPem, restrictPermissions: false, ct);
                 }
             }
 
@@ -603,7 +603,8 @@ public sealed class FileReloadTargetInstaller(
         ExigirRutasEnElContenedor(conn);
 
         // Sin certificado escrito todavía, la validación fallaría siempre y bloquearía toda instalación.
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalCertificatePaths.NameFor(material.CertificatePem), false);
+        var files = CanonicalCertificatePaths.Resolve(conn,
+            conn.UsesCanonicalPaths ? CanonicalCertificatePaths.NameFor(material.CertificatePem) : string.Empty, EsBundleUnico);
         var ops = await AbrirAsync(conn, ct);
         try
         {
@@ -658,7 +659,7 @@ public sealed class FileReloadTargetInstaller(
         if (conn.Contenedor is { } contenedor)
             return ContenedorDocker.Validacion(TargetType, contenedor, elegida);
 
-        if (conn.ResolvedExecutionMode == ModoDeEjecucion.WindowsRmm)
+        if (conn.ResolvedExecutionMode == ModoDeEjecucion.WinRm)
             return ConexionPorWinRm.Validacion(conn, elegida);
 
         // A blank command after trimming falls through to the product default.
@@ -710,7 +711,7 @@ public sealed class FileReloadTargetInstaller(
         var conn = await ConnAsync(b, ct);
         // The name comes from the backup, so rollback targets the files that were written even if
         // the certificate differs now.
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, EsBundleUnico);
 
         var ops = await AbrirAsync(conn, ct);
         try
@@ -777,7 +778,7 @@ public sealed class FileReloadTargetInstaller(
             return new ConnectionTestResult(false, ConnectionTestTokens.ConTipo("no-connection-record", ex)) { Causa = ex };
         }
 
-        var enWindows = conn.ResolvedExecutionMode == ModoDeEjecucion.WindowsRmm;
+        var enWindows = conn.ResolvedExecutionMode == ModoDeEjecucion.WinRm;
 
         // Las pruebas van en el orden en que fallan por la causa más básica.
         int contenedores = 0;
@@ -888,7 +889,7 @@ public sealed class FileReloadTargetInstaller(
     public async Task DiscardCheckpointAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         var conn = await ConnAsync(b, ct);
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, EsBundleUnico);
 
         var ops = await AbrirAsync(conn, ct);
         try
@@ -928,7 +929,7 @@ public sealed class FileReloadTargetInstaller(
     public async Task<bool> IsRollbackStateRestoredAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         var conn = await ConnAsync(b, ct);
-        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, false);
+        var files = CanonicalCertificatePaths.Resolve(conn, CanonicalNameOf(backup) ?? string.Empty, EsBundleUnico);
         var ops = await AbrirAsync(conn, ct);
         try
         {

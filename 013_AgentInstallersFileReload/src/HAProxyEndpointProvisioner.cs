@@ -95,14 +95,14 @@ public sealed class HAProxyEndpointProvisioner : IEndpointProvisioner
         // keep their position and text. FrontendBlock starts with its own newline, which keeps the
         // begin marker on a fresh line even when the file lacks a trailing newline.
         var candidate = config + FrontendBlock(name, hostname, port, files);
-        await _ops.WriteFileAsync(ConfigPath, candidate, durable: false, ct).ConfigureAwait(false);
+        await _ops.WriteFileAsync(ConfigPath, candidate, restrictPermissions: false, ct).ConfigureAwait(false);
         // The ownership line is written only after haproxy.cfg has been written. If that write
         // throws, the log holds just "frontend=<name>", and UndoAsync then leaves haproxy.cfg
         // alone and deletes only the log.
         await _ops.WriteFileAsync(
             markerPath,
             $"frontend={name}\n{BlockAddedByUs}\n",
-            durable: false, ct).ConfigureAwait(false);
+            restrictPermissions: false, ct).ConfigureAwait(false);
         return true;
     }
 
@@ -136,7 +136,7 @@ public sealed class HAProxyEndpointProvisioner : IEndpointProvisioner
             // lone begin marker leaves haproxy.cfg untouched.
             if (!string.Equals(updated, config, StringComparison.Ordinal))
             {
-                await _ops.WriteFileAsync(ConfigPath, updated, durable: false, ct).ConfigureAwait(false);
+                await _ops.WriteFileAsync(ConfigPath, updated, restrictPermissions: false, ct).ConfigureAwait(false);
             }
         }
         // Sin la marca de propiedad no hay forma de saber quién agregó el

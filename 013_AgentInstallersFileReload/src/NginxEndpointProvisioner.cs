@@ -86,10 +86,10 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         string linkPath = SitesEnabled   + "/" + name + ".conf";
 
         // 1) La marca, antes que el artefacto: así el deshacer encuentra lo que se haya creado.
-        await gx.WriteFileAsync(MarkerPath(hostname, port), "site=" + name + "\n", append: false, ct);
+        await gx.WriteFileAsync(MarkerPath(hostname, port), "site=" + name + "\n", restrictPermissions: false, ct);
 
         // 2) El bloque server, con el cuerpo copiado del sitio HTTP si lo hay.
-        await gx.WriteFileAsync(sitePath, ServerBlockContent(hostname, port, files, copia), append: false, ct);
+        await gx.WriteFileAsync(sitePath, ServerBlockContent(hostname, port, files, copia), restrictPermissions: false, ct);
 
         RemoteCommandResult enabled = await gx.RunProbeAsync(
             "ln -sfn " + EndpointNames.Quote(sitePath) + " " + EndpointNames.Quote(linkPath), ct);
@@ -101,7 +101,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
 
         // La marca pasa a registrar que el despliegue habilitó el enlace.
         await gx.WriteFileAsync(MarkerPath(hostname, port),
-            "site=" + name + "\n" + SiteEnabledByUs + "\n", append: false, ct);
+            "site=" + name + "\n" + SiteEnabledByUs + "\n", restrictPermissions: false, ct);
         return true;
     }
 

@@ -59,7 +59,7 @@ public sealed class OpsEnElContenedor : IFileReloadOps
         var lista = paths as ICollection<string> ?? paths.ToList();
         foreach (var path in lista)
         {
-            await _archivos.RestaurarAsync(path, verificar: true, ct);
+            await _archivos.RestaurarAsync(path, sinRespaldoSeBorra: true, ct);
         }
 
         await DiscardBackupsAsync(lista, ct);

@@ -145,11 +145,11 @@ public sealed class FileReloadOpsFactory : IFileReloadOpsFactory
 
     public async Task<IFileReloadOps> OpenAsync(FileReloadConnection connection, CancellationToken ct)
     {
-        // Any mode other than LocalAgent or Winrm falls through to the remote shell.
+        // Any mode other than Local or WinRm falls through to the remote shell.
         return connection.ResolvedExecutionMode switch
         {
-            ModoDeEjecucion.LocalAgent => new FileReloadOps(),
-            ModoDeEjecucion.Winrm => new WindowsFileReloadOps(await _wsman.ConnectAsync(connection.ToWsManEndpoint(), ct).ConfigureAwait(false)),
+            ModoDeEjecucion.Local => new FileReloadOps(),
+            ModoDeEjecucion.WinRm => new WindowsFileReloadOps(await _wsman.ConnectAsync(connection.ToWsManEndpoint(), ct).ConfigureAwait(false)),
             _ => new RemoteFileReloadOps(await _remote.ConnectAsync(connection.ToRemoteEndpoint(), ct).ConfigureAwait(false)),
         };
     }

@@ -48,11 +48,11 @@ public sealed class KeystoreEnElContenedor : ITomcatKeystoreOps
         archivos.EscribirAsync(
             path,
             (enElHost, c) => host.WriteFileAsync(enElHost, content, c),
-            softwareRO: true,
+            restringido: true,
             ct);
 
     public Task RestoreBackupAsync(string path, CancellationToken ct) =>
-        archivos.RestaurarAsync(path, dejarElCliente: false, ct);
+        archivos.RestaurarAsync(path, sinRespaldoSeBorra: false, ct);
 
     /// <summary>
     /// Wiping the backup is hygiene: any failure except cancellation is swallowed so the batch is

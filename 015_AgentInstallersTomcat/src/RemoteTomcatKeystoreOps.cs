@@ -79,7 +79,7 @@ public sealed class RemoteTomcatKeystoreOps : ITomcatKeystoreOps
         await _executor.UploadTextAsync(
             temporal,
             Convert.ToBase64String(content),
-            softwareRO: true,
+            restrictPermissions: true,
             ct).ConfigureAwait(false);
 
         var p = Comillas(path);

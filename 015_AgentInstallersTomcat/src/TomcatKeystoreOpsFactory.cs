@@ -29,7 +29,7 @@ public sealed class TomcatKeystoreOpsFactory : ITomcatKeystoreOpsFactory
         {
             case ModoDeEjecucion.Local:
                 return new TomcatKeystoreOps();
-            case ModoDeEjecucion.WsMan:
+            case ModoDeEjecucion.WinRm:
                 var wsmanExecutor = await _wsman
                     .ConnectAsync(ConexionRemotaDelDestino.AEndpointWsMan(connection), ct)
                     .ConfigureAwait(false);

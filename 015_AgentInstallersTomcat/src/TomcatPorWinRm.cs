@@ -33,9 +33,9 @@ internal static class TomcatPorWinRm
                 throw new TargetOperationFailedException("site-location-not-valid", $"{mal} No se tocó nada.");
         }
 
-        // Every check below applies only to remote mode; any other mode returns here without
+        // Every check below applies only to WinRM mode; any other mode returns here without
         // further checks.
-        if (conn.ResolvedExecutionMode != ModoDeEjecucion.Remoto) return;
+        if (conn.ResolvedExecutionMode != ModoDeEjecucion.WinRm) return;
 
         // Por WinRM no se entra a un contenedor.
         if (conn.Contenedor is not null)

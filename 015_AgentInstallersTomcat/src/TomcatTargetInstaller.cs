@@ -214,7 +214,7 @@ public sealed class TomcatTargetInstaller : ITargetInstaller, IConnectionTester,
                     return new ConnectionTestResult(false, ConnectionTestTokens.DelSitioOElContenedor(ex)) { Causa = ex };
                 }
             }
-            else if (conn.ResolvedExecutionMode == ModoDeEjecucion.TomcatContainer
+            else if (conn.ResolvedExecutionMode == ModoDeEjecucion.Ssh
                      || conn.Contenedor is not null)
             {
                 await using var sesion = await AbrirAsync(conn, ct);
@@ -253,7 +253,7 @@ public sealed class TomcatTargetInstaller : ITargetInstaller, IConnectionTester,
         // With no site, the TLS endpoint is not probed. Success depends only on the connection and
         // session checks above.
         if (target.SinSitio)
-            return conn.ResolvedExecutionMode is ModoDeEjecucion.TomcatContainer or ModoDeEjecucion.WinRm
+            return conn.ResolvedExecutionMode is ModoDeEjecucion.Ssh or ModoDeEjecucion.WinRm
                 ? new ConnectionTestResult(true, ConnectionTestTokens.ConLosContenedores(contenedores, "session-ok-no-site"))
                 : new ConnectionTestResult(true, "local-config-ok-no-site");
 

@@ -21,9 +21,9 @@ public static class AgentCommandLine
         }
         if (string.Equals(args[0], "health-check", StringComparison.Ordinal))
         {
-            var options = AgentHealthCheckCommandOptions.Parse(args[1..]);
+            var healthOptions = AgentHealthCheckCommandOptions.Parse(args[1..]);
             var runtime = new ConfigurationBuilder()
-                .AddJsonFile(options.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
+                .AddJsonFile(healthOptions.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
                 .Build();
             // A missing "Agent" section yields default options instead of null, leaving Validate
             // to reject whatever the defaults lack.
@@ -32,10 +32,10 @@ public static class AgentCommandLine
             // transport the agent would actually use.
             var agentOptions = AgentOptionsValidator.WithUsableTransport(loaded, out _);
             AgentOptionsValidator.Validate(agentOptions);
-            var coordinator = new AgentHealthCheckCoordinator(
+            var healthCoordinator = new AgentHealthCheckCoordinator(
                 new AgentIdentityStore(AgentSecretStoreFactory.Create(agentOptions.VaultDirectory)),
                 new SignalRAgentHealthClient(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
-            Environment.ExitCode = await coordinator.RunAsync(
+            Environment.ExitCode = await healthCoordinator.RunAsync(
                 agentOptions,
                 Console.Out,
                 Console.Error,
@@ -44,31 +44,31 @@ public static class AgentCommandLine
         }
         if (string.Equals(args[0], "vault", StringComparison.Ordinal))
         {
-            var options = AgentVaultCommandOptions.Parse(args[1..]);
+            var vaultOptions = AgentVaultCommandOptions.Parse(args[1..]);
             var runtime = new ConfigurationBuilder()
-                .AddJsonFile(options.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
+                .AddJsonFile(vaultOptions.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
                 .Build();
             var loaded = runtime.GetSection("Agent").Get<AgentOptions>() ?? new AgentOptions();
             var vaultDirectory = AgentSecretStoreFactory.ResolveVaultDirectory(loaded.VaultDirectory);
             var vault = new OrbitVault(vaultDirectory, AgentSecretStoreFactory.ProtectorFor(vaultDirectory));
             // Verify is handled first and returns before any write, so it never changes the vault.
-            if (options.Operation == AgentVaultOperation.Verify)
+            if (vaultOptions.Operation == AgentVaultOperation.Verify)
             {
                 Console.WriteLine(DescribeAudit(vault.VerifyAudit(), vault.ReadAuditHead()));
                 return true;
             }
-            if (options.Operation == AgentVaultOperation.Reseal)
+            if (vaultOptions.Operation == AgentVaultOperation.Reseal)
             {
                 // An explicit --to level wins; otherwise the strongest protector the host offers
                 // is chosen, which can differ between hosts running the same command.
-                var target = options.TargetProtectionLevel is { } requested
+                var target = vaultOptions.TargetProtectionLevel is { } requested
                     ? AgentSecretStoreFactory.ProtectorForLevel(requested)
                     : AgentSecretStoreFactory.BestAvailableProtector();
                 var current = await vault.ResealAsync(target, ct);
                 Console.WriteLine($"Vault re-sellado: la llave maestra la custodia ahora '{current}'. Los secretos y la generación no se tocaron.");
                 return true;
             }
-            if (options.Operation == AgentVaultOperation.Rotate)
+            if (vaultOptions.Operation == AgentVaultOperation.Rotate)
             {
                 var generation = await vault.RotateMasterKeyAsync(ct);
                 Console.WriteLine($"Llave maestra rotada. El vault quedó en la generación {generation} y todos los secretos " +

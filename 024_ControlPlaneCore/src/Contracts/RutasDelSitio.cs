@@ -17,7 +17,7 @@ public static class RutasDelSitio
     private static readonly TimeSpan TopeDeLaForma = TimeSpan.FromMilliseconds(250);
 
     /// <summary>Una ruta absoluta de Linux, sin saltos de línea ni segmentos <c>..</c>.</summary>
-    private static readonly FormaDelValor DeLinux = new(
+    internal static readonly FormaDelValor DeLinux = new(
         @"^(?!.*(^|/)\.\.(/|$))/[^\x00-\x1f\x7f]{0,4095}$",
         "una ruta absoluta de Linux (p. ej. /etc/ssl/sitio/cert.pem), sin «..» ni caracteres de control");
 

@@ -50,7 +50,8 @@ public static class SitiosCubiertos
         ArgumentNullException.ThrowIfNull(sitio);
         if (!sitio.Nombres.Any(n => CertificateEndpointSelection.Covers(nombresDelCertificado, n)))
             return EstadoDelSitio.NoCubierto;
-        if (sitio.Tls is null)
+        // Un bloque sin archivo de certificado (los planes lo leen igual, con las directivas vacías) sirve en claro.
+        if (sitio.Tls?.CertificadoFile is null)
             return EstadoDelSitio.CubiertoSinTls;
         // La marca de Orbit dice que el certificado de hoy lo puso Orbit; un sitio adoptado el
         // operador ya lo cedió.

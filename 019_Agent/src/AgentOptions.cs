@@ -1,0 +1,25 @@
+using ControlPlane.Core.Security;
+
+namespace Agent;
+
+/// <summary>
+/// The <c>"Agent"</c> section of the runtime configuration (<c>--runtime-config</c>), which
+/// <c>enroll</c> writes and the service and <c>health-check</c> read.
+/// </summary>
+public sealed class AgentOptions
+{
+    /// <summary>The vault directory; empty means the machine default (<c>AgentSecretStoreFactory.ResolveVaultDirectory</c>).</summary>
+    public string? VaultDirectory { get; set; }
+
+    /// <summary>The gateway's agent hub, e.g. <c>https://gateway.example/agents</c>.</summary>
+    public string? GatewayUrl { get; set; }
+
+    /// <summary>One of <see cref="AgentTransportModes"/>.</summary>
+    public string TransportMode { get; set; } = AgentTransportModes.DirectMtls;
+
+    /// <summary>The Orbit relays the agent may leave through when <see cref="TransportMode"/> is <see cref="AgentTransportModes.OrbitRelay"/>.</summary>
+    public List<AgentRelayTarget> Relays { get; set; } = [];
+
+    /// <summary>DEVELOPMENT ONLY: trust the self-signed certificate of a loopback gateway.</summary>
+    public bool DevTrustServer { get; set; }
+}

@@ -1,0 +1,57 @@
+using Agent.Handlers;
+using Agent.Installers.DigitalOcean;
+using Agent.Installers.Generic;
+using Agent.Installers.Plesk;
+using Agent.Security;
+using Agent.Transport;
+using ControlPlane.Core.Contracts;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Agent.Services;
+
+/// <summary>
+/// El único lugar que arma los servicios del agente: el vault, la identidad, cada instalador como
+/// <see cref="ITargetInstaller"/>, los handlers y el despachador. El servicio y las pruebas usan este
+/// mismo método, así una prueba corre el trabajo como lo une el programa.
+/// </summary>
+public static class AgentServiceRegistration
+{
+    public static IServiceCollection AddAgent(this IServiceCollection services, AgentOptions options)
+    {
+        services.AddLogging();
+        services.AddSingleton<ISecretStore>(_ => AgentSecretStoreFactory.Create(options.VaultDirectory));
+        services.AddSingleton(sp => new AgentIdentityStore(sp.GetRequiredService<ISecretStore>()));
+        services.AddSingleton<AgentEpisodeEndSignal>();
+        services.AddSingleton<AgentRuntimeSecurityContext>();
+        services.AddSingleton<AgentCredentialKeyStore>();
+        services.AddSingleton<AgentCredentialEnvelopeProcessor>();
+
+        // Handlers.
+        services.AddSingleton<ForgetTargetConnectionHandler>();
+        services.AddSingleton<ForgetPendingKeyHandler>();
+        services.AddSingleton(sp => new AdoptIdentityKeyHandler(
+            sp.GetRequiredService<AgentIdentityStore>(),
+            sp.GetRequiredService<AgentEpisodeEndSignal>().Request));
+        services.AddSingleton<GenerateCsrHandler>();
+        services.AddSingleton<StoreTargetConnectionHandler>();
+        services.AddSingleton<ProposeIdentityKeyHandler>();
+        services.AddSingleton<DeployCertificateHandler>();
+        services.AddSingleton<TestTargetConnectionHandler>();
+        services.AddSingleton<DiscoverTargetHandler>();
+        services.AddSingleton<EnumerateTargetEndpointsHandler>();
+        services.AddSingleton<ReleaseSiteHandler>();
+
+        // Instaladores y descubridores: leen el vault a través del préstamo que abre cada handler.
+        // cPanel no se registra: su ICpanelWhmClient no tiene implementación en el repositorio.
+        services.AddSingleton<SecretLeaseBroker>();
+        services.AddSingleton<IPluginVault>(sp => sp.GetRequiredService<SecretLeaseBroker>());
+        services.AddSingleton<ITargetInstaller>(sp => new GenericScriptTargetInstaller(new GenericScriptOps(), sp.GetRequiredService<ISecretStore>()));
+        services.AddSingleton<ITargetInstaller>(sp => new DigitalOceanTargetInstaller(new DigitalOceanClient(), sp.GetRequiredService<ISecretStore>()));
+        services.AddSingleton<IPleskClient>(_ => new PleskClient());
+        services.AddSingleton<ITargetInstaller, PleskTargetInstaller>();
+        services.AddSingleton<ITargetDiscoverer, PleskTargetDiscoverer>();
+
+        services.AddSingleton<IAgentCommandHandler, AgentCommandDispatcher>();
+        return services;
+    }
+}
