@@ -2,6 +2,9 @@ using Agent.Handlers;
 using Agent.Installers.DigitalOcean;
 using Agent.Installers.Generic;
 using Agent.Installers.Plesk;
+using Agent.Installers.Tomcat;
+using Agent.Remote;
+using Agent.Remote.WsMan;
 using Agent.Security;
 using Agent.Transport;
 using ControlPlane.Core.Contracts;
@@ -47,6 +50,8 @@ public static class AgentServiceRegistration
         services.AddSingleton<IPluginVault>(sp => sp.GetRequiredService<SecretLeaseBroker>());
         services.AddSingleton<ITargetInstaller>(sp => new GenericScriptTargetInstaller(new GenericScriptOps(), sp.GetRequiredService<ISecretStore>()));
         services.AddSingleton<ITargetInstaller>(sp => new DigitalOceanTargetInstaller(new DigitalOceanClient(), sp.GetRequiredService<ISecretStore>()));
+        services.AddSingleton<ITargetInstaller>(sp => new TomcatTargetInstaller(
+            new TomcatKeystoreOpsFactory(new SshRemoteExecutorFactory(), new WsManExecutorFactory()), sp.GetRequiredService<IPluginVault>()));
         services.AddSingleton<IPleskClient>(_ => new PleskClient());
         services.AddSingleton<ITargetInstaller, PleskTargetInstaller>();
         services.AddSingleton<ITargetDiscoverer, PleskTargetDiscoverer>();

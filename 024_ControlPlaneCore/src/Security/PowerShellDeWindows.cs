@@ -115,7 +115,8 @@ public static class PowerShellDeWindows
         "  if ($dir -and (Test-Path -LiteralPath $dir)) {\r\n" +
         "    foreach ($regla in (Get-Acl -LiteralPath $dir).Access) {\r\n" +
         "      $sid = try { $regla.IdentityReference.Translate([Security.Principal.SecurityIdentifier]).Value } catch { '' }\r\n" +
-        "      $escribe = [int]$regla.FileSystemRights -band ([int][Security.AccessControl.FileSystemRights]::Write -bor [int][Security.AccessControl.FileSystemRights]::Modify)\r\n" +
+        // Write (WriteData, AppendData, WriteAttributes, WriteExtendedAttributes), GenericWrite, GenericAll.
+        "      $escribe = [int]$regla.FileSystemRights -band 0x50000116\r\n" +
         "      if ($regla.AccessControlType -eq 'Allow' -and $escribe -and $sid -in 'S-1-1-0', 'S-1-5-32-545', 'S-1-5-11') { $abierto = $true }\r\n" +
         "    }\r\n" +
         "  }\r\n" +

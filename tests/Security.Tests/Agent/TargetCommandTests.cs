@@ -56,19 +56,17 @@ public sealed class TargetCommandTests : IDisposable
         """;
 
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "agent-targets-" + Guid.NewGuid().ToString("N"));
-    private readonly ServiceProvider _services;
+    private readonly AgentUnderTest _agent;
 
     public TargetCommandTests()
     {
-        // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
-        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
         Directory.CreateDirectory(_directory);
-        _services = new ServiceCollection().AddAgent(new AgentOptions { VaultDirectory = Path.Combine(_directory, "vault") }).BuildServiceProvider();
+        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
     }
 
     public void Dispose()
     {
-        _services.Dispose();
+        _agent.Dispose();
         var pid = Path.Combine(_directory, "site", "pid");
         if (File.Exists(pid))
         {
@@ -77,13 +75,9 @@ public sealed class TargetCommandTests : IDisposable
         Directory.Delete(_directory, recursive: true);
     }
 
-    private ISecretStore Vault => _services.GetRequiredService<ISecretStore>();
+    private ISecretStore Vault => _agent.Vault;
 
-    private async Task<AgentCommandResult> RunAsync(AgentCommand command)
-    {
-        var result = await _services.GetRequiredService<IAgentCommandHandler>().HandleAsync(command, default);
-        return AgentMessageProtocol.DeserializeResult(AgentMessageProtocol.SerializeResult(result));
-    }
+    private Task<AgentCommandResult> RunAsync(AgentCommand command) => _agent.RunAsync(command);
 
     [Fact]
     public async Task Generic_deploy_runs_the_script_serves_the_new_certificate_and_a_failing_script_is_rolled_back()
@@ -133,8 +127,8 @@ public sealed class TargetCommandTests : IDisposable
     [Fact]
     public async Task A_vault_read_is_allowed_only_inside_an_open_lease()
     {
-        var leases = _services.GetRequiredService<SecretLeaseBroker>();
-        var vault = _services.GetRequiredService<IPluginVault>();
+        var leases = _agent.Services.GetRequiredService<SecretLeaseBroker>();
+        var vault = _agent.Services.GetRequiredService<IPluginVault>();
         var keyRef = await Vault.StoreAsync("pending-key", "PEM", default);
 
         var outside = await Assert.ThrowsAsync<SecretLeaseDeniedException>(() => vault.Lease.ReadAsync(keyRef, default));
@@ -170,36 +164,11 @@ public sealed class TargetCommandTests : IDisposable
         Assert.Equal(answer.Message, untested.Error);
     }
 
-    /// <summary>generateCsr on the agent, then the test CA signs the request as the gateway would.</summary>
-    private async Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync(X509Certificate2 ca, ECDsa caKey)
-    {
-        var csr = (await RunAsync(new GenerateCsrCommand(["site1.example.test"], "ECDSA-P256"))).Data!.Value.Deserialize<GeneratedCsr>()!;
-        using var issued = CertificateRequest.LoadSigningRequestPem(csr.CsrPem, HashAlgorithmName.SHA256,
-                CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions)
-            .Create(ca.SubjectName, X509SignatureGenerator.CreateForECDsa(caKey),
-                DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddHours(1), RandomNumberGenerator.GetBytes(8));
-        return (new CertificateMaterial(issued.ExportCertificatePem(), ca.ExportCertificatePem(), csr.PrivateKeyLocationRef),
-            Convert.ToHexString(SHA256.HashData(issued.RawData)));
-    }
+    private Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync(X509Certificate2 ca, ECDsa caKey) =>
+        _agent.IssueAsync(ca, caKey, ca.ExportCertificatePem());
 
-    /// <summary>storeConn of the connection, sealed for the agent's credential key as the control plane seals it.</summary>
-    private async Task StoreConnectionAsync(string script, string site, string mode, string purpose)
-    {
-        var registration = new AgentRegistrationReceipt(Guid.NewGuid(), Guid.NewGuid(), AgentMessageProtocol.Version, null);
-        await Vault.PutNamedAsync(AgentEnrollmentCoordinator.RegistrationSecretName, JsonSerializer.Serialize(registration), default);
-        await _services.GetRequiredService<AgentRuntimeSecurityContext>().LoadAsync(default);
-
-        var key = await _services.GetRequiredService<AgentCredentialKeyStore>().GetDescriptorAsync(default);
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var connection = JsonSerializer.Serialize(new { Command = "/bin/bash", Args = new[] { script, site, mode } });
-        var envelope = AgentCredentialEnvelopeProtocol.Seal(
-            new AgentCredentialEnvelope("", "", registration.TenantPublicId, registration.AgentPublicId, Guid.NewGuid(),
-                "generic-conn:site1", "Generic", purpose, "", now, now + 120,
-                Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), "", "", ""),
-            key, Encoding.UTF8.GetBytes(connection));
-        var stored = await RunAsync(new StoreTargetConnectionCommand("generic-conn:site1", envelope));
-        Assert.True(stored.Success, stored.Error);
-    }
+    private Task StoreConnectionAsync(string script, string site, string mode, string purpose) =>
+        _agent.StoreConnectionAsync("generic-conn:site1", "Generic", purpose, new { Command = "/bin/bash", Args = new[] { script, site, mode } });
 
     /// <summary>Starts the endpoint the way the script restarts it.</summary>
     private static async Task RunScriptAsync(string script, string site, int port)
