@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+using Agent.Security;
 using ControlPlane.Core.Security;
 
 namespace Agent;
@@ -22,4 +24,8 @@ public sealed class AgentOptions
 
     /// <summary>DEVELOPMENT ONLY: trust the self-signed certificate of a loopback gateway.</summary>
     public bool DevTrustServer { get; set; }
+
+    /// <summary>The service's offline queue (<c>Agent:OfflineQueue</c>); absent means its defaults.</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public AgentOfflineQueueClientOptions? OfflineQueue { get; set; }
 }

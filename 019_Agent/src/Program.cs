@@ -1,10 +1,14 @@
 using Agent.Enrollment;
+using Agent.Services;
 
 using var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
 try
 {
     if (await AgentCommandLine.TryRunAsync(args, stop.Token)) return Environment.ExitCode;
+    // No typed command: the service, until Ctrl+C or the host's stop signal.
+    await AgentService.RunAsync(args, stop.Token);
+    return 0;
 }
 catch (ArgumentException ex)
 {
@@ -17,5 +21,4 @@ catch (Exception ex) when (ex is not OperationCanceledException)
     Console.Error.WriteLine($"clm-agent: {ex.Message}");
     return 1;
 }
-Console.Error.WriteLine("clm-agent: el modo servicio todavía no está disponible en esta versión; usá clm-agent --help para los comandos.");
 return 1;

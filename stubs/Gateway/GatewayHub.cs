@@ -9,7 +9,7 @@ namespace Gateway;
 /// its key id (SHA-256 of the SPKI) is how the gateway knows the agent. Method names are the ones
 /// the agent's clients call.
 /// </summary>
-public sealed class GatewayHub(GatewayState state) : Hub
+public sealed class GatewayHub(GatewayState state, GatewayCommands commands) : Hub
 {
     /// <summary>Enrolls the calling identity under <paramref name="agentName"/> for the one-time token.</summary>
     public AgentEnrollmentReceipt EnrollAgent(string token, string agentName)
@@ -19,11 +19,31 @@ public sealed class GatewayHub(GatewayState state) : Hub
     }
 
     /// <summary>Answers the public id of the enrolled agent holding this certificate's key.</summary>
-    public Guid CheckHealth()
+    public Guid CheckHealth() => Caller().AgentPublicId;
+
+    /// <summary>An enrolled agent's connection: the one pushed commands go to (and a proposed identity is taken here).</summary>
+    public override Task OnConnectedAsync()
+    {
+        var keyId = Context.GetHttpContext()?.Connection.ClientCertificate is { } certificate
+            ? AgentMessageProtocol.HashHex(certificate.PublicKey.ExportSubjectPublicKeyInfo()) : null;
+        if (keyId is not null && state.Connected(keyId) is { } agent) commands.Connected(agent, keyId, Context.ConnectionId);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The agent's credential-key descriptor (storeConn envelopes are sealed for it) and result-signing key.</summary>
+    public void PublishAgentKeys(AgentCredentialKeyDescriptor credentialKey, AgentMessageSigningKeyDescriptor resultSigningKey)
+        => state.PublishKeys(Caller().AgentPublicId, credentialKey, resultSigningKey);
+
+    public AgentQueuedCommandBatch PullQueuedCommands(int max) => commands.Pull(Caller(), max);
+
+    public AgentQueuedLeaseReceipt RenewQueuedCommandLease(Guid leaseId) => commands.Renew(Caller(), leaseId);
+
+    public AgentQueuedResultReceipt SubmitQueuedCommandResult(AgentQueuedResultSubmission submission) => commands.Submit(Caller(), submission);
+
+    private GatewayState.EnrolledAgent Caller()
     {
         var keyId = CallerIdentity();
-        return state.FindAgent(keyId)?.AgentPublicId
-            ?? throw new HubException($"AGENT_UNKNOWN: ningún agente enrolado tiene la identidad {keyId}.");
+        return state.FindAgent(keyId) ?? throw new HubException($"AGENT_UNKNOWN: ningún agente enrolado tiene la identidad {keyId}.");
     }
 
     private string CallerIdentity()

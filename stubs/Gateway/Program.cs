@@ -1,12 +1,16 @@
 // Stand-in for the control-plane gateway: the SignalR hub the agent enrolls with and reports to,
-// over HTTPS on loopback only, with a self-signed server certificate it makes at start.
-//   dotnet run --project stubs/Gateway -- --token <one-time token> --state-dir <dir> [--port <n>]
+// over HTTPS on loopback only, with a self-signed server certificate it makes at start. With
+// --commands it signs the file's commands for the agent and prints each verified result on stdout
+// (the format is in GatewayCommands.cs).
+//   dotnet run --project stubs/Gateway -- --token <one-time token> --state-dir <dir> [--port <n>] [--commands <file>]
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.Logging.Console;
 
 namespace Gateway;
 
@@ -17,15 +21,19 @@ public static class GatewayProgram
     public static async Task<int> Main(string[] args)
     {
         await using var gateway = await StartAsync(args);
-        Console.WriteLine($"Gateway (stand-in) escuchando en {gateway.HubUrl}  (Ctrl+C para parar)");
+        // Notes go to stderr: stdout carries only the results, one JSON line each.
+        Console.Error.WriteLine($"Gateway (stand-in) escuchando en {gateway.HubUrl}  (Ctrl+C para parar)");
         await gateway.App.WaitForShutdownAsync();
         return 0;
     }
 
-    /// <summary>Starts the gateway; <c>--token</c> and <c>--state-dir</c> are required, <c>--port</c> defaults to a free one.</summary>
+    /// <summary>
+    /// Starts the gateway; <c>--token</c> and <c>--state-dir</c> are required, <c>--port</c> defaults to a free one,
+    /// <c>--commands</c> names the command file (none: no commands).
+    /// </summary>
     public static async Task<RunningGateway> StartAsync(string[] args, CancellationToken ct = default)
     {
-        string? token = null, stateDirectory = null;
+        string? token = null, stateDirectory = null, commandFile = null;
         var port = 0;
         for (var i = 0; i < args.Length; i++)
         {
@@ -34,16 +42,21 @@ public static class GatewayProgram
                 case "--token" when i + 1 < args.Length: token = args[++i]; break;
                 case "--state-dir" when i + 1 < args.Length: stateDirectory = args[++i]; break;
                 case "--port" when i + 1 < args.Length: port = int.Parse(args[++i]); break;
-                default: throw new ArgumentException($"Argumento desconocido: {args[i]}. Uso: --token <t> --state-dir <dir> [--port <n>]");
+                case "--commands" when i + 1 < args.Length: commandFile = args[++i]; break;
+                default: throw new ArgumentException($"Argumento desconocido: {args[i]}. Uso: --token <t> --state-dir <dir> [--port <n>] [--commands <file>]");
             }
         }
         if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(stateDirectory))
-            throw new ArgumentException("Uso: --token <t> --state-dir <dir> [--port <n>]");
+            throw new ArgumentException("Uso: --token <t> --state-dir <dir> [--port <n>] [--commands <file>]");
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Services.Configure<ConsoleLoggerOptions>(console => console.LogToStandardErrorThreshold = LogLevel.Trace);
         builder.Services.AddSingleton(new GatewayState(stateDirectory, token));
-        builder.Services.AddSignalR();
+        builder.Services.AddSingleton(sp => new GatewayCommands(sp.GetRequiredService<GatewayState>(),
+            sp.GetRequiredService<IHubContext<GatewayHub>>(), commandFile, Console.Out));
+        // Results carry data (a CSR, a discovery report) beyond SignalR's default 32 KB message.
+        builder.Services.AddSignalR(hub => hub.MaximumReceiveMessageSize = 4 * 1024 * 1024);
         var certificate = CreateServerCertificate();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(https =>
         {
@@ -54,6 +67,8 @@ public static class GatewayProgram
         })));
         var app = builder.Build();
         app.MapHub<GatewayHub>(HubPath);
+        // The command file is read now, so a bad line stops the gateway before any agent connects.
+        app.Services.GetRequiredService<GatewayCommands>();
         await app.StartAsync(ct);
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         return new RunningGateway(app, new Uri(address.TrimEnd('/') + HubPath));

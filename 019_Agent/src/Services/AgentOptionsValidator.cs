@@ -24,6 +24,7 @@ public static class AgentOptionsValidator
             TransportMode = AgentTransportModes.DirectMtls,
             Relays = options.Relays,
             DevTrustServer = options.DevTrustServer,
+            OfflineQueue = options.OfflineQueue,
         };
     }
 

@@ -1,5 +1,6 @@
 using Agent.Handlers;
 using Agent.Installers.DigitalOcean;
+using Agent.Installers.FileReload;
 using Agent.Installers.Generic;
 using Agent.Installers.Plesk;
 using Agent.Installers.Tomcat;
@@ -29,6 +30,16 @@ public static class AgentServiceRegistration
         services.AddSingleton<AgentCredentialKeyStore>();
         services.AddSingleton<AgentCredentialEnvelopeProcessor>();
 
+        // El servicio: comandos firmados por la cola sin conexión (y el envío directo del hub).
+        services.AddSingleton(options);
+        services.AddSingleton(options.OfflineQueue ?? new AgentOfflineQueueClientOptions());
+        services.AddSingleton<AgentMessageSigningKey>();
+        services.AddSingleton<AgentCommandGates>();
+        services.AddSingleton<AgentSignedCommandProcessor>();
+        services.AddSingleton<AgentOfflineQueueStore>();
+        services.AddSingleton<AgentOfflineQueueSynchronizer>();
+        services.AddHostedService<AgentService>();
+
         // Handlers.
         services.AddSingleton<ForgetTargetConnectionHandler>();
         services.AddSingleton<ForgetPendingKeyHandler>();
@@ -52,6 +63,10 @@ public static class AgentServiceRegistration
         services.AddSingleton<ITargetInstaller>(sp => new DigitalOceanTargetInstaller(new DigitalOceanClient(), sp.GetRequiredService<ISecretStore>()));
         services.AddSingleton<ITargetInstaller>(sp => new TomcatTargetInstaller(
             new TomcatKeystoreOpsFactory(new SshRemoteExecutorFactory(), new WsManExecutorFactory()), sp.GetRequiredService<IPluginVault>()));
+        // FileReload, una vez por producto: Apache, Nginx y HAProxy.
+        foreach (var producto in new[] { "Apache", "Nginx", "HAProxy" })
+            services.AddSingleton<ITargetInstaller>(sp => new FileReloadTargetInstaller(producto,
+                new FileReloadOpsFactory(new SshRemoteExecutorFactory(), new WsManExecutorFactory()), sp.GetRequiredService<IPluginVault>()));
         services.AddSingleton<IPleskClient>(_ => new PleskClient());
         services.AddSingleton<ITargetInstaller, PleskTargetInstaller>();
         services.AddSingleton<ITargetDiscoverer, PleskTargetDiscoverer>();

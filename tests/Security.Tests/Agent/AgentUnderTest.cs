@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using Agent;
+using Agent.Handlers;
 using Agent.Security;
 using Agent.Services;
 using ControlPlane.Core.Commands;

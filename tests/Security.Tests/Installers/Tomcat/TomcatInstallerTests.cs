@@ -3,45 +3,47 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Agent.Installers.Tomcat;
+using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
+using Security.Tests.Agent;
 
 namespace Security.Tests.Installers.Tomcat;
 
-public sealed class TomcatInstallerTests
+/// <summary>
+/// The Tomcat target through <c>AddAgent</c> and its dispatcher (storeConn of <c>tomcat-conn:site1</c>, generateCsr
+/// signed by a test CA with an intermediate, deploy, testConn) against a real Tomcat 10 on loopback: run locally,
+/// reached over a local sshd, and in a container of the docker stand-in.
+/// </summary>
+public sealed class TomcatInstallerTests : IDisposable
 {
     private const string Password = "changeit";
 
-    [Fact]
-    public async Task Keystore_reads_in_keytool_as_the_tomcat_alias_with_its_chain()
+    private readonly string _directory = Directory.CreateTempSubdirectory("tomcat-agent-").FullName;
+    private readonly AgentUnderTest _agent;
+    private readonly ECDsa _rootKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly X509Certificate2 _root;
+    private readonly X509Certificate2 _ca;
+
+    public TomcatInstallerTests()
     {
-        using var rootKey = RSA.Create(2048);
-        using var root = Issue("CN=Test Root", rootKey, null, null, ca: true);
-        using var intermediateKey = RSA.Create(2048);
-        using var intermediate = Issue("CN=Test Intermediate", intermediateKey, root, rootKey, ca: true);
-        using var leafKey = RSA.Create(2048);
-        using var leaf = Issue("CN=localhost", leafKey, intermediate, intermediateKey, ca: false);
+        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
+        var from = DateTimeOffset.UtcNow.AddMinutes(-5);
+        _root = new CertificateRequest("CN=Test Root", _rootKey, HashAlgorithmName.SHA256).CreateSelfSigned(from, from.AddDays(1));
+        var ca = new CertificateRequest("CN=Test Intermediate", _caKey, HashAlgorithmName.SHA256);
+        ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        _ca = ca.Create(_root.SubjectName, X509SignatureGenerator.CreateForECDsa(_rootKey), from, from.AddDays(1), RandomNumberGenerator.GetBytes(8));
+    }
 
-        var file = Path.GetTempFileName();
-        try
-        {
-            // The root is self-signed, so Armar leaves it out: the chain is leaf + intermediate.
-            await File.WriteAllBytesAsync(file, TomcatKeystore.Armar(leaf.ExportCertificatePem(),
-                leafKey.ExportPkcs8PrivateKeyPem(), intermediate.ExportCertificatePem() + root.ExportCertificatePem(),
-                "tomcat", Password));
-            var list = await RunAsync("keytool", "-list", "-v", "-keystore", file, "-storetype", "PKCS12", "-storepass", Password);
-
-            Assert.Contains("Your keystore contains 1 entry", list);
-            Assert.Contains("Alias name: tomcat", list);
-            Assert.Contains("Entry type: PrivateKeyEntry", list);
-            Assert.Contains("Certificate chain length: 2", list);
-            Assert.Contains(Colons(leaf.GetCertHashString(HashAlgorithmName.SHA256)), list);
-            Assert.Contains(Colons(intermediate.GetCertHashString(HashAlgorithmName.SHA256)), list);
-        }
-        finally
-        {
-            File.Delete(file);
-        }
+    public void Dispose()
+    {
+        _agent.Dispose();
+        _root.Dispose();
+        _ca.Dispose();
+        _rootKey.Dispose();
+        _caKey.Dispose();
+        Directory.Delete(_directory, recursive: true);
     }
 
     // Every refusal happens before any session opens, so the local factory is enough.
@@ -65,45 +67,116 @@ public sealed class TomcatInstallerTests
     }
 
     [Fact]
-    public async Task Local_deploy_changes_the_served_certificate_and_a_failed_verify_restores_the_backup()
+    public async Task Local_deploy_writes_the_keystore_Tomcat_serves_it_and_a_failed_verify_restores_the_backup()
     {
-        var (certA, keyA) = SelfSigned();
-        var (certB, keyB) = SelfSigned();
-        var (certC, keyC) = SelfSigned();
-        await using var tomcat = await TomcatLocal.StartAsync(TomcatKeystore.Armar(certA, keyA, "", "tomcat", Password), Password);
-        var vault = new TestVault
-        {
-            ["tomcat-conn:web"] = JsonSerializer.Serialize(new
-            {
-                ExecutionMode = "Local", KeystorePath = tomcat.Keystore, KeystorePassword = Password, ReloadCommand = tomcat.ReloadCommand,
-            }),
-            ["key-b"] = keyB,
-            ["key-c"] = keyC,
-        };
-        var installer = new TomcatTargetInstaller(new LocalTomcatKeystoreOpsFactory(), vault,
-            TimeSpan.FromMilliseconds(250), TimeSpan.FromSeconds(60));
-        var binding = new TargetBinding("agent", "Tomcat", "web", "127.0.0.1", tomcat.Port);
-        var ct = CancellationToken.None;
+        await using var tomcat = await StartTomcatAsync();
+        await StoreAsync(new { ExecutionMode = "Local", KeystorePath = tomcat.Keystore, KeystorePassword = Password, tomcat.ReloadCommand });
+        var binding = Binding(tomcat);
 
-        var backup = await installer.BackupAsync(binding, ct);
-        Assert.Equal(Thumbprint(certA), backup.PreviousThumbprint);
-        await installer.InstallAsync(binding, new CertificateMaterial(certB, "", "key-b"), new HashSet<string>(), ct);
-        await installer.ReloadAsync(binding, ct);
-        Assert.True((await installer.VerifyAsync(binding, new ExpectedCertificate("", Thumbprint(certB)), ct)).Success);
-        Assert.Equal(Thumbprint(certB), await tomcat.ServedThumbprintAsync());
+        var (first, firstThumbprint) = await IssueAsync();
+        var deployed = await _agent.RunAsync(new DeployCertificateCommand(binding, first, new ExpectedCertificate("01", firstThumbprint)));
+        Assert.True(deployed.Success, deployed.Error);
+        Assert.Equal(new[] { "Backup", "Install", "Reload", "Verify", "DiscardCheckpoint" }, deployed.Steps.Select(s => s.StepName));
+        Assert.Equal(firstThumbprint, await tomcat.ServedThumbprintAsync());
+        Assert.False(File.Exists(tomcat.Keystore + ".clmbak"));
+        // The root is self-signed, so the keystore's chain is the leaf and the intermediate.
+        var list = await RunAsync("keytool", "-list", "-v", "-keystore", tomcat.Keystore, "-storetype", "PKCS12", "-storepass", Password);
+        Assert.Contains("Your keystore contains 1 entry", list);
+        Assert.Contains("Alias name: tomcat", list);
+        Assert.Contains("Entry type: PrivateKeyEntry", list);
+        Assert.Contains("Certificate chain length: 2", list);
+        Assert.Contains(Colons(firstThumbprint), list);
+        Assert.Contains(Colons(_ca.GetCertHashString(HashAlgorithmName.SHA256)), list);
 
-        // Next renewal: C is installed, but the control plane expected another certificate.
-        var keystoreB = await File.ReadAllBytesAsync(tomcat.Keystore);
-        backup = await installer.BackupAsync(binding, ct);
-        await installer.InstallAsync(binding, new CertificateMaterial(certC, "", "key-c"), new HashSet<string>(), ct);
-        await installer.ReloadAsync(binding, ct);
-        var verify = await installer.VerifyAsync(binding, new ExpectedCertificate("", Thumbprint(certA)), ct);
-        Assert.Equal((false, Thumbprint(certC)), (verify.Success, verify.ServedThumbprint));
-        await installer.RollbackAsync(binding, backup, ct);
-
-        Assert.Equal(keystoreB, await File.ReadAllBytesAsync(tomcat.Keystore));
-        Assert.Equal(Thumbprint(certB), await tomcat.ServedThumbprintAsync());
+        // Next renewal: Tomcat serves the new certificate, but the control plane expected another one.
+        var keystore = await File.ReadAllBytesAsync(tomcat.Keystore);
+        var (second, _) = await IssueAsync();
+        var failed = await _agent.RunAsync(new DeployCertificateCommand(binding, second,
+            new ExpectedCertificate("02", Convert.ToHexString(RandomNumberGenerator.GetBytes(32)))));
+        Assert.False(failed.Success);
+        Assert.Equal(new[] { ("Backup", true), ("Install", true), ("Reload", true), ("Verify", false), ("Rollback", true) },
+            failed.Steps.Select(s => (s.StepName, s.Success)));
+        Assert.Equal(keystore, await File.ReadAllBytesAsync(tomcat.Keystore));
+        Assert.Equal(firstThumbprint, await tomcat.ServedThumbprintAsync());
     }
+
+    [Fact]
+    public async Task Ssh_deploy_writes_the_keystore_through_the_pinned_session()
+    {
+        await using var sshd = await LocalSshd.StartAsync();
+        await using var tomcat = await StartTomcatAsync();
+        await StoreAsync(new
+        {
+            ExecutionMode = "Ssh", ManagementHost = "127.0.0.1", ManagementPort = sshd.Port.ToString(), SshUsername = LocalSshd.User,
+            SshPrivateKeyPem = sshd.PrivateKeyPem, SshHostKeyFingerprint = sshd.HostKeyFingerprint,
+            KeystorePath = tomcat.Keystore, KeystorePassword = Password, tomcat.ReloadCommand,
+        });
+
+        var (material, thumbprint) = await IssueAsync();
+        var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(tomcat), material, new ExpectedCertificate("01", thumbprint)));
+
+        Assert.True(deployed.Success, deployed.Error);
+        Assert.Equal(thumbprint, await tomcat.ServedThumbprintAsync());
+        // The keystore travelled through the session's staging area, in the sshd's HOME.
+        Assert.True(Directory.Exists(Path.Combine(sshd.Home, ".orbit-staging")));
+    }
+
+    [Fact]
+    public async Task Container_deploy_copies_the_keystore_into_the_mount_and_restarts_the_container()
+    {
+        await using var tomcat = await StartTomcatAsync(container: true);
+        // In a container the reload is docker restart: the connection's command is not run.
+        await StoreAsync(new { Container = tomcat.Container, KeystorePath = tomcat.Keystore, KeystorePassword = Password, ReloadCommand = "false" });
+
+        var (material, thumbprint) = await IssueAsync();
+        var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(tomcat), material, new ExpectedCertificate("01", thumbprint)));
+
+        Assert.True(deployed.Success, deployed.Error);
+        Assert.Equal(thumbprint, await tomcat.ServedThumbprintAsync());
+        Assert.Contains(Colons(thumbprint), await RunAsync("keytool", "-list", "-v", "-keystore", tomcat.KeystoreOnHost, "-storepass", Password));
+    }
+
+    // Only in a container does the agent check the keystore's directory before a deploy: it has to be
+    // mounted from the host.
+    [Fact]
+    public async Task TestConn_answers_ok_for_the_keystore_and_the_installer_token_for_a_directory_not_there()
+    {
+        await using var tomcat = await StartTomcatAsync(container: true);
+        var command = new TestTargetConnectionCommand("Tomcat", "site1", "127.0.0.1", tomcat.Port);
+
+        await StoreAsync(new { Container = tomcat.Container, KeystorePath = tomcat.Keystore, KeystorePassword = Password, ReloadCommand = "false" });
+        var ok = await _agent.RunAsync(command);
+        Assert.True(ok.Success, ok.Error);
+        Assert.Equal((true, "local-config-and-endpoint-ok"), Answer(ok));
+
+        var missing = Path.Combine(tomcat.Base, "missing", "orbit.p12");
+        await StoreAsync(new { Container = tomcat.Container, KeystorePath = missing, KeystorePassword = Password, ReloadCommand = "false" }, "target-connection:update");
+        var refused = await _agent.RunAsync(command);
+        Assert.Equal((false, "docker-path-not-mounted"), Answer(refused));
+        Assert.Equal("docker-path-not-mounted", refused.Error);
+    }
+
+    private static (bool, string) Answer(AgentCommandResult result)
+    {
+        var answer = result.Data!.Value.Deserialize<ConnectionTestResult>()!;
+        return (answer.Ok, answer.Message);
+    }
+
+    /// <summary>Tomcat serving a self-signed certificate of its own, as before Orbit.</summary>
+    private static Task<TomcatLocal> StartTomcatAsync(bool container = false)
+    {
+        var (certificate, key) = SelfSigned();
+        return TomcatLocal.StartAsync(TomcatKeystore.Armar(certificate, key, "", "tomcat", Password), Password,
+            container ? "tomcat-" + Guid.NewGuid().ToString("N")[..12] : null);
+    }
+
+    private Task StoreAsync(object connection, string purpose = "target-connection:create") =>
+        _agent.StoreConnectionAsync("tomcat-conn:site1", "Tomcat", purpose, connection);
+
+    private Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync() =>
+        _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem() + _root.ExportCertificatePem());
+
+    private static TargetBinding Binding(TomcatLocal tomcat) => new("agent-1", "Tomcat", "site1", "127.0.0.1", tomcat.Port);
 
     private sealed class TestVault : Dictionary<string, string>, IPluginVault, ISecretLease
     {
@@ -114,23 +187,10 @@ public sealed class TomcatInstallerTests
     private static (string Certificate, string Key) SelfSigned()
     {
         using var key = RSA.Create(2048);
-        using var cert = Issue("CN=localhost", key, null, null, ca: false);
+        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
         return (cert.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem());
     }
-
-    private static X509Certificate2 Issue(string subject, RSA key, X509Certificate2? issuer, RSA? issuerKey, bool ca)
-    {
-        var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        request.CertificateExtensions.Add(new X509BasicConstraintsExtension(ca, false, 0, true));
-        var from = DateTimeOffset.UtcNow.AddMinutes(-5);
-        if (issuer is null) return request.CreateSelfSigned(from, from.AddDays(30));
-        var serial = RandomNumberGenerator.GetBytes(16);
-        return request.Create(issuer.SubjectName, X509SignatureGenerator.CreateForRSA(issuerKey!, RSASignaturePadding.Pkcs1),
-            from, from.AddDays(30), serial);
-    }
-
-    private static string Thumbprint(string pem) =>
-        X509Certificate2.CreateFromPem(pem).GetCertHashString(HashAlgorithmName.SHA256);
 
     private static string Colons(string hex) => string.Join(':', hex.Chunk(2).Select(c => new string(c)));
 

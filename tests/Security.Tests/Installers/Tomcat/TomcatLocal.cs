@@ -9,38 +9,45 @@ namespace Security.Tests.Installers.Tomcat;
 /// own under /tmp: a server.xml with one HTTPS connector that serves the PKCS#12 keystore <see cref="Keystore"/>
 /// under alias "tomcat", started with catalina.sh. <see cref="ReloadCommand"/> is the shell line that restarts
 /// it (stop, wait for the JVM to exit, start), to be put in the Tomcat connection's reloadCommand.
+/// With a container name, the same Tomcat runs in the foreground as a container of the docker stand-in
+/// (<see cref="DockerStub"/>), with the keystore's directory mounted from <see cref="KeystoreOnHost"/>'s.
 /// </summary>
 internal sealed class TomcatLocal : IAsyncDisposable
 {
     public const string CatalinaHome = "/usr/share/tomcat10";
 
-    private TomcatLocal(string catalinaBase, int port, string password)
+    private TomcatLocal(string catalinaBase, int port, string password, string? container)
     {
         Base = catalinaBase;
         Port = port;
         Password = password;
+        Container = container;
     }
 
     public string Base { get; }
     public int Port { get; }
     public string Password { get; }
-    public string Keystore => Path.Combine(Base, "conf", "orbit.p12");
+    public string? Container { get; }
+    /// <summary>The keystore's path as Tomcat sees it (inside the container, if there is one).</summary>
+    public string Keystore => Path.Combine(Base, "keys", "orbit.p12");
+    /// <summary>The file behind <see cref="Keystore"/> on this host: in a container, the mount's source.</summary>
+    public string KeystoreOnHost => Container is null ? Keystore : Path.Combine(Base, "keys-host", "orbit.p12");
     private string Script => Path.Combine(Base, "bin", "tomcat.sh");
     public string ReloadCommand => $"/bin/sh '{Script}' restart";
 
     /// <summary>Writes the keystore, starts Tomcat and waits until the port serves a certificate.</summary>
-    public static async Task<TomcatLocal> StartAsync(byte[] keystore, string password)
+    public static async Task<TomcatLocal> StartAsync(byte[] keystore, string password, string? container = null)
     {
         if (!File.Exists(Path.Combine(CatalinaHome, "bin", "catalina.sh")))
             throw new InvalidOperationException("tomcat10 is not installed (apt-get install tomcat10; .ci/run does it).");
 
         var catalinaBase = Directory.CreateTempSubdirectory("tomcat-").FullName;
-        foreach (var dir in new[] { "bin", "conf", "logs", "temp", "webapps", "work" })
+        foreach (var dir in new[] { "bin", "conf", "keys", "keys-host", "logs", "temp", "webapps", "work" })
             Directory.CreateDirectory(Path.Combine(catalinaBase, dir));
-        var tomcat = new TomcatLocal(catalinaBase, FreePort(), password);
+        var tomcat = new TomcatLocal(catalinaBase, FreePort(), password, container);
 
         File.Copy("/etc/tomcat10/web.xml", Path.Combine(catalinaBase, "conf", "web.xml"));
-        await File.WriteAllBytesAsync(tomcat.Keystore, keystore);
+        await File.WriteAllBytesAsync(tomcat.KeystoreOnHost, keystore);
         await File.WriteAllTextAsync(Path.Combine(catalinaBase, "conf", "server.xml"), $"""
             <Server port="-1" shutdown="SHUTDOWN">
               <Service name="Catalina">
@@ -73,10 +80,16 @@ internal sealed class TomcatLocal : IAsyncDisposable
               start) "$CATALINA_HOME/bin/catalina.sh" start >/dev/null ;;
               stop) stop ;;
               restart) stop; "$CATALINA_HOME/bin/catalina.sh" start >/dev/null ;;
+              run) exec "$CATALINA_HOME/bin/catalina.sh" run ;;
             esac
             """.Replace("\r", ""));
 
-        await tomcat.RunScriptAsync("start");
+        if (container is null)
+            await tomcat.RunScriptAsync("start");
+        else
+            // The JVM is the container's process (catalina.sh run execs it): docker restart stops and starts it.
+            await DockerStub.RunAsync("run", "-d", "--name", container, "-v", $"{catalinaBase}/keys-host:{catalinaBase}/keys",
+                "tomcat:10", "/bin/sh", tomcat.Script, "run");
         await tomcat.WaitUntilServingAsync(TimeSpan.FromSeconds(60));
         return tomcat;
     }
@@ -94,9 +107,9 @@ internal sealed class TomcatLocal : IAsyncDisposable
             catch (Exception) when (DateTime.UtcNow < until) { }
             catch (Exception ex)
             {
-                var log = Path.Combine(Base, "logs", "catalina.out");
+                var log = Container is null ? Path.Combine(Base, "logs", "catalina.out") : $"the docker stub's log of {Container}";
                 throw new InvalidOperationException(
-                    $"Tomcat did not serve on {Port}: {(File.Exists(log) ? File.ReadAllText(log) : "no catalina.out")}", ex);
+                    $"Tomcat did not serve on {Port}: {(File.Exists(log) ? File.ReadAllText(log) : "see " + log)}", ex);
             }
             await Task.Delay(250);
         }
@@ -117,7 +130,8 @@ internal sealed class TomcatLocal : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        await RunScriptAsync("stop");
+        if (Container is null) await RunScriptAsync("stop");
+        else await DockerStub.RunAsync("rm", "-f", Container);
         Directory.Delete(Base, recursive: true);
     }
 }
