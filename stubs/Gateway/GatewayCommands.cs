@@ -151,9 +151,11 @@ public sealed class GatewayCommands
             throw new FormatException($"Línea {number}: \"$stub\" es bad-signature, expired o replay, no '{stub}'.");
         var connection = node["Connection"]?.DeepClone();
         var credentialType = (string?)node["CredentialType"];
-        foreach (var own in new[] { "$stub", "Connection", "CredentialType" }) node.Remove(own);
-        var command = AgentMessageProtocol.DeserializeCommand(Encoding.UTF8.GetBytes(node.ToJsonString()));
-        return new(number, type, command, stub, connection, credentialType);
+        // The stand-in's own fields go; "$type" goes first, where the protocol's JSON looks for it.
+        foreach (var own in new[] { "$stub", "Connection", "CredentialType", "$type" }) node.Remove(own);
+        node.Insert(0, "$type", type);
+        try { return new(number, type, AgentMessageProtocol.DeserializeCommand(Encoding.UTF8.GetBytes(node.ToJsonString())), stub, connection, credentialType); }
+        catch (AgentMessageProtocolException ex) { throw new FormatException($"Línea {number}: no es un AgentCommand ({ex.Code})."); }
     }
 
     private static bool NeedsEarlierResults(Line line) => line.Command switch
