@@ -62,7 +62,7 @@ public sealed class FileReloadDeployTests : IDisposable
             var deployed = await DeployAsync("Apache", apache.Port, first, firstThumbprint, [LocalWebServer.Site]);
 
             Assert.True(deployed.Success, deployed.Error);
-            Assert.Equal(firstThumbprint, await apache.ServedThumbprintAsync());
+            await apache.AssertServesAsync(firstThumbprint);
             var vhost = await File.ReadAllTextAsync(apache.ConfigFile);
             Assert.Contains($"SSLCertificateFile {cert}\n", vhost);
             Assert.Contains($"SSLCertificateKeyFile {key}\n", vhost);
@@ -88,7 +88,7 @@ public sealed class FileReloadDeployTests : IDisposable
         var deployed = await DeployAsync("Nginx", nginx.Port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
-        Assert.Equal(firstThumbprint, await nginx.ServedThumbprintAsync());
+        await nginx.AssertServesAsync(firstThumbprint);
         Assert.Equal(firstThumbprint, LocalWebServer.FileThumbprint(nginx.CertPath));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(nginx.KeyPath));
         Assert.Equal(config, await File.ReadAllTextAsync(nginx.ConfigFile));
@@ -109,7 +109,7 @@ public sealed class FileReloadDeployTests : IDisposable
         var deployed = await DeployAsync("HAProxy", haproxy.Port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
-        Assert.Equal(firstThumbprint, await haproxy.ServedThumbprintAsync());
+        await haproxy.AssertServesAsync(firstThumbprint);
         Assert.Contains($"    bind 127.0.0.1:{haproxy.Port} ssl crt {bundle}\n", await File.ReadAllTextAsync(haproxy.ConfigFile));
         Assert.Contains("PRIVATE KEY", await File.ReadAllTextAsync(bundle));
 
@@ -131,7 +131,7 @@ public sealed class FileReloadDeployTests : IDisposable
         var deployed = await DeployAsync("HAProxy", port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
-        Assert.Equal(firstThumbprint, await haproxy.ServedThumbprintAsync(port));
+        await haproxy.AssertServesAsync(firstThumbprint, port);
         var frontend = $"orbit-clm-127.0.0.1-{port}";
         var after = await File.ReadAllTextAsync(systemConfig);
         Assert.StartsWith(before, after);
@@ -159,7 +159,7 @@ public sealed class FileReloadDeployTests : IDisposable
 
         Assert.True(deployed.Success, deployed.Error);
         Assert.Contains(deployed.Steps, s => s is { StepName: "ValidateConfiguration", Success: true });
-        Assert.Equal(firstThumbprint, await apache.ServedThumbprintAsync());
+        await apache.AssertServesAsync(firstThumbprint);
         Assert.Equal(firstThumbprint, LocalWebServer.FileThumbprint(apache.CertPath));
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(apache.KeyPath));
     }
@@ -179,7 +179,7 @@ public sealed class FileReloadDeployTests : IDisposable
 
         Assert.True(deployed.Success, deployed.Error);
         Assert.Contains(deployed.Steps, s => s is { StepName: "ValidateConfiguration", Success: true });
-        Assert.Equal(firstThumbprint, await nginx.ServedThumbprintAsync());
+        await nginx.AssertServesAsync(firstThumbprint);
         Assert.Equal(firstThumbprint, LocalWebServer.FileThumbprint(Path.Combine(nginx.Directory, "site.pem")));
     }
 
@@ -223,7 +223,7 @@ public sealed class FileReloadDeployTests : IDisposable
             failed.Steps.Select(s => (s.StepName, s.Success)));
         Assert.Equal(config, await File.ReadAllTextAsync(server.ConfigFile));
         Assert.Equal(served, LocalWebServer.FileThumbprint(certFile));
-        Assert.Equal(served, await server.ServedThumbprintAsync());
+        await server.AssertServesAsync(served);
     }
 
     private Task StoreAsync(string product, object connection) =>

@@ -183,9 +183,19 @@ internal sealed class LocalWebServer : IAsyncDisposable
         return server;
     }
 
-    /// <summary>The SHA-256 thumbprint served on 127.0.0.1 at <paramref name="port"/> (this server's port by default).</summary>
-    public Task<string?> ServedThumbprintAsync(int? port = null) =>
-        ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", port ?? Port, CancellationToken.None);
+    /// <summary>Asserts that 127.0.0.1 at <paramref name="port"/> (this server's port by default) serves
+    /// <paramref name="expected"/>. After a graceful reload an old worker may still answer for a moment,
+    /// so it probes again for up to 10 s before it fails.</summary>
+    public async Task AssertServesAsync(string expected, int? port = null)
+    {
+        string? served = null;
+        for (var i = 0; i < 20 && served != expected; i++)
+        {
+            if (i > 0) await Task.Delay(500);
+            served = await ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", port ?? Port, CancellationToken.None);
+        }
+        Assert.Equal(expected, served);
+    }
 
     /// <summary>The thumbprint of the first certificate in the PEM file at <paramref name="path"/> on this host.</summary>
     public static string FileThumbprint(string path) =>
