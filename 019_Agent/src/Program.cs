@@ -21,4 +21,3 @@ catch (Exception ex) when (ex is not OperationCanceledException)
     Console.Error.WriteLine($"clm-agent: {ex.Message}");
     return 1;
 }
-return 1;
