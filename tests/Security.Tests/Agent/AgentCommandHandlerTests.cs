@@ -1,15 +1,11 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
-using Agent;
 using Agent.Handlers;
 using Agent.Security;
-using Agent.Services;
 using Agent.Transport;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
-using ControlPlane.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Security.Tests.Agent;
@@ -18,29 +14,19 @@ namespace Security.Tests.Agent;
 public sealed class AgentCommandHandlerTests : IDisposable
 {
     private readonly string _directory = Path.Combine(Path.GetTempPath(), "agent-handlers-" + Guid.NewGuid().ToString("N"));
-    private readonly ServiceProvider _services;
+    private readonly AgentUnderTest _agent;
 
-    public AgentCommandHandlerTests()
-    {
-        // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
-        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
-        _services = new ServiceCollection().AddAgent(new AgentOptions { VaultDirectory = _directory }).BuildServiceProvider();
-    }
+    public AgentCommandHandlerTests() => _agent = new AgentUnderTest(_directory);
 
     public void Dispose()
     {
-        _services.Dispose();
+        _agent.Dispose();
         if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
     }
 
-    private ISecretStore Vault => _services.GetRequiredService<ISecretStore>();
+    private ISecretStore Vault => _agent.Vault;
 
-    /// <summary>Runs the command and gives back the result as the gateway reads it, after the protocol's serialization.</summary>
-    private async Task<AgentCommandResult> RunAsync(AgentCommand command)
-    {
-        var result = await _services.GetRequiredService<IAgentCommandHandler>().HandleAsync(command, default);
-        return AgentMessageProtocol.DeserializeResult(AgentMessageProtocol.SerializeResult(result));
-    }
+    private Task<AgentCommandResult> RunAsync(AgentCommand command) => _agent.RunAsync(command);
 
     [Fact]
     public async Task GenerateCsr_answers_a_request_for_the_names_whose_key_the_vault_keeps()
@@ -86,19 +72,8 @@ public sealed class AgentCommandHandlerTests : IDisposable
     [Fact]
     public async Task StoreConn_opens_the_sealed_connection_into_the_vault_and_forgetConn_removes_it()
     {
-        // Registered as enrollment leaves it; the service loads it at start.
-        var registration = new AgentRegistrationReceipt(Guid.NewGuid(), Guid.NewGuid(), AgentMessageProtocol.Version, null);
-        await Vault.PutNamedAsync(AgentEnrollmentCoordinator.RegistrationSecretName, JsonSerializer.Serialize(registration), default);
-        await _services.GetRequiredService<AgentRuntimeSecurityContext>().LoadAsync(default);
-
-        var key = await _services.GetRequiredService<AgentCredentialKeyStore>().GetDescriptorAsync(default);
-        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         const string connection = "{\"ReloadCommand\":\"systemctl reload apache2\"}";
-        var envelope = AgentCredentialEnvelopeProtocol.Seal(
-            new AgentCredentialEnvelope("", "", registration.TenantPublicId, registration.AgentPublicId, Guid.NewGuid(),
-                "apache-conn:web", "Apache", "target-connection:create", "", now, now + 120,
-                Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), "", "", ""),
-            key, Encoding.UTF8.GetBytes(connection));
+        var envelope = await _agent.SealConnectionAsync("apache-conn:web", "Apache", "target-connection:create", connection);
 
         // A field changed after sealing breaks the authentication and nothing is stored.
         var altered = await RunAsync(new StoreTargetConnectionCommand("apache-conn:web", envelope with { Purpose = "target-connection:update" }));
@@ -115,14 +90,14 @@ public sealed class AgentCommandHandlerTests : IDisposable
     [Fact]
     public async Task ProposeIdentityKey_then_adopt_makes_the_proposed_certificate_the_identity()
     {
-        var identities = _services.GetRequiredService<AgentIdentityStore>();
+        var identities = _agent.Services.GetRequiredService<AgentIdentityStore>();
         using var current = await identities.GetOrCreateAsync(default);
 
         var proposal = (await RunAsync(new ProposeIdentityKeyCommand())).Data!.Value.Deserialize<IdentityKeyProposal>()!;
         using var proposed = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(proposal.CertificateDerBase64));
         Assert.NotEqual(AgentIdentityStore.KeyIdOf(current), AgentIdentityStore.KeyIdOf(proposed));
 
-        var episodeEnded = _services.GetRequiredService<AgentEpisodeEndSignal>().Arm();
+        var episodeEnded = _agent.Services.GetRequiredService<AgentEpisodeEndSignal>().Arm();
         Assert.True((await RunAsync(new AdoptIdentityKeyCommand(AgentIdentityStore.KeyIdOf(proposed)))).Success);
         using var adopted = await identities.LoadRequiredAsync(default);
         Assert.Equal(proposed.Thumbprint, adopted.Thumbprint);

@@ -45,19 +45,28 @@ internal sealed class AgentUnderTest : IDisposable
     /// <summary>storeConn of <paramref name="connection"/> (serialized to JSON), sealed as the control plane seals it.</summary>
     public async Task StoreConnectionAsync(string vaultKey, string targetType, string purpose, object connection)
     {
+        var envelope = await SealConnectionAsync(vaultKey, targetType, purpose, JsonSerializer.Serialize(connection));
+        var stored = await RunAsync(new StoreTargetConnectionCommand(vaultKey, envelope));
+        Assert.True(stored.Success, stored.Error);
+    }
+
+    /// <summary>
+    /// The agent registered as enrollment leaves it (the service loads it at start), and <paramref name="connectionJson"/>
+    /// sealed for its credential key as the control plane seals it.
+    /// </summary>
+    public async Task<AgentCredentialEnvelope> SealConnectionAsync(string vaultKey, string targetType, string purpose, string connectionJson)
+    {
         var registration = new AgentRegistrationReceipt(Guid.NewGuid(), Guid.NewGuid(), AgentMessageProtocol.Version, null);
         await Vault.PutNamedAsync(AgentEnrollmentCoordinator.RegistrationSecretName, JsonSerializer.Serialize(registration), default);
         await Services.GetRequiredService<AgentRuntimeSecurityContext>().LoadAsync(default);
 
         var key = await Services.GetRequiredService<AgentCredentialKeyStore>().GetDescriptorAsync(default);
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var envelope = AgentCredentialEnvelopeProtocol.Seal(
+        return AgentCredentialEnvelopeProtocol.Seal(
             new AgentCredentialEnvelope("", "", registration.TenantPublicId, registration.AgentPublicId, Guid.NewGuid(),
                 vaultKey, targetType, purpose, "", now, now + 120,
                 Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), "", "", ""),
-            key, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(connection)));
-        var stored = await RunAsync(new StoreTargetConnectionCommand(vaultKey, envelope));
-        Assert.True(stored.Success, stored.Error);
+            key, Encoding.UTF8.GetBytes(connectionJson));
     }
 
     /// <summary>generateCsr on the agent, then <paramref name="issuer"/> signs the request as the gateway would.</summary>

@@ -85,7 +85,7 @@ public sealed class TargetCommandTests : IDisposable
         var site = Directory.CreateDirectory(Path.Combine(_directory, "site")).FullName;
         var script = Path.Combine(_directory, "deploy.sh");
         File.WriteAllText(script, Script.ReplaceLineEndings("\n"));
-        var binding = new TargetBinding("agent-1", "generic", "site1", "127.0.0.1", FreePort());
+        var binding = new TargetBinding("agent-1", "generic", "site1", "127.0.0.1", LoopbackPort.Free());
 
         // What the endpoint served before Orbit: a certificate of its own.
         using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -189,12 +189,5 @@ public sealed class TargetCommandTests : IDisposable
         await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
         await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "site1.example.test" });
         return Convert.ToHexString(SHA256.HashData(tls.RemoteCertificate!.GetRawCertData()));
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 }

@@ -47,15 +47,6 @@ public sealed class ServedCertificateProbeTests
         }
     }
 
-    private static int ClosedPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task Probe_returns_the_served_leaf_thumbprint_and_tells_no_connection_from_a_refused_handshake()
     {
@@ -64,10 +55,10 @@ public sealed class ServedCertificateProbeTests
             await ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", server.Port, CancellationToken.None));
 
         var closed = await Assert.ThrowsAnyAsync<Exception>(
-            () => ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", ClosedPort(), CancellationToken.None));
+            () => ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", LoopbackPort.Free(), CancellationToken.None));
         Assert.True(ServedCertificateProbe.NoLlegoAConectar(closed));
         Assert.Null(await ServedCertificateProbe.HuellaParaElRespaldoAsync(
-            () => ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", ClosedPort(), CancellationToken.None)));
+            () => ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", LoopbackPort.Free(), CancellationToken.None)));
 
         // A port that accepts and then hangs up did connect: that failure is not "no connection".
         await using var plain = new TlsListener(closeWithoutTls: true);
@@ -82,7 +73,7 @@ public sealed class ServedCertificateProbeTests
         await using var server = new TlsListener();
         using var fallback = TlsProbeFallback.Abrir(_ => Task.FromResult($"127.0.0.1:{server.Port}"));
 
-        var observed = await ServedCertificateProbe.ObserveAsync("127.0.0.1", ClosedPort(), CancellationToken.None);
+        var observed = await ServedCertificateProbe.ObserveAsync("127.0.0.1", LoopbackPort.Free(), CancellationToken.None);
 
         Assert.Equal(server.Certificate.RawData, observed.HojaServida);
         Assert.Equal(1, fallback.Usos);

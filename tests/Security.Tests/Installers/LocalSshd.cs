@@ -49,7 +49,7 @@ internal sealed class LocalSshd : IAsyncDisposable
         await KeygenAsync(Path.Combine(dir, "host_ed25519"));
         await KeygenAsync(Path.Combine(dir, "client"));
         File.Copy(Path.Combine(dir, "client.pub"), Path.Combine(dir, "authorized_keys"));
-        var port = FreePort();
+        var port = LoopbackPort.Free();
         var config = Path.Combine(dir, "sshd_config");
         // StrictModes off: the key files live under /tmp, which sshd would refuse as world-writable.
         await File.WriteAllTextAsync(config, $"""
@@ -98,13 +98,6 @@ internal sealed class LocalSshd : IAsyncDisposable
         using var keygen = Process.Start(new ProcessStartInfo("ssh-keygen") { ArgumentList = { "-q", "-t", "ed25519", "-N", "", "-f", file } })!;
         await keygen.WaitForExitAsync();
         if (keygen.ExitCode != 0) throw new InvalidOperationException($"ssh-keygen failed for {file}");
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     public async ValueTask DisposeAsync()

@@ -123,7 +123,7 @@ public sealed class FileReloadDeployTests : IDisposable
         const string systemConfig = "/etc/haproxy/haproxy.cfg";
         await using var haproxy = await LocalWebServer.StartAsync("HAProxy", haproxyConfig: systemConfig);
         var before = await File.ReadAllTextAsync(systemConfig);
-        var port = LocalWebServer.FreePort();
+        var port = LoopbackPort.Free();
         var certs = Path.Combine(haproxy.Directory, "orbit-certs");
         await StoreAsync("HAProxy", new { CertDirectory = certs, haproxy.ReloadCommand, haproxy.ConfigTestCommand, ProvisionEndpoint = "true" });
 
@@ -186,7 +186,7 @@ public sealed class FileReloadDeployTests : IDisposable
     [Fact]
     public async Task Connection_tests_name_the_host_they_cannot_reach()
     {
-        var closed = LocalWebServer.FreePort();
+        var closed = LoopbackPort.Free();
 
         // The session (local) opens; nothing answers on the endpoint.
         await StoreAsync("Nginx", new { CertPath = "/etc/nginx/tls/site.pem", KeyPath = "/etc/nginx/tls/site.key", ReloadCommand = "nginx -s reload" });

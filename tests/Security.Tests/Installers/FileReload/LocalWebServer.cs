@@ -64,7 +64,7 @@ internal sealed class LocalWebServer : IAsyncDisposable
     {
         var dir = System.IO.Directory.CreateTempSubdirectory("filereload-" + product.ToLowerInvariant() + "-").FullName;
         var seenAs = container is null ? dir : "/etc/nginx";
-        var port = FreePort();
+        var port = LoopbackPort.Free();
         using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
         using (var cert = new CertificateRequest("CN=" + Site, key, HashAlgorithmName.SHA256)
                    .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1)))
@@ -200,13 +200,6 @@ internal sealed class LocalWebServer : IAsyncDisposable
     /// <summary>The thumbprint of the first certificate in the PEM file at <paramref name="path"/> on this host.</summary>
     public static string FileThumbprint(string path) =>
         Convert.ToHexString(SHA256.HashData(X509Certificate2.CreateFromPem(File.ReadAllText(path)).RawData));
-
-    public static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
     public static string Q(string value) => "'" + value.Replace("'", "'\\''") + "'";
 

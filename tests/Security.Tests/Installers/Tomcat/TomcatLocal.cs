@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ControlPlane.Core.Security;
 
 namespace Security.Tests.Installers.Tomcat;
@@ -44,7 +42,7 @@ internal sealed class TomcatLocal : IAsyncDisposable
         var catalinaBase = Directory.CreateTempSubdirectory("tomcat-").FullName;
         foreach (var dir in new[] { "bin", "conf", "keys", "keys-host", "logs", "temp", "webapps", "work" })
             Directory.CreateDirectory(Path.Combine(catalinaBase, dir));
-        var tomcat = new TomcatLocal(catalinaBase, FreePort(), password, container);
+        var tomcat = new TomcatLocal(catalinaBase, LoopbackPort.Free(), password, container);
 
         File.Copy("/etc/tomcat10/web.xml", Path.Combine(catalinaBase, "conf", "web.xml"));
         await File.WriteAllBytesAsync(tomcat.KeystoreOnHost, keystore);
@@ -119,13 +117,6 @@ internal sealed class TomcatLocal : IAsyncDisposable
     {
         using var process = System.Diagnostics.Process.Start("/bin/sh", [Script, verb]);
         await process.WaitForExitAsync();
-    }
-
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
     public async ValueTask DisposeAsync()
