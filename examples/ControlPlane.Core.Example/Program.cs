@@ -34,7 +34,7 @@ var aviso = new NotificationTemplateModel("Certificado renovado", "www.example.c
     "certificate.renewed", "certificate", "42", new DateTime(2026, 3, 1, 12, 0, 0, DateTimeKind.Utc));
 var hecho = renderer.Render("[{{severity}}] {{ title }}", "{{detail}} ({{entityType}} #{{entityId}}, {{createdAtUtc}})", aviso);
 Console.WriteLine($"asunto: {hecho.Subject}\ncuerpo: {hecho.Body}");
-try { renderer.Render("{{password}}", "cuerpo", aviso); }
+try { var aceptada = renderer.Render("{{password}}", "cuerpo", aviso); Console.WriteLine($"aceptada: {aceptada.Subject}"); }
 catch (NotificationTemplateException e) { Console.WriteLine($"rechazada: {e.Message}"); }
 
 // 4. Contraseñas: corta, común con números al final, y una frase larga.
@@ -63,7 +63,7 @@ var llave = TenantSecretEnvelope.NewDataKey();
 var sellado = TenantSecretEnvelope.Seal(llave, 42, "db/password", "s3creto-de-prueba");
 Console.WriteLine($"AAD: {Encoding.UTF8.GetString(TenantSecretEnvelope.BuildAad(42, "db/password")).Replace("\n", "\\n")}");
 Console.WriteLine($"cifrado: {sellado.Ciphertext.Length} bytes; abierto: {TenantSecretEnvelope.Open(llave, 42, "db/password", sellado)}");
-try { TenantSecretEnvelope.Open(llave, 43, "db/password", sellado); }
+try { Console.WriteLine($"con el tenant 43 se abre: {TenantSecretEnvelope.Open(llave, 43, "db/password", sellado)}"); }
 catch (CryptographicException) { Console.WriteLine("con el tenant 43 no se abre (CryptographicException)"); }
 
 // 8. Comando firmado para el agente: un ping firmado con una llave P-256 nueva.

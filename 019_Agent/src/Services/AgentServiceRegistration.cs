@@ -10,6 +10,7 @@ using Agent.Security;
 using Agent.Transport;
 using ControlPlane.Core.Contracts;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 
 namespace Agent.Services;
 
@@ -45,7 +46,8 @@ public static class AgentServiceRegistration
         services.AddSingleton<ForgetPendingKeyHandler>();
         services.AddSingleton(sp => new AdoptIdentityKeyHandler(
             sp.GetRequiredService<AgentIdentityStore>(),
-            sp.GetRequiredService<AgentEpisodeEndSignal>().Request));
+            sp.GetRequiredService<AgentEpisodeEndSignal>().Request,
+            sp.GetRequiredService<ILogger<AdoptIdentityKeyHandler>>()));
         services.AddSingleton<GenerateCsrHandler>();
         services.AddSingleton<StoreTargetConnectionHandler>();
         services.AddSingleton<ProposeIdentityKeyHandler>();

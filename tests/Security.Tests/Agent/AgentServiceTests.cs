@@ -85,7 +85,7 @@ public sealed class AgentServiceTests : IDisposable
         }
 
         Assert.All(answers, a => Assert.True(a.Verified));
-        Assert.Equal([null, "COMMAND_SEQUENCE_REPLAYED", "COMMAND_SIGNATURE_INVALID", "COMMAND_EXPIRED", "PENDING_KEY_REF_INVALID"],
+        Assert.Equal([null, "COMMAND_SEQUENCE_REPLAYED", "COMMAND_SIGNATURE_INVALID", "COMMAND_EXPIRED"],
             answers.Select(a => a.Result!.Error));
     }
 

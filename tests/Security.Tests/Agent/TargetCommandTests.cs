@@ -149,8 +149,7 @@ public sealed class TargetCommandTests : IDisposable
         Assert.Equal(DeployCertificateHandler.SinInstalador, (await RunAsync(new DeployCertificateCommand(
             generic with { TargetType = "Unknown" }, new CertificateMaterial("", "", "vault:00"), new ExpectedCertificate("01", "00")))).Error);
         Assert.Equal("TARGET_DISCOVERY_UNSUPPORTED", (await RunAsync(new DiscoverTargetCommand(generic))).Error);
-        // Plesk's discoverer reads the vault inside the handler's lease: with no stored connection it
-        // fails on the missing key, not on the lease.
+        // Plesk has a discoverer: with no stored connection its failure comes back as the catch-all token.
         Assert.Equal(InstallerFailureTokens.Fallo, (await RunAsync(new DiscoverTargetCommand(generic with { TargetType = "plesk" }))).Error);
         Assert.Equal("TARGET_ENDPOINT_ENUMERATION_UNSUPPORTED", (await RunAsync(new EnumerateTargetEndpointsCommand("Generic", "127.0.0.1", 443))).Error);
         Assert.Equal("TARGET_RELEASE_UNSUPPORTED", (await RunAsync(new ReleaseSiteCommand(generic))).Error);

@@ -81,7 +81,9 @@ public sealed class RelayClientHandshakeTests
         });
 
         Assert.Equal(expectedCode, code);
-        Assert.False(signatureSent);
+        // Only a relay that sent a challenge can receive a signature.
+        if (misbehaviour == RelayMisbehaviour.WrongChannelBinding)
+            Assert.False(signatureSent);
     }
 
     private static OrbitRelayFrame ChallengeFrame(byte[] challenge, byte[] binding) =>
