@@ -200,8 +200,8 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
                      && string.Equals(served, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
             return new VerifyResult(
                 Success: ok,
-                ServedThumbprintSha256: served,
-                FailureDetail: ok ? null : $"served={served} expected={expected.Sha256Thumbprint}");
+                ServedThumbprint: served,
+                Error: ok ? null : $"served={served} expected={expected.Sha256Thumbprint}");
         }
         catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException
             or System.Security.Authentication.AuthenticationException
@@ -251,7 +251,7 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
         try { conn = await ConnAsync(target.SiteName, ct); }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            return new ConnectionTestResult(Success: false, Message: "no-connection-record")
+            return new ConnectionTestResult(Ok: false, Message: "no-connection-record")
             {
                 Causa = e,
             };
@@ -267,14 +267,14 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
             try { instancia = await InstanciaAsync(ops, conn, ct); }
             catch (InvalidOperationException)
             {
-                return new ConnectionTestResult(Success: false, Message: "sql-instance-not-found");
+                return new ConnectionTestResult(Ok: false, Message: "sql-instance-not-found");
             }
 
             red = await ops.ReadNetworkStateAsync(instancia.InstanceRegistryKey, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            return new ConnectionTestResult(Success: false, Message: "instance-state-unreadable")
+            return new ConnectionTestResult(Ok: false, Message: "instance-state-unreadable")
             {
                 Causa = e,
             };
@@ -285,7 +285,7 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
         // The suffix lists what is missing, joined with " · ".
         if (faltan.Count > 0)
         {
-            return new ConnectionTestResult(Success: false,
+            return new ConnectionTestResult(Ok: false,
                 Message: ConnectionTestTokens.ConDetalle(
                     "sql-network-not-ready", SqlServerCambioTokens.SufijoDeFaltas(faltan)),
                 null, true);
@@ -293,19 +293,19 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
         // Without a site there is no endpoint to probe, so a session that passes gates 1 and 2
         // counts as success.
         if (target.SinSitio)
-            return new ConnectionTestResult(Success: true, Message: "session-ok-no-site");
+            return new ConnectionTestResult(Ok: true, Message: "session-ok-no-site");
 
         try
         {
             var thumbprint = await _opsFactory.GetServedThumbprintAsync(
                 target.Hostname, target.Port <= 0 ? DefaultPort : target.Port, ct);
             return thumbprint is not null
-                ? new ConnectionTestResult(Success: true, Message: "local-config-and-endpoint-ok")
-                : new ConnectionTestResult(Success: false, Message: "tls-endpoint-no-certificate");
+                ? new ConnectionTestResult(Ok: true, Message: "local-config-and-endpoint-ok")
+                : new ConnectionTestResult(Ok: false, Message: "tls-endpoint-no-certificate");
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            return new ConnectionTestResult(Success: false,
+            return new ConnectionTestResult(Ok: false,
                 Message: ConnectionTestTokens.Clasificar(e))
             {
                 Causa = e,
@@ -524,13 +524,6 @@ public sealed class WsManSqlServerCertOps : ISqlServerCertOps
     /// sequence of calls.
     /// </summary>
     public ValueTask DisposeAsync() => _executor.DisposeAsync();
-}
-
-/// <summary>How the SQL Server operation layer talks to the host.</summary>
-public enum SqlServerExecutionMode
-{
-    Local,
-    WsMan,
 }
 
 public interface ISqlServerOpsFactory
