@@ -114,7 +114,7 @@ public sealed class VCenterRestClient : IVCenterRestClient
         // con raíz se manda además root_cert
         req.Content = raizPem is null
             ? CuerpoJson.De(new { spec = new { cert = certPem, key = clavePem } })
-            : CuerpoJson.De(new { spec = new { certificate = certPem, key = clavePem, root_cert = raizPem } });
+            : CuerpoJson.De(new { spec = new { cert = certPem, key = clavePem, root_cert = raizPem } });
 
         using var resp = await http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)

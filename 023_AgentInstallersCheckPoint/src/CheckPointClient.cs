@@ -155,7 +155,7 @@ public sealed class CheckPointClient : ICheckPointClient
             var todos = targets is JsonValue v && v.TryGetValue<string>(out var t)
                         && string.Equals(t, "all", StringComparison.OrdinalIgnoreCase);
             var esDelGateway = targets is JsonArray lista
-                               && lista.Any(obj => string.Equals(obj?["name"]?.GetValue<string>() ?? obj?.GetValue<string>(),
+                               && lista.Any(obj => string.Equals(obj is JsonObject o ? o["name"]?.GetValue<string>() : obj?.GetValue<string>(),
                                    gateway, StringComparison.Ordinal));
             if (todos || esDelGateway) nombres.Add(name);
         }

@@ -284,7 +284,7 @@ public sealed class CheckPointTargetInstaller : ITargetInstaller, IConnectionTes
         }
         using (cert)
         {
-            if (!ControlPlane.Core.Security.ArmadorDeCadena.EsAutofirmado(cert))
+            if (!ControlPlane.Core.Security.PemDeCertificados.EsAutofirmado(cert))
                 return false;
             // IPs claimed by any other gateway of the same Management Server are excluded. A
             // self-signed certificate naming a shared address therefore proves nothing.
@@ -364,9 +364,9 @@ public sealed class CheckPointTargetInstaller : ITargetInstaller, IConnectionTes
         // as publishing.
         _cambios.Empezar(b);
         var current = await _client.HuellaServidaAsync(b.Hostname, b.Port, ct);
-        // Stored is false: only the previous fingerprint is kept, not the key. Current may be null
+        // Only the previous fingerprint is kept, not the key. Current may be null
         // if nothing could be read.
-        return new InstallBackup($"checkpoint:{b.SiteName}", current, Stored: false);
+        return new InstallBackup($"checkpoint:{b.SiteName}", current);
     }
 
     /// <inheritdoc />
@@ -418,9 +418,11 @@ public sealed class CheckPointTargetInstaller : ITargetInstaller, IConnectionTes
             var (gateway, elSitio, gateways) = await ResolverGatewayAsync(conn, sesion, b, ct);
             // The resolved gateway name is carried in conn for every later call, so portal, write,
             // publish and install all target the same gateway.
-            var conGateway = conn with { GatewayName = gateway.Name };
-            conGateway.PolicyPackage = await ResolverPaqueteAsync(conn, sesion, gateway.Name, b, ct);
-            conn = conGateway;
+            conn = conn with
+            {
+                GatewayName = gateway.Name,
+                PolicyPackage = await ResolverPaqueteAsync(conn, sesion, gateway.Name, b, ct),
+            };
             // The cluster flag must come from the resolved gateway before the portal and write
             // calls that receive this session.
             sesion = sesion with { EsCluster = gateway.EsCluster };
