@@ -86,12 +86,11 @@ public sealed class ProxmoxClient : IProxmoxClient
 
         if (!resp.IsSuccessStatusCode)
         {
-            var rechazo = new TargetOperationFailedException(
-                "proxmox-cert-rejected",
-                $"El nodo '{conn.Node}' rechazó el certificado ({(int)resp.StatusCode}): {Recortar(respuesta)}");
             // Only 4xx counts as the device rejecting the upload; a 5xx leaves the flag false.
-            rechazo.ElEquipoLoRechazo = (int)resp.StatusCode is >= 400 and < 500;
-            throw rechazo;
+            throw new TargetOperationFailedException(
+                "proxmox-cert-rejected",
+                $"El nodo '{conn.Node}' rechazó el certificado ({(int)resp.StatusCode}): {Recortar(respuesta)}")
+            { ElEquipoLoRechazo = (int)resp.StatusCode is >= 400 and < 500 };
         }
 
         // El medio puede no devolver huella: entonces el resultado es null.

@@ -15,7 +15,7 @@ public enum PanOsUbicacion
 
 /// <summary>La identidad de UN perfil: el nombre no basta, porque un perfil del
 /// vsys y uno de shared pueden llamarse igual y son objetos distintos.</summary>
-public sealed record PanOsPerfil(string Nombre, PanOsUbicacion Origen);
+public sealed record PanOsPerfil(string Nombre, PanOsUbicacion Ubicacion);
 
 /// <summary>Operaciones sobre la XML API de PAN-OS; la implementación de
 /// producción es <see cref="PanOsClient"/>.</summary>

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Net.Security;
 using System.Security.Cryptography;
-using ControlPlane.Core.Installers;
 
 namespace Agent.Installers.PaloAlto;
 
@@ -34,8 +33,3 @@ public sealed record PaloAltoConnection(
     string? Vsys = null,
     string? SslTlsProfile = null,
     string? ManagementCertThumbprint = null);
-
-/// <summary>
-/// Perfil de PAN-OS con su nombre y la ubicación de sus objetos.
-/// </summary>
-public sealed record PanOsPerfil(string Nombre, PanOsUbicacion Ubicacion);

@@ -80,7 +80,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
         // to be created the previous name is null, so the third part is empty and RollbackAsync
         // does nothing with it.
         var reference = "paloalto:" + perfil.Nombre + ":" + anterior + sufijo;
-        return new InstallBackup(reference, servingNow, HasPreviousBinding: false);
+        return new InstallBackup(reference, servingNow, SinCertificadoAnterior: anterior is null);
     }
 
     /// <summary>Marca dentro de la referencia de copia que dice que el perfil se tomó de la configuración compartida.</summary>

@@ -18,6 +18,10 @@ public sealed class PanOsClient : IPanOsClient
     /// otro: 10 segundos.</summary>
     public static readonly TimeSpan PlazoDelPedido = TimeSpan.FromSeconds(10);
 
+    /// <summary>La pausa antes de volver a preguntarle a una gestión que cortó
+    /// o rechazó la conexión mientras reinicia su servidor web.</summary>
+    public static readonly TimeSpan PausaTrasReinicio = TimeSpan.FromSeconds(5);
+
     /// <summary>Bytes aleatorios de la passphrase que acompaña la importación
     /// de la clave privada (120 bits). <see cref="ImportCertificateAsync"/> la
     /// genera por cada importación y la codifica en hex para la URL.</summary>

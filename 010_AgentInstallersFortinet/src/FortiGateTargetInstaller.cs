@@ -344,7 +344,7 @@ public sealed class FortiGateTargetInstaller : ITargetInstaller, IConnectionTest
     {
         // The VIP form of the reference is tried first, and the service form is used as the
         // fallback.
-        var anterior = DelVip(backup)?.antes ?? AnteriorDeUnUnico(backup);
+        var anterior = DelVip(backup) is { } v ? v.antes : AnteriorDeUnUnico(backup);
         // Solo los que llevan el nombre que pone este producto; los demás no son suyos.
         if (anterior is null || !anterior.StartsWith("orbit-", StringComparison.Ordinal)) return;
         try

@@ -19,11 +19,32 @@ public interface IDevice
     void Map(WebApplication app);
 }
 
+/// <summary>
+/// A device whose management API itself serves a certificate its state binds (Proxmox: pveproxy serves the uploaded
+/// certificate on the API port); null, the stand-in's own.
+/// </summary>
+public interface IServesManagementCertificate
+{
+    X509Certificate2? ManagementCertificate { get; }
+}
+
 public static class DevicesProgram
 {
     /// <summary>Each device file adds its kind here.</summary>
     private static readonly Dictionary<string, Func<DeviceOptions, IDevice>> Kinds = new(StringComparer.OrdinalIgnoreCase)
     {
+        ["checkpoint"] = o => new CheckPointDevice(o),
+        ["sophos"] = o => new SophosDevice(o),
+        ["netscaler"] = o => new NetScalerDevice(o),
+        ["kubernetes"] = o => new KubernetesDevice(o),
+        ["f5"] = o => new F5Device(o),
+        ["fortiweb"] = o => new FortiWebDevice(o),
+        ["plesk"] = o => new PleskDevice(o),
+        ["cpanel"] = o => new CpanelDevice(o),
+        ["digitalocean"] = o => new DigitalOceanDevice(o),
+        ["proxmox"] = o => new ProxmoxDevice(o),
+        ["panos"] = o => new PanOsDevice(o),
+        ["fortigate"] = o => new FortiGateDevice(o),
     };
 
     public static async Task<int> Main(string[] args)
@@ -47,7 +68,8 @@ public static class DevicesProgram
         builder.Services.Configure<ConsoleLoggerOptions>(console => console.LogToStandardErrorThreshold = LogLevel.Trace);
         var certificate = SelfSigned("CN=" + args[0] + " stand-in");
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, options.Port,
-            listen => listen.UseHttps(certificate)));
+            listen => listen.UseHttps(https => https.ServerCertificateSelector = (_, _) =>
+                (device as IServesManagementCertificate)?.ManagementCertificate ?? certificate)));
         var app = builder.Build();
         device.Map(app);
         await app.StartAsync();
