@@ -25,8 +25,10 @@ public sealed class IisSiteManager : IIisBindingEnumerator, IIisSiteManager
             // Bindings without an endpoint are skipped, because the port comes from EndPoint.
             foreach (var binding in site.Bindings.Where(b => b.Protocol == "https" && b.EndPoint != null))
             {
-                // IIS binding.Host is the host header (may be empty).
-                list.Add(new IisHttpsBinding(site.Name, binding.Host ?? string.Empty, binding.EndPoint!.Port, false, null, null));
+                // IIS binding.Host is the host header (may be empty). SNI, address and hash as the WsMan script reads them.
+                list.Add(new IisHttpsBinding(site.Name, binding.Host ?? string.Empty, binding.EndPoint!.Port,
+                    (binding.SslFlags & SslFlags.Sni) == SslFlags.Sni, binding.EndPoint.Address.ToString(),
+                    binding.CertificateHash is { Length: > 0 } hash ? Convert.ToHexString(hash) : null));
             }
         }
         return list;

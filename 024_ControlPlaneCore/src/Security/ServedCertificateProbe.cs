@@ -14,8 +14,8 @@ public enum InicioDeTls
     Negociado,
 }
 
-/// <summary>Lo que el endpoint sirvió: la huella SHA-256 de la hoja (hexadecimal en mayúsculas) y su DER; null si no mandó certificado.</summary>
-public sealed record ServedCertificateObservation(string? Sha256Thumbprint, byte[]? HojaServida);
+/// <summary>Lo que el endpoint sirvió: la huella SHA-256 de la hoja (hexadecimal en mayúsculas) y su DER; null si no mandó certificado. <paramref name="VersionDeTls"/>: la versión que se negoció ("Tls13").</summary>
+public sealed record ServedCertificateObservation(string? Sha256Thumbprint, byte[]? HojaServida, string? VersionDeTls = null);
 
 /// <summary>
 /// El sitio no llegó a conectar y el fallback del flujo no lo salvó. <see cref="ElServidorAtendio"/> dice
@@ -89,7 +89,7 @@ public static class ServedCertificateProbe
             await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = nombre }, apreton.Token);
             var hoja = tls.RemoteCertificate?.GetRawCertData();
             if (inicio == InicioDeTls.Negociado) await NegociacionFtpAuthTls.DespedirseAsync(tls, ct);
-            return new ServedCertificateObservation(hoja is null ? null : Convert.ToHexString(SHA256.HashData(hoja)), hoja);
+            return new ServedCertificateObservation(hoja is null ? null : Convert.ToHexString(SHA256.HashData(hoja)), hoja, tls.SslProtocol.ToString());
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
