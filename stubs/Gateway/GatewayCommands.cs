@@ -22,13 +22,16 @@ namespace Gateway;
 /// <item>Left empty, these fields come from earlier results, and such a line is served only once every earlier
 /// line is answered: <c>forgetPendingKey</c>'s <c>PrivateKeyLocationRef</c> and <c>deploy</c>'s <c>Material</c> (and
 /// <c>Expected</c>) from the last <c>generateCsr</c>, whose CSR the gateway signs with its test CA; <c>adoptIdentityKey</c>'s
-/// <c>KeyId</c> from the last <c>proposeIdentityKey</c>.</item>
+/// <c>KeyId</c> from the last <c>proposeIdentityKey</c>; <c>issueAdCs</c>'s <c>CsrBase64</c> from the last <c>generateCsr</c>
+/// and <c>revokeAdCs</c>'s <c>SerialNumber</c> from the last <c>issueAdCs</c>.</item>
+/// <item>The lines after a <c>setTransport</c> are served once the agent has connected again after answering it (through
+/// the transport it was told, or the previous one if that failed), so they travel the new way.</item>
 /// <item><c>"$stub"</c> spoils a command on purpose: <c>"bad-signature"</c> (one signature byte flipped),
 /// <c>"expired"</c> (expired ten minutes ago), <c>"replay"</c> (signed again under the sequence of the command
 /// served before it, with a new message id, nonce and idempotency key).</item>
 /// </list>
 /// A printed line: <c>{"Line":n,"Type":"ping","Stub":null,"Sequence":s,"Verified":true,"Result":{"Success":…,"Error":…,"Steps":[…],"Data":…}}</c>
-/// (<c>Line</c> 0 for a pushed command).
+/// (<c>Line</c> 0 for a pushed command). A reprofile activation the agent reports prints <c>{"AgentPublicId":…,"Acknowledged":true,"Activation":{"PluginProfile":…,"Outcome":"ACTIVATED",…}}</c>.
 /// </summary>
 public sealed class GatewayCommands
 {
@@ -43,15 +46,18 @@ public sealed class GatewayCommands
     private readonly List<Line> lines;
     private readonly Dictionary<Guid, Served> outstanding = [];
     private readonly List<PrintedResult> results = [];
+    private readonly List<PrintedActivation> activations = [];
     private readonly TaskCompletionSource completed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly ECDsa caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly X509Certificate2 ca;
     private int next, answered;
+    private bool awaitingReconnect;
     private (Guid AgentPublicId, string ConnectionId)? connected;
     private SignedAgentCommandEnvelope? previous;
     private GeneratedCsr? lastCsr;
     private (string CertificatePem, ExpectedCertificate Expected)? lastIssued;
     private string? lastProposedKeyId;
+    private string? lastAdCsSerial;
 
     private sealed record Line(int Number, string Type, AgentCommand Command, string? Stub, JsonNode? Connection, string? CredentialType);
 
@@ -81,9 +87,26 @@ public sealed class GatewayCommands
 
     public IReadOnlyList<PrintedResult> Results { get { lock (gate) return [.. results]; } }
 
+    /// <summary>A reprofile activation's outcome as the agent reported it, printed as one JSON line.</summary>
+    public sealed record PrintedActivation(Guid AgentPublicId, bool Acknowledged, AgentReprofileActivationReport Activation);
+
+    public IReadOnlyList<PrintedActivation> Activations { get { lock (gate) return [.. activations]; } }
+
+    public bool Activation(GatewayState.EnrolledAgent agent, AgentReprofileActivationReport report)
+    {
+        lock (gate)
+        {
+            var printed = new PrintedActivation(agent.AgentPublicId, AgentReprofileActivationOutcomes.IsKnown(report.Outcome), report);
+            activations.Add(printed);
+            output.WriteLine(JsonSerializer.Serialize(printed, Compact));
+            output.Flush();
+            return printed.Acknowledged;
+        }
+    }
+
     public void Connected(GatewayState.EnrolledAgent agent, string identityKeyId, string connection)
     {
-        lock (gate) connected = (agent.AgentPublicId, connection);
+        lock (gate) (connected, awaitingReconnect) = ((agent.AgentPublicId, connection), false);
         Console.Error.WriteLine($"Gateway: agente '{agent.Name}' ({agent.AgentPublicId}) conectado con la identidad {identityKeyId}.");
     }
 
@@ -92,8 +115,10 @@ public sealed class GatewayCommands
         var leases = new List<AgentQueuedCommandLease>();
         lock (gate)
         {
-            while (leases.Count < Math.Min(max, 100) && next < lines.Count && !(NeedsEarlierResults(lines[next]) && outstanding.Count > 0))
+            while (leases.Count < Math.Min(max, 100) && next < lines.Count && !(NeedsEarlierResults(lines[next]) && outstanding.Count > 0)
+                   && !awaitingReconnect)
             {
+                awaitingReconnect = lines[next].Command is SetTransportCommand;
                 var served = new Served(agent.AgentPublicId, lines[next], Sign(agent, lines[next]));
                 var lease = new AgentQueuedCommandLease(Guid.NewGuid(), served.Envelope, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds());
                 outstanding[lease.LeaseId] = served;
@@ -163,6 +188,8 @@ public sealed class GatewayCommands
         ForgetPendingKeyCommand f => string.IsNullOrEmpty(f.PrivateKeyLocationRef),
         DeployCertificateCommand d => string.IsNullOrEmpty(d.Material?.CertificatePem),
         AdoptIdentityKeyCommand a => string.IsNullOrEmpty(a.KeyId),
+        IssueFromInternalCaCommand i => string.IsNullOrEmpty(i.CsrBase64),
+        RevokeFromInternalCaCommand r => string.IsNullOrEmpty(r.SerialNumber),
         _ => false,
     };
 
@@ -177,6 +204,9 @@ public sealed class GatewayCommands
             DeployCertificateCommand d when string.IsNullOrEmpty(d.Material?.CertificatePem) && lastIssued is { } issued
                 => d with { Material = new(issued.CertificatePem, ca.ExportCertificatePem(), lastCsr!.PrivateKeyLocationRef), Expected = d.Expected ?? issued.Expected },
             AdoptIdentityKeyCommand a when string.IsNullOrEmpty(a.KeyId) && lastProposedKeyId is not null => a with { KeyId = lastProposedKeyId },
+            IssueFromInternalCaCommand i when string.IsNullOrEmpty(i.CsrBase64) && lastCsr is not null
+                => i with { CsrBase64 = lastCsr.CsrPem[PemEncoding.Find(lastCsr.CsrPem).Base64Data].ReplaceLineEndings("") },
+            RevokeFromInternalCaCommand r when string.IsNullOrEmpty(r.SerialNumber) && lastAdCsSerial is not null => r with { SerialNumber = lastAdCsSerial },
             var other => other,
         };
         var messageId = Guid.NewGuid();
@@ -216,9 +246,12 @@ public sealed class GatewayCommands
             && signed.MessageId == command.MessageId && signed.Sequence == command.Sequence
             && signed.NonceBase64 == command.NonceBase64 && signed.IdempotencyKey == command.IdempotencyKey;
         var result = verified ? AgentMessageProtocol.DeserializeResult(Convert.FromBase64String(signed.ResultPayloadBase64)) : null;
+        // A refused setTransport changes nothing: no reconnect to wait for.
+        if (served.Line.Command is SetTransportCommand && result is not { Success: true }) awaitingReconnect = false;
         if (result is { Success: true, Data: { } data })
         {
             if (served.Line.Command is GenerateCsrCommand) Issue(data.Deserialize<GeneratedCsr>()!);
+            if (served.Line.Command is IssueFromInternalCaCommand) lastAdCsSerial = data.GetProperty("SerialNumber").GetString();
             if (served.Line.Command is ProposeIdentityKeyCommand)
             {
                 using var proposed = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(data.Deserialize<IdentityKeyProposal>()!.CertificateDerBase64));

@@ -40,6 +40,9 @@ public sealed class GatewayHub(GatewayState state, GatewayCommands commands) : H
 
     public AgentQueuedResultReceipt SubmitQueuedCommandResult(AgentQueuedResultSubmission submission) => commands.Submit(Caller(), submission);
 
+    /// <summary>How a reprofile activation ended (the agent's pump, Agent.Services.HubReprofileActivationSink); printed, acknowledged when the outcome is one the protocol knows.</summary>
+    public bool ReportReprofileActivation(AgentReprofileActivationReport report) => commands.Activation(Caller(), report);
+
     private GatewayState.EnrolledAgent Caller()
     {
         var keyId = CallerIdentity();

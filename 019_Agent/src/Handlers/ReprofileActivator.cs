@@ -20,7 +20,7 @@ public sealed class ReprofileActivator(ReprofileActivationLauncher launcher)
         var decision = ReprofileActivationPolicy.Decide(plan, runtime, nowUtc);
         // When activation is unavailable, the method returns before creating or writing anything
         // in staging.
-        if (decision.Disposition == "ACTIVATION_UNAVAILABLE")
+        if (decision.Outcome == "ACTIVATION_UNAVAILABLE")
         {
             return decision;
         }
@@ -34,11 +34,11 @@ public sealed class ReprofileActivator(ReprofileActivationLauncher launcher)
             // finds it already in the slot.
             launcher.WriteScript(stagingDirectory, runtime, plan.Script);
 
-            if (decision.Disposition == "ACTIVATION_DEFERRED")
+            if (decision.Outcome == "ACTIVATION_DEFERRED")
             {
                 ReprofileActivationJournal.WriteDeferral(stagingDirectory, new ReprofileActivationDeferral(
                     1, staged.PluginProfile, staged.Version,
-                    runtime, decision.NotBeforeUtc!.Value));
+                    runtime, decision.NextAttemptAtUtc!.Value));
                 return decision;
             }
 
@@ -50,10 +50,10 @@ public sealed class ReprofileActivator(ReprofileActivationLauncher launcher)
         }
         catch (ReprofileActivationLaunchRejectedException e)
         {
-            // The decision keeps its NotBeforeUtc even when the launch is rejected.
+            // The decision keeps its NextAttemptAtUtc even when the launch is rejected.
             return new ReprofileActivationDecision(
                 "ACTIVATION_LAUNCH_REJECTED",
-                decision.NotBeforeUtc,
+                decision.NextAttemptAtUtc,
                 e.Message);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
@@ -62,7 +62,7 @@ public sealed class ReprofileActivator(ReprofileActivationLauncher launcher)
             // Only the exception type name is passed on as the reason, not its message.
             return new ReprofileActivationDecision(
                 "ACTIVATION_LAUNCH_FAILED",
-                decision.NotBeforeUtc,
+                decision.NextAttemptAtUtc,
                 e.GetType().Name);
         }
     }

@@ -69,7 +69,7 @@ public sealed class CitrixXenClient : IHypervisorClient
                     (ip, so) = await TryGetGuestMetricsAsync(http, session, gmRef, ct);
                 }
 
-                resultado.Add(new DiscoveredVmInfo(nombre, Ip: ip, PowerState: estado, SistemaOperativo: so));
+                resultado.Add(new DiscoveredVmInfo(nombre, IpAddress: ip, PowerState: estado, GuestOs: so));
             }
             return resultado;
         }

@@ -60,7 +60,7 @@ public sealed class HyperVWinRmClient(IWsManExecutorFactory wsman) : IHypervisor
     /// through 'Stop' and surfaces as an unmapped exit code. An empty list from an account outside
     /// both groups is treated as denied rather than as a host with no machines.
     /// </summary>
-    private static readonly string Guion = $$"""
+    internal static readonly string Guion = $$"""
         $ErrorActionPreference = 'Stop'
         $p = New-Object Security.Principal.WindowsPrincipal([Security.Principal.WindowsIdentity]::GetCurrent())
         $autorizado = $p.IsInRole([Security.Principal.SecurityIdentifier]'S-1-5-32-544') -or $p.IsInRole([Security.Principal.SecurityIdentifier]'S-1-5-32-578')
@@ -164,7 +164,7 @@ public sealed class HyperVWinRmClient(IWsManExecutorFactory wsman) : IHypervisor
 
     // Busca la última línea con la marca, decodifica el JSON en Base64 y descarta las filas
     // sin nombre.
-    private static List<DiscoveredVmInfo> Leer(string salida)
+    internal static List<DiscoveredVmInfo> Leer(string salida)
     {
         // Output lines may end in '\r', so each is trimmed before the prefix test; the last match
         // wins if earlier text happens to start with the marker.

@@ -22,11 +22,13 @@ namespace Security.Tests.Agent;
 /// </summary>
 internal sealed class AgentUnderTest : IDisposable
 {
-    public AgentUnderTest(string vaultDirectory)
+    public AgentUnderTest(string vaultDirectory, Action<AgentOptions>? configure = null)
     {
         // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
         Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
-        Services = new ServiceCollection().AddAgent(new AgentOptions { VaultDirectory = vaultDirectory }).BuildServiceProvider();
+        var options = new AgentOptions { VaultDirectory = vaultDirectory };
+        configure?.Invoke(options);
+        Services = new ServiceCollection().AddAgent(options).BuildServiceProvider();
     }
 
     public ServiceProvider Services { get; }
