@@ -69,7 +69,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         // y si tampoco, el nombre que Orbit se deriva del sitio.
         string configurado = CiscoDestino.Trustpoint(conn.TrustpointName, Producto);
 
-        IReadOnlyList<(string Interface, string Trustpoint)> asociaciones =
+        IReadOnlyList<(string Trustpoint, string Interface)> asociaciones =
             await LeerAsync(() => ClientJam.AsociacionesAsync(conn, ct), "la lectura de las asociaciones ssl trust-point");
 
         string interfaz = await ResolverInterfazAsync(conn, asociaciones, ct);
@@ -93,7 +93,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
     /// </summary>
     private async Task<string> ResolverInterfazAsync(
         CiscoConnection conn,
-        IReadOnlyList<(string Interface, string Trustpoint)> asociaciones, CancellationToken ct)
+        IReadOnlyList<(string Trustpoint, string Interface)> asociaciones, CancellationToken ct)
     {
         IReadOnlyList<string> existentes =
             await LeerAsync(() => ClientJam.ListarInterfacesAsync(conn, ct), "la lectura de las interfaces (show nameif)");
@@ -372,7 +372,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         for (int i = 1; i <= cadena.DeArriba.Count; i++)
         {
             string nombre = CiscoDestino.NombreDeLaCa(trustpoint, i);
-            (string Interface, string Trustpoint) usa = d.Asociaciones
+            (string Trustpoint, string Interface) usa = d.Asociaciones
                 .FirstOrDefault(a => string.Equals(a.Trustpoint, nombre, StringComparison.Ordinal));
 
             // No match yields the default tuple, whose Trustpoint is null.
@@ -599,23 +599,23 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         {
             // Any failure reading or deserializing the stored connection, other than cancellation,
             // is reported as a missing record.
-            return new ConnectionTestResult(TestSucceeded: false, ResultToken: "no-connection-record") { Causa = e };
+            return new ConnectionTestResult(Ok: false, Message: "no-connection-record") { Causa = e };
         }
 
         try
         {
             await ClientJam.TestConnectionAsync(conn, ct);
-            return new ConnectionTestResult(TestSucceeded: true, ResultToken: "connection-ok");
+            return new ConnectionTestResult(Ok: true, Message: "connection-ok");
         }
         catch (CiscoComandoRechazadoException e)
         {
             // Wrapped first so the token is classified from the same failure type an install would
             // raise.
-            return new ConnectionTestResult(TestSucceeded: false, ResultToken: ConnectionTestTokens.Clasificar(e.ComoFallo(Producto, "un comando de la prueba"))) { Causa = e };
+            return new ConnectionTestResult(Ok: false, Message: ConnectionTestTokens.Clasificar(e.ComoFallo(Producto, "un comando de la prueba"))) { Causa = e };
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            return new ConnectionTestResult(TestSucceeded: false, ResultToken: ConnectionTestTokens.Clasificar(e)) { Causa = e };
+            return new ConnectionTestResult(Ok: false, Message: ConnectionTestTokens.Clasificar(e)) { Causa = e };
         }
     }
 
@@ -630,7 +630,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         string Trustpoint,
         string Interfaz,
         string? Atado,
-        IReadOnlyList<(string Interface, string Trustpoint)> Asociaciones)
+        IReadOnlyList<(string Trustpoint, string Interface)> Asociaciones)
     {
         /// <summary>
         /// The interface being deployed is excluded because its attachment is about to be replaced.

@@ -37,7 +37,11 @@ internal sealed class LocalSshd : IAsyncDisposable
 
     public string Home => Path.Combine(_directory, "home");
 
-    public static async Task<LocalSshd> StartAsync()
+    /// <summary>
+    /// With <paramref name="login"/>, sshd also admits that account by password, creating it (or setting its shell)
+    /// first: a device stand-in is its login shell, and its environment is set for every session.
+    /// </summary>
+    public static async Task<LocalSshd> StartAsync(ShellLogin? login = null)
     {
         const string sshd = "/usr/sbin/sshd";
         if (!File.Exists(sshd))
@@ -49,7 +53,9 @@ internal sealed class LocalSshd : IAsyncDisposable
         await KeygenAsync(Path.Combine(dir, "host_ed25519"));
         await KeygenAsync(Path.Combine(dir, "client"));
         File.Copy(Path.Combine(dir, "client.pub"), Path.Combine(dir, "authorized_keys"));
+        if (login is not null) await AddLoginAsync(login);
         var port = LoopbackPort.Free();
+        var environment = login is null ? "" : string.Concat(login.Environment.Select(e => $" {e.Key}={e.Value}"));
         var config = Path.Combine(dir, "sshd_config");
         // StrictModes off: the key files live under /tmp, which sshd would refuse as world-writable.
         await File.WriteAllTextAsync(config, $"""
@@ -58,11 +64,11 @@ internal sealed class LocalSshd : IAsyncDisposable
             PidFile {dir}/sshd.pid
             AuthorizedKeysFile {dir}/authorized_keys
             PermitRootLogin prohibit-password
-            PasswordAuthentication no
+            PasswordAuthentication {(login is null ? "no" : "yes")}
             KbdInteractiveAuthentication no
             UsePAM no
             StrictModes no
-            SetEnv HOME={dir}/home
+            SetEnv HOME={dir}/home{environment}
 
             """.Replace("\r", ""));
 
@@ -93,6 +99,36 @@ internal sealed class LocalSshd : IAsyncDisposable
         }
     }
 
+    private static readonly SemaphoreSlim Accounts = new(1, 1);
+
+    /// <summary>useradd (or usermod) and chpasswd, one at a time: they lock /etc/passwd.</summary>
+    private static async Task AddLoginAsync(ShellLogin login)
+    {
+        await Accounts.WaitAsync();
+        try
+        {
+            var exists = await RunAsync("id", null, "-u", login.User) == 0;
+            if (await RunAsync(exists ? "usermod" : "useradd", null, "--shell", login.Shell, login.User) != 0
+                || await RunAsync("chpasswd", $"{login.User}:{login.Password}\n") != 0)
+                throw new InvalidOperationException($"could not set up the account {login.User}");
+        }
+        finally
+        {
+            Accounts.Release();
+        }
+    }
+
+    private static async Task<int> RunAsync(string file, string? input, params string[] args)
+    {
+        var start = new ProcessStartInfo(file) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) start.ArgumentList.Add(a);
+        using var process = Process.Start(start)!;
+        await process.StandardInput.WriteAsync(input ?? "");
+        process.StandardInput.Close();
+        await process.WaitForExitAsync();
+        return process.ExitCode;
+    }
+
     private static async Task KeygenAsync(string file)
     {
         using var keygen = Process.Start(new ProcessStartInfo("ssh-keygen") { ArgumentList = { "-q", "-t", "ed25519", "-N", "", "-f", file } })!;
@@ -111,3 +147,6 @@ internal sealed class LocalSshd : IAsyncDisposable
         Directory.Delete(_directory, recursive: true);
     }
 }
+
+/// <summary>An account sshd admits by password, whose login shell is <paramref name="Shell"/>, run with <paramref name="Environment"/>.</summary>
+internal sealed record ShellLogin(string User, string Password, string Shell, IReadOnlyDictionary<string, string> Environment);
