@@ -429,7 +429,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
                 endpoint.Sha256Thumbprint is not null
                     ? "local-config-and-endpoint-ok"
                     : "tls-endpoint-no-certificate",
-                Protocolo: endpoint.VersionDeTls);
+                TlsVersion: endpoint.VersionDeTls);
         }
         catch (TargetOperationFailedException exc)
         {

@@ -168,6 +168,89 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
         }
     }
 
+    /// <summary>
+    /// Mira el certificado del endpoint contando la conexión contra las reglas del servidor. Lo visto hace menos
+    /// de <see cref="Vigencia"/> se devuelve sin conectar. Si no, se vuelven a conocer los límites, se exige que la
+    /// dirección de Orbit no esté bloqueada ni fuera de la lista, y la conexión se carga a la reserva (si se pide y
+    /// queda) o al cupo que la ventana deja libre. Una sonda que no llegó a conectar vuelve al cupo; una que conectó
+    /// y falló relee los límites, por si fue ella la que hizo bloquear a Orbit.
+    /// </summary>
+    public async Task<ServedCertificateObservation> ObservarAsync(
+        string servidor, string nombre, int puerto, InicioDeTls inicio,
+        Func<CancellationToken, Task<ServedCertificateObservation>> observar,
+        Func<CancellationToken, Task> conocerLimites,
+        bool conReserva, CancellationToken ct)
+    {
+        var clave = (nombre.Trim().ToLowerInvariant(), puerto, inicio);
+        lock (cerrojo)
+        {
+            if (De(servidor).Vistas.TryGetValue(clave, out var vista) && reloj.GetUtcNow() - vista.Cuando < Vigencia)
+            {
+                return vista.Observacion;
+            }
+        }
+
+        await conocerLimites(ct);
+
+        DateTimeOffset cuando;
+        bool deLaReserva;
+        lock (cerrojo)
+        {
+            var estado = De(servidor);
+            cuando = reloj.GetUtcNow();
+            ExigirAlcanzable(estado, cuando, causa: null);
+            Podar(estado, cuando);
+            // A lapsed reservation holds no room any more.
+            var reservadas = cuando < estado.ReservaHasta ? estado.Reservadas : 0;
+            deLaReserva = conReserva && reservadas > 0;
+            if (deLaReserva)
+            {
+                estado.Reservadas--;
+            }
+            else if (estado.Conexiones.Count + reservadas >= estado.Reglas.Toleradas)
+            {
+                throw Agotadas(estado, cuando);
+            }
+
+            estado.Conexiones.Enqueue(cuando);
+            estado.Total++;
+        }
+
+        try
+        {
+            var observacion = await observar(ct);
+            lock (cerrojo)
+            {
+                De(servidor).Vistas[clave] = (observacion, reloj.GetUtcNow());
+            }
+
+            return observacion;
+        }
+        catch (Exception excepción) when (!ct.IsCancellationRequested)
+        {
+            if (NoHuboConexion(excepción))
+            {
+                lock (cerrojo)
+                {
+                    Devolver(De(servidor), cuando, deLaReserva);
+                }
+
+                throw;
+            }
+
+            await conocerLimites(ct);
+            lock (cerrojo)
+            {
+                ExigirAlcanzable(De(servidor), reloj.GetUtcNow(), excepción);
+            }
+
+            throw;
+        }
+    }
+
+    /// <summary>Si una entrada de la lista de permitidas se deja leer como dirección, rango o red.</summary>
+    public static bool EsLegible(string entrada) => Leer(entrada) is not null;
+
     private GuardianDeSondas.Estado De(string servidor)
     {
         // The key is trimmed and lower-cased, so " Host " and "host" share the same state and the

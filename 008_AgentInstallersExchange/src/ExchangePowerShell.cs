@@ -1,5 +1,4 @@
 using System.Text;
-using ControlPlane.Core.IisCertificate;
 
 namespace Agent.Installers.Exchange;
 

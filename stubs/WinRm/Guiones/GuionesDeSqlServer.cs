@@ -14,7 +14,7 @@ internal sealed class GuionesDeSqlServer : IFamiliaDeGuiones
     {
         if (guion.Contains("ORBIT-CERBERUS-")) return null;
         if (guion.Contains("'ORBIT-SQL-CUENTA=' + $__i.Count")) return Descubrir(host);
-        if (!guion.Contains("ORBIT-SQL-") && !guion.Contains(@"\MSSQLServer\SuperSocketNetLib") && !guion.Contains("Orbit - SQL Server TLS")
+        if (!guion.Contains("ORBIT-SQL-") && !guion.Contains(@"\MSSQLServer\SuperSocketNetLib") && !guion.Contains("New-NetFirewallRule -DisplayName $__nombre")
             && !guion.Contains("' no volvio a Running ' + $__n + ' segundos despues del reinicio.')")) return null;
         var valores = Texto.De64(guion);
 
