@@ -35,20 +35,20 @@ public sealed class SophosTargetDiscoverer(ISophosClient client, IPluginVault va
             .Select(r =>
             {
                 // Host: el primero de los dominios válidos que protege la
-                // regla. Los otros dominios viajan aparte, en `Alias`.
+                // regla. Los otros dominios viajan aparte, en `Aliases`.
                 var dominios = r.Regla.Dominios.Where(n => NombreDeHost.IsMatch(n)).ToList();
                 // A rule whose domains all fail the host pattern still gets listed, with a null
-                // SiteName and an empty Alias.
+                // Name and empty Aliases.
                 var host = dominios.FirstOrDefault();
-                // With domains ["a.example.com", "b.example.com"], SiteName is "a.example.com" and
-                // Alias is ["b.example.com"]; a rule with no port uses 443.
+                // With domains ["a.example.com", "b.example.com"], Name is "a.example.com" and
+                // Aliases is ["b.example.com"]; a rule with no port uses 443.
                 return new DiscoveredVirtualHost(
-                    SiteName: host,
+                    Name: host,
                     Port: r.Regla.Puerto ?? 443,
-                    Alias: [.. dominios.Skip(1)],
-                    ConnectionString: null,
+                    Aliases: [.. dominios.Skip(1)],
+                    ConfigFile: null,
                     Tls: null,
-                    Options: r.Opciones);
+                    Ubicacion: r.Opciones);
             })
             .ToList();
         // Rules are only listed here; discovery never writes to the firewall.

@@ -92,8 +92,7 @@ public sealed class SophosTargetInstaller(ISophosClient client, IPluginVault vau
             }
             return new InstallBackup(
                 backupRef,
-                await client.HuellaServidaAsync(b.Hostname, b.Port, ct),
-                DnsModified: false);
+                await client.HuellaServidaAsync(b.Hostname, b.Port, ct));
         }
 
         // Without a WAF rule, the backup keeps only the site and the served fingerprint, because
@@ -101,8 +100,7 @@ public sealed class SophosTargetInstaller(ISophosClient client, IPluginVault vau
         var anteriorHuella = await client.HuellaServidaAsync(b.Hostname, b.Port, ct);
         return new InstallBackup(
             BackupReference: $"sophos:{b.SiteName}",
-            PreviousThumbprint: anteriorHuella,
-            DnsModified: false);
+            PreviousThumbprint: anteriorHuella);
     }
 
     /// <summary>
@@ -223,7 +221,7 @@ public sealed class SophosTargetInstaller(ISophosClient client, IPluginVault vau
     {
         var huellaDelPuerto = await client.HuellaServidaAsync(b.Hostname, b.Port, ct);
         if (huellaDelPuerto is null)
-            return new VerifyResult(false, null, FailureCode: "tls-endpoint-no-certificate");
+            return new VerifyResult(false, null, Error: "tls-endpoint-no-certificate");
         // The thumbprint comparison ignores case, since hex can come back in either case.
         var coincide = string.Equals(huellaDelPuerto, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
         return new VerifyResult(coincide, huellaDelPuerto, coincide ? null : TlsProbeTokens.HuellaDistintaCon(huellaDelPuerto));

@@ -393,7 +393,7 @@ public sealed class NetScalerNitroClient : INetScalerNitroClient
             {
                 ["sslcertkey"] = new(StringComparer.Ordinal)
                 {
-                    ["certkeyname"] = certKeyName,
+                    ["certkey"] = certKeyName,
                     ["linkcertkeyname"] = emisor
                 }
             }), ct);
@@ -405,7 +405,7 @@ public sealed class NetScalerNitroClient : INetScalerNitroClient
         await s.ExigirAsync(HttpMethod.Post, "/nitro/v1/config/sslcertkey?action=unlink",
             JsonSerializer.Serialize(new Dictionary<string, Dictionary<string, string>>
             {
-                ["sslcertkey"] = new(StringComparer.Ordinal) { ["certkeyname"] = certKeyName }
+                ["sslcertkey"] = new(StringComparer.Ordinal) { ["certkey"] = certKeyName }
             }), ct);
     }
 

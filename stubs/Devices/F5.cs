@@ -1,0 +1,99 @@
+// Stand-in for an F5 BIG-IP iControl REST API, with the calls F5IControlClient makes: GET
+// /mgmt/tm/ltm/profile/client-ssl (the client-ssl profiles) and GET /mgmt/tm/ltm/virtual?expandSubcollections=true
+// (the virtual servers with their profiles). Basic authentication; a wrong user or password answers 401 with the
+// BIG-IP's JSON. Each virtual server serves on its loopback port the certificate of its first client-ssl profile.
+//   dotnet run --project stubs/Devices -- f5 [--port 8443] --username admin --password <p>
+//       --virtuals /Common/vs_web:9443:/Common/web_ssl:www.example.test[,/Common/vs_api:9444:/Common/api_ssl:api.example.test]
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace Devices;
+
+public sealed class F5Device : IDevice, IDisposable
+{
+    private readonly object _lock = new();
+    private readonly string _authorization;
+    private readonly List<Perfil> _perfiles = [];
+    private readonly List<Virtual> _virtuales = [];
+
+    private sealed record Perfil(string FullPath, string? ServerName, bool SniDefault, X509Certificate2 Certificado);
+
+    private sealed record Virtual(string FullPath, string Destination, int Port, List<string> Perfiles);
+
+    public F5Device(DeviceOptions o)
+    {
+        _authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(o.Require("username") + ":" + o.Require("password")));
+        foreach (var entry in o.Get("virtuals", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var parts = entry.Split(':');
+            if (parts.Length != 4 || !int.TryParse(parts[1], out var port))
+                throw new ArgumentException($"--virtuals: '{entry}' no es virtual:puerto:perfil:servername.");
+            AddProfile(parts[2], parts[3]);
+            AddVirtual(parts[0], port, parts[2]);
+        }
+    }
+
+    public BoundTlsPorts Ports { get; } = new();
+
+    /// <summary>A client-ssl profile (full path /Partition/name), with a self-signed certificate for its servername.</summary>
+    public void AddProfile(string fullPath, string? serverName, bool sniDefault = false)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=" + (serverName ?? fullPath.Split('/')[^1]), key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        lock (_lock) _perfiles.Add(new Perfil(fullPath, serverName, sniDefault, X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null)));
+    }
+
+    /// <summary>A virtual server listening on 127.0.0.1:<paramref name="port"/> with these profiles attached (full paths).</summary>
+    public void AddVirtual(string fullPath, int port, params string[] profiles)
+    {
+        lock (_lock)
+        {
+            var particion = fullPath.Split('/')[1];
+            _virtuales.Add(new Virtual(fullPath, $"/{particion}/127.0.0.1:{port}", port, [.. profiles]));
+            if (_perfiles.FirstOrDefault(p => profiles.Contains(p.FullPath)) is { } perfil) Ports.Bind(port, perfil.Certificado);
+        }
+    }
+
+    public void Map(WebApplication app)
+    {
+        app.MapGet("/mgmt/tm/ltm/profile/client-ssl", (HttpRequest r) => Con(r, () => Coleccion("tm:ltm:profile:client-ssl:client-sslcollectionstate",
+            _perfiles.Select(p => new JsonObject
+            {
+                ["kind"] = "tm:ltm:profile:client-ssl:client-sslstate",
+                ["name"] = p.FullPath.Split('/')[^1], ["partition"] = p.FullPath.Split('/')[1], ["fullPath"] = p.FullPath,
+                ["serverName"] = p.ServerName ?? "none", ["sniDefault"] = p.SniDefault ? "true" : "false",
+            }))));
+        app.MapGet("/mgmt/tm/ltm/virtual", (HttpRequest r) => Con(r, () => Coleccion("tm:ltm:virtual:virtualcollectionstate",
+            _virtuales.Select(v => new JsonObject
+            {
+                ["kind"] = "tm:ltm:virtual:virtualstate",
+                ["name"] = v.FullPath.Split('/')[^1], ["partition"] = v.FullPath.Split('/')[1], ["fullPath"] = v.FullPath,
+                ["destination"] = v.Destination,
+                ["profilesReference"] = r.Query["expandSubcollections"] == "true"
+                    ? new JsonObject
+                    {
+                        ["isSubcollection"] = true,
+                        ["items"] = new JsonArray([.. v.Perfiles.Select(p => (JsonNode)new JsonObject
+                        {
+                            ["name"] = p.Split('/')[^1], ["partition"] = p.Split('/')[1], ["fullPath"] = p, ["context"] = "clientside",
+                        })]),
+                    }
+                    : new JsonObject { ["isSubcollection"] = true },
+            }))));
+    }
+
+    private static IResult Coleccion(string kind, IEnumerable<JsonObject> items)
+        => Results.Json(new JsonObject { ["kind"] = kind, ["items"] = new JsonArray([.. items]) });
+
+    private IResult Con(HttpRequest r, Func<IResult> contestar)
+    {
+        if (r.Headers.Authorization.ToString() != _authorization)
+            return Results.Json(new { code = 401, message = "Authentication failed.", referer = "127.0.0.1", restOperationId = 1, kind = ":resterrorresponse" }, statusCode: 401);
+        lock (_lock) return contestar();
+    }
+
+    public void Dispose() => Ports.Dispose();
+}
