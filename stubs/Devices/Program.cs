@@ -45,6 +45,8 @@ public static class DevicesProgram
         ["proxmox"] = o => new ProxmoxDevice(o),
         ["panos"] = o => new PanOsDevice(o),
         ["fortigate"] = o => new FortiGateDevice(o),
+        ["xenserver"] = o => new XenServerDevice(o),
+        ["vsphere"] = o => new VsphereDevice(o),
     };
 
     public static async Task<int> Main(string[] args)

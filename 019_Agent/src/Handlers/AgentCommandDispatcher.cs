@@ -30,6 +30,14 @@ public sealed class AgentCommandDispatcher : IAgentCommandHandler
         DiscoverTargetCommand c => Handler<DiscoverTargetHandler>().HandleAsync(c, ct),
         EnumerateTargetEndpointsCommand c => Handler<EnumerateTargetEndpointsHandler>().HandleAsync(c, ct),
         ReleaseSiteCommand c => Handler<ReleaseSiteHandler>().HandleAsync(c, ct),
+        SetTransportCommand c => Handler<SetTransportHandler>().HandleAsync(c, ct),
+        ScanEndpointsCommand c => Handler<ScanEndpointsHandler>().HandleAsync(c, ct),
+        PublishHttpChallengeCommand c => Handler<PublishHttpChallengeHandler>().HandleAsync(c, ct),
+        EnumerateVmsCommand c => Handler<EnumerateVmsHandler>().HandleAsync(c, ct),
+        ReprofilePackageCommand c => Handler<ReprofilePackageHandler>().HandleAsync(c, ct),
+        IssueFromInternalCaCommand c => Handler<AdCsHandler>().HandleAsync(c, ct),
+        RevokeFromInternalCaCommand c => Handler<AdCsHandler>().HandleAsync(c, ct),
+        PingInternalCaCommand c => Handler<AdCsHandler>().HandleAsync(c, ct),
         _ => Task.FromResult(AgentCommandResult.Fail(SinHandler)),
     };
 
