@@ -5,8 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Agent.Handlers;
 
 /// <summary>
-/// El despachador del agente: manda a su handler cada comando que este agente ya atiende; los demás
-/// de los 20 tipos contestan <see cref="SinHandler"/>, nunca un éxito fijo.
+/// El despachador del agente: manda cada uno de los 20 comandos a su handler. Un tipo que este
+/// agente no conoce contesta <see cref="SinHandler"/>, nunca un éxito fijo.
 /// </summary>
 public sealed class AgentCommandDispatcher : IAgentCommandHandler
 {
