@@ -43,8 +43,7 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
         _signer = new CertificateRequest("CN=clm reprofile test signer", _key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
         var stub = Path.Combine(RepositoryRoot(), "stubs", "systemd-run");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.StartsWith(stub + ":", StringComparison.Ordinal)) Environment.SetEnvironmentVariable("PATH", stub + ":" + path);
+        StubPath.Prepend(stub);
         Environment.SetEnvironmentVariable("SYSTEMD_RUN_STUB_DIR", Path.Combine(Path.GetTempPath(), "systemd-run-stub-tests"));
     }
 

@@ -15,8 +15,7 @@ internal static class DockerStub
             var stub = Path.Combine(dir.FullName, "stubs", "docker");
             if (File.Exists(Path.Combine(stub, "docker")))
             {
-                var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-                if (!path.Split(':').Contains(stub)) Environment.SetEnvironmentVariable("PATH", stub + ":" + path);
+                StubPath.Prepend(stub);
                 return stub;
             }
         }
