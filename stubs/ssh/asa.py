@@ -28,23 +28,17 @@ def boot(argv):
     p.add_argument("--interface", action="append", default=[])
     p.add_argument("--tls-interface", default="outside")
     a = p.parse_args(argv)
-    c.STATE = os.path.abspath(a.boot)
-    os.makedirs(c.STATE, exist_ok=True)
     interfaces = dict(i.split("=", 1) for i in a.interface) or {"outside": "GigabitEthernet0/0", "inside": "GigabitEthernet0/1"}
-    c.save("device.json", {"hostname": a.hostname, "enable_password": a.enable_password, "tls_port": a.tls_port,
-                           "interfaces": interfaces, "tls_interface": a.tls_interface})
-    cert, key = c.self_signed(a.hostname)
-    running = {"trustpoints": {"ASDM_TrustPoint0": {"cert": cert, "key": key, "cas": []}},
-               "keys": {"ASDM_TrustPoint0": "rsa"}, "ssl": {a.tls_interface: "ASDM_TrustPoint0"}}
-    c.save("running.json", running)
-    c.save("startup.json", running)
-    c.serve(a.tls_port, running["trustpoints"]["ASDM_TrustPoint0"])
+    c.boot(a.boot, {"hostname": a.hostname, "enable_password": a.enable_password, "tls_port": a.tls_port,
+                    "interfaces": interfaces, "tls_interface": a.tls_interface},
+           "ASDM_TrustPoint0", a.hostname, ssl={a.tls_interface: "ASDM_TrustPoint0"})
 
 
-class Asa:
+class Asa(c.Shell):
+    banner, goodbye = "Type help or '?' for a list of available commands.", "Logoff"
+
     def __init__(self):
-        self.dev = c.load("device.json")
-        self.run = c.load("running.json")
+        super().__init__()
         self.mode = "exec"  # exec, priv, config, tp
         self.tp = None
 
@@ -58,23 +52,6 @@ class Asa:
         iface = self.dev["tls_interface"]
         if rebind is None or self.run["ssl"].get(iface) == rebind:
             c.serve(self.dev["tls_port"], self.run["trustpoints"].get(self.run["ssl"].get(iface)))
-
-    def loop(self):
-        c.no_echo()
-        c.say("Type help or '?' for a list of available commands.")
-        while True:
-            c.out(self.prompt())
-            try:
-                line = c.read_line()
-            except EOFError:
-                return
-            c.log(line)
-            words = line.split()
-            if not words:
-                continue
-            if self.handle(words) == "bye":
-                c.say("Logoff")
-                return
 
     def handle(self, w):
         cmd = " ".join(w)
@@ -199,25 +176,19 @@ class Asa:
         if tp is None:
             return c.say(f"ERROR: Trustpoint {name} does not exist")
         c.say("Enter the base 64 encoded CA certificate.", 'End with the word "quit" on a line by itself')
-        lines, _ = c.read_paste()
-        pems = c.pem_blocks("\n".join(lines))
-        if len(pems) != 1 or c.openssl("x509", "-noout", data=pems[0].encode())[0]:
+        ca = c.one_certificate(c.read_paste()[0])
+        if ca is None:
             return c.say("ERROR: Failed to parse or verify imported certificate")
-        c.say("", "INFO: Certificate has the following attributes:", f"Fingerprint:     {c.fingerprint(pems[0], 'md5')}")
+        c.say("", "INFO: Certificate has the following attributes:", f"Fingerprint:     {c.fingerprint(ca, 'md5')}")
         if c.ask("Do you accept this certificate? [yes/no]: ") != "yes":
             return c.say("% Certificate not imported.")
-        tp["cas"] = [pems[0]]
+        tp["cas"] = [ca]
         c.save("running.json", self.run)
         return c.say("", "Trustpoint CA certificate accepted.")
 
     def import_pkcs12(self, name, password):
         c.say("Enter the base 64 encoded pkcs12.", 'End with the word "quit" on a line by itself:')
-        lines, _ = c.read_paste()
-        try:
-            data = c.base64.b64decode("".join(lines), validate=True)
-        except ValueError:
-            data = b""
-        parts = c.read_pkcs12(data, password) if data else None
+        parts = c.read_pkcs12("".join(c.read_paste()[0]), password)
         if parts is None:
             return c.say("ERROR: Failed to parse pkcs12 message", "ERROR: Import PKCS12 operation failed")
         if name in self.run["keys"]:
@@ -232,8 +203,4 @@ class Asa:
 
 
 if __name__ == "__main__":
-    if "--boot" in sys.argv:
-        boot(sys.argv[1:])
-    else:
-        c.STATE = os.environ["CISCO_STATE"]
-        Asa().loop()
+    c.main(boot, Asa)

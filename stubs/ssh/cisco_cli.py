@@ -96,6 +96,57 @@ def read_paste(blank_ends=False):
         lines.append(line.strip())
 
 
+# ---- the device ----
+
+def boot(directory, device, trustpoint, cn, **config):
+    """A factory-fresh device in directory: device.json, and a running (and saved) config whose own self-signed
+    trustpoint is served on the TLS port."""
+    global STATE
+    STATE = os.path.abspath(directory)
+    os.makedirs(STATE, exist_ok=True)
+    save("device.json", device)
+    cert, key = self_signed(cn)
+    running = {"trustpoints": {trustpoint: {"cert": cert, "key": key, "cas": []}}, "keys": {trustpoint: "rsa"}, **config}
+    save("running.json", running)
+    save("startup.json", running)
+    serve(device["tls_port"], running["trustpoints"][trustpoint])
+
+
+class Shell:
+    """The CLI: the prompt, then each line read (echoed, logged) to handle(words), until the session ends or it says "bye"."""
+    banner, goodbye = "", None
+
+    def __init__(self):
+        self.dev = load("device.json")
+        self.run = load("running.json")
+
+    def loop(self):
+        no_echo()
+        say(self.banner)
+        while True:
+            out(self.prompt())
+            try:
+                line = read_line()
+            except EOFError:
+                return
+            log(line)
+            words = line.split()
+            if words and self.handle(words) == "bye":
+                if self.goodbye:
+                    say(self.goodbye)
+                return
+
+
+def main(boot_device, shell):
+    """`--boot ...` boots the device; otherwise the shell runs on $CISCO_STATE."""
+    global STATE
+    if "--boot" in sys.argv:
+        boot_device(sys.argv[1:])
+    else:
+        STATE = os.environ["CISCO_STATE"]
+        shell().loop()
+
+
 # ---- certificates ----
 
 def openssl(*args, data=None):
@@ -148,8 +199,20 @@ def self_signed(cn):
         return open(f"{d}/c").read(), open(f"{d}/k").read()
 
 
-def read_pkcs12(data, password):
-    """(leaf PEM, key PEM, CA PEMs) of a PKCS#12, or None if it does not open with that password."""
+def one_certificate(lines):
+    """The certificate pasted, or None if the paste is not exactly one certificate openssl reads."""
+    pems = pem_blocks("\n".join(lines))
+    return pems[0] if len(pems) == 1 and not openssl("x509", "-noout", data=pems[0].encode())[0] else None
+
+
+def read_pkcs12(text, password):
+    """(leaf PEM, key PEM, CA PEMs) of a Base64 PKCS#12, or None if it does not decode or open with that password."""
+    try:
+        data = base64.b64decode(text, validate=True)
+    except ValueError:
+        return None
+    if not data:
+        return None
     with tempfile.NamedTemporaryFile(dir=STATE, suffix=".p12", delete=False) as f:
         f.write(data)
     try:

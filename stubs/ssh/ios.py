@@ -27,21 +27,13 @@ def boot(argv):
     p.add_argument("--tls-port", type=int, required=True)
     p.add_argument("--hostname", default="router")
     a = p.parse_args(argv)
-    c.STATE = os.path.abspath(a.boot)
-    os.makedirs(c.STATE, exist_ok=True)
-    c.save("device.json", {"hostname": a.hostname, "tls_port": a.tls_port})
-    cert, key = c.self_signed("IOS-Self-Signed-Certificate-1")
-    running = {"trustpoints": {"TP-self-signed-1": {"cert": cert, "key": key, "cas": []}},
-               "keys": {"TP-self-signed-1": "rsa"}, "http_trustpoint": "TP-self-signed-1", "http_secure_server": True}
-    c.save("running.json", running)
-    c.save("startup.json", running)
-    c.serve(a.tls_port, running["trustpoints"]["TP-self-signed-1"])
+    c.boot(a.boot, {"hostname": a.hostname, "tls_port": a.tls_port}, "TP-self-signed-1", "IOS-Self-Signed-Certificate-1",
+           http_trustpoint="TP-self-signed-1", http_secure_server=True)
 
 
-class Ios:
+class Ios(c.Shell):
     def __init__(self):
-        self.dev = c.load("device.json")
-        self.run = c.load("running.json")
+        super().__init__()
         self.mode = "priv"  # priv, config, tp
 
     def prompt(self):
@@ -52,22 +44,6 @@ class Ios:
         c.save("running.json", self.run)
         on = self.run["http_secure_server"]
         c.serve(self.dev["tls_port"], self.run["trustpoints"].get(self.run["http_trustpoint"]) if on else None)
-
-    def loop(self):
-        c.no_echo()
-        c.say("")
-        while True:
-            c.out(self.prompt())
-            try:
-                line = c.read_line()
-            except EOFError:
-                return
-            c.log(line)
-            w = line.split()
-            if not w:
-                continue
-            if self.handle(w) == "bye":
-                return
 
     def handle(self, w):
         cmd = " ".join(w)
@@ -164,15 +140,14 @@ class Ios:
         if tp is None:
             return c.say(f"% Trustpoint {name} does not exist")
         c.say("", "Enter the base 64 encoded CA certificate.", 'End with a blank line or the word "quit" on a line by itself', "")
-        lines, _ = c.read_paste(blank_ends=True)
-        pems = c.pem_blocks("\n".join(lines))
-        if len(pems) != 1 or c.openssl("x509", "-noout", data=pems[0].encode())[0]:
+        ca = c.one_certificate(c.read_paste(blank_ends=True)[0])
+        if ca is None:
             return c.say("% Error in receiving Certificate Authority certificate")
-        c.say("Certificate has the following attributes:", f"       Fingerprint MD5: {c.fingerprint(pems[0], 'md5')}",
-              f"      Fingerprint SHA1: {c.fingerprint(pems[0], 'sha1')}", "")
+        c.say("Certificate has the following attributes:", f"       Fingerprint MD5: {c.fingerprint(ca, 'md5')}",
+              f"      Fingerprint SHA1: {c.fingerprint(ca, 'sha1')}", "")
         if c.ask("% Do you accept this certificate? [yes/no]: ") != "yes":
             return c.say("% Aborting Service Authentication")
-        tp["cas"] = [pems[0]]
+        tp["cas"] = [ca]
         c.save("running.json", self.run)
         return c.say("Trustpoint CA certificate accepted.", "% Certificate successfully imported")
 
@@ -182,11 +157,7 @@ class Ios:
         text = "".join(lines)
         if size > BUFFER:
             text = text[:7744]  # what the terminal buffer kept
-        try:
-            data = c.base64.b64decode(text, validate=True)
-        except ValueError:
-            data = b""
-        parts = c.read_pkcs12(data, password) if data else None
+        parts = c.read_pkcs12(text, password)
         if parts is None:
             return c.say("% Error: failed to read corrupted PKCS12", "% PKCS #12 import failed.")
         if name in self.run["keys"]:
@@ -207,8 +178,4 @@ class Ios:
 
 
 if __name__ == "__main__":
-    if "--boot" in sys.argv:
-        boot(sys.argv[1:])
-    else:
-        c.STATE = os.environ["CISCO_STATE"]
-        Ios().loop()
+    c.main(boot, Ios)

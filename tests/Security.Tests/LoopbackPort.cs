@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using ControlPlane.Core.Security;
 
 namespace Security.Tests;
 
@@ -13,4 +14,8 @@ internal static class LoopbackPort
         listener.Start();
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
+
+    /// <summary>The SHA-256 of what 127.0.0.1:<paramref name="port"/> serves for <paramref name="serverName"/>.</summary>
+    public static async Task<string?> ServedAsync(int port, string serverName = "127.0.0.1")
+        => (await ServedCertificateProbe.ObserveAsync(serverName, port, "127.0.0.1", TimeSpan.FromSeconds(10), InicioDeTls.Implicito, default)).Sha256Thumbprint;
 }

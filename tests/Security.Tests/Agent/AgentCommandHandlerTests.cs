@@ -13,16 +13,9 @@ namespace Security.Tests.Agent;
 /// <summary>The vault and identity commands, run through <c>AddAgent</c> and its dispatcher on a temporary vault.</summary>
 public sealed class AgentCommandHandlerTests : IDisposable
 {
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "agent-handlers-" + Guid.NewGuid().ToString("N"));
-    private readonly AgentUnderTest _agent;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("agent-handlers-");
 
-    public AgentCommandHandlerTests() => _agent = new AgentUnderTest(_directory);
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     private ISecretStore Vault => _agent.Vault;
 
@@ -31,9 +24,6 @@ public sealed class AgentCommandHandlerTests : IDisposable
     [Fact]
     public async Task GenerateCsr_answers_a_request_for_the_names_whose_key_the_vault_keeps()
     {
-        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var ca = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
         foreach (var algorithm in new[] { "RSA-2048", "ECDSA-P256" })
         {
             var result = await RunAsync(new GenerateCsrCommand(["web.example.test", "www.example.test"], algorithm));
@@ -46,7 +36,7 @@ public sealed class AgentCommandHandlerTests : IDisposable
             Assert.Equal(new[] { "web.example.test", "www.example.test" }, new X509SubjectAlternativeNameExtension(sans.RawData).EnumerateDnsNames());
 
             // Issued as the gateway would, the certificate pairs with the kept key the way an installer pairs them.
-            using var issued = csr.Create(ca.SubjectName, X509SignatureGenerator.CreateForECDsa(caKey),
+            using var issued = csr.Create(_agent.Ca.Certificate.SubjectName, X509SignatureGenerator.CreateForECDsa(_agent.Ca.Key),
                 DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddHours(1), RandomNumberGenerator.GetBytes(8));
             var keyPem = await Vault.ResolveAsync(data.PrivateKeyLocationRef, default);
             using var paired = X509Certificate2.CreateFromPem(issued.ExportCertificatePem(), keyPem);

@@ -31,11 +31,27 @@ internal sealed class AgentUnderTest : IDisposable
         Services = new ServiceCollection().AddAgent(options).BuildServiceProvider();
     }
 
+    /// <summary>An agent whose vault lies in a temp directory of its own (<see cref="Directory"/>, deleted on Dispose), with a <see cref="Ca"/>.</summary>
+    public static AgentUnderTest InTempDirectory(string prefix, bool intermediateCa = false)
+    {
+        var directory = System.IO.Directory.CreateTempSubdirectory(prefix).FullName;
+        return new AgentUnderTest(Path.Combine(directory, "vault")) { Directory = directory, Ca = new TestCa(intermediateCa) };
+    }
+
     public ServiceProvider Services { get; }
+
+    public string Directory { get; private init; } = null!;
+
+    public TestCa Ca { get; private init; } = null!;
 
     public ISecretStore Vault => Services.GetRequiredService<ISecretStore>();
 
-    public void Dispose() => Services.Dispose();
+    public void Dispose()
+    {
+        Services.Dispose();
+        Ca?.Dispose();
+        if (System.IO.Directory.Exists(Directory)) System.IO.Directory.Delete(Directory, recursive: true);
+    }
 
     /// <summary>The command through the dispatcher, its result as it travels back (serialized and read again).</summary>
     public async Task<AgentCommandResult> RunAsync(AgentCommand command)
@@ -70,6 +86,9 @@ internal sealed class AgentUnderTest : IDisposable
                 Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), "", "", ""),
             key, Encoding.UTF8.GetBytes(connectionJson));
     }
+
+    /// <summary>generateCsr signed by <see cref="Ca"/>; the chain is <paramref name="chainPem"/>, or the CA's own.</summary>
+    public Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync(string? chainPem = null) => IssueAsync(Ca.Certificate, Ca.Key, chainPem ?? Ca.ChainPem);
 
     /// <summary>generateCsr on the agent, then <paramref name="issuer"/> signs the request as the gateway would.</summary>
     public async Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync(X509Certificate2 issuer, ECDsa issuerKey, string chainPem)

@@ -14,16 +14,9 @@ namespace Security.Tests.Agent;
 public sealed class HypervisorEnumerateVmsTests : IDisposable
 {
     private const string Password = "s3cret";
-    private readonly string _directory = Directory.CreateTempSubdirectory("enumerate-vms-").FullName;
-    private readonly AgentUnderTest _agent;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("enumerate-vms-");
 
-    public HypervisorEnumerateVmsTests() => _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     [Fact]
     public async Task Citrix_lists_the_guest_vms_with_their_address_and_os_and_logs_out()

@@ -55,24 +55,16 @@ public sealed class TargetCommandTests : IDisposable
         esac
         """;
 
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "agent-targets-" + Guid.NewGuid().ToString("N"));
-    private readonly AgentUnderTest _agent;
-
-    public TargetCommandTests()
-    {
-        Directory.CreateDirectory(_directory);
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-    }
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("agent-targets-");
 
     public void Dispose()
     {
-        _agent.Dispose();
-        var pid = Path.Combine(_directory, "site", "pid");
+        var pid = Path.Combine(_agent.Directory, "site", "pid");
         if (File.Exists(pid))
         {
             try { Process.GetProcessById(int.Parse(File.ReadAllText(pid).Trim())).Kill(); } catch (Exception e) when (e is ArgumentException or InvalidOperationException) { }
         }
-        Directory.Delete(_directory, recursive: true);
+        _agent.Dispose();
     }
 
     private ISecretStore Vault => _agent.Vault;
@@ -82,17 +74,14 @@ public sealed class TargetCommandTests : IDisposable
     [Fact]
     public async Task Generic_deploy_runs_the_script_serves_the_new_certificate_and_a_failing_script_is_rolled_back()
     {
-        var site = Directory.CreateDirectory(Path.Combine(_directory, "site")).FullName;
-        var script = Path.Combine(_directory, "deploy.sh");
+        var site = Directory.CreateDirectory(Path.Combine(_agent.Directory, "site")).FullName;
+        var script = Path.Combine(_agent.Directory, "deploy.sh");
         File.WriteAllText(script, Script.ReplaceLineEndings("\n"));
         var binding = new TargetBinding("agent-1", "generic", "site1", "127.0.0.1", LoopbackPort.Free());
 
         // What the endpoint served before Orbit: a certificate of its own.
-        using var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var ca = new CertificateRequest("CN=Test CA", caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        File.WriteAllText(Path.Combine(site, "cert.pem"), ca.ExportCertificatePem());
-        File.WriteAllText(Path.Combine(site, "key.pem"), caKey.ExportPkcs8PrivateKeyPem());
+        File.WriteAllText(Path.Combine(site, "cert.pem"), _agent.Ca.Certificate.ExportCertificatePem());
+        File.WriteAllText(Path.Combine(site, "key.pem"), _agent.Ca.Key.ExportPkcs8PrivateKeyPem());
         await RunScriptAsync(script, site, binding.Port);
 
         await StoreConnectionAsync(script, site, "ok", "target-connection:create");
@@ -100,7 +89,7 @@ public sealed class TargetCommandTests : IDisposable
         Assert.True(test.Success, test.Error);
         Assert.True(test.Data!.Value.Deserialize<ConnectionTestResult>()!.Ok);
 
-        var (first, firstThumbprint) = await IssueAsync(ca, caKey);
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await RunAsync(new DeployCertificateCommand(binding, first, new ExpectedCertificate("01", firstThumbprint)));
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(new[] { "Backup", "Install", "Reload", "Verify" }, deployed.Steps.Select(s => s.StepName));
@@ -115,7 +104,7 @@ public sealed class TargetCommandTests : IDisposable
 
         // The next deploy's script installs and restarts, then fails: the rollback phase puts the first one back.
         await StoreConnectionAsync(script, site, "fail-install", "target-connection:update");
-        var (second, secondThumbprint) = await IssueAsync(ca, caKey);
+        var (second, secondThumbprint) = await _agent.IssueAsync();
         var failed = await RunAsync(new DeployCertificateCommand(binding, second, new ExpectedCertificate("02", secondThumbprint)));
         Assert.False(failed.Success);
         Assert.Equal(InstallerFailureTokens.Fallo, failed.Error);
@@ -162,9 +151,6 @@ public sealed class TargetCommandTests : IDisposable
         Assert.False(answer.Ok);
         Assert.Equal(answer.Message, untested.Error);
     }
-
-    private Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync(X509Certificate2 ca, ECDsa caKey) =>
-        _agent.IssueAsync(ca, caKey, ca.ExportCertificatePem());
 
     private Task StoreConnectionAsync(string script, string site, string mode, string purpose) =>
         _agent.StoreConnectionAsync("generic-conn:site1", "Generic", purpose, new { Command = "/bin/bash", Args = new[] { script, site, mode } });

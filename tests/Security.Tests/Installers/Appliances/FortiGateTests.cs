@@ -19,26 +19,10 @@ public sealed class FortiGateTests : IDisposable
 {
     private const string Token = "k3x9Qf0s8pNw2rTz6yHbVc4d1mJ7gL";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("fortigate-agent-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("fortigate-agent-");
     private readonly int _tlsPort = LoopbackPort.Free();
 
-    public FortiGateTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        _ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        _ca.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     private async Task<(RunningDevice Device, FortiGateDevice FortiGate)> StartAsync(params string[] options)
     {
@@ -60,7 +44,7 @@ public sealed class FortiGateTests : IDisposable
 
     private async Task<(AgentCommandResult Result, string Thumbprint)> DeployAsync(TargetBinding binding, string chainPem)
     {
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, chainPem);
+        var (material, thumbprint) = await _agent.IssueAsync(chainPem);
         return (await _agent.RunAsync(new DeployCertificateCommand(binding, material, new ExpectedCertificate("01", thumbprint))), thumbprint);
     }
 
@@ -94,7 +78,7 @@ public sealed class FortiGateTests : IDisposable
     {
         var (device, fortiGate) = await StartAsync("--vips", $"web:{_tlsPort}");
         await using var _ = device;
-        var chain = _ca.ExportCertificatePem();
+        var chain = _agent.Ca.ChainPem;
 
         var (first, firstThumbprint) = await DeployAsync(Binding("site1", "127.0.0.1", ("consumer", "Vip"), ("vip", "web")), chain);
         Assert.True(first.Success, first.Error);
@@ -133,7 +117,7 @@ public sealed class FortiGateTests : IDisposable
         var before = await ServedAsync();
 
         var (result, thumbprint) = await DeployAsync(Binding("site1", "127.0.0.1", ("consumer", "SslVpn")),
-            rsaCa ? other.ExportCertificatePem() : _ca.ExportCertificatePem() + other.ExportCertificatePem());
+            rsaCa ? other.ExportCertificatePem() : _agent.Ca.ChainPem + other.ExportCertificatePem());
 
         Assert.Equal(error, result.Error);
         Assert.Equal(imports, fortiGate.CaImports);

@@ -1,10 +1,7 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
-using ControlPlane.Core.Security;
 using Devices;
 using Security.Tests.Agent;
 
@@ -20,26 +17,10 @@ public sealed class PanOsTests : IDisposable
 {
     private const string ApiKey = "LUFRPT1abc0123456789=";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("panos-agent-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("panos-agent-");
     private readonly int _portalPort = LoopbackPort.Free();
 
-    public PanOsTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        _ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        _ca.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     private TargetBinding Binding => new("agent-1", "PaloAlto", "site1", "127.0.0.1", _portalPort);
 
@@ -56,7 +37,7 @@ public sealed class PanOsTests : IDisposable
     private Task<AgentCommandResult> DeployAsync(CertificateMaterial material, string thumbprint) =>
         _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
 
-    private Task<string?> ServedAsync() => ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", _portalPort, default);
+    private Task<string?> ServedAsync() => LoopbackPort.ServedAsync(_portalPort);
 
     [Fact]
     public async Task TestConn_and_deploy_import_bind_and_commit_and_the_profile_port_serves_the_certificate()
@@ -73,7 +54,7 @@ public sealed class PanOsTests : IDisposable
         Assert.True(test.Success, test.Error);
         Assert.Equal(ConnectionTestTokens.ConexionOk, test.Data!.Value.Deserialize<ConnectionTestResult>()!.Message);
 
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync(material, thumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
@@ -88,7 +69,7 @@ public sealed class PanOsTests : IDisposable
         var (device, panOs) = await StartAsync(options: ["--keep-old-certificate", "yes"]);
         await using var _ = device;
         var before = await ServedAsync();
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var result = await DeployAsync(material, thumbprint);
 
@@ -111,7 +92,7 @@ public sealed class PanOsTests : IDisposable
         await using var _ = device;
         if (brokenCandidate) panOs.SetCandidateProfile("other", "missing-cert");
         var before = await ServedAsync();
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var result = await DeployAsync(material, thumbprint);
 

@@ -1,10 +1,8 @@
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
-using ControlPlane.Core.Security;
 using Devices;
 using Security.Tests.Agent;
 
@@ -20,25 +18,9 @@ public sealed class ProxmoxTests : IDisposable
     private const string TokenId = "root@pam!orbit";
     private const string Secret = "5f2c1a9e-0d7b-4c8e-9a31-7e6b2d4f8c10";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("proxmox-agent-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("proxmox-agent-");
 
-    public ProxmoxTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        _ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        _ca.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     private Task StoreAsync(RunningDevice device, string secret = Secret, string? node = null) =>
         _agent.StoreConnectionAsync("proxmox-conn:site1", "Proxmox", "target-connection:create", new
@@ -46,8 +28,6 @@ public sealed class ProxmoxTests : IDisposable
             Host = "127.0.0.1", ApiTokenId = TokenId, ApiTokenSecret = secret, Node = node,
             Port = device.Port.ToString(), ManagementCertThumbprint = device.CertificateSha256,
         });
-
-    private static Task<string?> ServedAsync(int port) => ServedCertificateProbe.GetServedThumbprintAsync("127.0.0.1", port, default);
 
     [Fact]
     public async Task TestConn_and_deploy_upload_to_the_only_node_whose_API_port_then_serves_the_certificate()
@@ -64,13 +44,13 @@ public sealed class ProxmoxTests : IDisposable
         Assert.True(test.Success, test.Error);
         Assert.Equal(ConnectionTestTokens.ConexionOk, test.Data!.Value.Deserialize<ConnectionTestResult>()!.Message);
 
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(binding, material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(["Backup", "Install", "Reload", "Verify"], deployed.Steps.Select(s => s.StepName));
         Assert.Equal(thumbprint, Convert.ToHexString(SHA256.HashData(((ProxmoxDevice)device.Device).CustomCertificate("pve")!.RawData)));
-        Assert.Equal(thumbprint, await ServedAsync(device.Port));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.Port));
     }
 
     // Without a node in the connection, the installer takes the only one the host lists; none, or several, stop the
@@ -84,13 +64,13 @@ public sealed class ProxmoxTests : IDisposable
         await using var device = await DevicesProgram.StartAsync(["proxmox", "--token-id", TokenId, "--token-secret", Secret, "--nodes", nodes]);
         var proxmox = (ProxmoxDevice)device.Device;
         await StoreAsync(device, node: node);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var result = await _agent.RunAsync(new DeployCertificateCommand(new TargetBinding("agent-1", "Proxmox", "site1", "127.0.0.1", device.Port),
             material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.Equal(error, result.Error);
-        Assert.Equal(error is null ? thumbprint : device.CertificateSha256, await ServedAsync(device.Port));
+        Assert.Equal(error is null ? thumbprint : device.CertificateSha256, await LoopbackPort.ServedAsync(device.Port));
         Assert.Equal(error is null ? 1 : 0, nodes.Split(',', StringSplitOptions.RemoveEmptyEntries).Count(n => proxmox.CustomCertificate(n) is not null));
     }
 }

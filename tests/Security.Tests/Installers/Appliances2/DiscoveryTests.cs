@@ -15,16 +15,9 @@ namespace Security.Tests.Installers.Appliances2;
 /// </summary>
 public sealed class DiscoveryTests : IDisposable
 {
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "discovery-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly AgentUnderTest _agent;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("discovery-tests-");
 
-    public DiscoveryTests() => _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     private async Task<AgentCommandResult> DiscoverAsync(string targetType, string vaultKey, object connection)
     {

@@ -16,10 +16,8 @@ namespace Security.Tests.Installers.Appliances2;
 public sealed class NetScalerTests : IAsyncLifetime
 {
     private const string Password = "nsr00t-Pass";
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "netscaler-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly ApplianceTestCa _ca = new();
     private readonly int _vserverPort = LoopbackPort.Free();
-    private AgentUnderTest _agent = null!;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("netscaler-tests-", intermediateCa: true);
     private RunningDevice _device = null!;
 
     private NetScalerDevice NetScaler => (NetScalerDevice)_device.Device;
@@ -28,7 +26,6 @@ public sealed class NetScalerTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
         _device = await DevicesProgram.StartAsync(["netscaler", "--username", "nsroot", "--password", Password,
             "--vservers", $"vs_web:{_vserverPort}:site1.example.test"]);
     }
@@ -37,8 +34,6 @@ public sealed class NetScalerTests : IAsyncLifetime
     {
         await _device.DisposeAsync();
         _agent.Dispose();
-        _ca.Dispose();
-        Directory.Delete(_directory, recursive: true);
     }
 
     private Task StoreAsync(string password, string? certKeyName = null) => _agent.StoreConnectionAsync("netscaler-conn:site1", "NetScaler",
@@ -60,7 +55,7 @@ public sealed class NetScalerTests : IAsyncLifetime
         Assert.True(test.Success, test.Error);
         Assert.Equal("connection-ok", test.Data!.Value.Deserialize<ConnectionTestResult>()!.Message);
 
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync(material, thumbprint);
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(["Backup", "Install", "Reload", "Verify", "DiscardCheckpoint"], deployed.Steps.Select(s => s.StepName));
@@ -68,20 +63,20 @@ public sealed class NetScalerTests : IAsyncLifetime
         var files = NetScalerTargetInstaller.NombreDeArchivoBase("vs_web_cert", thumbprint);
         var certKey = NetScaler.GetCertKey("vs_web_cert")!;
         Assert.Equal((files + ".crt", files + ".key"), (certKey.Cert, certKey.Key));
-        Assert.Equal(NetScalerTargetInstaller.NombreDeCertKeyDeCa(_ca.Intermediate.GetCertHashString(HashAlgorithmName.SHA256)), certKey.Link);
+        Assert.Equal(NetScalerTargetInstaller.NombreDeCertKeyDeCa(_agent.Ca.Certificate.GetCertHashString(HashAlgorithmName.SHA256)), certKey.Link);
         Assert.Equal(["vs_web_cert"], NetScaler.BoundTo("vs_web"));
         Assert.True(NetScaler.Saves > 0);
-        Assert.Equal(thumbprint, await ApplianceTestCa.ServedAsync(_vserverPort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_vserverPort));
         // DiscardCheckpoint deleted the files the certkey had before.
         Assert.DoesNotContain("vs_web_cert.crt", NetScaler.Files());
 
         // A verify that sees another certificate: the certkey points at the files it had again.
-        var (second, _) = await _ca.IssueAsync(_agent);
+        var (second, _) = await _agent.IssueAsync();
         var failed = await DeployAsync(second, Convert.ToHexString(RandomNumberGenerator.GetBytes(32)));
         Assert.False(failed.Success);
         Assert.Equal(("Rollback", true), (failed.Steps[^1].StepName, failed.Steps[^1].Success));
         Assert.Equal(files + ".crt", NetScaler.GetCertKey("vs_web_cert")!.Cert);
-        Assert.Equal(thumbprint, await ApplianceTestCa.ServedAsync(_vserverPort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_vserverPort));
     }
 
     /// <summary>
@@ -97,7 +92,7 @@ public sealed class NetScalerTests : IAsyncLifetime
         await StoreAsync(Password, named);
         var filesBefore = NetScaler.Files().Count;
 
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var result = await DeployAsync(material, thumbprint);
 
         if (renewed is null)

@@ -15,11 +15,9 @@ namespace Security.Tests.Installers.Appliances2;
 public sealed class SophosTests : IAsyncLifetime
 {
     private const string Password = "s0phos-Adm1n";
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "sophos-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly ApplianceTestCa _ca = new();
     private readonly int _rulePort = LoopbackPort.Free();
     private readonly int _portalPort = LoopbackPort.Free();
-    private AgentUnderTest _agent = null!;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("sophos-tests-", intermediateCa: true);
     private RunningDevice _device = null!;
 
     private SophosDevice Sophos => (SophosDevice)_device.Device;
@@ -28,7 +26,6 @@ public sealed class SophosTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
         _device = await DevicesProgram.StartAsync(["sophos", "--username", "admin", "--password", Password,
             "--rules", $"web:{_rulePort}:www.example.test+shop.example.test", "--portal-port", _portalPort.ToString()]);
         Sophos.AddRule("plain", waf: true, https: false, LoopbackPort.Free(), "plain.example.test");
@@ -38,8 +35,6 @@ public sealed class SophosTests : IAsyncLifetime
     {
         await _device.DisposeAsync();
         _agent.Dispose();
-        _ca.Dispose();
-        Directory.Delete(_directory, recursive: true);
     }
 
     private Task StoreAsync(string password, string? wafRule = "web") => _agent.StoreConnectionAsync("sophos-conn:site1", "Sophos",
@@ -58,14 +53,14 @@ public sealed class SophosTests : IAsyncLifetime
         Assert.True(test.Success, test.Error);
         Assert.Equal("connection-ok", test.Data!.Value.Deserialize<ConnectionTestResult>()!.Message);
 
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(["Backup", "Install", "Reload", "Verify"], deployed.Steps.Select(s => s.StepName));
         // The rule names the uploaded certificate, sits in its group again (the update took it out) and serves it.
         Assert.Equal("orbit-waf-web-" + thumbprint[..8].ToLowerInvariant(), Sophos.RuleCertificate("web"));
         Assert.Equal(["WAF rules"], Sophos.GroupsOf("web"));
-        Assert.Equal(thumbprint, await ApplianceTestCa.ServedAsync(_rulePort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_rulePort));
 
         var discovered = await _agent.RunAsync(new DiscoverTargetCommand(Binding));
         Assert.True(discovered.Success, discovered.Error);
@@ -83,20 +78,20 @@ public sealed class SophosTests : IAsyncLifetime
     public async Task The_same_certificate_is_not_uploaded_again_and_a_failed_verify_restores_the_rule()
     {
         await StoreAsync(Password);
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var name = "orbit-waf-web-" + thumbprint[..8].ToLowerInvariant();
         for (var i = 0; i < 2; i++)
             Assert.True((await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)))).Success);
         Assert.Equal(1, Sophos.Uploads[name]);
 
-        var (second, _) = await _ca.IssueAsync(_agent);
+        var (second, _) = await _agent.IssueAsync();
         var failed = await _agent.RunAsync(new DeployCertificateCommand(Binding, second,
             new ExpectedCertificate("02", Convert.ToHexString(RandomNumberGenerator.GetBytes(32)))));
         Assert.False(failed.Success);
         Assert.Equal(("Rollback", true), (failed.Steps[^1].StepName, failed.Steps[^1].Success));
         Assert.Equal(name, Sophos.RuleCertificate("web"));
         Assert.Equal(["WAF rules"], Sophos.GroupsOf("web"));
-        Assert.Equal(thumbprint, await ApplianceTestCa.ServedAsync(_rulePort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_rulePort));
     }
 
     /// <summary>Without a WAF rule the certificate goes to the portal, uploaded on every renewal under the site's one name.</summary>
@@ -108,7 +103,7 @@ public sealed class SophosTests : IAsyncLifetime
         string? last = null;
         for (var i = 0; i < 2; i++)
         {
-            var (material, thumbprint) = await _ca.IssueAsync(_agent);
+            var (material, thumbprint) = await _agent.IssueAsync();
             var deployed = await _agent.RunAsync(new DeployCertificateCommand(portal, material, new ExpectedCertificate("01", thumbprint)));
             Assert.True(deployed.Success, deployed.Error);
             last = thumbprint;
@@ -116,6 +111,6 @@ public sealed class SophosTests : IAsyncLifetime
         var name = Assert.Single(Sophos.Uploads.Keys);
         Assert.StartsWith("orbit-site1-", name);
         Assert.Equal(2, Sophos.Uploads[name]);
-        Assert.Equal(last, await ApplianceTestCa.ServedAsync(_portalPort));
+        Assert.Equal(last, await LoopbackPort.ServedAsync(_portalPort));
     }
 }

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
@@ -21,26 +20,10 @@ public sealed class CheckPointInstallerTests : IDisposable
 {
     private const string Password = "s3cret";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("checkpoint-agent-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("checkpoint-agent-");
     private readonly int _portalPort = LoopbackPort.Free();
 
-    public CheckPointInstallerTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        _ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        _ca.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     private TargetBinding Binding => new("agent-1", "CheckPoint", "site1", "127.0.0.1", _portalPort);
 
@@ -80,7 +63,7 @@ public sealed class CheckPointInstallerTests : IDisposable
     {
         await using var device = await StartAsync();
         var checkPoint = (CheckPointDevice)device.Device;
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
 
@@ -107,7 +90,7 @@ public sealed class CheckPointInstallerTests : IDisposable
         var checkPoint = (CheckPointDevice)device.Device;
         (checkPoint.PublishStatus, checkPoint.InstallPolicyStatus, checkPoint.PollsInProgress) = (publish, install, pollsInProgress);
         var before = await ServedThumbprintAsync();
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var result = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
 

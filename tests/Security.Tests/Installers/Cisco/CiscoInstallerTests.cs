@@ -6,7 +6,6 @@ using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using Security.Tests.Agent;
-using Security.Tests.Installers.Appliances2;
 
 namespace Security.Tests.Installers.Cisco;
 
@@ -15,26 +14,15 @@ namespace Security.Tests.Installers.Cisco;
 /// stand-ins of stubs/ssh: testConn, a deploy into the site's Orbit trustpoint (the TLS port then serves it), a rollback
 /// that binds the previous trustpoint again, and the branches the deploy rests on.
 /// </summary>
-public sealed class CiscoInstallerTests : IAsyncLifetime
+public sealed class CiscoInstallerTests : IDisposable
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("cisco-agent-").FullName;
-    private readonly ApplianceTestCa _ca = new();
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("cisco-agent-", intermediateCa: true);
     private readonly List<IDisposable> _disposables = [];
-    private AgentUnderTest _agent = null!;
 
-    public Task InitializeAsync()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        return Task.CompletedTask;
-    }
-
-    public Task DisposeAsync()
+    public void Dispose()
     {
         _agent.Dispose();
-        _ca.Dispose();
         _disposables.ForEach(d => d.Dispose());
-        Directory.Delete(_directory, recursive: true);
-        return Task.CompletedTask;
     }
 
     private static string TargetType(string kind) => kind == "asa" ? "Cisco-ASA" : "Cisco-IOS";
@@ -99,7 +87,7 @@ public sealed class CiscoInstallerTests : IAsyncLifetime
         Assert.Equal([upper.ExportCertificatePem()], device.Running["trustpoints"]!["orbit-site1-c1"]!["cas"]!.AsArray()
             .Select(c => c!.GetValue<string>().Trim()));
         Assert.Equal(device.Running.ToJsonString(), device.Startup.ToJsonString());
-        Assert.Equal(thumbprint, await ApplianceTestCa.ServedAsync(device.TlsPort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
     }
 
     [Theory]
@@ -109,9 +97,9 @@ public sealed class CiscoInstallerTests : IAsyncLifetime
     {
         await using var device = await CiscoSshDevice.StartAsync(kind);
         await StoreAsync(kind, device, CiscoSshDevice.Password);
-        var before = await ApplianceTestCa.ServedAsync(device.TlsPort);
+        var before = await LoopbackPort.ServedAsync(device.TlsPort);
 
-        var (material, _) = await _ca.IssueAsync(_agent);
+        var (material, _) = await _agent.IssueAsync();
         var failed = await _agent.RunAsync(new DeployCertificateCommand(Binding(kind, device), material,
             new ExpectedCertificate("01", Convert.ToHexString(RandomNumberGenerator.GetBytes(32)))));
 
@@ -119,7 +107,7 @@ public sealed class CiscoInstallerTests : IAsyncLifetime
         Assert.Equal(("Rollback", true), (failed.Steps[^1].StepName, failed.Steps[^1].Success));
         Assert.Equal(factory, Bound(kind, device.Running));
         Assert.Equal(factory, Bound(kind, device.Startup));
-        Assert.Equal(before, await ApplianceTestCa.ServedAsync(device.TlsPort));
+        Assert.Equal(before, await LoopbackPort.ServedAsync(device.TlsPort));
         // The new trustpoint stays for the next try.
         Assert.Contains("orbit-site1", Trustpoints(device.Running));
     }
@@ -154,7 +142,7 @@ public sealed class CiscoInstallerTests : IAsyncLifetime
         device.SetRunning(running);
         var seeded = Trustpoints(running);
 
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding("asa", device), material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.Equal(expectedError, deployed.Error);
@@ -167,7 +155,7 @@ public sealed class CiscoInstallerTests : IAsyncLifetime
         var otherHalf = expectedBound == "orbit-site1" ? "orbit-site1-b" : "orbit-site1";
         Assert.DoesNotContain(otherHalf, Trustpoints(device.Running));
         Assert.Contains("ASDM_TrustPoint0", Trustpoints(device.Running));
-        Assert.Equal(thumbprint, await ApplianceTestCa.ServedAsync(device.TlsPort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
     }
 
     /// <summary>

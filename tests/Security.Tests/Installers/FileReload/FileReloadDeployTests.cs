@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
@@ -18,25 +16,9 @@ public sealed class FileReloadDeployTests : IDisposable
 {
     private const string SiteName = "site1";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("filereload-agent-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("filereload-agent-");
 
-    public FileReloadDeployTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        _ca = new CertificateRequest("CN=FileReload Test CA", _caKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        _ca.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     [Fact]
     public async Task Apache_canonical_deploy_rewrites_the_adopted_vhost_and_a_failed_check_rolls_back()
@@ -58,7 +40,7 @@ public sealed class FileReloadDeployTests : IDisposable
             await TestConnectionOkAsync("Apache", apache.Port);
 
             // The vhost serves a certificate of its own: the operator adopts the site for Orbit.
-            var (first, firstThumbprint) = await IssueAsync();
+            var (first, firstThumbprint) = await _agent.IssueAsync();
             var deployed = await DeployAsync("Apache", apache.Port, first, firstThumbprint, [LocalWebServer.Site]);
 
             Assert.True(deployed.Success, deployed.Error);
@@ -84,7 +66,7 @@ public sealed class FileReloadDeployTests : IDisposable
         await StoreAsync("Nginx", new { nginx.CertPath, nginx.KeyPath, nginx.ReloadCommand, nginx.ConfigTestCommand });
         await TestConnectionOkAsync("Nginx", nginx.Port);
 
-        var (first, firstThumbprint) = await IssueAsync();
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync("Nginx", nginx.Port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
@@ -105,7 +87,7 @@ public sealed class FileReloadDeployTests : IDisposable
         await StoreAsync("HAProxy", new { CertDirectory = certs, ConfigPath = haproxy.ConfigFile, haproxy.ReloadCommand, haproxy.ConfigTestCommand });
         await TestConnectionOkAsync("HAProxy", haproxy.Port);
 
-        var (first, firstThumbprint) = await IssueAsync();
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync("HAProxy", haproxy.Port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
@@ -127,7 +109,7 @@ public sealed class FileReloadDeployTests : IDisposable
         var certs = Path.Combine(haproxy.Directory, "orbit-certs");
         await StoreAsync("HAProxy", new { CertDirectory = certs, haproxy.ReloadCommand, haproxy.ConfigTestCommand, ProvisionEndpoint = "true" });
 
-        var (first, firstThumbprint) = await IssueAsync();
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync("HAProxy", port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
@@ -154,7 +136,7 @@ public sealed class FileReloadDeployTests : IDisposable
         });
         await TestConnectionOkAsync("Apache", apache.Port);
 
-        var (first, firstThumbprint) = await IssueAsync();
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync("Apache", apache.Port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
@@ -174,7 +156,7 @@ public sealed class FileReloadDeployTests : IDisposable
         await StoreAsync("Nginx", new { Container = container, nginx.CertPath, nginx.KeyPath, nginx.ReloadCommand });
         await TestConnectionOkAsync("Nginx", nginx.Port);
 
-        var (first, firstThumbprint) = await IssueAsync();
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await DeployAsync("Nginx", nginx.Port, first, firstThumbprint);
 
         Assert.True(deployed.Success, deployed.Error);
@@ -213,8 +195,8 @@ public sealed class FileReloadDeployTests : IDisposable
     private async Task FailedCheckRollsBackAsync(LocalWebServer server, string served, string certFile)
     {
         var config = await File.ReadAllTextAsync(server.ConfigFile);
-        var (other, _) = await IssueAsync();
-        var (next, nextThumbprint) = await IssueAsync();
+        var (other, _) = await _agent.IssueAsync();
+        var (next, nextThumbprint) = await _agent.IssueAsync();
 
         var failed = await DeployAsync(server.Product, server.Port, next with { PrivateKeyLocationRef = other.PrivateKeyLocationRef }, nextThumbprint);
 
@@ -235,9 +217,6 @@ public sealed class FileReloadDeployTests : IDisposable
         Assert.True(tested.Success, tested.Error);
         Assert.True(tested.Data!.Value.Deserialize<ConnectionTestResult>()!.Ok);
     }
-
-    private Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync() =>
-        _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
 
     private Task<AgentCommandResult> DeployAsync(string product, int port, CertificateMaterial material, string thumbprint,
         IReadOnlyList<string>? adoptedSites = null) =>

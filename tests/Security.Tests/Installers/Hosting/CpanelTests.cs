@@ -16,10 +16,8 @@ public sealed class CpanelTests : IAsyncLifetime
     private const string WhmToken = "WHMTOKEN0123";
     private const string AccountToken = "ACCOUNTTOKEN4567";
     private const string Site = "site1.example.test";
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "cpanel-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly HostingTestCa _ca = new();
     private readonly int _sitePort = LoopbackPort.Free();
-    private AgentUnderTest _agent = null!;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("cpanel-tests-");
     private RunningDevice _device = null!;
 
     private CpanelDevice Cpanel => (CpanelDevice)_device.Device;
@@ -28,7 +26,6 @@ public sealed class CpanelTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
         _device = await DevicesProgram.StartAsync(["cpanel", "--token", WhmToken, "--account", "shop", "--account-token", AccountToken,
             "--vhosts", $"{Site}:{_sitePort}:www.{Site},blog.example.test:{LoopbackPort.Free()}"]);
     }
@@ -37,8 +34,6 @@ public sealed class CpanelTests : IAsyncLifetime
     {
         await _device.DisposeAsync();
         _agent.Dispose();
-        _ca.Dispose();
-        Directory.Delete(_directory, recursive: true);
     }
 
     private Task StoreAsync(string? mode, string user, string token, string? pin = null) => _agent.StoreConnectionAsync("cpanel-conn:site1",
@@ -57,21 +52,21 @@ public sealed class CpanelTests : IAsyncLifetime
         var test = await _agent.RunAsync(new TestTargetConnectionCommand("cPanel", "site1", Site, _sitePort));
         Assert.True(test.Success, test.Error);
 
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(["Backup", "Install", "Reload", "Verify", "DiscardCheckpoint"], deployed.Steps.Select(s => s.StepName));
         Assert.Equal(thumbprint, Cpanel.InstalledOn(Site));
-        Assert.Equal(thumbprint, await HostingTestCa.ServedAsync(_sitePort, Site));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_sitePort, Site));
         Assert.Empty(Cpanel.ExcludedFromAutoSsl);
 
         // The next one is not what the control plane expects: the rollback installs the first one again.
-        var (second, _) = await _ca.IssueAsync(_agent);
+        var (second, _) = await _agent.IssueAsync();
         var failed = await _agent.RunAsync(new DeployCertificateCommand(Binding, second, new ExpectedCertificate("02", new string('0', 64))));
         Assert.False(failed.Success);
         Assert.Equal(("Rollback", true), failed.Steps.Select(s => (s.StepName, s.Success)).Last());
         Assert.Equal(thumbprint, Cpanel.InstalledOn(Site));
-        Assert.Equal(thumbprint, await HostingTestCa.ServedAsync(_sitePort, Site));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_sitePort, Site));
 
         var discovered = await _agent.RunAsync(new DiscoverTargetCommand(Binding));
         Assert.True(discovered.Success, discovered.Error);
@@ -86,11 +81,11 @@ public sealed class CpanelTests : IAsyncLifetime
     public async Task Account_deploy_excludes_the_domain_from_AutoSSL_and_releaseSite_includes_it_again()
     {
         await StoreAsync("Cuenta", "shop", AccountToken);
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.True(deployed.Success, deployed.Error);
-        Assert.Equal(thumbprint, await HostingTestCa.ServedAsync(_sitePort, Site));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_sitePort, Site));
         Assert.Equal([Site], Cpanel.ExcludedFromAutoSsl);
 
         var released = await _agent.RunAsync(new ReleaseSiteCommand(Binding));

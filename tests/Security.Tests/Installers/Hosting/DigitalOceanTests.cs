@@ -18,10 +18,8 @@ public sealed class DigitalOceanTests : IAsyncLifetime
 {
     private const string Token = "dop_v1_test_token";
     private const string HostsLine = "127.0.0.1 " + DigitalOceanDevice.ApiHost;
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "digitalocean-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly HostingTestCa _ca = new();
     private readonly int _lbPort = LoopbackPort.Free();
-    private AgentUnderTest _agent = null!;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("digitalocean-tests-");
     private RunningDevice _device = null!;
     private bool _hostsLineAdded;
 
@@ -31,7 +29,6 @@ public sealed class DigitalOceanTests : IAsyncLifetime
     {
         var caFile = Environment.GetEnvironmentVariable("SSL_CERT_FILE")
             ?? throw new InvalidOperationException("SSL_CERT_FILE is not set: run the tests with Security.Tests.runsettings (dotnet test does).");
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
         _device = await DevicesProgram.StartAsync(["digitalocean", "--port", "443", "--token", Token,
             "--lb-port", _lbPort.ToString(), "--ca-file", caFile]);
         if (!File.ReadLines("/etc/hosts").Any(l => l.Split('#')[0].Split((char[])[' ', '\t'], StringSplitOptions.RemoveEmptyEntries)
@@ -60,8 +57,6 @@ public sealed class DigitalOceanTests : IAsyncLifetime
         _hostsLineAdded = false;
         await _device.DisposeAsync();
         _agent.Dispose();
-        _ca.Dispose();
-        if (Directory.Exists(_directory)) Directory.Delete(_directory, recursive: true);
     }
 
     /// <summary>The process reads the trusted CAs again when SSL_CERT_FILE's file changes, at most every 5 s.</summary>
@@ -100,11 +95,11 @@ public sealed class DigitalOceanTests : IAsyncLifetime
         Assert.True(test.Data!.Value.Deserialize<ConnectionTestResult>()!.Ok);
 
         var binding = new TargetBinding("agent-1", "DigitalOcean", "site1", "127.0.0.1", _lbPort);
-        var listener = await HostingTestCa.ServedAsync(_lbPort);
+        var listener = await LoopbackPort.ServedAsync(_lbPort);
         string? previousId = null;
         foreach (var deploy in new[] { 1, 2 })
         {
-            var (material, thumbprint) = await _ca.IssueAsync(_agent);
+            var (material, thumbprint) = await _agent.IssueAsync();
             var result = await _agent.RunAsync(new DeployCertificateCommand(binding, material, new ExpectedCertificate("0" + deploy, thumbprint)));
 
             // Uploaded under the installer's name, its id kept for the site.
@@ -115,7 +110,7 @@ public sealed class DigitalOceanTests : IAsyncLifetime
             Assert.False(result.Success);
             Assert.Equal([("Backup", true), ("Install", true), ("Reload", true), ("Verify", false), ("Rollback", true)],
                 result.Steps.Select(s => (s.StepName, s.Success)));
-            Assert.Equal(listener, await HostingTestCa.ServedAsync(_lbPort));
+            Assert.Equal(listener, await LoopbackPort.ServedAsync(_lbPort));
             Assert.Equal(previousId ?? uploaded.Id, await _agent.Vault.ResolveAsync("digitalocean-cert-id:site1", default));
             previousId ??= uploaded.Id;
         }

@@ -15,11 +15,9 @@ public sealed class PleskTests : IAsyncLifetime
 {
     private const string Key = "plesk-secret-key";
     private const string Shop = "shop.example.test";
-    private readonly string _directory = Path.Combine(Path.GetTempPath(), "plesk-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly HostingTestCa _ca = new();
     private readonly int _subscriptionPort = LoopbackPort.Free();
     private readonly int _shopPort = LoopbackPort.Free();
-    private AgentUnderTest _agent = null!;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("plesk-tests-");
     private RunningDevice _device = null!;
 
     private PleskDevice Plesk => (PleskDevice)_device.Device;
@@ -28,7 +26,6 @@ public sealed class PleskTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
         _device = await DevicesProgram.StartAsync(["plesk", "--key", Key,
             "--domains", $"example.test:{_subscriptionPort},{Shop}:{_shopPort}"]);
     }
@@ -37,8 +34,6 @@ public sealed class PleskTests : IAsyncLifetime
     {
         await _device.DisposeAsync();
         _agent.Dispose();
-        _ca.Dispose();
-        Directory.Delete(_directory, recursive: true);
     }
 
     private Task StoreAsync(string key) => _agent.StoreConnectionAsync("plesk-conn:shop", "Plesk", "target-connection:create",
@@ -56,11 +51,11 @@ public sealed class PleskTests : IAsyncLifetime
         Assert.True(test.Success, test.Error);
         Assert.Equal("connection-ok", test.Data!.Value.Deserialize<ConnectionTestResult>()!.Message);
 
-        var (material, thumbprint) = await _ca.IssueAsync(_agent);
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", thumbprint)));
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(["Backup", "Install", "Reload", "Verify", "DiscardCheckpoint"], deployed.Steps.Select(s => s.StepName));
-        Assert.Equal(thumbprint, await HostingTestCa.ServedAsync(_shopPort));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_shopPort));
         var orbit = Plesk.AssignedTo(Shop);
         Assert.Matches("^orbit-[0-9a-f]{16}$", orbit);
         Assert.Contains(orbit, Plesk.Pool("example.test"));
@@ -84,7 +79,7 @@ public sealed class PleskTests : IAsyncLifetime
     public async Task A_failed_verify_puts_the_previous_certificate_back(bool removedMeanwhile)
     {
         await StoreAsync(Key);
-        var before = await HostingTestCa.ServedAsync(_shopPort);
+        var before = await LoopbackPort.ServedAsync(_shopPort);
         if (removedMeanwhile)
             Plesk.BeforeAnswering = operation =>
             {
@@ -93,7 +88,7 @@ public sealed class PleskTests : IAsyncLifetime
                         Plesk.RemoveFromPool("example.test", name);
             };
 
-        var (material, _) = await _ca.IssueAsync(_agent);
+        var (material, _) = await _agent.IssueAsync();
         var failed = await _agent.RunAsync(new DeployCertificateCommand(Binding, material, new ExpectedCertificate("01", new string('0', 64))));
 
         Assert.False(failed.Success);
@@ -101,6 +96,6 @@ public sealed class PleskTests : IAsyncLifetime
             failed.Steps.Select(s => (s.StepName, s.Success)));
         Assert.Equal("shop.example.test (initial)", Plesk.AssignedTo(Shop));
         Assert.DoesNotContain(Plesk.Pool("example.test"), n => n.StartsWith("orbit-"));
-        Assert.Equal(before, await HostingTestCa.ServedAsync(_shopPort));
+        Assert.Equal(before, await LoopbackPort.ServedAsync(_shopPort));
     }
 }

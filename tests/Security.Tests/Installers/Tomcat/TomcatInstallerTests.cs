@@ -19,32 +19,9 @@ public sealed class TomcatInstallerTests : IDisposable
 {
     private const string Password = "changeit";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("tomcat-agent-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _rootKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _root;
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("tomcat-agent-", intermediateCa: true);
 
-    public TomcatInstallerTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        var from = DateTimeOffset.UtcNow.AddMinutes(-5);
-        _root = new CertificateRequest("CN=Test Root", _rootKey, HashAlgorithmName.SHA256).CreateSelfSigned(from, from.AddDays(1));
-        var ca = new CertificateRequest("CN=Test Intermediate", _caKey, HashAlgorithmName.SHA256);
-        ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        _ca = ca.Create(_root.SubjectName, X509SignatureGenerator.CreateForECDsa(_rootKey), from, from.AddDays(1), RandomNumberGenerator.GetBytes(8));
-    }
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        _root.Dispose();
-        _ca.Dispose();
-        _rootKey.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     // Every refusal happens before any session opens, so the local factory is enough.
     [Theory]
@@ -73,7 +50,7 @@ public sealed class TomcatInstallerTests : IDisposable
         await StoreAsync(new { ExecutionMode = "Local", KeystorePath = tomcat.Keystore, KeystorePassword = Password, tomcat.ReloadCommand });
         var binding = Binding(tomcat);
 
-        var (first, firstThumbprint) = await IssueAsync();
+        var (first, firstThumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(binding, first, new ExpectedCertificate("01", firstThumbprint)));
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(new[] { "Backup", "Install", "Reload", "Verify", "DiscardCheckpoint" }, deployed.Steps.Select(s => s.StepName));
@@ -86,11 +63,11 @@ public sealed class TomcatInstallerTests : IDisposable
         Assert.Contains("Entry type: PrivateKeyEntry", list);
         Assert.Contains("Certificate chain length: 2", list);
         Assert.Contains(Colons(firstThumbprint), list);
-        Assert.Contains(Colons(_ca.GetCertHashString(HashAlgorithmName.SHA256)), list);
+        Assert.Contains(Colons(_agent.Ca.Certificate.GetCertHashString(HashAlgorithmName.SHA256)), list);
 
         // Next renewal: Tomcat serves the new certificate, but the control plane expected another one.
         var keystore = await File.ReadAllBytesAsync(tomcat.Keystore);
-        var (second, _) = await IssueAsync();
+        var (second, _) = await _agent.IssueAsync();
         var failed = await _agent.RunAsync(new DeployCertificateCommand(binding, second,
             new ExpectedCertificate("02", Convert.ToHexString(RandomNumberGenerator.GetBytes(32)))));
         Assert.False(failed.Success);
@@ -112,7 +89,7 @@ public sealed class TomcatInstallerTests : IDisposable
             KeystorePath = tomcat.Keystore, KeystorePassword = Password, tomcat.ReloadCommand,
         });
 
-        var (material, thumbprint) = await IssueAsync();
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(tomcat), material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.True(deployed.Success, deployed.Error);
@@ -128,7 +105,7 @@ public sealed class TomcatInstallerTests : IDisposable
         // In a container the reload is docker restart: the connection's command is not run.
         await StoreAsync(new { Container = tomcat.Container, KeystorePath = tomcat.Keystore, KeystorePassword = Password, ReloadCommand = "false" });
 
-        var (material, thumbprint) = await IssueAsync();
+        var (material, thumbprint) = await _agent.IssueAsync();
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(tomcat), material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.True(deployed.Success, deployed.Error);
@@ -172,9 +149,6 @@ public sealed class TomcatInstallerTests : IDisposable
 
     private Task StoreAsync(object connection, string purpose = "target-connection:create") =>
         _agent.StoreConnectionAsync("tomcat-conn:site1", "Tomcat", purpose, connection);
-
-    private Task<(CertificateMaterial Material, string Thumbprint)> IssueAsync() =>
-        _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem() + _root.ExportCertificatePem());
 
     private static TargetBinding Binding(TomcatLocal tomcat) => new("agent-1", "Tomcat", "site1", "127.0.0.1", tomcat.Port);
 

@@ -21,16 +21,9 @@ public sealed class AdCsTests : IDisposable
     private const string Key = "adcs-conn:ca1";
     private const string Config = @"CA01.corp.example.test\Orbit-Issuing-CA";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("adcs-").FullName;
-    private readonly AgentUnderTest _agent;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("adcs-");
 
-    public AdCsTests() => _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     [Fact]
     public async Task PingAdCs_answers_while_the_ca_service_runs()
@@ -134,7 +127,7 @@ public sealed class AdCsTests : IDisposable
     {
         var state = new EstadoDelHost { ComputerName = "CA01", AdCs = new EstadoDeAdCs() };
         state.Servicios.Add(new ServicioDelHost { Name = EstadoDeAdCs.Servicio });
-        var host = await WindowsHost.StartAsync(Path.Combine(_directory, "host"), state);
+        var host = await WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), state);
         var (mhost, mport, user, password, pin) = WindowsHost.WinRm(host);
         await _agent.StoreConnectionAsync(Key, "AdCs", "target-connection:create", new
         {

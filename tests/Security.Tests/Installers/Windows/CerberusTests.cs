@@ -20,26 +20,14 @@ public sealed class CerberusTests : IDisposable
 {
     private const string Service = "CerberusFTPServer";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("cerberus-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("cerberus-");
     private readonly X509Certificate2 _old = WindowsHost.OldCertificate("ftp.example.test");
     private readonly int _port = LoopbackPort.Free();
-
-    public CerberusTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        var ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256);
-        ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        _ca = ca.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
 
     public void Dispose()
     {
         _agent.Dispose();
-        foreach (var d in new IDisposable[] { _ca, _old, _caKey }) d.Dispose();
-        Directory.Delete(_directory, recursive: true);
+        _old.Dispose();
     }
 
     [Fact]
@@ -57,7 +45,7 @@ public sealed class CerberusTests : IDisposable
     public async Task Deploy_writes_the_pair_points_settings_at_it_and_the_ftps_endpoint_serves_it()
     {
         await using var host = await StartAsync();
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(), material, new ExpectedCertificate("01", thumbprint)));
 
@@ -73,7 +61,7 @@ public sealed class CerberusTests : IDisposable
     public async Task A_deploy_whose_verify_fails_restores_the_pair_from_the_backup()
     {
         await using var host = await StartAsync();
-        var (material, _) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, _) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(), material, new ExpectedCertificate("01", new string('0', 64))));
 
@@ -92,7 +80,7 @@ public sealed class CerberusTests : IDisposable
     public async Task Deploy_refused_by_the_hosts_protection_leaves_settings_untouched(string item, string mode, int attempts, string expected)
     {
         await using var host = await StartAsync(item.Replace("{now}", DateTime.UtcNow.ToString("o")), mode, attempts);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(), material, new ExpectedCertificate("01", thumbprint)));
 
@@ -177,7 +165,7 @@ public sealed class CerberusTests : IDisposable
             [Certificates("server.pem")] = System.Text.Encoding.ASCII.GetBytes(_old.ExportCertificatePem()),
             [Certificates("server.key")] = System.Text.Encoding.ASCII.GetBytes(_old.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem()),
         };
-        var host = await WindowsHost.StartAsync(Path.Combine(_directory, "host"), state, files);
+        var host = await WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), state, files);
         var (mhost, mport, user, password, pin) = WindowsHost.WinRm(host);
         await _agent.StoreConnectionAsync("cerberus-conn:ftp1", "Cerberus", "target-connection:create", new
         {

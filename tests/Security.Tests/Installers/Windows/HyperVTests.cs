@@ -13,16 +13,9 @@ namespace Security.Tests.Installers.Windows;
 /// </summary>
 public sealed class HyperVTests : IDisposable
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("hyperv-").FullName;
-    private readonly AgentUnderTest _agent;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("hyperv-");
 
-    public HyperVTests() => _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-
-    public void Dispose()
-    {
-        _agent.Dispose();
-        Directory.Delete(_directory, recursive: true);
-    }
+    public void Dispose() => _agent.Dispose();
 
     [Fact]
     public async Task EnumerateVms_lists_the_hosts_vms_with_their_first_ipv4_and_guest_os()
@@ -60,7 +53,7 @@ public sealed class HyperVTests : IDisposable
 
     private async Task<RunningWinRm> StartAsync(EstadoDeHyperV? hyperV)
     {
-        var host = await WindowsHost.StartAsync(Path.Combine(_directory, "host"), new EstadoDelHost { ComputerName = "HV01", HyperV = hyperV });
+        var host = await WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), new EstadoDelHost { ComputerName = "HV01", HyperV = hyperV });
         var (mhost, mport, user, password, pin) = WindowsHost.WinRm(host);
         await _agent.StoreConnectionAsync("hypervisor-conn:hv1", "Hypervisor", "target-connection:create", new
         {

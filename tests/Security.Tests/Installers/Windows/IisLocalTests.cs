@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts.Models;
@@ -11,18 +10,15 @@ namespace Security.Tests.Installers.Windows;
 /// IIS in local mode (no stored connection) through <c>AddAgent</c>: IisSiteManager over the Microsoft.Web.Administration
 /// stand-in (stubs/Microsoft.Web.Administration, its sites and bindings in the JSON file MWA_STATE_FILE names).
 /// </summary>
-public sealed class IisLocalTests : IDisposable
+public sealed class IisLocalTests
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("iis-local-").FullName;
-
-    public void Dispose() => Directory.Delete(_directory, recursive: true);
-
     [Fact]
     public async Task Local_bindings_are_read_with_their_address_sni_and_hash_so_the_neighbour_check_fires()
     {
+        using var agent = AgentUnderTest.InTempDirectory("iis-local-");
         var port = LoopbackPort.Free();
         var hash = Convert.ToHexString(SHA1.HashData(RandomNumberGenerator.GetBytes(16)));
-        var state = Path.Combine(_directory, "applicationHost.json");
+        var state = Path.Combine(agent.Directory, "applicationHost.json");
         // The own binding has no certificate yet (reading one would need LocalMachine\My, which only Windows has).
         var bindings = new[] { ("localhost", (string?)null), ("shop.example.test", hash) }.Select(b => new
         {
@@ -30,10 +26,7 @@ public sealed class IisLocalTests : IDisposable
         });
         await File.WriteAllTextAsync(state, JsonSerializer.Serialize(new { Sites = new[] { new { Name = "site1", Bindings = bindings } } }));
         Environment.SetEnvironmentVariable("MWA_STATE_FILE", state);
-        using var agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var ca = new CertificateRequest("CN=Test CA", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        var (material, thumbprint) = await agent.IssueAsync(ca, key, "");
+        var (material, thumbprint) = await agent.IssueAsync("");
 
         var deployed = await agent.RunAsync(new DeployCertificateCommand(
             new TargetBinding("agent-1", "iis", "site1", "localhost", port), material, new ExpectedCertificate("01", thumbprint)));

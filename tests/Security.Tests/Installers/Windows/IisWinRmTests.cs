@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts.Models;
@@ -16,30 +15,14 @@ public sealed class IisWinRmTests : IDisposable
 {
     private const string Site = "Default Web Site";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("iis-winrm-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _rootKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _root;
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("iis-winrm-", intermediateCa: true);
     private readonly X509Certificate2 _old = WindowsHost.OldCertificate("old.example.test");
     private readonly int _port = LoopbackPort.Free();
-
-    public IisWinRmTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        var from = DateTimeOffset.UtcNow.AddMinutes(-5);
-        _root = new CertificateRequest("CN=Test Root", _rootKey, HashAlgorithmName.SHA256).CreateSelfSigned(from, from.AddDays(1));
-        var ca = new CertificateRequest("CN=Test Intermediate", _caKey, HashAlgorithmName.SHA256);
-        ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        _ca = ca.Create(_root.SubjectName, X509SignatureGenerator.CreateForECDsa(_rootKey), from, from.AddDays(1), RandomNumberGenerator.GetBytes(8));
-    }
 
     public void Dispose()
     {
         _agent.Dispose();
-        foreach (var d in new IDisposable[] { _root, _ca, _old, _rootKey, _caKey }) d.Dispose();
-        Directory.Delete(_directory, recursive: true);
+        _old.Dispose();
     }
 
     [Fact]
@@ -72,7 +55,7 @@ public sealed class IisWinRmTests : IDisposable
     {
         await using var host = await StartAsync(("localhost", 0));
         await StoreAsync(host);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem() + "\n" + _root.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding("localhost"), material, new ExpectedCertificate("01", thumbprint)));
 
@@ -81,7 +64,7 @@ public sealed class IisWinRmTests : IDisposable
         using var issued = X509Certificate2.CreateFromPem(material.CertificatePem);
         Assert.Equal(issued.Thumbprint, host.Host.Estado.Iis!.SslCert[$"0.0.0.0:{_port}"]);
         Assert.Contains(host.Host.Almacen("My"), c => c.Thumbprint == issued.Thumbprint);
-        Assert.Equal([_ca.Thumbprint], host.Host.Almacen("CA").Select(c => c.Thumbprint));
+        Assert.Equal([_agent.Ca.Certificate.Thumbprint], host.Host.Almacen("CA").Select(c => c.Thumbprint));
         Assert.Equal(thumbprint, await WindowsHost.ServedAsync("localhost", _port));
     }
 
@@ -90,7 +73,7 @@ public sealed class IisWinRmTests : IDisposable
     {
         await using var host = await StartAsync(("localhost", 0));
         await StoreAsync(host);
-        var (material, _) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, _) = await _agent.IssueAsync(_agent.Ca.Certificate.ExportCertificatePem());
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding("localhost"), material, new ExpectedCertificate("01", new string('0', 64))));
 
@@ -133,7 +116,7 @@ public sealed class IisWinRmTests : IDisposable
         await using var host = await StartAsync(bindings);
         host.Host.Estado.Iis!.Sni = iisHasSni;
         await StoreAsync(host);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync(_agent.Ca.Certificate.ExportCertificatePem());
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(hostname), material, new ExpectedCertificate("01", thumbprint)));
 
@@ -148,7 +131,7 @@ public sealed class IisWinRmTests : IDisposable
     {
         await using var host = await StartAsync(("shop.example.test", 0));
         await StoreAsync(host);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync(_agent.Ca.Certificate.ExportCertificatePem());
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding("localhost"), material, new ExpectedCertificate("01", thumbprint)));
 
@@ -166,7 +149,7 @@ public sealed class IisWinRmTests : IDisposable
         // An unnamed binding without SNI holds *:port; a new name without SNI takes that entry.
         await using var host = await StartAsync(("", 0));
         await StoreAsync(host);
-        var (material, _) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, _) = await _agent.IssueAsync(_agent.Ca.Certificate.ExportCertificatePem());
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding("localhost"), material, new ExpectedCertificate("01", new string('0', 64))));
 
@@ -193,7 +176,7 @@ public sealed class IisWinRmTests : IDisposable
         };
         foreach (var b in state.Iis.Sites[0].Bindings) state.Iis.SslCert[b.EntradaSsl] = _old.Thumbprint;
         state.Almacenes["My"] = [CertificadoGuardado.De(_old)];
-        return WindowsHost.StartAsync(Path.Combine(_directory, "host"), state);
+        return WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), state);
     }
 
     private Task StoreAsync(RunningWinRm host)

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts.Models;
@@ -18,26 +17,14 @@ public sealed class SqlServerTests : IDisposable
     private const string Account = @"NT Service\MSSQLSERVER";
     private static readonly string Net = EstadoDeSqlServer.Red(Id);
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("sqlserver-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("sqlserver-");
     private readonly X509Certificate2 _old = WindowsHost.OldCertificate("sql01.example.test");
     private readonly int _port = LoopbackPort.Free();
-
-    public SqlServerTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        var ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256);
-        ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        _ca = ca.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
 
     public void Dispose()
     {
         _agent.Dispose();
-        foreach (var d in new IDisposable[] { _ca, _old, _caKey }) d.Dispose();
-        Directory.Delete(_directory, recursive: true);
+        _old.Dispose();
     }
 
     [Fact]
@@ -84,7 +71,7 @@ public sealed class SqlServerTests : IDisposable
     {
         await using var host = await StartAsync(tcp: false, firewall: false);
         await StoreAsync(host);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(), material, new ExpectedCertificate("01", thumbprint)));
 
@@ -106,7 +93,7 @@ public sealed class SqlServerTests : IDisposable
     {
         await using var host = await StartAsync(tcp: false, firewall: true);
         await StoreAsync(host);
-        var (material, _) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, _) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(), material, new ExpectedCertificate("01", new string('0', 64))));
 
@@ -141,7 +128,7 @@ public sealed class SqlServerTests : IDisposable
             Tls = new TlsDelServicio { Port = _port, Origen = "registro:" + Net + @"\Certificate" },
         });
         state.Servicios.Add(new ServicioDelHost { Name = "SQLSERVERAGENT" });
-        return WindowsHost.StartAsync(Path.Combine(_directory, "host"), state);
+        return WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), state);
     }
 
     private Task StoreAsync(RunningWinRm host, string? instance = null)

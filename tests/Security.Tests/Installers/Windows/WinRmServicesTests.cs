@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts.Models;
@@ -18,28 +17,14 @@ public sealed class WinRmServicesTests : IDisposable
     private const string CertFile = @"C:\Apache24\conf\ssl\site.crt";
     private const string KeyFile = @"C:\Apache24\conf\ssl\site.key";
 
-    private readonly string _directory = Directory.CreateTempSubdirectory("services-winrm-").FullName;
-    private readonly AgentUnderTest _agent;
-    private readonly ECDsa _caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    private readonly X509Certificate2 _ca;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("services-winrm-");
     private readonly X509Certificate2 _old = WindowsHost.OldCertificate("old.example.test");
     private readonly int _port = LoopbackPort.Free();
-
-    public WinRmServicesTests()
-    {
-        _agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-        var ca = new CertificateRequest("CN=Test CA", _caKey, HashAlgorithmName.SHA256);
-        ca.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        _ca = ca.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-    }
 
     public void Dispose()
     {
         _agent.Dispose();
-        _ca.Dispose();
         _old.Dispose();
-        _caKey.Dispose();
-        Directory.Delete(_directory, recursive: true);
     }
 
     [Theory]
@@ -61,7 +46,7 @@ public sealed class WinRmServicesTests : IDisposable
     public async Task Deploy_over_winrm_writes_the_files_restarts_the_service_and_it_serves_the_new_certificate(string product)
     {
         await using var host = await StartAsync(product);
-        var (material, thumbprint) = await _agent.IssueAsync(_ca, _caKey, _ca.ExportCertificatePem());
+        var (material, thumbprint) = await _agent.IssueAsync();
 
         var deployed = await _agent.RunAsync(new DeployCertificateCommand(
             new TargetBinding("agent-1", product, "site1", "localhost", _port), material, new ExpectedCertificate("01", thumbprint)));
@@ -71,7 +56,7 @@ public sealed class WinRmServicesTests : IDisposable
         var tls = host.Host.Estado.Servicios.Single().Tls!;
         using var written = host.Host.CertificadoDeLosArchivos(tls);
         Assert.Equal(thumbprint, WindowsHost.Sha256(written));
-        Assert.Empty(Directory.GetFiles(Path.Combine(_directory, "host", "files"), "*.clmbak", SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(Path.Combine(_agent.Directory, "host", "files"), "*.clmbak", SearchOption.AllDirectories));
     }
 
     /// <summary>The host with the product's service serving the old certificate on the test's port, and its connection stored.</summary>
@@ -100,7 +85,7 @@ public sealed class WinRmServicesTests : IDisposable
                 [CertFile] = System.Text.Encoding.ASCII.GetBytes(_old.ExportCertificatePem()),
                 [KeyFile] = System.Text.Encoding.ASCII.GetBytes(_old.GetECDsaPrivateKey()!.ExportPkcs8PrivateKeyPem()),
             };
-        var host = await WindowsHost.StartAsync(Path.Combine(_directory, "host"), state, files);
+        var host = await WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), state, files);
 
         var (mhost, mport, user, password, pin) = WindowsHost.WinRm(host);
         object connection = tomcat
