@@ -29,9 +29,6 @@ public sealed class BoundTlsPorts : IDisposable
         });
     }
 
-    /// <summary>The certificate served on <paramref name="port"/>, or null.</summary>
-    public X509Certificate2? Served(int port) => bound.TryGetValue(port, out var certificate) ? certificate : null;
-
     /// <summary>A certificate with its key from PEM text (the leaf first; the key in PKCS#8, PKCS#1 or SEC1).</summary>
     public static X509Certificate2 FromPem(string certificatePem, string keyPem)
         => X509CertificateLoader.LoadPkcs12(X509Certificate2.CreateFromPem(certificatePem, keyPem).Export(X509ContentType.Pfx), null);

@@ -8,7 +8,6 @@
 //       [--gateway gw1] [--gateway-ip 127.0.0.1] [--portal-port <n>] [--package Standard]
 //       [--install-policy succeeded|failed|"partially succeeded"] [--publish succeeded|failed]
 using System.Collections.Concurrent;
-using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -30,14 +29,14 @@ public sealed class CheckPointDevice : IDevice, IDisposable
     {
         _user = o.Get("user", "admin");
         _password = o.Require("password");
-        _apiKey = o.Get("api-key", "") is { Length: > 0 } key ? key : null;
+        _apiKey = o.Optional("api-key");
         var name = o.Get("gateway", "gw1");
         var gateway = new Gateway(name, o.Get("gateway-ip", "127.0.0.1"));
         Gateways.Add(gateway);
         Packages.Add(new Package(o.Get("package", "Standard"), [name]));
         InstallPolicyStatus = o.Get("install-policy", "succeeded");
         PublishStatus = o.Get("publish", "succeeded");
-        if (int.TryParse(o.Get("portal-port", ""), out var port))
+        if (o.OptionalInt("portal-port") is { } port)
         {
             gateway.PortalPort = port;
             Ports.Bind(port, gateway.Factory);
@@ -81,13 +80,8 @@ public sealed class CheckPointDevice : IDevice, IDisposable
 
         private static X509Certificate2 SelfSignedFor(string ip)
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=" + ip, key, HashAlgorithmName.SHA256);
-            var names = new SubjectAlternativeNameBuilder();
-            if (IPAddress.TryParse(ip, out var address)) names.AddIpAddress(address);
-            request.CertificateExtensions.Add(names.Build());
-            using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+            var (certificate, key) = DevicesProgram.SelfSignedPem("CN=" + ip, ip);
+            return BoundTlsPorts.FromPem(certificate, key);
         }
     }
 

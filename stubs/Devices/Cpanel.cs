@@ -32,10 +32,10 @@ public sealed class CpanelDevice : IDevice, IDisposable
     {
         _user = o.Get("user", "root");
         _token = o.Require("token");
-        _account = o.Get("account", "") is { Length: > 0 } account ? account : null;
+        _account = o.Optional("account");
         _accountToken = _account is null ? null : o.Require("account-token");
         _version = o.Get("version", "11.124.0.5");
-        foreach (var entry in o.Require("vhosts").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.RequireList("vhosts"))
         {
             var parts = entry.ToLowerInvariant().Split(':');
             if (parts.Length < 2 || !int.TryParse(parts[1], out var port))
@@ -260,14 +260,7 @@ public sealed class CpanelDevice : IDevice, IDisposable
 
         public static Instalado Emitir(string serverName)
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=" + serverName, key, HashAlgorithmName.SHA256);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddDnsName(serverName);
-            request.CertificateExtensions.Add(names.Build());
-            using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            var certPem = cert.ExportCertificatePem();
-            var keyPem = key.ExportPkcs8PrivateKeyPem();
+            var (certPem, keyPem) = DevicesProgram.SelfSignedPem("CN=" + serverName, serverName);
             return new Instalado(certPem, keyPem, null, BoundTlsPorts.FromPem(certPem, keyPem));
         }
     }

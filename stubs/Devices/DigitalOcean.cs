@@ -32,7 +32,6 @@ public sealed class DigitalOceanDevice : IDevice, IServesManagementCertificate, 
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
         using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        CaPem = ca.ExportCertificatePem();
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest("CN=" + ApiHost, key, HashAlgorithmName.SHA256);
         var names = new SubjectAlternativeNameBuilder();
@@ -41,24 +40,19 @@ public sealed class DigitalOceanDevice : IDevice, IServesManagementCertificate, 
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
         using var leaf = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddMonths(6), RandomNumberGenerator.GetBytes(8));
         ManagementCertificate = BoundTlsPorts.FromPem(leaf.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem());
-        if (o.Get("ca-file", "") is { Length: > 0 } caFile)
+        if (o.Optional("ca-file") is { } caFile)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(caFile))!);
-            File.WriteAllText(caFile, CaPem);
+            File.WriteAllText(caFile, ca.ExportCertificatePem());
         }
 
         // The load balancer's listener starts with a certificate of its own, uploaded like any other.
-        using var lbKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var lbCert = new CertificateRequest("CN=lb.example.test", lbKey, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        var inicial = Certificado.Subido("lb-initial", lbCert.ExportCertificatePem(), lbKey.ExportPkcs8PrivateKeyPem());
+        var (lbPem, lbKeyPem) = DevicesProgram.SelfSignedPem("CN=lb.example.test");
+        var inicial = Certificado.Subido("lb-initial", lbPem, lbKeyPem);
         _certificates.Add(inicial);
         ListenerCertificateId = inicial.Id;
         Ports.Bind(_lbPort, inicial.Served);
     }
-
-    /// <summary>The test CA that signs the API's certificate.</summary>
-    public string CaPem { get; }
 
     /// <summary>The certificate for api.digitalocean.com the API serves.</summary>
     public X509Certificate2? ManagementCertificate { get; }

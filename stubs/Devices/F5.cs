@@ -4,7 +4,6 @@
 // BIG-IP's JSON. Each virtual server serves on its loopback port the certificate of its first client-ssl profile.
 //   dotnet run --project stubs/Devices -- f5 [--port 8443] --username admin --password <p>
 //       --virtuals /Common/vs_web:9443:/Common/web_ssl:www.example.test[,/Common/vs_api:9444:/Common/api_ssl:api.example.test]
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -25,7 +24,7 @@ public sealed class F5Device : IDevice, IDisposable
     public F5Device(DeviceOptions o)
     {
         _authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(o.Require("username") + ":" + o.Require("password")));
-        foreach (var entry in o.Get("virtuals", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.List("virtuals"))
         {
             var parts = entry.Split(':');
             if (parts.Length != 4 || !int.TryParse(parts[1], out var port))
@@ -40,10 +39,8 @@ public sealed class F5Device : IDevice, IDisposable
     /// <summary>A client-ssl profile (full path /Partition/name), with a self-signed certificate for its servername.</summary>
     public void AddProfile(string fullPath, string? serverName, bool sniDefault = false)
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=" + (serverName ?? fullPath.Split('/')[^1]), key, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        lock (_lock) _perfiles.Add(new Perfil(fullPath, serverName, sniDefault, X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null)));
+        var (cert, key) = DevicesProgram.SelfSignedPem("CN=" + (serverName ?? fullPath.Split('/')[^1]));
+        lock (_lock) _perfiles.Add(new Perfil(fullPath, serverName, sniDefault, BoundTlsPorts.FromPem(cert, key)));
     }
 
     /// <summary>A virtual server listening on 127.0.0.1:<paramref name="port"/> with these profiles attached (full paths).</summary>

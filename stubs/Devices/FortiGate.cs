@@ -50,14 +50,14 @@ public sealed class FortiGateDevice : IDevice, IServesManagementCertificate, IDi
         _version = o.Get("version", "v7.4.3");
         _build = int.Parse(o.Get("build", "2573"));
         _vipComoLista = o.Get("vip-certificate-form", "list") == "list";
-        _puertoSslVpn = int.TryParse(o.Get("sslvpn-port", ""), out var p) ? p : null;
+        _puertoSslVpn = o.OptionalInt("sslvpn-port");
         _asentamientoDeCa = TimeSpan.FromMilliseconds(int.Parse(o.Get("ca-settle-ms", "0")));
         foreach (var nombre in new[] { "Fortinet_Factory", "Fortinet_SSL", AutoFirmado })
             _locales[nombre] = (DevicesProgram.SelfSigned("CN=" + nombre), "global");
         _consumidores["vpn.ssl/settings:servercert"] = "Fortinet_Factory";
         _consumidores["system/global:admin-server-cert"] = AutoFirmado;
         _consumidores["user/setting:auth-cert"] = "Fortinet_Factory";
-        foreach (var entry in o.Get("vips", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.List("vips"))
         {
             var parts = entry.Split(':');
             if (parts.Length is < 2 or > 3 || !int.TryParse(parts[1], out var port) || (parts.Length == 3 && parts[2] != "static-nat"))

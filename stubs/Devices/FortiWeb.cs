@@ -5,7 +5,6 @@
 // HTTPS policy given a port serves its certificate there.
 //   dotnet run --project stubs/Devices -- fortiweb [--port 8443] --username admin --password <p> [--version v7.4.3]
 //       [--policies web:9443:sni-web[,api:9444]] [--sni sni-web:www.example.test+*.shop.example.test]
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
@@ -27,13 +26,13 @@ public sealed class FortiWebDevice : IDevice, IDisposable
         _username = o.Require("username");
         _password = o.Require("password");
         _version = o.Get("version", "v7.4.3,build0611");
-        foreach (var entry in o.Get("sni", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.List("sni"))
         {
             var parts = entry.Split(':');
             if (parts.Length != 2) throw new ArgumentException($"--sni: '{entry}' no es tabla:dominio[+dominio...].");
             foreach (var dominio in parts[1].Split('+')) AddSni(parts[0], dominio);
         }
-        foreach (var entry in o.Get("policies", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.List("policies"))
         {
             var parts = entry.Split(':');
             if (parts.Length is < 2 or > 3 || !int.TryParse(parts[1], out var port))
@@ -60,10 +59,8 @@ public sealed class FortiWebDevice : IDevice, IDisposable
             });
             if (https && port is { } p)
             {
-                using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-                using var cert = new CertificateRequest("CN=" + certificado, key, HashAlgorithmName.SHA256)
-                    .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-                Ports.Bind(p, X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pfx), null));
+                var (cert, key) = DevicesProgram.SelfSignedPem("CN=" + certificado);
+                Ports.Bind(p, BoundTlsPorts.FromPem(cert, key));
             }
         }
     }

@@ -27,10 +27,10 @@ public sealed class KubernetesDevice : IDevice, IDisposable
     public KubernetesDevice(DeviceOptions o)
     {
         _token = o.Require("token");
-        _ingressPort = int.TryParse(o.Get("ingress-port", ""), out var p) ? p : null;
-        foreach (var d in o.Get("deny", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        _ingressPort = o.OptionalInt("ingress-port");
+        foreach (var d in o.List("deny"))
             _denegados.Add(d);
-        foreach (var entry in o.Get("ingresses", "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.List("ingresses"))
         {
             var parts = entry.Split(':');
             var id = parts[0].Split('/');
@@ -64,9 +64,6 @@ public sealed class KubernetesDevice : IDevice, IDisposable
             });
         }
     }
-
-    /// <summary>The Secret as stored, or null.</summary>
-    public JsonObject? Secret(string ns, string name) { lock (_lock) return _secrets.GetValueOrDefault((ns, name))?.DeepClone().AsObject(); }
 
     public void Map(WebApplication app)
     {

@@ -37,18 +37,14 @@ public sealed class NetScalerDevice : IDevice, IDisposable
     {
         _username = o.Require("username");
         _password = o.Require("password");
-        foreach (var entry in o.Require("vservers").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.RequireList("vservers"))
         {
             var parts = entry.Split(':');
             if (parts.Length != 3 || !int.TryParse(parts[1], out var port))
                 throw new ArgumentException($"--vservers: '{entry}' no es vserver:puerto:dominio.");
             // Each vserver starts with a certkey of its own: a self-signed certificate for its domain.
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            using var cert = new CertificateRequest("CN=" + parts[2], key, HashAlgorithmName.SHA256)
-                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
             var nombre = parts[0] + "_cert";
-            _archivos[nombre + ".crt"] = cert.ExportCertificatePem();
-            _archivos[nombre + ".key"] = key.ExportPkcs8PrivateKeyPem();
+            (_archivos[nombre + ".crt"], _archivos[nombre + ".key"]) = DevicesProgram.SelfSignedPem("CN=" + parts[2]);
             _certKeys[nombre] = new CertKey { Cert = nombre + ".crt", Key = nombre + ".key" };
             _vservers[parts[0]] = new VServer(port, [nombre]);
         }
@@ -69,13 +65,11 @@ public sealed class NetScalerDevice : IDevice, IDisposable
     /// <summary>Binds another certkey (made here, self-signed for <paramref name="domain"/>) to the vserver, as an admin would.</summary>
     public void BindAnother(string vserver, string certKey, string domain)
     {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var cert = new CertificateRequest("CN=" + domain, key, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        var (cert, key) = DevicesProgram.SelfSignedPem("CN=" + domain);
         lock (_lock)
         {
-            _archivos[certKey + ".crt"] = cert.ExportCertificatePem();
-            _archivos[certKey + ".key"] = key.ExportPkcs8PrivateKeyPem();
+            _archivos[certKey + ".crt"] = cert;
+            _archivos[certKey + ".key"] = key;
             _certKeys[certKey] = new CertKey { Cert = certKey + ".crt", Key = certKey + ".key" };
             _vservers[vserver].CertKeys.Add(certKey);
         }

@@ -52,18 +52,15 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
         _vsys = o.Get("vsys", "vsys1");
         _sondeosPorCommit = int.Parse(o.Get("commit-polls", "1"));
         KeepOldCertificate = o.Get("keep-old-certificate", "no") == "yes";
-        foreach (var entry in o.Require("profiles").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.RequireList("profiles"))
         {
             var parts = entry.Split(':');
             if (parts.Length is < 2 or > 3 || !int.TryParse(parts[1], out var port) || (parts.Length == 3 && parts[2] != Shared))
                 throw new ArgumentException($"--profiles: '{entry}' no es perfil:puerto[:shared].");
             var perfil = (parts.Length == 3 ? Shared : _vsys, parts[0]);
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            using var propio = new CertificateRequest("CN=" + parts[0], key, HashAlgorithmName.SHA256)
-                .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            var (pem, clave) = DevicesProgram.SelfSignedPem("CN=" + parts[0]);
             var nombre = parts[0] + "-default";
-            _certificados[(perfil.Item1, nombre)] = new(X509CertificateLoader.LoadCertificate(propio.RawData),
-                propio.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem());
+            _certificados[(perfil.Item1, nombre)] = new(X509Certificate2.CreateFromPem(pem), pem, clave);
             _candidata[perfil] = nombre;
             _puertos[perfil] = port;
         }

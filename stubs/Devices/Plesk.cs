@@ -29,14 +29,14 @@ public sealed class PleskDevice : IDevice, IDisposable
 
     public PleskDevice(DeviceOptions o)
     {
-        _key = o.Get("key", "") is { Length: > 0 } key ? key : null;
-        _login = o.Get("login", "") is { Length: > 0 } login ? login : null;
-        _password = o.Get("password", "") is { Length: > 0 } password ? password : null;
+        _key = o.Optional("key");
+        _login = o.Optional("login");
+        _password = o.Optional("password");
         if (_key is null && (_login is null || _password is null))
             throw new ArgumentException("Falta --key, o --login y --password.");
         _version = o.Get("version", "18.0.62");
         var id = 1;
-        foreach (var entry in o.Require("domains").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.RequireList("domains"))
         {
             var parts = entry.Split(':');
             if (parts.Length != 2 || !int.TryParse(parts[1], out var port))
@@ -278,14 +278,7 @@ public sealed class PleskDevice : IDevice, IDisposable
     {
         public static Certificado Emitir(string dominio)
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=" + dominio, key, HashAlgorithmName.SHA256);
-            var names = new SubjectAlternativeNameBuilder();
-            names.AddDnsName(dominio);
-            request.CertificateExtensions.Add(names.Build());
-            using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-            var certPem = cert.ExportCertificatePem();
-            var keyPem = key.ExportPkcs8PrivateKeyPem();
+            var (certPem, keyPem) = DevicesProgram.SelfSignedPem("CN=" + dominio, dominio);
             return new Certificado(certPem, keyPem, BoundTlsPorts.FromPem(certPem, keyPem));
         }
     }

@@ -82,14 +82,27 @@ public static class DevicesProgram
     /// <summary>A self-signed certificate for 127.0.0.1 and localhost, with its key.</summary>
     public static X509Certificate2 SelfSigned(string subject)
     {
+        var (certificatePem, keyPem) = SelfSignedPem(subject, "127.0.0.1", "localhost");
+        return BoundTlsPorts.FromPem(certificatePem, keyPem);
+    }
+
+    /// <summary>
+    /// A self-signed ECDSA P-256 certificate, valid from yesterday for a year, naming <paramref name="names"/> (each an IP
+    /// address or a DNS name; none, no SAN): its PEM and its key's (PKCS#8).
+    /// </summary>
+    public static (string CertificatePem, string KeyPem) SelfSignedPem(string subject, params string[] names)
+    {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest(subject, key, HashAlgorithmName.SHA256);
-        var names = new SubjectAlternativeNameBuilder();
-        names.AddIpAddress(IPAddress.Loopback);
-        names.AddDnsName("localhost");
-        request.CertificateExtensions.Add(names.Build());
+        if (names.Length > 0)
+        {
+            var san = new SubjectAlternativeNameBuilder();
+            foreach (var name in names)
+                if (IPAddress.TryParse(name, out var address)) san.AddIpAddress(address); else san.AddDnsName(name);
+            request.CertificateExtensions.Add(san.Build());
+        }
         using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        return X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+        return (created.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem());
     }
 }
 
@@ -116,6 +129,20 @@ public sealed class DeviceOptions
 
     public string Require(string name) => values.TryGetValue(name, out var value)
         ? value : throw new ArgumentException($"Falta --{name}.");
+
+    /// <summary>The option's value, or null when it is absent or empty.</summary>
+    public string? Optional(string name) => Get(name, "") is { Length: > 0 } value ? value : null;
+
+    /// <summary>The option as a number (a port), or null when it is absent or not one.</summary>
+    public int? OptionalInt(string name) => int.TryParse(Get(name, ""), out var value) ? value : null;
+
+    /// <summary>A comma-separated option's entries, trimmed, empty ones skipped; <paramref name="fallback"/>'s when absent.</summary>
+    public string[] List(string name, string fallback = "") => Entries(Get(name, fallback));
+
+    /// <summary>A comma-separated option's entries, as <see cref="List"/>; the option is required.</summary>
+    public string[] RequireList(string name) => Entries(Require(name));
+
+    private static string[] Entries(string value) => value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     public static DeviceOptions Parse(string[] args)
     {

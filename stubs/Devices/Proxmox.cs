@@ -24,8 +24,8 @@ public sealed class ProxmoxDevice : IDevice, IServesManagementCertificate
     {
         _tokenId = o.Require("token-id");
         _tokenSecret = o.Require("token-secret");
-        _nodes = [.. o.Get("nodes", "pve").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
-        _privileges = [.. o.Get("privileges", "Sys.Audit,Sys.Modify").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)];
+        _nodes = [.. o.List("nodes", "pve")];
+        _privileges = [.. o.List("privileges", "Sys.Audit,Sys.Modify")];
     }
 
     /// <summary>The node the API answers as (its pveproxy is the one listening), or null with no node.</summary>

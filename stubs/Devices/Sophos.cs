@@ -32,13 +32,13 @@ public sealed class SophosDevice : IDevice, IDisposable
     {
         _username = o.Require("username");
         _password = o.Require("password");
-        _portalPort = int.TryParse(o.Get("portal-port", ""), out var p) ? p : null;
+        _portalPort = o.OptionalInt("portal-port");
         var grupo = o.Get("group", "WAF rules");
         _grupos[grupo] = [];
         // A firewall (network) rule: listed, but not a WAF rule.
         _reglas.Add(new XElement("FirewallRule", new XElement("Name", "LAN to WAN"), new XElement("PolicyType", "Network"),
             new XElement("NetworkPolicy", new XElement("Action", "Accept"))));
-        foreach (var entry in o.Require("rules").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var entry in o.RequireList("rules"))
         {
             var parts = entry.Split(':');
             if (parts.Length != 3 || !int.TryParse(parts[1], out var port))

@@ -25,7 +25,7 @@ public sealed class XenServerDevice : IDevice
     {
         _username = o.Require("username");
         _password = o.Require("password");
-        if (o.Get("vms", "") is { Length: > 0 } file)
+        if (o.Optional("vms") is { } file)
             foreach (var vm in JsonSerializer.Deserialize<List<Vm>>(File.ReadAllText(file))!) AddVm(vm);
     }
 
