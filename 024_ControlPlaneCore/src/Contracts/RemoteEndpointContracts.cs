@@ -14,7 +14,7 @@ namespace ControlPlane.Core.Contracts;
 // holds the normalized logical location of the block.
 // </remarks>
 public sealed record DiscoveredVirtualHost(
-    string? Name,
+    string Name,
     int Port,
     IReadOnlyList<string> Aliases,
     string? ConfigFile = null,

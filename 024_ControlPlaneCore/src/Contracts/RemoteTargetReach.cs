@@ -30,7 +30,7 @@ public sealed partial class SshHostKeyMismatchException : Exception
     /// <summary>
     /// La huella SHA-256 que se presentó.
     /// </summary>
-    public string? PresentedFingerprint { get; }
+    public string PresentedFingerprint { get; }
 }
 
 /// <summary>

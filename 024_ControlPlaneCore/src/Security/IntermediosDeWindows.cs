@@ -25,7 +25,7 @@ public static class IntermediosDeWindows
         foreach (var der in intermedios)
         {
             // Each certificate is disposed after use; the store keeps its own copy when Add runs.
-            using var cert = X509CertificateLoader.LoadCertificate(der);
+            using var cert = new X509Certificate2(der);
             // validOnly: false lets an expired or untrusted intermediate already in the store
             // still count as present, so it is not added twice.
             if (store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, validOnly: false).Count > 0)

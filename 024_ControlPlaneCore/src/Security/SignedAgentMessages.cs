@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace ControlPlane.Core.Security;
 
 /// <summary>
@@ -56,10 +54,6 @@ public sealed record AgentMessageSigningKeyDescriptor(
 public static class AgentCommandSigningKeyHandover
 {
     private const string Purpose = "clm-agent-command-key-handover-v1";
-
-    public static string Sign(ECDsa previous, byte[] nextSpki)
-        => Convert.ToBase64String(previous.SignData(AgentMessageProtocol.Canonical(Purpose, Convert.ToBase64String(nextSpki)),
-            HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
 
     public static bool Verify(string pinnedSpkiBase64, string nextSpkiBase64, string? handoverSignatureBase64)
     {

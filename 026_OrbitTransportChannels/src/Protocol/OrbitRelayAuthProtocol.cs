@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Text;
+using ControlPlane.Core.Security;
 
 namespace Orbit.Transport.Protocol;
 
@@ -14,8 +15,7 @@ public static class OrbitRelayAuthProtocol
     private const string SignatureContext = "orbit-relay-v2/signature";
 
     /// <summary>Lowercase hex SHA-256 of the SubjectPublicKeyInfo.</summary>
-    public static string KeyId(ReadOnlySpan<byte> publicKeySpki) =>
-        Convert.ToHexString(SHA256.HashData(publicKeySpki)).ToLowerInvariant();
+    public static string KeyId(ReadOnlySpan<byte> publicKeySpki) => AgentMessageProtocol.HashHex(publicKeySpki);
 
     public static OrbitRelaySignature Sign(
         ECDsa key, string role, ReadOnlySpan<byte> challenge, ReadOnlySpan<byte> channelBinding, DateTimeOffset now)

@@ -14,7 +14,7 @@ namespace ControlPlane.Core.Contracts.Models;
 /// <param name="PreviousThumbprint">
 /// Huella que estaba enlazada al tenant antes de esta operación, si existía.
 /// </param>
-public sealed record InstallBackup(string BackupReference, string? PreviousThumbprint, bool SinCertificadoAnterior = false);
+public sealed record InstallBackup(string BackupReference, string PreviousThumbprint, bool SinCertificadoAnterior = false);
 
 /// <summary>
 /// Ventana válida sugerida para iniciar una renovación manual (PRD §6.1.2).
