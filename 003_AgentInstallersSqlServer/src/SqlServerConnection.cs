@@ -3,15 +3,8 @@ using ControlPlane.Core.Contracts;
 
 namespace Agent.Installers.SqlServer;
 
-/// <summary>
-/// Forma canónica de ejecución declarada en el ConnectionString del destino.
-/// How the SQL Server operation layer talks to the host.
-/// </summary>
-public enum SqlServerExecutionMode
-{
-    Local,
-    WsMan,
-}
+/// <summary>Forma canónica de ejecución declarada en el ConnectionString del destino.</summary>
+public enum SqlServerExecutionMode { Local, WsMan }
 
 /// <summary>
 /// Connection data for one SQL Server instance, parsed from the target's Vault <c>ConnectionString</c>

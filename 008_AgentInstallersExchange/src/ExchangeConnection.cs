@@ -1,4 +1,3 @@
-using System.Text.Json;
 using ControlPlane.Core.Contracts;
 
 namespace Agent.Installers.Exchange;
@@ -13,26 +12,16 @@ public enum ExchangeExecutionMode
 }
 
 /// <summary>
-/// La conexión de un servidor Exchange, leída del JSON canónico del vault (<c>exchange-conn:&lt;sitio&gt;</c>): el
-/// Windows al que se llega por WinRM, los servicios de Exchange a los que se habilita el certificado y, si el
-/// operador lo declaró, el comando que carga el Management Shell.
+/// La conexión de un servidor Exchange: el modo de ejecución y el Windows al que se llega por WinRM.
 /// </summary>
 public sealed record ExchangeConnection
 {
-    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
-
     public string? ExecutionMode { get; init; }
     public string? ManagementHost { get; init; }
     public string? ManagementPort { get; init; }
     public string? WinRmUsername { get; init; }
     public string? WinRmPassword { get; init; }
     public string? WinRmCertificateThumbprint { get; init; }
-
-    /// <summary>Los servicios de Exchange (IIS, SMTP, IMAP, POP…) a los que se habilita el certificado.</summary>
-    public string[] Services { get; init; } = [];
-
-    /// <summary>El comando que carga el Exchange Management Shell; vacío: se prueban los caminos conocidos.</summary>
-    public string? SnapInLoadCommand { get; init; }
 
     /// <summary>Sin modo declarado, WsMan.</summary>
     public ExchangeExecutionMode ResolvedExecutionMode => ExecutionMode switch
@@ -55,8 +44,4 @@ public sealed record ExchangeConnection
         return new WsManEndpoint(ManagementHost.Trim(), int.TryParse(ManagementPort, out var p) ? p : null,
             WinRmUsername.Trim(), WinRmPassword, WinRmCertificateThumbprint);
     }
-
-    /// <summary>null si la entrada del vault falta o está en blanco.</summary>
-    public static ExchangeConnection? FromVaultJson(string? json)
-        => string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<ExchangeConnection>(json, Options);
 }

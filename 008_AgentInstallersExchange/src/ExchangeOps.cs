@@ -22,11 +22,11 @@ public interface IExchangePowerShellOps : IAsyncDisposable
 public sealed record EstadoPrevioExchange(string? HuellaHabilitada, bool YaEstabaEnAlmacen);
 
 /// <summary>
-/// Las operaciones por el ejecutor remoto: el Management Shell se carga con el comando declarado o el primero de
+/// Las operaciones por el ejecutor remoto: el Management Shell se carga con el primero de
 /// <see cref="ExchangeSnapIn.CaminosConocidos"/> que funcione (una vez por sesión). Un guion que falla sube con el
 /// token de <see cref="ExchangeCausaTokens"/> si su salida coincide con uno; si no, sin la salida.
 /// </summary>
-public sealed class WsManExchangeOps(IRemoteExecutor executor, string? snapInLoadCommand = null) : IExchangePowerShellOps
+public sealed class WsManExchangeOps(IRemoteExecutor executor) : IExchangePowerShellOps
 {
     private string? _snapIn;
 
@@ -46,7 +46,7 @@ public sealed class WsManExchangeOps(IRemoteExecutor executor, string? snapInLoa
         => await CorrerAsync(ExchangePowerShell.RestartIis(), "reiniciar IIS en el Exchange", ct);
 
     private async Task<string> SnapInAsync(CancellationToken ct)
-        => _snapIn ??= await ExchangeSnapIn.ResolverAsync(executor, snapInLoadCommand, ct);
+        => _snapIn ??= await ExchangeSnapIn.ResolverAsync(executor, declarado: null, ct);
 
     private async Task<string> CorrerAsync(string script, string que, CancellationToken ct)
     {

@@ -115,8 +115,8 @@ public sealed class CpanelWhmClient : ICpanelWhmClient
         // Las exclusiones de AutoSSL son de la cuenta; bajo WHM no se sabe de qué cuenta es el dominio.
         if (!connection.EsCuenta)
             return null;
-        var (ok, _, data, leido) = CpanelUapi.ReadEnvelope(await GetTextAsync(connection, CpanelUapi.PathOf("SSL", "get_autossl_excluded_domains"),
-            "las exclusiones de AutoSSL", ct));
+        var (ok, _, data, leido) = CpanelUapi.ReadEnvelope(await SendAsync(connection, HttpMethod.Get,
+            CpanelUapi.PathOf("SSL", "get_autossl_excluded_domains"), null, "las exclusiones de AutoSSL", ct));
         if (!ok || !leido)
             return null;
         var nombre = domain.Trim().TrimEnd('.').ToLowerInvariant();
@@ -171,9 +171,6 @@ public sealed class CpanelWhmClient : ICpanelWhmClient
             throw new TargetOperationFailedException(alFallar, $"cPanel contestó {paso} con un error: {mensaje}");
         return data;
     }
-
-    private static Task<string> GetTextAsync(CpanelConnection connection, string ruta, string paso, CancellationToken ct)
-        => SendAsync(connection, HttpMethod.Get, ruta, null, paso, ct);
 
     /// <summary>
     /// El pedido al panel, con la autorización de la conexión y el certificado fijado. 401/403 es permiso negado;

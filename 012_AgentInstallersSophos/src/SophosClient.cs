@@ -74,7 +74,7 @@ public sealed class SophosClient : ISophosClient
     /// <summary>
     /// Pregunta al firewall qué huella sirve en su puerto de gestión, de verdad.
     /// </summary>
-    public Task<string?> HuellaServidaAsync(string host, int puerto, CancellationToken ct)
+    public Task<string> HuellaServidaAsync(string host, int puerto, CancellationToken ct)
         => ServedCertificateProbe.GetServedThumbprintAsync(host, puerto, ct);
 
     /// <summary>

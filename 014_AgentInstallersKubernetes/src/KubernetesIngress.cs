@@ -9,7 +9,7 @@ public sealed record KubernetesIngress(
     string Name,
     string Namespace,
     IReadOnlyList<string> RuleHosts,
-    string? TlsSecretName,
+    string TlsSecretName,
     IReadOnlyList<string> TlsHosts,
     IReadOnlyList<KubernetesTlsDelIngress>? BloquesTls = null,
     IReadOnlyList<string>? Direcciones = null);

@@ -52,5 +52,5 @@ public interface ITomcatKeystoreOpsFactory
     /// <summary>
     /// El thumbprint del certificado que sirve el host en ese puerto.
     /// </summary>
-    Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct);
+    Task<string> GetServedThumbprintAsync(string host, int port, CancellationToken ct);
 }

@@ -17,14 +17,6 @@ public sealed class F5IControlClient : IF5IControlClient
     private const string SinInstalador =
         "Esta versión no trae instalador de F5: el cliente iControl solo lee perfiles client-ssl y virtual servers para el descubrimiento.";
 
-    private readonly Func<F5Connection, HttpMessageHandler> _manejador;
-
-    public F5IControlClient() : this(conn => ManagementTlsPinning.CreateHandler(conn.ManagementCertThumbprint, $"f5:{conn.Host}"))
-    {
-    }
-
-    public F5IControlClient(Func<F5Connection, HttpMessageHandler> manejador) => _manejador = manejador;
-
     public async Task<IReadOnlyList<F5Profile>> ListClientSslProfilesAsync(F5Connection conn, CancellationToken ct)
     {
         var perfiles = new List<F5Profile>();
@@ -73,9 +65,9 @@ public sealed class F5IControlClient : IF5IControlClient
                 : null;
 
     /// <summary>Los <c>items</c> de una colección; una respuesta que no es 2xx es un fallo con su estado.</summary>
-    private async Task<IReadOnlyList<JsonObject>> ItemsAsync(F5Connection conn, string ruta, CancellationToken ct)
+    private static async Task<IReadOnlyList<JsonObject>> ItemsAsync(F5Connection conn, string ruta, CancellationToken ct)
     {
-        using var http = new HttpClient(_manejador(conn))
+        using var http = new HttpClient(ManagementTlsPinning.CreateHandler(conn.ManagementCertThumbprint, $"f5:{conn.Host}"))
         {
             BaseAddress = new Uri($"https://{DireccionIp.HostParaUrl(conn.Host)}"),
         };

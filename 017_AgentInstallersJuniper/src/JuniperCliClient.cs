@@ -68,7 +68,7 @@ public sealed class JuniperCliClient : IJuniperCliClient
             throw JuniperComandos.FalloDeLaCarga(conn.Host, id, salida);
     }
 
-    public async Task<string?> CertificadoDeJWebAsync(JuniperConexion conn, CancellationToken ct)
+    public async Task<string> CertificadoDeJWebAsync(JuniperConexion conn, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
         using var sesion = await JuniperSesion.AbrirAsync(conn, ct);

@@ -10,7 +10,7 @@ public interface INetScalerNitroClient
     /// <summary>
     /// May return null for a missing certkey; callers here check for null.
     /// </summary>
-    Task<NetScalerCertKey?> GetCertKeyAsync(NetScalerConnection conn, string certKeyName, CancellationToken ct);
+    Task<NetScalerCertKey> GetCertKeyAsync(NetScalerConnection conn, string certKeyName, CancellationToken ct);
 
     /// <summary>
     /// Returns the appliance-side file names that are later passed to create, update and the backup

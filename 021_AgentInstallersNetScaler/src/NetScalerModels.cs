@@ -13,4 +13,4 @@ public sealed record NetScalerVServer(string Name);
 
 /// <summary>Par certificado/llave con su huella y, si lo hay, el nombre del certkey
 /// enlazado.</summary>
-public sealed record NetScalerCertKey(NetScalerFileRef Files, string? Thumbprint, string? LinkedCertKeyName = null);
+public sealed record NetScalerCertKey(NetScalerFileRef Files, string Thumbprint, string? LinkedCertKeyName = null);

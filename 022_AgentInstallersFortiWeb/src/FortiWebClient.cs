@@ -15,14 +15,6 @@ namespace Agent.Installers.FortiWeb;
 /// </summary>
 public sealed class FortiWebClient : IFortiWebClient
 {
-    private readonly Func<FortiWebConnection, HttpMessageHandler> _manejador;
-
-    public FortiWebClient() : this(conn => ManagementTlsPinning.CreateHandler(conn.ManagementCertThumbprint, $"fortiweb:{conn.Host}"))
-    {
-    }
-
-    public FortiWebClient(Func<FortiWebConnection, HttpMessageHandler> manejador) => _manejador = manejador;
-
     public async Task<string?> GetVersionAsync(FortiWebConnection conn, CancellationToken ct)
     {
         var resultados = await LeerAsync(conn, "/api/v2.0/system/status", ct);
@@ -81,9 +73,9 @@ public sealed class FortiWebClient : IFortiWebClient
     /// El <c>results</c> de una lectura. Sin el API v2.0 (404) es <c>fortiweb-api-v2-not-available</c>; un error del
     /// aparato con <c>errcode</c> es <c>fortiweb-request-rejected=N</c>; cualquier otro estado, el fallo HTTP con su estado.
     /// </summary>
-    private async Task<JsonNode?> LeerAsync(FortiWebConnection conn, string ruta, CancellationToken ct)
+    private static async Task<JsonNode?> LeerAsync(FortiWebConnection conn, string ruta, CancellationToken ct)
     {
-        using var http = new HttpClient(_manejador(conn))
+        using var http = new HttpClient(ManagementTlsPinning.CreateHandler(conn.ManagementCertThumbprint, $"fortiweb:{conn.Host}"))
         {
             BaseAddress = new Uri($"https://{DireccionIp.HostParaUrl(conn.Host)}"),
         };

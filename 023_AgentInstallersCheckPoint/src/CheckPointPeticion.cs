@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ControlPlane.Core.Contracts;
+using ControlPlane.Core.Http;
 
 namespace Agent.Installers.CheckPoint;
 
@@ -73,8 +74,7 @@ public static class CheckPointPeticion
             ? "web_api/" + comando
             : contexto.Trim().Trim('/') + "/web_api/" + comando;
 
-    public static HttpContent Contenido(JsonObject cuerpo) =>
-        new StringContent(cuerpo.ToJsonString(), Encoding.UTF8, "application/json");
+    public static HttpContent Contenido(JsonObject cuerpo) => CuerpoJson.De(cuerpo);
 
     /// <summary>
     /// La clase de un error del API por su estado y el <c>code</c>/<c>message</c> de su cuerpo: objeto
