@@ -16,4 +16,15 @@ internal static class StubPath
             if (!path.Split(':').Contains(directory)) Environment.SetEnvironmentVariable("PATH", directory + ":" + path);
         }
     }
+
+    /// <summary>The file or directory at <paramref name="relative"/> under stubs/, looked for above the test's binaries.</summary>
+    public static string Find(string relative)
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+        {
+            var path = Path.Combine(dir.FullName, "stubs", relative);
+            if (File.Exists(path) || Directory.Exists(path)) return path;
+        }
+        throw new FileNotFoundException("stubs/" + relative + " not found above " + AppContext.BaseDirectory);
+    }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Agent.Enrollment;
 using Agent.Security;
 using Agent.Services;
 using ControlPlane.Core.Commands;
@@ -18,14 +17,7 @@ namespace Security.Tests.Agent;
 [Collection(nameof(AgentCommandLineTests))]
 public sealed class AgentServiceTests : IDisposable
 {
-    private const string Token = "token-de-prueba";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "clm-agent-service-" + Guid.NewGuid().ToString("N"));
-
-    public AgentServiceTests()
-    {
-        // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
-        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
-    }
 
     public void Dispose()
     {
@@ -34,25 +26,27 @@ public sealed class AgentServiceTests : IDisposable
 
     private string VaultDirectory => Path.Combine(_root, "vault");
 
+    private string Configuration => Path.Combine(_root, "agent.json");
+
     private ISecretStore Vault => AgentSecretStoreFactory.Create(VaultDirectory);
 
     [Fact]
     public async Task The_service_runs_the_gateway_command_file_and_the_vault_and_gateway_show_each_effect()
     {
-        await using var gateway = await StartGatewayAsync("--commands", Example("service.jsonl"));
-        var (configuration, agentId) = await EnrollAsync(gateway);
+        await using var gateway = await ServiceUnderTest.StartGatewayAsync(Path.Combine(_root, "gateway"), "--commands", ServiceUnderTest.Example("service.jsonl"));
+        var agentId = await ServiceUnderTest.EnrollAsync(gateway, VaultDirectory, Configuration);
         using var enrolledIdentity = await new AgentIdentityStore(Vault).LoadRequiredAsync(default);
         var commands = gateway.App.Services.GetRequiredService<GatewayCommands>();
         var state = gateway.App.Services.GetRequiredService<GatewayState>();
 
         string adoptedKeyId;
-        await using (await ServiceAsync(configuration))
+        await using (await ServiceUnderTest.StartAsync(Configuration))
         {
             await commands.Completed.WaitAsync(TimeSpan.FromSeconds(90));
             using var current = await new AgentIdentityStore(Vault).LoadRequiredAsync(default);
             adoptedKeyId = AgentIdentityStore.KeyIdOf(current);
             // The agent reconnects with the adopted identity, and the gateway takes it on that connection.
-            await WaitUntilAsync(() => state.Agent(agentId).IdentityKeyId == adoptedKeyId);
+            await ServiceUnderTest.WaitUntilAsync(() => state.Agent(agentId).IdentityKeyId == adoptedKeyId);
         }
 
         var results = commands.Results;
@@ -71,77 +65,21 @@ public sealed class AgentServiceTests : IDisposable
     [Fact]
     public async Task Pushed_commands_with_a_bad_signature_an_expired_one_or_a_replayed_sequence_are_refused_with_the_processor_codes()
     {
-        await using var gateway = await StartGatewayAsync();
-        var (configuration, agentId) = await EnrollAsync(gateway);
+        await using var gateway = await ServiceUnderTest.StartGatewayAsync(Path.Combine(_root, "gateway"));
+        var agentId = await ServiceUnderTest.EnrollAsync(gateway, VaultDirectory, Configuration);
         var commands = gateway.App.Services.GetRequiredService<GatewayCommands>();
         var state = gateway.App.Services.GetRequiredService<GatewayState>();
-        var lines = File.ReadLines(Example("refusals.jsonl")).Where(l => l.Length > 0 && !l.StartsWith('#')).ToList();
+        var lines = File.ReadLines(ServiceUnderTest.Example("refusals.jsonl")).Where(l => l.Length > 0 && !l.StartsWith('#')).ToList();
 
         var answers = new List<GatewayCommands.PrintedResult>();
-        await using (await ServiceAsync(configuration))
+        await using (await ServiceUnderTest.StartAsync(Configuration))
         {
-            await WaitUntilAsync(() => state.Agent(agentId).ResultSigningKey is not null);
+            await ServiceUnderTest.WaitUntilAsync(() => state.Agent(agentId).ResultSigningKey is not null);
             foreach (var line in lines) answers.Add(await commands.PushAsync(line));
         }
 
         Assert.All(answers, a => Assert.True(a.Verified));
         Assert.Equal([null, "COMMAND_SEQUENCE_REPLAYED", "COMMAND_SIGNATURE_INVALID", "COMMAND_EXPIRED"],
             answers.Select(a => a.Result!.Error));
-    }
-
-    private Task<RunningGateway> StartGatewayAsync(params string[] more) =>
-        GatewayProgram.StartAsync(["--token", Token, "--state-dir", Path.Combine(_root, "gateway"), .. more]);
-
-    /// <summary>Enrolls as <c>clm-agent enroll</c> does, then shortens the queue's poll in the runtime configuration it wrote.</summary>
-    private async Task<(string Configuration, Guid AgentId)> EnrollAsync(RunningGateway gateway)
-    {
-        var configuration = Path.Combine(_root, "agent.json");
-        var vault = Vault;
-        var agentId = await new AgentEnrollmentCoordinator(new AgentIdentityStore(vault), new SignalRAgentEnrollmentClient(),
-                new AgentCommandSigningKeyPin(vault))
-            .EnrollAsync(new AgentEnrollmentRequest(gateway.HubUrl, "agent-1", Token, VaultDirectory, configuration, true), default);
-        var json = JsonNode.Parse(await File.ReadAllTextAsync(configuration))!;
-        json["Agent"]!["OfflineQueue"] = new JsonObject { ["PollSeconds"] = 1 };
-        await File.WriteAllTextAsync(configuration, json.ToJsonString());
-        return (configuration, agentId);
-    }
-
-    /// <summary>The service as Program runs it; disposing stops it and waits for it to end.</summary>
-    private static async Task<IAsyncDisposable> ServiceAsync(string configuration)
-    {
-        var stop = new CancellationTokenSource();
-        var running = AgentService.RunAsync(["--runtime-config", configuration], stop.Token);
-        await Task.WhenAny(running, Task.Delay(500));
-        if (running.IsFaulted) await running;
-        return new Stopper(stop, running);
-    }
-
-    private sealed class Stopper(CancellationTokenSource stop, Task running) : IAsyncDisposable
-    {
-        public async ValueTask DisposeAsync()
-        {
-            await stop.CancelAsync();
-            await running.WaitAsync(TimeSpan.FromSeconds(30));
-            stop.Dispose();
-        }
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 100)
-        {
-            if (waited > 30_000) throw new TimeoutException("La condición no se cumplió en 30 s.");
-            await Task.Delay(100);
-        }
-    }
-
-    private static string Example(string name)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var file = Path.Combine(dir.FullName, "stubs", "Gateway", "examples", name);
-            if (File.Exists(file)) return file;
-        }
-        throw new FileNotFoundException("stubs/Gateway/examples/" + name + " not found above " + AppContext.BaseDirectory);
     }
 }

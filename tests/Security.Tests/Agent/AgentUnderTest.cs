@@ -24,8 +24,7 @@ internal sealed class AgentUnderTest : IDisposable
 {
     public AgentUnderTest(string vaultDirectory, Action<AgentOptions>? configure = null)
     {
-        // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
-        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
+        UseTestCredentialKey();
         var options = new AgentOptions { VaultDirectory = vaultDirectory };
         configure?.Invoke(options);
         Services = new ServiceCollection().AddAgent(options).BuildServiceProvider();
@@ -37,6 +36,10 @@ internal sealed class AgentUnderTest : IDisposable
         var directory = System.IO.Directory.CreateTempSubdirectory(prefix).FullName;
         return new AgentUnderTest(Path.Combine(directory, "vault")) { Directory = directory, Ca = new TestCa(intermediateCa) };
     }
+
+    /// <summary>The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.</summary>
+    public static void UseTestCredentialKey() =>
+        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
 
     public ServiceProvider Services { get; }
 

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using ControlPlane.Core.Commands;
 using Agent.Handlers;
 
@@ -9,23 +8,23 @@ namespace Security.Tests.Agent;
 /// <summary>publishHttpChallenge through the dispatcher into a web root that Debian's nginx serves on a loopback port.</summary>
 public sealed class ChallengeHttpTests : IDisposable
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("http-challenge-").FullName;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("http-challenge-");
 
     public ChallengeHttpTests() =>
         // nginx's workers (nobody) read the web root under it.
-        File.SetUnixFileMode(_directory, (UnixFileMode)0b111_101_101);
+        File.SetUnixFileMode(_agent.Directory, (UnixFileMode)0b111_101_101);
 
-    public void Dispose() => Directory.Delete(_directory, recursive: true);
+    public void Dispose() => _agent.Dispose();
 
     [Fact]
     public async Task Publish_is_served_by_nginx_and_remove_takes_it_away()
     {
-        var webroot = Path.Combine(_directory, "www");
+        var webroot = Path.Combine(_agent.Directory, "www");
         Directory.CreateDirectory(webroot);
         var port = LoopbackPort.Free();
-        var config = Path.Combine(_directory, "nginx.conf");
+        var config = Path.Combine(_agent.Directory, "nginx.conf");
         await File.WriteAllTextAsync(config, $$"""
-            pid {{_directory}}/nginx.pid;
+            pid {{_agent.Directory}}/nginx.pid;
             error_log stderr;
             events {}
             http {
@@ -40,16 +39,15 @@ public sealed class ChallengeHttpTests : IDisposable
         await NginxAsync(config, "");
         try
         {
-            using var agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
             using var http = new HttpClient();
             var url = $"http://127.0.0.1:{port}/.well-known/acme-challenge/tok-3n_X";
             var command = new PublishHttpChallengeCommand("Nginx", "site1", webroot, "tok-3n_X", "tok-3n_X.thumb-print", Remove: false);
 
-            var published = await agent.RunAsync(command);
+            var published = await _agent.RunAsync(command);
             Assert.True(published.Success, published.Error);
             Assert.Equal("tok-3n_X.thumb-print", await http.GetStringAsync(url));
 
-            var removed = await agent.RunAsync(command with { Remove = true });
+            var removed = await _agent.RunAsync(command with { Remove = true });
             Assert.True(removed.Success, removed.Error);
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(url)).StatusCode);
         }
@@ -65,9 +63,7 @@ public sealed class ChallengeHttpTests : IDisposable
     [InlineData("/var/www", "tok", "../..")]
     public async Task A_root_that_is_not_absolute_or_a_token_or_folder_that_leaves_it_is_refused(string webroot, string token, string? carpeta)
     {
-        using var agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
-
-        var result = await agent.RunAsync(new PublishHttpChallengeCommand("Nginx", "site1", webroot, token, "x", false) { Carpeta = carpeta });
+        var result = await _agent.RunAsync(new PublishHttpChallengeCommand("Nginx", "site1", webroot, token, "x", false) { Carpeta = carpeta });
 
         Assert.Equal(PublishHttpChallengeHandler.RutaInvalida, result.Error);
     }
@@ -75,7 +71,7 @@ public sealed class ChallengeHttpTests : IDisposable
     /// <summary>nginx with <paramref name="config"/>; its output goes to a file, since the daemon it starts keeps that, not our pipes.</summary>
     private async Task NginxAsync(string config, string signal)
     {
-        var log = Path.Combine(_directory, "nginx.log");
+        var log = Path.Combine(_agent.Directory, "nginx.log");
         using var nginx = Process.Start("/bin/sh", ["-c", $"nginx -c '{config}' {signal} </dev/null >>'{log}' 2>&1"]);
         await nginx.WaitForExitAsync();
         Assert.True(nginx.ExitCode == 0, await File.ReadAllTextAsync(log));

@@ -37,8 +37,7 @@ public sealed class OrbitVaultTests : IDisposable
     [Fact]
     public async Task Reseal_keeps_key_and_generation_and_rotate_reencrypts_under_the_next_generation()
     {
-        // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
-        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
+        AgentUnderTest.UseTestCredentialKey();
         var vault = new OrbitVault(_directory, AgentSecretStoreFactory.ProtectorForLevel(MasterKeyProtectionLevels.Os));
         await vault.PutNamedAsync("apache-conn:web", "{\"Password\":\"p\"}", default);
         var reference = await vault.StoreAsync("pending-key", "PEM", default);

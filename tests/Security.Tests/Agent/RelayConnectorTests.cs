@@ -26,7 +26,7 @@ public sealed class RelayConnectorTests
     [Fact]
     public async Task The_connector_tries_the_relays_in_order_and_links_through_the_first_that_registers_the_agent()
     {
-        using var identity = CreateCertificate("CN=CLM Agent Identity");
+        using var identity = LoopbackPort.SelfSigned("CN=CLM Agent Identity");
         await using var relay = await RelayProgram.StartAsync(["--gateway", $"127.0.0.1:{LoopbackPort.Free()}"]);
         AgentRelayTarget[] relays = [new($"wss://127.0.0.1:{LoopbackPort.Free()}/"), new(relay.Url.AbsoluteUri, relay.PinSha256)];
 
@@ -47,8 +47,8 @@ public sealed class RelayConnectorTests
     [InlineData(Misbehaviour.RefusesTheSignature, "RELAY_SIGNATURE_INVALID")]
     public async Task A_relay_that_does_not_register_the_agent_fails_the_connect_with_the_handshake_code(Misbehaviour misbehaviour, string code)
     {
-        using var identity = CreateCertificate("CN=CLM Agent Identity");
-        using var relayCertificate = CreateCertificate("CN=relay.test");
+        using var identity = LoopbackPort.SelfSigned("CN=CLM Agent Identity");
+        using var relayCertificate = LoopbackPort.SelfSigned("CN=relay.test");
         var binding = OrbitRelayChannelBinding.ForCertificate(relayCertificate);
         OrbitRelayFrame? afterChallenge = null;
 
@@ -111,13 +111,5 @@ public sealed class RelayConnectorTests
         {
             listener.Stop();
         }
-    }
-
-    private static X509Certificate2 CreateCertificate(string subject)
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var certificate = new CertificateRequest(subject, key, HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
-        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 }

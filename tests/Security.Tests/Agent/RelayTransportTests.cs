@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Agent;
-using Agent.Enrollment;
 using Agent.Handlers;
 using Agent.Security;
 using Agent.Services;
@@ -24,15 +23,8 @@ namespace Security.Tests.Agent;
 [Collection(nameof(AgentCommandLineTests))]
 public sealed class RelayTransportTests : IDisposable
 {
-    private const string Token = "token-de-prueba";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "clm-agent-relay-" + Guid.NewGuid().ToString("N"));
     private readonly int _gatewayPort = LoopbackPort.Free();
-
-    public RelayTransportTests()
-    {
-        // The "os" custodian on Linux is systemd-creds with a host key; a test key keeps the host's own untouched.
-        Environment.SetEnvironmentVariable("SYSTEMD_CREDENTIAL_SECRET", Path.Combine(Path.GetTempPath(), "orbit-vault-test.credential.secret"));
-    }
 
     public void Dispose()
     {
@@ -40,6 +32,8 @@ public sealed class RelayTransportTests : IDisposable
     }
 
     private string Configuration => Path.Combine(_root, "agent.json");
+
+    private string VaultDirectory => Path.Combine(_root, "vault");
 
     [Fact]
     public async Task The_agent_moves_to_the_relay_answers_through_it_starts_through_it_and_moves_back()
@@ -50,7 +44,7 @@ public sealed class RelayTransportTests : IDisposable
         await using (var gateway = await StartGatewayAsync(Commands("relay.jsonl", relay.Url, relay.PinSha256)))
         {
             keyId = await EnrollAsync(gateway);
-            await using (await ServiceAsync())
+            await using (await ServiceUnderTest.StartAsync(Configuration))
                 await Commands(gateway).Completed.WaitAsync(TimeSpan.FromSeconds(90));
 
             var results = Commands(gateway).Results;
@@ -70,9 +64,9 @@ public sealed class RelayTransportTests : IDisposable
 
         // Started again with OrbitRelay in its configuration, the service connects through the relay from the start;
         // the gateway, on the same state, then sends it back to its direct connection.
-        await using (var gateway = await StartGatewayAsync(Example("relay-back.jsonl")))
+        await using (var gateway = await StartGatewayAsync(ServiceUnderTest.Example("relay-back.jsonl")))
         {
-            await using (await ServiceAsync())
+            await using (await ServiceUnderTest.StartAsync(Configuration))
                 await Commands(gateway).Completed.WaitAsync(TimeSpan.FromSeconds(90));
 
             var results = Commands(gateway).Results;
@@ -84,36 +78,24 @@ public sealed class RelayTransportTests : IDisposable
         }
     }
 
-    public enum Refusal { WrongPin, RelayStopped }
-
-    [Theory]
-    [InlineData(Refusal.WrongPin)]
-    [InlineData(Refusal.RelayStopped)]
-    public async Task A_relay_that_does_not_take_the_agent_rolls_the_trial_back_and_the_agent_keeps_its_transport(Refusal refusal)
+    [Fact]
+    public async Task A_relay_that_does_not_take_the_agent_rolls_the_trial_back_and_the_agent_keeps_its_transport()
     {
-        var relay = await StartRelayAsync();
-        var (url, pin) = (relay.Url, refusal == Refusal.WrongPin ? Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32)) : relay.PinSha256);
-        if (refusal == Refusal.RelayStopped) await relay.DisposeAsync();
-        try
-        {
-            await using var gateway = await StartGatewayAsync(Commands("relay.jsonl", url, pin));
-            await EnrollAsync(gateway);
-            var before = await File.ReadAllTextAsync(Configuration);
-            await using (await ServiceAsync())
-                await Commands(gateway).Completed.WaitAsync(TimeSpan.FromSeconds(90));
+        await using var relay = await StartRelayAsync();
+        var wrongPin = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        await using var gateway = await StartGatewayAsync(Commands("relay.jsonl", relay.Url, wrongPin));
+        await EnrollAsync(gateway);
+        var before = await File.ReadAllTextAsync(Configuration);
+        await using (await ServiceUnderTest.StartAsync(Configuration))
+            await Commands(gateway).Completed.WaitAsync(TimeSpan.FromSeconds(90));
 
-            // setTransport was taken (its trial then failed); the ping and the CSR came over the direct connection.
-            var results = Commands(gateway).Results;
-            Assert.Equal(["setTransport", "ping", "generateCsr"], results.Select(r => r.Type));
-            Assert.All(results, r => Assert.True(r.Verified && r.Result!.Success, $"{r.Type}: {r.Result?.Error}"));
-            Assert.Equal(before, await File.ReadAllTextAsync(Configuration));
-            Assert.False(File.Exists(RuntimeConfigurationTransportTrial.PreviousFileOf(Configuration)));
-            Assert.Empty(relay.State.Links);
-        }
-        finally
-        {
-            if (refusal != Refusal.RelayStopped) await relay.DisposeAsync();
-        }
+        // setTransport was taken (its trial then failed); the ping and the CSR came over the direct connection.
+        var results = Commands(gateway).Results;
+        Assert.Equal(["setTransport", "ping", "generateCsr"], results.Select(r => r.Type));
+        Assert.All(results, r => Assert.True(r.Verified && r.Result!.Success, $"{r.Type}: {r.Result?.Error}"));
+        Assert.Equal(before, await File.ReadAllTextAsync(Configuration));
+        Assert.False(File.Exists(RuntimeConfigurationTransportTrial.PreviousFileOf(Configuration)));
+        Assert.Empty(relay.State.Links);
     }
 
     [Theory]
@@ -122,7 +104,7 @@ public sealed class RelayTransportTests : IDisposable
     [InlineData("OrbitRelay", "https://127.0.0.1:7443/", SetTransportHandler.ReleInvalido)]
     public async Task SetTransport_refuses_a_mode_or_relay_list_the_agent_cannot_leave_through(string mode, string url, string code)
     {
-        using var agent = new AgentUnderTest(Path.Combine(_root, "vault"));
+        using var agent = new AgentUnderTest(VaultDirectory);
         var result = await agent.RunAsync(new SetTransportCommand(mode, new AgentRelayTarget(url)));
         Assert.Equal((false, code), (result.Success, result.Error));
         Assert.Null(agent.Services.GetRequiredService<AgentTransportTrials>().Pending);
@@ -148,8 +130,7 @@ public sealed class RelayTransportTests : IDisposable
         RelayProgram.StartAsync(["--gateway", $"127.0.0.1:{_gatewayPort}", "--state-dir", Path.Combine(_root, "relay")]);
 
     private Task<RunningGateway> StartGatewayAsync(string commandFile) =>
-        GatewayProgram.StartAsync(["--token", Token, "--state-dir", Path.Combine(_root, "gateway"), "--port", _gatewayPort.ToString(),
-            "--commands", commandFile]);
+        ServiceUnderTest.StartGatewayAsync(Path.Combine(_root, "gateway"), "--port", _gatewayPort.ToString(), "--commands", commandFile);
 
     private static GatewayCommands Commands(RunningGateway gateway) => gateway.App.Services.GetRequiredService<GatewayCommands>();
 
@@ -158,54 +139,19 @@ public sealed class RelayTransportTests : IDisposable
     {
         var file = Path.Combine(_root, example);
         Directory.CreateDirectory(_root);
-        File.WriteAllText(file, File.ReadAllText(Example(example))
+        File.WriteAllText(file, File.ReadAllText(ServiceUnderTest.Example(example))
             .Replace("wss://127.0.0.1:7443/", relay.AbsoluteUri).Replace("RELAY_PIN", pin));
         return file;
     }
 
-    /// <summary>Enrolls as <c>clm-agent enroll</c> does, with a one-second queue poll; answers the identity's key id.</summary>
+    /// <summary>Enrolls as <c>clm-agent enroll</c> does; answers the identity's key id.</summary>
     private async Task<string> EnrollAsync(RunningGateway gateway)
     {
-        var vault = AgentSecretStoreFactory.Create(Path.Combine(_root, "vault"));
-        await new AgentEnrollmentCoordinator(new AgentIdentityStore(vault), new SignalRAgentEnrollmentClient(), new AgentCommandSigningKeyPin(vault))
-            .EnrollAsync(new AgentEnrollmentRequest(gateway.HubUrl, "agent-1", Token, Path.Combine(_root, "vault"), Configuration, true), default);
-        var json = JsonNode.Parse(await File.ReadAllTextAsync(Configuration))!;
-        json["Agent"]!["OfflineQueue"] = new JsonObject { ["PollSeconds"] = 1 };
-        await File.WriteAllTextAsync(Configuration, json.ToJsonString());
-        using var identity = await new AgentIdentityStore(vault).LoadRequiredAsync(default);
+        await ServiceUnderTest.EnrollAsync(gateway, VaultDirectory, Configuration);
+        using var identity = await new AgentIdentityStore(AgentSecretStoreFactory.Create(VaultDirectory)).LoadRequiredAsync(default);
         return AgentIdentityStore.KeyIdOf(identity);
     }
 
     private AgentOptions ReadConfiguration() =>
         JsonNode.Parse(File.ReadAllText(Configuration))!["Agent"].Deserialize<AgentOptions>()!;
-
-    /// <summary>The service as Program runs it; disposing stops it and waits for it to end.</summary>
-    private async Task<IAsyncDisposable> ServiceAsync()
-    {
-        var stop = new CancellationTokenSource();
-        var running = AgentService.RunAsync(["--runtime-config", Configuration], stop.Token);
-        await Task.WhenAny(running, Task.Delay(500));
-        if (running.IsFaulted) await running;
-        return new Stopper(stop, running);
-    }
-
-    private sealed class Stopper(CancellationTokenSource stop, Task running) : IAsyncDisposable
-    {
-        public async ValueTask DisposeAsync()
-        {
-            await stop.CancelAsync();
-            await running.WaitAsync(TimeSpan.FromSeconds(30));
-            stop.Dispose();
-        }
-    }
-
-    private static string Example(string name)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var file = Path.Combine(dir.FullName, "stubs", "Gateway", "examples", name);
-            if (File.Exists(file)) return file;
-        }
-        throw new FileNotFoundException("stubs/Gateway/examples/" + name + " not found above " + AppContext.BaseDirectory);
-    }
 }

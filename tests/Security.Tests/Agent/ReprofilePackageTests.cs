@@ -8,11 +8,7 @@ using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using Agent.Enrollment;
 using Agent.Handlers;
-using Agent.Security;
-using Agent.Services;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Security;
 using Gateway;
@@ -29,7 +25,6 @@ namespace Security.Tests.Agent;
 public sealed class ReprofilePackageTests : IAsyncLifetime
 {
     private const string Archive = "agent-full-2.0.0.tar.gz";
-    private const string Token = "token-reprofile";
     private const string Sha1Oid = "1.3.14.3.2.26";
     private readonly string _root = Directory.CreateTempSubdirectory("reprofile-").FullName;
     private readonly RSA _key = RSA.Create(2048);
@@ -42,8 +37,7 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
     {
         _signer = new CertificateRequest("CN=clm reprofile test signer", _key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        var stub = Path.Combine(RepositoryRoot(), "stubs", "systemd-run");
-        StubPath.Prepend(stub);
+        StubPath.Prepend(StubPath.Find("systemd-run"));
         Environment.SetEnvironmentVariable("SYSTEMD_RUN_STUB_DIR", Path.Combine(Path.GetTempPath(), "systemd-run-stub-tests"));
     }
 
@@ -72,7 +66,7 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
             { RedirectStandardOutput = true, RedirectStandardError = true })!;
         _http.BeginOutputReadLine();
         _http.BeginErrorReadLine();
-        await WaitUntilAsync(() =>
+        await ServiceUnderTest.WaitUntilAsync(() =>
         {
             using var tcp = new TcpClient();
             try { tcp.Connect(IPAddress.Loopback, _port); return true; } catch (SocketException) { return false; }
@@ -99,22 +93,18 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
 
             Assert.True(result.Success, result.Error);
             Assert.Equal(ReprofileActivationDisposition.Started, result.Data!.Value.GetProperty("Outcome").GetString());
-            await WaitUntilAsync(() => File.Exists(ReprofileActivationJournal.ResultPath(Slot)));
+            await ServiceUnderTest.WaitUntilAsync(() => File.Exists(ReprofileActivationJournal.ResultPath(Slot)));
         }
         Assert.Equal(_archive, await File.ReadAllBytesAsync(Path.Combine(Slot, Archive)));
         Assert.Equal("2.0.0\n", await File.ReadAllTextAsync(Marker));
 
         // The agent that comes back after the swap: its service's pump finds the outcome and reports it.
-        await using var gateway = await GatewayProgram.StartAsync(["--token", Token, "--state-dir", Path.Combine(_root, "gateway")]);
+        await using var gateway = await ServiceUnderTest.StartGatewayAsync(Path.Combine(_root, "gateway"));
         var commands = gateway.App.Services.GetRequiredService<GatewayCommands>();
-        using var stop = new CancellationTokenSource();
-        var service = AgentService.RunAsync(["--runtime-config", await EnrollAsync(gateway)], stop.Token);
-        try { await WaitUntilAsync(() => commands.Activations.Count > 0 || service.IsCompleted); }
-        finally
-        {
-            await stop.CancelAsync();
-            await service.WaitAsync(TimeSpan.FromSeconds(30));
-        }
+        var configuration = Path.Combine(_root, "agent.json");
+        await ServiceUnderTest.EnrollAsync(gateway, VaultDirectory, configuration);
+        await using (var service = await ServiceUnderTest.StartAsync(configuration))
+            await ServiceUnderTest.WaitUntilAsync(() => commands.Activations.Count > 0 || service.Running.IsCompleted);
 
         var printed = Assert.Single(commands.Activations);
         Assert.Equal(("agent-full", "2.0.0", AgentReprofileActivationOutcomes.Activated, 0, true),
@@ -139,7 +129,7 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
         Assert.False(File.Exists(Marker));
 
         Assert.Equal(new ReprofileActivationPumpResult(0, 1), await pump.PumpOnceAsync(sink, window, default));
-        await WaitUntilAsync(() => File.Exists(ReprofileActivationJournal.ResultPath(Slot)));
+        await ServiceUnderTest.WaitUntilAsync(() => File.Exists(ReprofileActivationJournal.ResultPath(Slot)));
         Assert.Equal(new ReprofileActivationPumpResult(1, 0), await pump.PumpOnceAsync(sink, window, default));
         Assert.Equal(AgentReprofileActivationOutcomes.Activated, Assert.Single(sink.Reports).Outcome);
         Assert.False(File.Exists(ReprofileActivationJournal.DeferralPath(Slot)));
@@ -192,32 +182,6 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
         var cms = new SignedCms(new ContentInfo(content), detached: true);
         cms.ComputeSignature(new CmsSigner(signer) { DigestAlgorithm = new Oid(digestOid), IncludeOption = X509IncludeOption.EndCertOnly });
         return cms.Encode();
-    }
-
-    /// <summary>Enrolls as <c>clm-agent enroll</c> does, into the vault the agent above used; answers the runtime configuration.</summary>
-    private async Task<string> EnrollAsync(RunningGateway gateway)
-    {
-        var configuration = Path.Combine(_root, "agent.json");
-        var vault = AgentSecretStoreFactory.Create(VaultDirectory);
-        await new AgentEnrollmentCoordinator(new AgentIdentityStore(vault), new SignalRAgentEnrollmentClient(), new AgentCommandSigningKeyPin(vault))
-            .EnrollAsync(new AgentEnrollmentRequest(gateway.HubUrl, "agent-1", Token, VaultDirectory, configuration, true), default);
-        return configuration;
-    }
-
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; !condition(); waited += 100)
-        {
-            if (waited > 30_000) throw new TimeoutException("La condición no se cumplió en 30 s.");
-            await Task.Delay(100);
-        }
-    }
-
-    private static string RepositoryRoot()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "Security.slnx"))) return dir.FullName;
-        throw new DirectoryNotFoundException("Security.slnx");
     }
 
     private sealed class RecordingSink : IReprofileActivationSink

@@ -12,13 +12,13 @@ namespace Security.Tests.Agent;
 /// <summary>scanEndpoints through the dispatcher against two <c>openssl s_server</c> with certificates of their own and a closed port.</summary>
 public sealed class ScanEndpointsTests : IDisposable
 {
-    private readonly string _directory = Directory.CreateTempSubdirectory("scan-endpoints-").FullName;
+    private readonly AgentUnderTest _agent = AgentUnderTest.InTempDirectory("scan-endpoints-");
     private readonly List<Process> _servers = [];
 
     public void Dispose()
     {
         foreach (var server in _servers) { server.Kill(); server.WaitForExit(); server.Dispose(); }
-        Directory.Delete(_directory, recursive: true);
+        _agent.Dispose();
     }
 
     [Fact]
@@ -27,9 +27,8 @@ public sealed class ScanEndpointsTests : IDisposable
         var web = TestCertificates.Issue("CN=web.scan.test", ["web.scan.test", "www.scan.test"]);
         var mail = TestCertificates.Issue("CN=mail.scan.test", ["mail.scan.test"], "127.0.0.1");
         var (webPort, mailPort, closed) = (await ServeAsync("web", web), await ServeAsync("mail", mail), LoopbackPort.Free());
-        using var agent = new AgentUnderTest(Path.Combine(_directory, "vault"));
 
-        var result = await agent.RunAsync(new ScanEndpointsCommand(
+        var result = await _agent.RunAsync(new ScanEndpointsCommand(
             [new ScanTarget("127.0.0.1", webPort), new ScanTarget("127.0.0.1", mailPort), new ScanTarget("127.0.0.1", closed)]));
 
         Assert.True(result.Success, result.Error);
@@ -46,7 +45,7 @@ public sealed class ScanEndpointsTests : IDisposable
     /// <summary><c>openssl s_server</c> with <paramref name="certificate"/> on a free loopback port, once it listens.</summary>
     private async Task<int> ServeAsync(string name, TestCertificates.Issued certificate)
     {
-        var (cert, key) = (Path.Combine(_directory, name + ".pem"), Path.Combine(_directory, name + ".key"));
+        var (cert, key) = (Path.Combine(_agent.Directory, name + ".pem"), Path.Combine(_agent.Directory, name + ".key"));
         await File.WriteAllTextAsync(cert, certificate.Pem);
         await File.WriteAllTextAsync(key, certificate.KeyPem);
         var port = LoopbackPort.Free();

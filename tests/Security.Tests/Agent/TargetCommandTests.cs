@@ -1,20 +1,11 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Text.Json;
-using Agent;
 using Agent.Handlers;
 using Agent.Security;
-using Agent.Services;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using ControlPlane.Core.Infrastructure;
-using ControlPlane.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Security.Tests.Agent;
@@ -93,7 +84,7 @@ public sealed class TargetCommandTests : IDisposable
         var deployed = await RunAsync(new DeployCertificateCommand(binding, first, new ExpectedCertificate("01", firstThumbprint)));
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(new[] { "Backup", "Install", "Reload", "Verify" }, deployed.Steps.Select(s => s.StepName));
-        Assert.Equal(firstThumbprint, await ServedThumbprintAsync(binding.Port));
+        Assert.Equal(firstThumbprint, await LoopbackPort.ServedAsync(binding.Port, "site1.example.test"));
         var env = File.ReadAllLines(Path.Combine(site, "install.env"));
         Assert.Contains("CLM_SITE=site1", env);
         Assert.Contains($"CLM_PORT={binding.Port}", env);
@@ -110,7 +101,7 @@ public sealed class TargetCommandTests : IDisposable
         Assert.Equal(InstallerFailureTokens.Fallo, failed.Error);
         Assert.Equal(new[] { ("Backup", true), ("Install", false), ("Rollback", true) }, failed.Steps.Select(s => (s.StepName, s.Success)));
         Assert.Equal(firstThumbprint, File.ReadAllText(Path.Combine(site, "rollback.thumbprint")));
-        Assert.Equal(firstThumbprint, await ServedThumbprintAsync(binding.Port));
+        Assert.Equal(firstThumbprint, await LoopbackPort.ServedAsync(binding.Port, "site1.example.test"));
     }
 
     [Fact]
@@ -165,14 +156,5 @@ public sealed class TargetCommandTests : IDisposable
         var error = await process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
         Assert.True(process.ExitCode == 0, error);
-    }
-
-    private static async Task<string> ServedThumbprintAsync(int port)
-    {
-        using var tcp = new TcpClient();
-        await tcp.ConnectAsync(IPAddress.Loopback, port);
-        await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
-        await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "site1.example.test" });
-        return Convert.ToHexString(SHA256.HashData(tls.RemoteCertificate!.GetRawCertData()));
     }
 }

@@ -21,10 +21,7 @@ public sealed class ServedCertificateProbeTests
 
         public TlsListener(bool closeWithoutTls = false)
         {
-            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=probe.test", key, HashAlgorithmName.SHA256);
-            using var ephemeral = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
-            Certificate = X509CertificateLoader.LoadPkcs12(ephemeral.Export(X509ContentType.Pfx), null);
+            Certificate = LoopbackPort.SelfSigned("CN=probe.test");
             listener.Start();
             loop = Task.Run(async () =>
             {

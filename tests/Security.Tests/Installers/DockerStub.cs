@@ -10,16 +10,9 @@ internal static class DockerStub
 {
     private static readonly Lazy<string> StubDirectory = new(() =>
     {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var stub = Path.Combine(dir.FullName, "stubs", "docker");
-            if (File.Exists(Path.Combine(stub, "docker")))
-            {
-                StubPath.Prepend(stub);
-                return stub;
-            }
-        }
-        throw new InvalidOperationException("stubs/docker/docker not found above " + AppContext.BaseDirectory);
+        var stub = Path.GetDirectoryName(StubPath.Find(Path.Combine("docker", "docker")))!;
+        StubPath.Prepend(stub);
+        return stub;
     });
 
     /// <summary>Puts the stand-in first on PATH (once).</summary>

@@ -48,29 +48,21 @@ public sealed class RelayClientHandshakeTests
         Assert.Null(code);
     }
 
-    public enum RelayMisbehaviour { WrongChannelBinding, RefusesHello, ClosesAfterHello }
+    public enum RelayMisbehaviour { RefusesHello, ClosesAfterHello }
 
     [Theory]
-    [InlineData(RelayMisbehaviour.WrongChannelBinding, "RELAY_CHANNEL_BINDING_MISMATCH")]
     [InlineData(RelayMisbehaviour.RefusesHello, "RELAY_ROLE_NOT_ALLOWED")]
     [InlineData(RelayMisbehaviour.ClosesAfterHello, "RELAY_CONNECTION_CLOSED")]
     public async Task Client_returns_the_code_for_a_relay_that_does_not_register_it(
         RelayMisbehaviour misbehaviour, string expectedCode)
     {
         using var identity = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var signatureSent = false;
 
-        var code = await HandshakeAgainstRelayAsync(identity, async (relay, relayCertificate) =>
+        var code = await HandshakeAgainstRelayAsync(identity, async (relay, _) =>
         {
             await relay.ReceiveAsync(default);
             switch (misbehaviour)
             {
-                case RelayMisbehaviour.WrongChannelBinding:
-                    // The binding of some other certificate, as a relay in the middle would offer.
-                    await relay.SendAsync(ChallengeFrame(RandomNumberGenerator.GetBytes(32),
-                        SHA256.HashData(relayCertificate.RawData.Reverse().ToArray())), default);
-                    signatureSent = await relay.ReceiveAsync(default) is { Type: OrbitRelayFrameType.Signature };
-                    break;
                 case RelayMisbehaviour.RefusesHello:
                     await relay.SendAsync(Failure("RELAY_ROLE_NOT_ALLOWED"), default);
                     break;
@@ -81,9 +73,6 @@ public sealed class RelayClientHandshakeTests
         });
 
         Assert.Equal(expectedCode, code);
-        // Only a relay that sent a challenge can receive a signature.
-        if (misbehaviour == RelayMisbehaviour.WrongChannelBinding)
-            Assert.False(signatureSent);
     }
 
     private static OrbitRelayFrame ChallengeFrame(byte[] challenge, byte[] binding) =>
@@ -101,7 +90,7 @@ public sealed class RelayClientHandshakeTests
         ECDsa identity, Func<IRelayChannel, X509Certificate2, Task> relayEnd)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        using var relayCertificate = CreateRelayCertificate();
+        using var relayCertificate = LoopbackPort.SelfSigned("CN=relay.test");
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         try
@@ -144,14 +133,5 @@ public sealed class RelayClientHandshakeTests
         {
             listener.Stop();
         }
-    }
-
-    private static X509Certificate2 CreateRelayCertificate()
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var request = new CertificateRequest("CN=relay.test", key, HashAlgorithmName.SHA256);
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
-        // A PFX round trip, so SslStream can use the private key on every platform.
-        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 }

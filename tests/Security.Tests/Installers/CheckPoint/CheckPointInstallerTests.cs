@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using ControlPlane.Core.Commands;
@@ -102,12 +99,5 @@ public sealed class CheckPointInstallerTests : IDisposable
             Assert.Equal(("Rollback", rollback), (result.Steps[^1].StepName, result.Steps[^1].Detail));
     }
 
-    private async Task<string> ServedThumbprintAsync()
-    {
-        using var tcp = new TcpClient();
-        await tcp.ConnectAsync(IPAddress.Loopback, _portalPort);
-        await using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
-        await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "site1.example.test" });
-        return Convert.ToHexString(SHA256.HashData(tls.RemoteCertificate!.GetRawCertData()));
-    }
+    private Task<string?> ServedThumbprintAsync() => LoopbackPort.ServedAsync(_portalPort, "site1.example.test");
 }

@@ -38,7 +38,7 @@ internal sealed class CiscoSshDevice : IAsyncDisposable
 
     public static async Task<CiscoSshDevice> StartAsync(string kind)
     {
-        var script = Path.Combine(StubDirectory.Value, kind + ".py");
+        var script = StubPath.Find(Path.Combine("ssh", kind + ".py"));
         var user = "orbit-" + kind;
         var state = Directory.CreateTempSubdirectory($"cisco-{kind}-").FullName;
         var tlsPort = LoopbackPort.Free();
@@ -78,14 +78,6 @@ internal sealed class CiscoSshDevice : IAsyncDisposable
         await _sshd.DisposeAsync();
         Directory.Delete(StateDirectory, recursive: true);
     }
-
-    private static readonly Lazy<string> StubDirectory = new(() =>
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "stubs", "ssh", "asa.py")))
-                return Path.Combine(dir.FullName, "stubs", "ssh");
-        throw new InvalidOperationException("stubs/ssh/asa.py not found above " + AppContext.BaseDirectory);
-    });
 
     private static async Task RunAsync(string file, params string[] args)
     {

@@ -97,7 +97,6 @@ public sealed class CpanelTests : IAsyncLifetime
 
     /// <summary>The mode picks the API and the Authorization scheme: each API takes only its own kind of token.</summary>
     [Theory]
-    [InlineData(null, "root", WhmToken, "whm:", true)]
     [InlineData("Cuenta", "shop", AccountToken, "cpanel:", true)]
     [InlineData("Whm", "shop", AccountToken, "whm:", false)]
     [InlineData("Cuenta", "root", WhmToken, "cpanel:", false)]

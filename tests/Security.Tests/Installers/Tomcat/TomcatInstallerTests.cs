@@ -1,12 +1,12 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Agent.Installers.Tomcat;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
 using Security.Tests.Agent;
+using Security.Tests.Installers.FileReload;
 
 namespace Security.Tests.Installers.Tomcat;
 
@@ -142,8 +142,8 @@ public sealed class TomcatInstallerTests : IDisposable
     /// <summary>Tomcat serving a self-signed certificate of its own, as before Orbit.</summary>
     private static Task<TomcatLocal> StartTomcatAsync(bool container = false)
     {
-        var (certificate, key) = SelfSigned();
-        return TomcatLocal.StartAsync(TomcatKeystore.Armar(certificate, key, "", "tomcat", Password), Password,
+        var own = TestCertificates.Issue("CN=localhost");
+        return TomcatLocal.StartAsync(TomcatKeystore.Armar(own.Pem, own.KeyPem, "", "tomcat", Password), Password,
             container ? "tomcat-" + Guid.NewGuid().ToString("N")[..12] : null);
     }
 
@@ -151,20 +151,6 @@ public sealed class TomcatInstallerTests : IDisposable
         _agent.StoreConnectionAsync("tomcat-conn:site1", "Tomcat", purpose, connection);
 
     private static TargetBinding Binding(TomcatLocal tomcat) => new("agent-1", "Tomcat", "site1", "127.0.0.1", tomcat.Port);
-
-    private sealed class TestVault : Dictionary<string, string>, IPluginVault, ISecretLease
-    {
-        public ISecretLease Lease => this;
-        public Task<string> ReadAsync(string key, CancellationToken ct) => Task.FromResult(this[key]);
-    }
-
-    private static (string Certificate, string Key) SelfSigned()
-    {
-        using var key = RSA.Create(2048);
-        using var cert = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-        return (cert.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem());
-    }
 
     private static string Colons(string hex) => string.Join(':', hex.Chunk(2).Select(c => new string(c)));
 

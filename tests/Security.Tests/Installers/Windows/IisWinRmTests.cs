@@ -89,12 +89,7 @@ public sealed class IisWinRmTests : IDisposable
     public async Task A_wrong_winrm_user_or_password_is_refused_by_the_host(string user, string password)
     {
         await using var host = await StartAsync(("localhost", 0));
-        var (mhost, mport, _, _, pin) = WindowsHost.WinRm(host);
-        await _agent.StoreConnectionAsync("iis-conn:site1", "IIS", "target-connection:create", new
-        {
-            IisSite = Site, ExecutionMode = "WsMan", ManagementHost = mhost, ManagementPort = mport,
-            WinRmUsername = user, WinRmPassword = password, WinRmCertificateThumbprint = pin,
-        });
+        await StoreAsync(host, user, password);
 
         var tested = await _agent.RunAsync(new TestTargetConnectionCommand("iis", "site1", "localhost", _port));
 
@@ -179,9 +174,9 @@ public sealed class IisWinRmTests : IDisposable
         return WindowsHost.StartAsync(Path.Combine(_agent.Directory, "host"), state);
     }
 
-    private Task StoreAsync(RunningWinRm host)
+    private Task StoreAsync(RunningWinRm host, string user = WindowsHost.User, string password = WindowsHost.Password)
     {
-        var (mhost, mport, user, password, pin) = WindowsHost.WinRm(host);
+        var (mhost, mport, _, _, pin) = WindowsHost.WinRm(host);
         return _agent.StoreConnectionAsync("iis-conn:site1", "IIS", "target-connection:create", new
         {
             IisSite = Site, ExecutionMode = "WsMan", ManagementHost = mhost, ManagementPort = mport,

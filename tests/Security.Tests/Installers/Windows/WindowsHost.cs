@@ -30,7 +30,7 @@ internal static class WindowsHost
 
     /// <summary>The WinRM fields of a connection to <paramref name="host"/> (HTTPS, its certificate pinned).</summary>
     public static (string ManagementHost, string ManagementPort, string WinRmUsername, string WinRmPassword, string WinRmCertificateThumbprint)
-        WinRm(RunningWinRm host, string user = User) => ("127.0.0.1", host.Port.ToString(), user, Password, host.CertificateSha256);
+        WinRm(RunningWinRm host) => ("127.0.0.1", host.Port.ToString(), User, Password, host.CertificateSha256);
 
     /// <summary>A self-signed certificate with its key, as a server of the host already had.</summary>
     public static X509Certificate2 OldCertificate(string name)
