@@ -29,9 +29,6 @@ public sealed class AgentOptions
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public AgentOfflineQueueClientOptions? OfflineQueue { get; set; }
 
-    /// <summary>Where reprofile packages are staged, a slot each; empty means <c>reprofile</c> beside the vault directory.</summary>
-    public string? ReprofileStagingRoot { get; set; }
-
     /// <summary>How long a reprofile activation waits before its script runs, so the command's answer leaves first.</summary>
     public TimeSpan ReprofileLaunchGrace { get; set; } = TimeSpan.FromSeconds(5);
 }

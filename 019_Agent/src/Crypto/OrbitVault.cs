@@ -21,7 +21,7 @@ namespace Agent.Crypto;
 public sealed class OrbitVault : ISecretStore
 {
     /// <summary>The prefix of every reference <see cref="StoreAsync"/> returns, followed by 32 hex digits.</summary>
-    public const string RefPrefix = "vault:";
+    public const string RefPrefix = ReferenciaDelVault.Prefijo;
 
     private const string KeyFileName = "vault-key.json";
     private const string LockFileName = "vault.lock";
@@ -63,13 +63,9 @@ public sealed class OrbitVault : ISecretStore
         ReadKeyFile(Path.Combine(vaultDirectory, KeyFileName))?.Protection;
 
     /// <summary>The 32-hex entry id of a <see cref="StoreAsync"/> reference; anything else is refused.</summary>
-    public static string EntryIdOf(string secretRef)
-    {
-        var id = secretRef.StartsWith(RefPrefix, StringComparison.Ordinal) ? secretRef[RefPrefix.Length..] : "";
-        if (id.Length != 32 || !id.All(Uri.IsHexDigit) || id.Any(char.IsUpper))
-            throw new ArgumentException("No es una referencia aleatoria del vault.", nameof(secretRef));
-        return id;
-    }
+    public static string EntryIdOf(string secretRef) => ReferenciaDelVault.EsAleatoria(secretRef)
+        ? secretRef[RefPrefix.Length..]
+        : throw new ArgumentException("No es una referencia aleatoria del vault.", nameof(secretRef));
 
     public Task<string> StoreAsync(string logicalName, string secretValue, CancellationToken ct)
     {

@@ -33,7 +33,7 @@ internal sealed class VaultAuditTrail(string vaultDirectory)
 
     private sealed record Record(long Seq, string At, string Op, string Outcome, string Subject, string Prev, string Hash);
 
-    public static string Genesis(long generation) => Hex(Encoding.UTF8.GetBytes($"orbit-vault-audit-v1 genesis g{generation}"));
+    public static string Genesis(long generation) => AgentMessageProtocol.HashHex(Encoding.UTF8.GetBytes($"orbit-vault-audit-v1 genesis g{generation}"));
 
     public void Append(long generation, string operation, string outcome, string subject)
     {
@@ -134,9 +134,7 @@ internal sealed class VaultAuditTrail(string vaultDirectory)
     }
 
     private static string HashOf(long seq, string at, string op, string outcome, string subject, string prev) =>
-        Hex(Encoding.UTF8.GetBytes($"{seq}\n{at}\n{op}\n{outcome}\n{subject}\n{prev}"));
-
-    private static string Hex(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
+        AgentMessageProtocol.HashHex(Encoding.UTF8.GetBytes($"{seq}\n{at}\n{op}\n{outcome}\n{subject}\n{prev}"));
 
     private static CryptographicException Broken(long sequence, string why) =>
         new($"La auditoría del vault está alterada en el registro nº {sequence}: {why}.");

@@ -21,9 +21,9 @@ public static class AgentCommandLine
         }
         if (string.Equals(args[0], "health-check", StringComparison.Ordinal))
         {
-            var healthOptions = AgentHealthCheckCommandOptions.Parse(args[1..]);
+            var options = AgentHealthCheckCommandOptions.Parse(args[1..]);
             var runtime = new ConfigurationBuilder()
-                .AddJsonFile(healthOptions.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
+                .AddJsonFile(options.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
                 .Build();
             // A missing "Agent" section yields default options instead of null, leaving Validate
             // to reject whatever the defaults lack.
@@ -32,10 +32,10 @@ public static class AgentCommandLine
             // transport the agent would actually use.
             var agentOptions = AgentOptionsValidator.WithUsableTransport(loaded, out _);
             AgentOptionsValidator.Validate(agentOptions);
-            var healthCoordinator = new AgentHealthCheckCoordinator(
+            var coordinator = new AgentHealthCheckCoordinator(
                 new AgentIdentityStore(AgentSecretStoreFactory.Create(agentOptions.VaultDirectory)),
                 new SignalRAgentHealthClient(Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance));
-            Environment.ExitCode = await healthCoordinator.RunAsync(
+            Environment.ExitCode = await coordinator.RunAsync(
                 agentOptions,
                 Console.Out,
                 Console.Error,
@@ -44,31 +44,31 @@ public static class AgentCommandLine
         }
         if (string.Equals(args[0], "vault", StringComparison.Ordinal))
         {
-            var vaultOptions = AgentVaultCommandOptions.Parse(args[1..]);
+            var options = AgentVaultCommandOptions.Parse(args[1..]);
             var runtime = new ConfigurationBuilder()
-                .AddJsonFile(vaultOptions.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
+                .AddJsonFile(options.RuntimeConfigurationPath, optional: false, reloadOnChange: false)
                 .Build();
             var loaded = runtime.GetSection("Agent").Get<AgentOptions>() ?? new AgentOptions();
             var vaultDirectory = AgentSecretStoreFactory.ResolveVaultDirectory(loaded.VaultDirectory);
             var vault = new OrbitVault(vaultDirectory, AgentSecretStoreFactory.ProtectorFor(vaultDirectory));
             // Verify is handled first and returns before any write, so it never changes the vault.
-            if (vaultOptions.Operation == AgentVaultOperation.Verify)
+            if (options.Operation == AgentVaultOperation.Verify)
             {
                 Console.WriteLine(DescribeAudit(vault.VerifyAudit(), vault.ReadAuditHead()));
                 return true;
             }
-            if (vaultOptions.Operation == AgentVaultOperation.Reseal)
+            if (options.Operation == AgentVaultOperation.Reseal)
             {
                 // An explicit --to level wins; otherwise the strongest protector the host offers
                 // is chosen, which can differ between hosts running the same command.
-                var target = vaultOptions.TargetProtectionLevel is { } requested
+                var target = options.TargetProtectionLevel is { } requested
                     ? AgentSecretStoreFactory.ProtectorForLevel(requested)
                     : AgentSecretStoreFactory.BestAvailableProtector();
                 var current = await vault.ResealAsync(target, ct);
                 Console.WriteLine($"Vault re-sellado: la llave maestra la custodia ahora '{current}'. Los secretos y la generación no se tocaron.");
                 return true;
             }
-            if (vaultOptions.Operation == AgentVaultOperation.Rotate)
+            if (options.Operation == AgentVaultOperation.Rotate)
             {
                 var generation = await vault.RotateMasterKeyAsync(ct);
                 Console.WriteLine($"Llave maestra rotada. El vault quedó en la generación {generation} y todos los secretos " +
@@ -84,7 +84,7 @@ public static class AgentCommandLine
         }
         // Only "enroll" continues past here; every other unknown verb is left to the caller.
         if (!string.Equals(args[0], "enroll", StringComparison.Ordinal)) return false;
-        var options = AgentEnrollmentCommandOptions.Parse(args[1..]);
+        var enrollOptions = AgentEnrollmentCommandOptions.Parse(args[1..]);
         // The token is taken from standard input rather than an argument so it never appears in
         // the process list or shell history; only the first line is read, and a blank or missing
         // line aborts before any vault is opened.
@@ -92,16 +92,16 @@ public static class AgentCommandLine
         if (string.IsNullOrWhiteSpace(token)) throw new InvalidOperationException("Enrollment token was not provided on standard input.");
         // One secret store backs both the identity and the signing-key pin, so the enrolled
         // identity and the pinned gateway key land in the same vault.
-        var runtimeSecretStore = AgentSecretStoreFactory.Create(options.VaultDirectory);
-        var coordinator = new AgentEnrollmentCoordinator(
+        var runtimeSecretStore = AgentSecretStoreFactory.Create(enrollOptions.VaultDirectory);
+        var enrollCoordinator = new AgentEnrollmentCoordinator(
             new AgentIdentityStore(runtimeSecretStore),
             enrollmentClient ?? new SignalRAgentEnrollmentClient(),
             new AgentCommandSigningKeyPin(runtimeSecretStore));
-        var request = new AgentEnrollmentRequest(options.GatewayUrl, options.AgentName, token, options.VaultDirectory, options.ConfigurationPath, options.DevTrustServer);
+        var request = new AgentEnrollmentRequest(enrollOptions.GatewayUrl, enrollOptions.AgentName, token, enrollOptions.VaultDirectory, enrollOptions.ConfigurationPath, enrollOptions.DevTrustServer);
         try
         {
-            var deviceId = await coordinator.EnrollAsync(request, ct);
-            Console.WriteLine($"Agent enrolled as {deviceId}. Runtime configuration: {options.ConfigurationPath}");
+            var deviceId = await enrollCoordinator.EnrollAsync(request, ct);
+            Console.WriteLine($"Agent enrolled as {deviceId}. Runtime configuration: {enrollOptions.ConfigurationPath}");
             Environment.ExitCode = 0;
         }
         // A gateway rejection that can be described gets its own message and exit code

@@ -1,5 +1,4 @@
 using ControlPlane.Core.Commands;
-using ControlPlane.Core.Security;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Agent.Handlers;

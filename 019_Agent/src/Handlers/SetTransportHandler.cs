@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Agent.Services;
 using Agent.Transport;
 using ControlPlane.Core.Commands;
 using ControlPlane.Core.Security;
@@ -34,7 +35,7 @@ public sealed class SetTransportHandler(AgentOptions options, string? runtimeCon
         if (cmd.Mode == AgentTransportModes.OrbitRelay && relays.Count == 0)
             return Task.FromResult(AgentCommandResult.Fail(SinRele));
         // As the service's start checks them (AgentOptionsValidator): a configuration it could not start with is not written.
-        if (relays.Any(r => !Uri.TryCreate(r.Url, UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeWss))
+        if (relays.Any(r => !AgentOptionsValidator.IsRelayUrl(r.Url)))
             return Task.FromResult(AgentCommandResult.Fail(ReleInvalido));
         if (runtimeConfigurationPath is null) return Task.FromResult(AgentCommandResult.Fail(SinConfiguracion));
 

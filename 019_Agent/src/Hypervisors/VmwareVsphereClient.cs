@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.Json;
 using ControlPlane.Core.Contracts;
 using ControlPlane.Core.Contracts.Models;
-using ControlPlane.Core.Http;
 using ControlPlane.Core.Security;
 
 namespace Agent.Hypervisors;

@@ -25,6 +25,7 @@ public static class AgentOptionsValidator
             Relays = options.Relays,
             DevTrustServer = options.DevTrustServer,
             OfflineQueue = options.OfflineQueue,
+            ReprofileLaunchGrace = options.ReprofileLaunchGrace,
         };
     }
 
@@ -40,8 +41,12 @@ public static class AgentOptionsValidator
             throw new InvalidOperationException($"Agent:TransportMode '{options.TransportMode}' desconocido: los válidos son {AgentTransportModes.DirectMtls} y {AgentTransportModes.OrbitRelay}.");
         foreach (var relay in options.Relays)
         {
-            if (!Uri.TryCreate(relay?.Url, UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeWss)
+            if (!IsRelayUrl(relay?.Url))
                 throw new InvalidOperationException($"Agent:Relays: '{relay?.Url}' no es una URL wss:// absoluta.");
         }
     }
+
+    /// <summary>A relay is reached by an absolute <c>wss://</c> URL.</summary>
+    public static bool IsRelayUrl(string? url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var parsed) && parsed.Scheme == Uri.UriSchemeWss;
 }

@@ -88,9 +88,8 @@ public static class AgentServiceRegistration
         services.AddHypervisorClients(OperatingSystem.IsWindows());
         services.AddSingleton<EnumerateVmsHandler>();
         // Re-perfilado: el paquete verificado va a su slot; la bomba del servicio reporta cómo terminó su activación.
-        services.AddSingleton(new ReprofileStagingOptions(string.IsNullOrWhiteSpace(options.ReprofileStagingRoot)
-            ? Path.Combine(Path.GetDirectoryName(AgentSecretStoreFactory.ResolveVaultDirectory(options.VaultDirectory))!, "reprofile")
-            : Path.GetFullPath(options.ReprofileStagingRoot)));
+        services.AddSingleton(new ReprofileStagingOptions(
+            Path.Combine(Path.GetDirectoryName(AgentSecretStoreFactory.ResolveVaultDirectory(options.VaultDirectory))!, "reprofile")));
         services.AddSingleton(new ReprofileActivationOptions(options.ReprofileLaunchGrace));
         services.AddSingleton<ReprofileActivationLauncher>();
         services.AddSingleton<ReprofileActivator>();

@@ -16,12 +16,11 @@ public static class DevServerCertificateTrust
         if (!trust) return;
         if (!hubUrl.IsLoopback)
             throw new InvalidOperationException($"--dev-trust-server sólo vale para un gateway en loopback, no para {hubUrl.Host}.");
-        var previous = options.HttpMessageHandlerFactory;
+        // The SignalR client hands its own HttpClientHandler to the factory.
         options.HttpMessageHandlerFactory = handler =>
         {
             if (handler is HttpClientHandler client) client.ServerCertificateCustomValidationCallback = static (_, _, _, _) => true;
-            else if (handler is SocketsHttpHandler sockets) sockets.SslOptions.RemoteCertificateValidationCallback = static (_, _, _, _) => true;
-            return previous?.Invoke(handler) ?? handler;
+            return handler;
         };
         options.WebSocketConfiguration += socket => socket.RemoteCertificateValidationCallback = static (_, _, _, _) => true;
     }

@@ -1,5 +1,4 @@
 using System.Net.Security;
-using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using ControlPlane.Core.Security;
@@ -15,8 +14,8 @@ namespace Agent.Transport;
 /// connection presented. The first relay that registers the agent gives the <see cref="SatelliteRelayConnection"/>; when
 /// none does, the last refusal is thrown.
 /// </summary>
-public sealed class SatelliteRelayConnector(IReadOnlyList<AgentRelayTarget> relays, X509Certificate2 identity, ILogger logger,
-    Func<DateTimeOffset>? clock = null) : ISatelliteRelayConnector
+public sealed class SatelliteRelayConnector(IReadOnlyList<AgentRelayTarget> relays, X509Certificate2 identity, ILogger logger)
+    : ISatelliteRelayConnector
 {
     public const string Role = "agent";
 
@@ -60,7 +59,7 @@ public sealed class SatelliteRelayConnector(IReadOnlyList<AgentRelayTarget> rela
             channel = new WebSocketRelayChannel(socket, url.Authority);
             using var key = identity.GetECDsaPrivateKey()
                 ?? throw new InvalidOperationException("La identidad del agente no tiene llave ECDSA.");
-            var code = await new RelayClientHandshake(key, Role, clock ?? (() => DateTimeOffset.UtcNow))
+            var code = await new RelayClientHandshake(key, Role, () => DateTimeOffset.UtcNow)
                 .RunAsync(channel, OrbitRelayChannelBinding.ForCertificate(presented!), attempt.Token);
             if (code is not null) throw new SatelliteRelayRefusedException(relay.Url, code);
             logger.LogInformation("Registrado en el relé {Relay}.", relay.Url);
@@ -84,7 +83,6 @@ public sealed class SatelliteRelayConnector(IReadOnlyList<AgentRelayTarget> rela
 public sealed class SatelliteRelayRefusedException(string relayUrl, string code)
     : Exception($"{code} ({relayUrl})")
 {
-    public string RelayUrl { get; } = relayUrl;
     public string Code { get; } = code;
 }
 
