@@ -27,7 +27,7 @@ public sealed class ServerManager : IDisposable
     }
 
     /// <summary>Where the configuration lives: MWA_STATE_FILE, or under %windir%.</summary>
-    public static string StatePath => Environment.GetEnvironmentVariable("MWA_STATE_FILE")
+    private static string StatePath => Environment.GetEnvironmentVariable("MWA_STATE_FILE")
         ?? Path.Combine(Environment.GetEnvironmentVariable("windir") ?? AppContext.BaseDirectory,
             "system32", "inetsrv", "config", "applicationHost.json");
 
@@ -109,11 +109,11 @@ public sealed class Binding
     public string Protocol { get; }
 
     /// <summary>"address:port:host", as IIS keeps it ("*" for all addresses).</summary>
-    public string BindingInformation { get; }
+    internal string BindingInformation { get; }
 
     public byte[]? CertificateHash { get; }
 
-    public string? CertificateStoreName { get; }
+    internal string? CertificateStoreName { get; }
 
     public SslFlags SslFlags { get; }
 
@@ -145,5 +145,4 @@ public enum SslFlags
 {
     None = 0,
     Sni = 1,
-    CentralCertStore = 2,
 }

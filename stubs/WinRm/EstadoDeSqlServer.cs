@@ -42,7 +42,7 @@ public sealed class EstadoDeSqlServer
     {
         var huella = host.Estado.Registro.GetValueOrDefault(valor) ?? "";
         if (huella.Length == 0) return Autofirmado();
-        var guardado = host.Almacen("My").FirstOrDefault(c => string.Equals(c.Thumbprint, huella, StringComparison.OrdinalIgnoreCase))
+        var guardado = host.EnMy(huella)
             ?? throw new InvalidOperationException($"The server could not load the certificate it needs to initiate an SSL connection: '{huella}' is not in LocalMachine\\My.");
         var cert = guardado.Cargar();
         if (!cert.HasPrivateKey)

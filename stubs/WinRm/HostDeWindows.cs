@@ -152,7 +152,7 @@ public sealed class HostDeWindows : IDisposable
 
     public EstadoDelHost Estado { get; }
 
-    public PuertosServidos Puertos { get; }
+    private PuertosServidos Puertos { get; }
 
     /// <summary>One script at a time changes the host.</summary>
     public object Cerrojo { get; } = new();
@@ -188,8 +188,31 @@ public sealed class HostDeWindows : IDisposable
         return Path.Combine([directorio, "files", char.ToUpperInvariant(ruta[0]).ToString(), .. partes]);
     }
 
+    /// <summary>LocalMachine\My's certificate with that thumbprint, or null.</summary>
+    public CertificadoGuardado? EnMy(string huella)
+        => Almacen("My").FirstOrDefault(c => string.Equals(c.Thumbprint, huella, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The PFX with its password into LocalMachine\My, key kept (PersistKeySet | MachineKeySet): its thumbprint.</summary>
+    public string Importar(byte[] pfx, string clave)
+    {
+        using var cert = X509CertificateLoader.LoadPkcs12(pfx, clave, X509KeyStorageFlags.Exportable);
+        var almacen = Almacen("My");
+        almacen.RemoveAll(c => string.Equals(c.Thumbprint, cert.Thumbprint, StringComparison.OrdinalIgnoreCase));
+        almacen.Add(CertificadoGuardado.De(cert));
+        return cert.Thumbprint;
+    }
+
     public ServicioDelHost? Servicio(string nombre)
         => Estado.Servicios.FirstOrDefault(s => string.Equals(s.Name, nombre, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Stops the service and the dependents that were running (Stop-Service -Force): those dependents.</summary>
+    public List<ServicioDelHost> Detener(ServicioDelHost servicio)
+    {
+        var dependientes = servicio.DependentServices.Select(Servicio).OfType<ServicioDelHost>().Where(d => d.Status == "Running").ToList();
+        foreach (var d in dependientes) d.Status = "Stopped";
+        servicio.Status = "Stopped";
+        return dependientes;
+    }
 
     /// <summary>Starts the service: it reads its certificate from its files, or fails to start.</summary>
     public void Arrancar(ServicioDelHost servicio)
@@ -237,7 +260,7 @@ public sealed class HostDeWindows : IDisposable
                 var entrada = enlaces.FirstOrDefault(b => b.EsSni && nombre is not null && string.Equals(b.Host, nombre, StringComparison.OrdinalIgnoreCase))?.EntradaSsl
                     ?? enlaces.FirstOrDefault(b => !b.EsSni)?.EntradaSsl;
                 if (entrada is not null && iis.SslCert.TryGetValue(entrada, out var huella))
-                    return Almacen("My").FirstOrDefault(c => string.Equals(c.Thumbprint, huella, StringComparison.OrdinalIgnoreCase))?.Cargar();
+                    return EnMy(huella)?.Cargar();
             }
             var servicio = Estado.Servicios.FirstOrDefault(s => s.Tls?.Port == puerto && s.Status == "Running" && s.Cargado is not null);
             return servicio is null ? null : X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(servicio.Cargado!), null);

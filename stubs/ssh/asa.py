@@ -17,6 +17,7 @@ sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))
 import cisco_cli as c  # noqa: E402
 
 INVALID = "ERROR: % Invalid input detected at '^' marker."
+CLOCK = "%H:%M:%S.000 UTC %a %b %d %Y"
 
 
 def boot(argv):
@@ -40,7 +41,6 @@ class Asa(c.Shell):
     def __init__(self):
         super().__init__()
         self.mode = "exec"  # exec, priv, config, tp
-        self.tp = None
 
     def prompt(self):
         h = self.dev["hostname"]
@@ -67,7 +67,7 @@ class Asa(c.Shell):
                     c.say("", "% Invalid password")
                 return None
             if cmd == "show clock":
-                return self.show_clock()
+                return c.clock(CLOCK)
             return c.say(INVALID)
         if cmd == "write memory":
             c.save("startup.json", self.run)
@@ -75,31 +75,24 @@ class Asa(c.Shell):
         if self.mode == "priv":
             return self.priv(w, cmd)
         if cmd == "end":
-            self.mode, self.tp = "priv", None
+            self.mode = "priv"
             return None
         if self.mode == "tp":
             if cmd == "exit":
-                self.mode, self.tp = "config", None
-            elif cmd in ("enrollment terminal", "crl configure"):
+                self.mode = "config"
+            elif cmd == "enrollment terminal":
                 pass
             else:
                 return self.config(w, cmd)
             return None
         return self.config(w, cmd)
 
-    def show_clock(self):
-        import datetime
-        return c.say(datetime.datetime.now(datetime.timezone.utc).strftime("%H:%M:%S.000 UTC %a %b %d %Y"))
-
     def priv(self, w, cmd):
         tps = self.run["trustpoints"]
         if cmd in ("exit", "logout", "quit"):
             return "bye"
-        if cmd == "disable":
-            self.mode = "exec"
-            return None
         if cmd == "show clock":
-            return self.show_clock()
+            return c.clock(CLOCK)
         if cmd == "configure terminal":
             self.mode = "config"
             return None
@@ -135,9 +128,8 @@ class Asa(c.Shell):
             self.mode = "priv"
             return None
         if w[:3] == ["crypto", "ca", "trustpoint"] and len(w) == 4:
-            tps.setdefault(w[3], {"cert": None, "key": None, "cas": []})
-            self.mode, self.tp = "tp", w[3]
-            return c.save("running.json", self.run)
+            self.mode = "tp"
+            return self.open_trustpoint(w[3])
         if w[:2] == ["no", "crypto"] and w[2:4] == ["ca", "trustpoint"] and len(w) == 5:
             name = w[4]
             if name not in tps:
@@ -195,9 +187,7 @@ class Asa(c.Shell):
             c.say(f"WARNING: The key pair {name} already exists.")
             if c.ask("Do you want to replace the existing key pair? [yes/no]: ") != "yes":
                 return c.say("ERROR: Import PKCS12 operation failed")
-        leaf, key, cas = parts
-        self.run["trustpoints"][name] = {"cert": leaf, "key": key, "cas": cas}
-        self.run["keys"][name] = c.key_type(key)
+        self.imported(name, parts)
         self.commit(rebind=name)
         return c.say("INFO: Import PKCS12 operation completed successfully")
 

@@ -13,6 +13,7 @@ The certificate of the trustpoint the state binds is served on the TLS port by a
 (re)starts whenever that binding or that trustpoint changes (pid in s_server.pid). Loopback only.
 """
 import base64
+import datetime
 import hashlib
 import json
 import os
@@ -135,6 +136,22 @@ class Shell:
                 if self.goodbye:
                     say(self.goodbye)
                 return
+
+    def open_trustpoint(self, name):
+        """`crypto ca|pki trustpoint NAME`: the trustpoint, made empty when it is new."""
+        self.run["trustpoints"].setdefault(name, {"cert": None, "key": None, "cas": []})
+        save("running.json", self.run)
+
+    def imported(self, name, parts):
+        """The trustpoint NAME and its key pair as a PKCS#12 import leaves them (parts: leaf, key, CAs)."""
+        leaf, key, cas = parts
+        self.run["trustpoints"][name] = {"cert": leaf, "key": key, "cas": cas}
+        self.run["keys"][name] = key_type(key)
+
+
+def clock(form):
+    """`show clock`: the time now in UTC, in the device's form."""
+    say(datetime.datetime.now(datetime.timezone.utc).strftime(form))
 
 
 def main(boot_device, shell):

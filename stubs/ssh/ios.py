@@ -67,11 +67,8 @@ class Ios(c.Shell):
         tps = self.run["trustpoints"]
         if cmd in ("exit", "logout", "quit"):
             return "bye"
-        if cmd == "enable":
-            return None
         if cmd == "show clock":
-            import datetime
-            return c.say(datetime.datetime.now(datetime.timezone.utc).strftime("*%H:%M:%S.000 UTC %a %b %d %Y"))
+            return c.clock("*%H:%M:%S.000 UTC %a %b %d %Y")
         if cmd == "configure terminal":
             c.say("Enter configuration commands, one per line.  End with CNTL/Z.")
             self.mode = "config"
@@ -97,14 +94,13 @@ class Ios(c.Shell):
         return c.say(INVALID)
 
     def config(self, w, cmd):
-        tps, keys = self.run["trustpoints"], self.run["keys"]
+        tps = self.run["trustpoints"]
         if cmd == "exit":
             self.mode = "priv"
             return None
         if w[:3] == ["crypto", "pki", "trustpoint"] and len(w) == 4:
-            tps.setdefault(w[3], {"cert": None, "key": None, "cas": []})
             self.mode = "tp"
-            return c.save("running.json", self.run)
+            return self.open_trustpoint(w[3])
         if w[:4] == ["no", "crypto", "pki", "trustpoint"] and len(w) == 5:
             name = w[4]
             if name not in tps:
@@ -165,12 +161,11 @@ class Ios(c.Shell):
                   "% If you replace them, all router certs issued using these keys", "% will be removed.")
             if c.ask("% Do you want to replace them? [yes/no]: ") != "yes":
                 return c.say("% Key name is already in use", "% PKCS #12 import failed.")
-        leaf, key, cas = parts
+        cas = parts[2]
         if cas and not c.is_self_signed(cas[-1]):
             c.say("% The CA cert is not self-signed.", "% Do you also want to create trustpoints for CAs higher in")
             c.ask("% the hierarchy? [yes/no]: ")
-        self.run["trustpoints"][name] = {"cert": leaf, "key": key, "cas": cas}
-        self.run["keys"][name] = c.key_type(key)
+        self.imported(name, parts)
         c.save("running.json", self.run)
         if self.run["http_trustpoint"] == name and self.run["http_secure_server"]:
             self.restart_https()

@@ -23,8 +23,9 @@ public static class Despachador
         new GuionesDeSesion(),
         new GuionesDeIis(),
         new GuionesDeIntermedios(),
-        new GuionesDeSqlServer(),
+        // Cerberus before SQL Server: its restart script carries the same "no volvio a Running" text.
         new GuionesDeCerberus(),
+        new GuionesDeSqlServer(),
         new GuionesDeAdCs(),
         new GuionesDeHyperV(),
         new GuionesDeComandos(),
@@ -66,15 +67,18 @@ public static class Despachador
 /// <summary>How values travel in the scripts: single-quoted literals (quotes doubled) and base64.</summary>
 internal static class Texto
 {
+    /// <summary>A single-quoted literal: any quote inside it (the typographic ones too) doubled.</summary>
+    public const string Literal = @"'(?:[^'\u2018\u2019\u201A\u201B]|['\u2018\u2019\u201A\u201B]{2})*'";
+
     /// <summary>The values of the single-quoted literals, in order (a doubled quote is one quote).</summary>
     public static List<string> Literales(string texto)
-        => Regex.Matches(texto, @"'((?:[^'\u2018\u2019\u201A\u201B]|['\u2018\u2019\u201A\u201B]{2})*)'")
-            .Select(m => Regex.Replace(m.Groups[1].Value, @"(['\u2018\u2019\u201A\u201B])\1", "$1")).ToList();
+        => Regex.Matches(texto, Literal)
+            .Select(m => Regex.Replace(m.Value[1..^1], @"(['\u2018\u2019\u201A\u201B])\1", "$1")).ToList();
 
     /// <summary>The value of the first <c>$nombre = 'literal'</c>.</summary>
     public static string? Variable(string guion, string nombre)
     {
-        var m = Regex.Match(guion, @"\$" + nombre + @" = ('(?:[^'\u2018\u2019\u201A\u201B]|['\u2018\u2019\u201A\u201B]{2})*')");
+        var m = Regex.Match(guion, @"\$" + nombre + " = (" + Literal + ")");
         return m.Success ? Literales(m.Groups[1].Value)[0] : null;
     }
 

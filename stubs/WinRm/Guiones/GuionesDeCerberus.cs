@@ -148,9 +148,7 @@ internal sealed class GuionesDeCerberus : IFamiliaDeGuiones
     private static Salida ConElServicioDetenido(HostDeWindows host, string nombre, string[] par, Action? despues)
     {
         var servicio = Servicio(host, nombre);
-        var dependientes = servicio.DependentServices.Select(host.Servicio).OfType<ServicioDelHost>().Where(d => d.Status == "Running").ToList();
-        foreach (var d in dependientes) d.Status = "Stopped";
-        servicio.Status = "Stopped";
+        var dependientes = host.Detener(servicio);
         var corte = Stopwatch.StartNew();
         string? fallo = null;
         try { Cerberus.Escribir(host, Cerberus.Settings, par); }

@@ -9,8 +9,6 @@ namespace WinRm;
 
 internal sealed class GuionesDeComandos : IFamiliaDeGuiones
 {
-    private const string Literal = @"'(?:[^'\u2018\u2019\u201A\u201B]|['\u2018\u2019\u201A\u201B]{2})*'";
-
     private static readonly string[] Cmdlets = ["Restart-Service", "Start-Service", "Stop-Service", "Get-Service", "Test-Path"];
 
     public Salida? Correr(string guion, HostDeWindows host)
@@ -21,9 +19,9 @@ internal sealed class GuionesDeComandos : IFamiliaDeGuiones
             var hasta = guion.IndexOf("\r\n} catch { [Console]::Error.WriteLine($_.ToString()); exit 1 }", StringComparison.Ordinal);
             return hasta < desde ? null : Ejecutar(guion[desde..hasta].Trim(), host);
         }
-        if (Regex.Match(guion, @"ParseInput\((" + Literal + ")") is { Success: true } analizar)
+        if (Regex.Match(guion, @"ParseInput\((" + Texto.Literal + ")") is { Success: true } analizar)
             return new Salida(Existe(Orden(Texto.Literales(analizar.Groups[1].Value)[0]), host) ? 0 : 3);
-        if (Regex.Match(guion, @"^if \(Get-Service -Name (" + Literal + @") -ErrorAction SilentlyContinue\)") is { Success: true } servicio)
+        if (Regex.Match(guion, @"^if \(Get-Service -Name (" + Texto.Literal + @") -ErrorAction SilentlyContinue\)") is { Success: true } servicio)
             return new Salida(host.Servicio(Texto.Literales(servicio.Groups[1].Value)[0]) is null ? 1 : 0);
         if (Regex.Match(guion, @"^foreach \(\$ruta in @\(([^)]*)\)\) \{ if \(Test-Path -LiteralPath \$ruta\)") is { Success: true } alguna)
             return new Salida(Texto.Literales(alguna.Groups[1].Value).Any(r => File.Exists(host.Local(r)) || Directory.Exists(host.Local(r))) ? 0 : 1);
@@ -32,22 +30,17 @@ internal sealed class GuionesDeComandos : IFamiliaDeGuiones
 
     private static Salida Ejecutar(string comando, HostDeWindows host)
     {
-        if (Regex.Match(comando, @"^if \(Test-Path -LiteralPath (" + Literal + @") -PathType Container\) \{ exit 0 \} else \{ exit (\d+) \}$") is { Success: true } dir)
+        if (Regex.Match(comando, @"^if \(Test-Path -LiteralPath (" + Texto.Literal + @") -PathType Container\) \{ exit 0 \} else \{ exit (\d+) \}$") is { Success: true } dir)
             return new Salida(Directory.Exists(host.Local(Texto.Literales(dir.Groups[1].Value)[0])) ? 0 : int.Parse(dir.Groups[2].Value));
 
-        if (Regex.Match(comando, @"^(Restart|Start|Stop)-Service\s+(?:-Name\s+)?(" + Literal + @"|[^\s']+)(?:\s+-Force)?$", RegexOptions.IgnoreCase) is { Success: true } orden)
+        if (Regex.Match(comando, @"^(Restart|Start|Stop)-Service\s+(?:-Name\s+)?(" + Texto.Literal + @"|[^\s']+)(?:\s+-Force)?$", RegexOptions.IgnoreCase) is { Success: true } orden)
         {
             var nombre = orden.Groups[2].Value.StartsWith('\'') ? Texto.Literales(orden.Groups[2].Value)[0] : orden.Groups[2].Value;
             if (host.Servicio(nombre) is not { } servicio)
                 return new Salida(1, "", $"Cannot find any service with service name '{nombre}'.\r\n");
             var verbo = orden.Groups[1].Value.ToLowerInvariant();
             // Stopping a service stops the ones that depend on it; a restart starts again those that were running.
-            var dependientes = servicio.DependentServices.Select(host.Servicio).OfType<ServicioDelHost>().Where(d => d.Status == "Running").ToList();
-            if (verbo != "start")
-            {
-                foreach (var d in dependientes) d.Status = "Stopped";
-                servicio.Status = "Stopped";
-            }
+            var dependientes = verbo == "start" ? [] : host.Detener(servicio);
             if (verbo == "stop") return new Salida(0);
             try
             {
@@ -61,7 +54,7 @@ internal sealed class GuionesDeComandos : IFamiliaDeGuiones
             return new Salida(0);
         }
 
-        if (Regex.Match(comando, @"^& (" + Literal + @")\s*(.*)$") is { Success: true } programa)
+        if (Regex.Match(comando, @"^& (" + Texto.Literal + @")\s*(.*)$") is { Success: true } programa)
         {
             var ruta = Texto.Literales(programa.Groups[1].Value)[0];
             if (!File.Exists(host.Local(ruta)))

@@ -3,7 +3,6 @@
 // https binding lives in http.sys, one entry per address:port (or per host:port with SNI), so binding a name without
 // SNI changes what every other non-SNI binding on that address and port serves, as on a real host.
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -20,7 +19,7 @@ internal sealed class GuionesDeIis : IFamiliaDeGuiones
         var puerto = Regex.Match(guion, @"EndPoint\.Port -eq (\d+)") is { Success: true } m ? int.Parse(m.Groups[1].Value) : 0;
 
         if (guion.Contains("foreach ($site in $sm.Sites)")) return Enumerar(iis);
-        if (guion.Contains("X509KeyStorageFlags]::PersistKeySet")) return Importar(host, Texto.Bytes(guion), valores[0]);
+        if (guion.Contains("X509KeyStorageFlags]::PersistKeySet")) return new Salida(0, host.Importar(Texto.Bytes(guion), valores[0]) + "\r\n");
         if (guion.Contains("FindByThumbprint")) return Sha256(host, valores[0]);
 
         var sitio = iis.Sites.FirstOrDefault(s => string.Equals(s.Name, valores[0], StringComparison.OrdinalIgnoreCase));
@@ -57,18 +56,9 @@ internal sealed class GuionesDeIis : IFamiliaDeGuiones
         return new Salida(0, salida.ToString());
     }
 
-    private static Salida Importar(HostDeWindows host, byte[] pfx, string clave)
-    {
-        using var cert = X509CertificateLoader.LoadPkcs12(pfx, clave, X509KeyStorageFlags.Exportable);
-        var almacen = host.Almacen("My");
-        almacen.RemoveAll(c => c.Thumbprint == cert.Thumbprint);
-        almacen.Add(CertificadoGuardado.De(cert));
-        return new Salida(0, cert.Thumbprint + "\r\n");
-    }
-
     private static Salida Sha256(HostDeWindows host, string huella)
     {
-        var guardado = host.Almacen("My").FirstOrDefault(c => string.Equals(c.Thumbprint, huella, StringComparison.OrdinalIgnoreCase));
+        var guardado = host.EnMy(huella);
         if (guardado is null) return new Salida(1, "", "El certificado del binding no esta en LocalMachine/My.\r\n");
         using var cert = guardado.Cargar();
         return new Salida(0, Convert.ToHexString(SHA256.HashData(cert.RawData)) + "\r\n");
@@ -78,7 +68,7 @@ internal sealed class GuionesDeIis : IFamiliaDeGuiones
     private static Salida Enlazar(HostDeWindows host, IisDelHost iis, SitioDeIis sitio, string nombre, int puerto, string huella, bool sni)
     {
         // http.sys refuses a hash that is not in the store (ERROR_NO_SUCH_LOGON_SESSION), and nothing is committed.
-        if (!host.Almacen("My").Any(c => string.Equals(c.Thumbprint, huella, StringComparison.OrdinalIgnoreCase)))
+        if (host.EnMy(huella) is null)
             return new Salida(1, "", "A specified logon session does not exist. It may already have been terminated. (Exception from HRESULT: 0x80070520)\r\n");
         if (Propio(sitio, nombre, puerto) is { } viejo) Quitar(iis, sitio, viejo);
         var nuevo = new BindingDeIis { Protocol = "https", BindingInformation = $"*:{puerto}:{nombre}", SslFlags = sni ? 1 : 0 };

@@ -3,7 +3,6 @@
 // into LocalMachine\My, read and write the instance's Certificate value, read the network state (Tcp\Enabled,
 // IPAll's ports, an enabled inbound rule for the fixed port), enable TCP, open the firewall, grant the service's
 // account read on the key, and restart the service with its dependents (it loads the certificate the registry names).
-using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 
 namespace WinRm;
@@ -12,13 +11,12 @@ internal sealed class GuionesDeSqlServer : IFamiliaDeGuiones
 {
     public Salida? Correr(string guion, HostDeWindows host)
     {
-        if (guion.Contains("ORBIT-CERBERUS-")) return null;
         if (guion.Contains("'ORBIT-SQL-CUENTA=' + $__i.Count")) return Descubrir(host);
         if (!guion.Contains("ORBIT-SQL-") && !guion.Contains(@"\MSSQLServer\SuperSocketNetLib") && !guion.Contains("New-NetFirewallRule -DisplayName $__nombre")
             && !guion.Contains("' no volvio a Running ' + $__n + ' segundos despues del reinicio.')")) return null;
         var valores = Texto.De64(guion);
 
-        if (guion.Contains("'ORBIT-SQL-HUELLA=' + $__cert.Thumbprint")) return Importar(host, Texto.Bytes(guion), valores[0]);
+        if (guion.Contains("'ORBIT-SQL-HUELLA=' + $__cert.Thumbprint")) return new Salida(0, "ORBIT-SQL-HUELLA=" + host.Importar(Texto.Bytes(guion), valores[0]) + "\r\n");
         if (guion.Contains("'ORBIT-SQL-CERTIFICADO=' +"))
             return new Salida(0, "ORBIT-SQL-CERTIFICADO=" + host.Estado.Registro.GetValueOrDefault(EstadoDeSqlServer.Red(valores[0]) + @"\Certificate", "") + "\r\n");
         if (guion.Contains("-Name 'Certificate' -Value $__huella -Type String"))
@@ -57,16 +55,6 @@ internal sealed class GuionesDeSqlServer : IFamiliaDeGuiones
         return new Salida(0, salida);
     }
 
-    /// <summary>The PFX with its password into LocalMachine\My, key kept (PersistKeySet | MachineKeySet).</summary>
-    private static Salida Importar(HostDeWindows host, byte[] pfx, string clave)
-    {
-        using var cert = X509CertificateLoader.LoadPkcs12(pfx, clave, X509KeyStorageFlags.Exportable);
-        var almacen = host.Almacen("My");
-        almacen.RemoveAll(c => string.Equals(c.Thumbprint, cert.Thumbprint, StringComparison.OrdinalIgnoreCase));
-        almacen.Add(CertificadoGuardado.De(cert));
-        return new Salida(0, "ORBIT-SQL-HUELLA=" + cert.Thumbprint + "\r\n");
-    }
-
     private static Salida LeerRed(HostDeWindows host, string id)
     {
         string Valor(string sub) => host.Estado.Registro.GetValueOrDefault(EstadoDeSqlServer.Red(id) + sub, "").Trim();
@@ -84,7 +72,7 @@ internal sealed class GuionesDeSqlServer : IFamiliaDeGuiones
     {
         string Ace(string valor) => "ORBIT-SQL-ACE=" + valor + "\r\n";
         if (EstadoDeSqlServer.Cuenta(host, servicio) is not { } cuenta) return new Salida(0, Ace("sin-cuenta-de-servicio"));
-        if (host.Almacen("My").FirstOrDefault(c => string.Equals(c.Thumbprint, huella, StringComparison.OrdinalIgnoreCase)) is not { } guardado)
+        if (host.EnMy(huella) is not { } guardado)
             return new Salida(0, Ace("sin-certificado"));
         using (var cert = guardado.Cargar())
             if (!cert.HasPrivateKey) return new Salida(0, Ace("sin-clave-privada"));
@@ -100,9 +88,7 @@ internal sealed class GuionesDeSqlServer : IFamiliaDeGuiones
     {
         if (host.Servicio(nombre) is not { } servicio)
             return new Salida(1, "", $"Cannot find any service with service name '{nombre}'.\r\n");
-        var dependientes = servicio.DependentServices.Select(host.Servicio).OfType<ServicioDelHost>().Where(d => d.Status == "Running").ToList();
-        foreach (var d in dependientes) d.Status = "Stopped";
-        servicio.Status = "Stopped";
+        var dependientes = host.Detener(servicio);
         try { host.Arrancar(servicio); }
         catch (Exception e) when (e is InvalidOperationException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
         {
