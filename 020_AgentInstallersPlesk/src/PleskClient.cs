@@ -386,7 +386,10 @@ public sealed class PleskClient : IPleskClient
     /// <summary>Quita un certificado por nombre.</summary>
     public async Task RemoveCertificateAsync(PleskConnection connection, string suscripcion, string nombre, CancellationToken ct)
     {
-        var respuesta = await EnviarAsync(connection, PleskXml.CertificateRemove(suscripcion, nombre), "certificate remove", ct);
+        var respuesta = await EnviarAsync(
+            connection,
+            PleskXml.CertificateRemove(suscripcion, nombre),
+            "certificate remove", ct);
         // 1013: el certificado ya no está, no había nada que borrar (el contrato de IPleskClient).
         if (PleskXml.Resultados(respuesta, "certificate", "remove").Any(r => PleskXml.Codigo(r) == PleskXml.NoExiste)) return;
         Exigir(respuesta, "certificate", "remove", "certificate remove", esLaSubida: false);

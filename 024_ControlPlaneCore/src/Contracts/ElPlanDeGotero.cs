@@ -21,7 +21,7 @@ public sealed class ElRollbackDejaElNuevoException : InvalidOperationException
     }
 
     /// <summary>
-    /// Published reads this field, which nothing shown here assigns.
+    /// Published reads this field, which the constructor assigns.
     /// </summary>
     private TargetOperationFailedException inner;
 
