@@ -26,6 +26,7 @@ public sealed class SatelliteRelayConnection : IAgentTransportSession
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
     private readonly ConcurrentDictionary<uint, RelaySessionStream> sessions = new();
     private readonly CancellationTokenSource stop = new();
+    private readonly CancellationTokenSource closing = new();
     private readonly Task accepting;
     private int lastChannelId;
 
@@ -38,7 +39,7 @@ public sealed class SatelliteRelayConnection : IAgentTransportSession
         listener.Start();
         Proxy = new LocalProxy(new Uri($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/"));
         Completion = ReceiveAsync(stop.Token);
-        accepting = AcceptAsync(stop.Token);
+        accepting = AcceptAsync(closing.Token);
     }
 
     /// <summary>The relay this link goes through.</summary>
@@ -53,10 +54,14 @@ public sealed class SatelliteRelayConnection : IAgentTransportSession
     public async ValueTask DisposeAsync()
     {
         listener.Stop();
-        // Closing the link ends the receiver, which ends every session.
+        // The sessions end first, each telling the relay while the link is still open: a send still waiting for the
+        // link when it is disposed would never be let through. Then closing the link ends the receiver.
+        await closing.CancelAsync();
+        await accepting;
         await link.DisposeAsync();
         await stop.CancelAsync();
-        await Task.WhenAll(Completion, accepting);
+        await Completion;
+        closing.Dispose();
         stop.Dispose();
     }
 
