@@ -50,7 +50,9 @@ public sealed class ReprofilePackageHandler(IReprofilePackageSource source, Repr
         await File.WriteAllBytesAsync(archivo + ".tmp", bajado.Archive, ct);
         File.Move(archivo + ".tmp", archivo, overwrite: true);
 
-        var decision = activator.Begin(cmd.Activation!, new StagedPackage(archivo, paquete.PluginProfile, paquete.Version),
+        // La hora del comando con desfase llega Local al deserializar y sin él es UTC: el plan la lleva en UTC.
+        var plan = cmd.Activation is { NotBeforeUtc: { } hora } a ? a with { NotBeforeUtc = hora.Kind == DateTimeKind.Local ? hora.ToUniversalTime() : DateTime.SpecifyKind(hora, DateTimeKind.Utc) } : cmd.Activation;
+        var decision = activator.Begin(plan!, new StagedPackage(archivo, paquete.PluginProfile, paquete.Version),
             paquete.Runtime, DateTime.UtcNow);
         var resultado = decision.Outcome is ReprofileActivationDisposition.Started or ReprofileActivationDisposition.Deferred
             or ReprofileActivationDisposition.Unavailable

@@ -118,7 +118,22 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
         using var agent = new AgentUnderTest(VaultDirectory, o => o.ReprofileLaunchGrace = TimeSpan.Zero);
         var window = DateTime.UtcNow.AddHours(1);
 
-        var result = await agent.RunAsync(new ReprofilePackageCommand(Descriptor()) { Activation = new(ActivationScript, window) });
+        // The window as the command's JSON carries it, with an offset, read by a service whose zone is not UTC
+        // (this collection runs alone, so the process's zone can change for the while).
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        AgentCommandResult result;
+        try
+        {
+            var written = JsonSerializer.Deserialize<DateTime>($"\"{window:yyyy-MM-dd'T'HH:mm:ss.fffffff}+00:00\"");
+            result = await agent.RunAsync(new ReprofilePackageCommand(Descriptor()) { Activation = new(ActivationScript, written) });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
 
         var decision = result.Data!.Value.Deserialize<ReprofileActivationDecision>()!;
         Assert.Equal((true, ReprofileActivationDisposition.Deferred, window), (result.Success, decision.Outcome, decision.NextAttemptAtUtc!.Value.ToUniversalTime()));
