@@ -115,8 +115,11 @@ public sealed class CpanelWhmClient : ICpanelWhmClient
         // Las exclusiones de AutoSSL son de la cuenta; bajo WHM no se sabe de qué cuenta es el dominio.
         if (!connection.EsCuenta)
             return null;
-        var (ok, _, data, leido) = CpanelUapi.ReadEnvelope(await SendAsync(connection, HttpMethod.Get,
-            CpanelUapi.PathOf("SSL", "get_autossl_excluded_domains"), null, "las exclusiones de AutoSSL", ct));
+        string json;
+        try { json = await SendAsync(connection, HttpMethod.Get,
+            CpanelUapi.PathOf("SSL", "get_autossl_excluded_domains"), null, "las exclusiones de AutoSSL", ct); }
+        catch when (!ct.IsCancellationRequested) { return null; }
+        var (ok, _, data, leido) = CpanelUapi.ReadEnvelope(json);
         if (!ok || !leido)
             return null;
         var nombre = domain.Trim().TrimEnd('.').ToLowerInvariant();

@@ -88,15 +88,16 @@ public sealed class DeployCertificateHandler
         if (fallo is not null)
         {
             await VolverAtrasAsync(installer, b, backup, pasos, ct);
-            await CambiosDeLaCadenaAsync(installer, b, backup, pasos, ct);
+            if (pasos.Exists(p => p is { StepName: Instalacion, Success: true }))
+                await CambiosDeLaCadenaAsync(installer, b, backup, pasos, ct);
             return AgentCommandResult.Fail(fallo, [.. pasos]);
         }
 
+        await CambiosDeLaCadenaAsync(installer, b, backup, pasos, ct);
         if (installer is ICheckpointDisposer descartador)
         {
             await PasoAsync(pasos, DescarteDelRespaldo, () => descartador.DiscardCheckpointAsync(b, backup, ct), ct);
         }
-        await CambiosDeLaCadenaAsync(installer, b, backup, pasos, ct);
         return await NombresSinTlsAsync(installer, cmd, pasos, ct);
     }
 
@@ -135,7 +136,7 @@ public sealed class DeployCertificateHandler
                     pasos.Add(new(Verificacion, true, aviso is null ? null : DeployStepTokens.ConReintentos(aviso, reintentos)));
                     return null;
                 }
-                detalle = TlsProbeTokens.HuellaDistintaCon(visto.ServedThumbprint ?? string.Empty);
+                detalle = Token(visto.Error) ?? TlsProbeTokens.HuellaDistintaCon(visto.ServedThumbprint ?? string.Empty);
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
@@ -169,13 +170,18 @@ public sealed class DeployCertificateHandler
                 || await verificador.IsRollbackStateRestoredAsync(b, backup, ct);
             pasos.Add(new(VueltaAtras, restaurado, restaurado ? null : DeployStepTokens.EstadoRestauradoDistinto));
         }
+        catch (ElDestinoNoCambioException igual) when (!ct.IsCancellationRequested)
+        {
+            // El destino quedó como estaba: eso es lo restaurado.
+            pasos.Add(new(VueltaAtras, true, TokenDe(igual)));
+        }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             Fallo(pasos, VueltaAtras, ex);
         }
     }
 
-    /// <summary>Los cambios de la cadena que quedaron hechos, un paso cada uno, aunque el despliegue falle.</summary>
+    /// <summary>Los cambios de la cadena que quedaron hechos, un paso cada uno: antes del descarte del respaldo, o tras un fallo si la instalación pasó.</summary>
     private static async Task CambiosDeLaCadenaAsync(ITargetInstaller installer, TargetBinding b, InstallBackup backup,
         List<AgentStepResult> pasos, CancellationToken ct)
     {
@@ -244,6 +250,8 @@ public sealed class DeployCertificateHandler
     internal static string TokenDe(Exception ex) => ex switch
     {
         TargetOperationFailedException publicado when Token(publicado.Published) is { } token => token,
+        ElDestinoNoCambioException igual when Token(igual.Published) is { } token => token,
+        ElRollbackDejaElNuevoException nuevo when Token(nuevo.Published) is { } token => token,
         OperationCanceledException => InstallerFailureTokens.TiempoAgotado,
         _ => InstallerFailureTokens.De(ex),
     };

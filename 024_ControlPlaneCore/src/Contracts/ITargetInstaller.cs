@@ -56,7 +56,7 @@ public interface ITargetEndpointEnumerator
     Task<IReadOnlyList<EnumeratedTargetEndpoint>> EnumerateEndpointsAsync(TargetEndpointQuery query, CancellationToken ct);
 }
 
-/// <summary>Los cambios de la cadena que quedaron hechos, para contarlos aunque el despliegue falle.</summary>
+/// <summary>Los cambios de la cadena que quedaron hechos: se pregunta antes de descartar el respaldo y, tras un fallo, solo si la instalación pasó.</summary>
 public interface IChainCompletionReporter
 {
     Task<IReadOnlyList<string>> GetCompletedChainChangesAsync(TargetBinding binding, InstallBackup backup, CancellationToken ct);

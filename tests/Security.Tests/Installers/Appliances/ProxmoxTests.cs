@@ -70,6 +70,8 @@ public sealed class ProxmoxTests : IDisposable
             material, new ExpectedCertificate("01", thumbprint)));
 
         Assert.Equal(error, result.Error);
+        if (error is not null)
+            Assert.Equal(("Rollback", true, "target-not-modified"), (result.Steps[^1].StepName, result.Steps[^1].Success, result.Steps[^1].Detail));
         Assert.Equal(error is null ? thumbprint : device.CertificateSha256, await LoopbackPort.ServedAsync(device.Port));
         Assert.Equal(error is null ? 1 : 0, nodes.Split(',', StringSplitOptions.RemoveEmptyEntries).Count(n => proxmox.CustomCertificate(n) is not null));
     }

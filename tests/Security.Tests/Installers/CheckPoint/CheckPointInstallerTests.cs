@@ -73,12 +73,12 @@ public sealed class CheckPointInstallerTests : IDisposable
     }
 
     // publish and install-policy answer a task the client polls until it ends: only "succeeded" is a success. A
-    // publish that fails is discarded (the rollback finds nothing changed, which the agent reports as a failed
-    // step); an install-policy that fails comes after the publish, which cannot be taken back: the rollback says
-    // so and the portal keeps the old certificate.
+    // publish that fails is discarded (the rollback finds nothing changed, which the agent reports as a restored
+    // step, target-not-modified); an install-policy that fails comes after the publish, which cannot be taken back:
+    // the rollback says so and the portal keeps the old certificate.
     [Theory]
     [InlineData("succeeded", "succeeded", 1, null, null)]
-    [InlineData("failed", "succeeded", 0, "checkpoint-policy-install-failed", "installer-failed")]
+    [InlineData("failed", "succeeded", 0, "checkpoint-policy-install-failed", "target-not-modified")]
     [InlineData("succeeded", "failed", 0, "checkpoint-policy-install-failed", "checkpoint-no-automatic-rollback")]
     [InlineData("succeeded", "partially succeeded", 0, "checkpoint-policy-partially-installed", "checkpoint-no-automatic-rollback")]
     public async Task Deploy_follows_the_task_states(string publish, string install, int pollsInProgress, string? error, string? rollback)

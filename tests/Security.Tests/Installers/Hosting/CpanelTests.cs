@@ -87,6 +87,7 @@ public sealed class CpanelTests : IAsyncLifetime
         Assert.True(deployed.Success, deployed.Error);
         Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(_sitePort, Site));
         Assert.Equal([Site], Cpanel.ExcludedFromAutoSsl);
+        Assert.Equal(["cpanel-autossl-excluded"], deployed.Steps.Where(s => s.StepName == "ChainCompletion").Select(s => s.Detail));
 
         var released = await _agent.RunAsync(new ReleaseSiteCommand(Binding));
         Assert.True(released.Success, released.Error);
