@@ -14,7 +14,8 @@ namespace Agent.Handlers;
 /// service commits after a good reconnect through the new transport and rolls back (the previous file and transport)
 /// otherwise; the episode ends (<see cref="AgentEpisodeEndSignal"/>) so that reconnect comes now.
 /// <see cref="AgentCommandResult.Data"/> is the new <see cref="AgentTransportDescriptor"/>: <c>{"Mode":"OrbitRelay",
-/// "RelayListSha256":"…"}</c> (<see cref="AgentRelayList.Sha256"/>), or <c>{"Mode":"DirectMtls"}</c>.
+/// "RelayListSha256":"…"}</c> (<see cref="AgentRelayList.Sha256"/>), or
+/// <c>{"Mode":"DirectMtls","RelayListSha256":null}</c>.
 /// </summary>
 public sealed class SetTransportHandler(AgentOptions options, string? runtimeConfigurationPath, AgentTransportTrials trials,
     AgentEpisodeEndSignal episodes, ILogger<SetTransportHandler> logger)

@@ -23,7 +23,6 @@ public static class Despachador
         new GuionesDeSesion(),
         new GuionesDeIis(),
         new GuionesDeIntermedios(),
-        // Cerberus before SQL Server: its restart script carries the same "no volvio a Running" text.
         new GuionesDeCerberus(),
         new GuionesDeSqlServer(),
         new GuionesDeAdCs(),

@@ -1,5 +1,5 @@
 // Part of the stubs/WinRm stand-in (a Windows host over WinRM): the scripts of 004_AgentInstallersCerberus
-// (CerberusPowerShell): find the Cerberus service (Win32_Service), restart it, write the certificate pair file,
+// (CerberusPowerShell): find the Cerberus service (Win32_Service), write the certificate pair file,
 // back up settings.xml, point its secure block at the pair with the service stopped (the service loads it when it
 // starts again), restore the pair from the backup, discard the backup, read the host's addresses, and read the
 // anti-abuse rules and blocks. A script's own failure is one ORBIT-CERBERUS-ERROR line and exit 1, as its trap does.
@@ -63,17 +63,6 @@ internal sealed class GuionesDeCerberus : IFamiliaDeGuiones
                 return new Salida(0, "ORBIT-CERBERUS-LISTO=sin-cambios\r\n");
             }
             return ConElServicioDetenido(host, valores[0], antes, Despues);
-        }
-        if (guion.Contains("'ORBIT-CERBERUS-LISTO=reiniciado'"))
-        {
-            var servicio = Servicio(host, valores[0]);
-            servicio.Status = "Stopped";
-            try { host.Arrancar(servicio); }
-            catch (Exception e) when (e is IOException or InvalidOperationException or System.Security.Cryptography.CryptographicException)
-            {
-                throw new FalloPropio($"el servicio {servicio.Name} no volvio a Running 40 segundos despues del reinicio.");
-            }
-            return new Salida(0, "ORBIT-CERBERUS-LISTO=reiniciado\r\n");
         }
         return null;
     }
