@@ -1,25 +1,24 @@
 // Stand-in for an F5 BIG-IP iControl REST API, with the calls F5IControlClient makes: GET
 // /mgmt/tm/ltm/profile/client-ssl (the client-ssl profiles) and GET /mgmt/tm/ltm/virtual?expandSubcollections=true
-// (the virtual servers with their profiles). Basic authentication; a wrong user or password answers 401 with the
-// BIG-IP's JSON. Each virtual server serves on its loopback port the certificate of its first client-ssl profile.
+// (the virtual servers with their profiles; the port of a --virtuals entry is its destination's). Basic
+// authentication; a wrong user or password answers 401 with the BIG-IP's JSON.
 //   dotnet run --project stubs/Devices -- f5 [--port 8443] --username admin --password <p>
 //       --virtuals /Common/vs_web:9443:/Common/web_ssl:www.example.test[,/Common/vs_api:9444:/Common/api_ssl:api.example.test]
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Devices;
 
-public sealed class F5Device : IDevice, IDisposable
+public sealed class F5Device : IDevice
 {
     private readonly object _lock = new();
     private readonly string _authorization;
     private readonly List<Perfil> _perfiles = [];
     private readonly List<Virtual> _virtuales = [];
 
-    private sealed record Perfil(string FullPath, string? ServerName, bool SniDefault, X509Certificate2 Certificado);
+    private sealed record Perfil(string FullPath, string? ServerName, bool SniDefault);
 
-    private sealed record Virtual(string FullPath, string Destination, int Port, List<string> Perfiles);
+    private sealed record Virtual(string FullPath, string Destination, List<string> Perfiles);
 
     public F5Device(DeviceOptions o)
     {
@@ -34,23 +33,19 @@ public sealed class F5Device : IDevice, IDisposable
         }
     }
 
-    public BoundTlsPorts Ports { get; } = new();
-
-    /// <summary>A client-ssl profile (full path /Partition/name), with a self-signed certificate for its servername.</summary>
+    /// <summary>A client-ssl profile (full path /Partition/name) and its servername.</summary>
     public void AddProfile(string fullPath, string? serverName, bool sniDefault = false)
     {
-        var (cert, key) = DevicesProgram.SelfSignedPem("CN=" + (serverName ?? fullPath.Split('/')[^1]));
-        lock (_lock) _perfiles.Add(new Perfil(fullPath, serverName, sniDefault, BoundTlsPorts.FromPem(cert, key)));
+        lock (_lock) _perfiles.Add(new Perfil(fullPath, serverName, sniDefault));
     }
 
-    /// <summary>A virtual server listening on 127.0.0.1:<paramref name="port"/> with these profiles attached (full paths).</summary>
+    /// <summary>A virtual server whose destination is 127.0.0.1:<paramref name="port"/>, with these profiles attached (full paths).</summary>
     public void AddVirtual(string fullPath, int port, params string[] profiles)
     {
         lock (_lock)
         {
             var particion = fullPath.Split('/')[1];
-            _virtuales.Add(new Virtual(fullPath, $"/{particion}/127.0.0.1:{port}", port, [.. profiles]));
-            if (_perfiles.FirstOrDefault(p => profiles.Contains(p.FullPath)) is { } perfil) Ports.Bind(port, perfil.Certificado);
+            _virtuales.Add(new Virtual(fullPath, $"/{particion}/127.0.0.1:{port}", [.. profiles]));
         }
     }
 
@@ -91,6 +86,4 @@ public sealed class F5Device : IDevice, IDisposable
             return Results.Json(new { code = 401, message = "Authentication failed.", referer = "127.0.0.1", restOperationId = 1, kind = ":resterrorresponse" }, statusCode: 401);
         lock (_lock) return contestar();
     }
-
-    public void Dispose() => Ports.Dispose();
 }

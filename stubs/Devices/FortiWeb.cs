@@ -1,18 +1,16 @@
 // Stand-in for a FortiWeb REST API v2.0, with the calls FortiWebClient makes: GET /api/v2.0/system/status (the
 // version), GET /api/v2.0/cmdb/server-policy/policy (the server policies) and GET
 // /api/v2.0/cmdb/system/certificate.sni/members?mkey=<table> (an SNI table's entries). Each request carries in
-// Authorization the base64 of {"username","password","vdom"}; a wrong one answers 401, as the appliance does. Each
-// HTTPS policy given a port serves its certificate there.
+// Authorization the base64 of {"username","password","vdom"}; a wrong one answers 401, as the appliance does.
 //   dotnet run --project stubs/Devices -- fortiweb [--port 8443] --username admin --password <p> [--version v7.4.3]
-//       [--policies web:9443:sni-web[,api:9444]] [--sni sni-web:www.example.test+*.shop.example.test]
-using System.Security.Cryptography.X509Certificates;
+//       [--policies web:sni-web[,api]] [--sni sni-web:www.example.test+*.shop.example.test]
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Devices;
 
-public sealed class FortiWebDevice : IDevice, IDisposable
+public sealed class FortiWebDevice : IDevice
 {
     private readonly object _lock = new();
     private readonly string _username;
@@ -35,20 +33,17 @@ public sealed class FortiWebDevice : IDevice, IDisposable
         foreach (var entry in o.List("policies"))
         {
             var parts = entry.Split(':');
-            if (parts.Length is < 2 or > 3 || !int.TryParse(parts[1], out var port))
-                throw new ArgumentException($"--policies: '{entry}' no es policy:puerto[:tabla-sni].");
-            AddPolicy(parts[0], https: true, sniTable: parts.Length == 3 ? parts[2] : null, port: port);
+            if (parts.Length > 2)
+                throw new ArgumentException($"--policies: '{entry}' no es policy[:tabla-sni].");
+            AddPolicy(parts[0], https: true, sniTable: parts.Length == 2 ? parts[1] : null);
         }
     }
 
-    public BoundTlsPorts Ports { get; } = new();
-
     /// <summary>A server policy as the GUI would leave it (HTTPS service, its certificate, SNI table and switches).</summary>
-    public void AddPolicy(string name, bool https, string? sniTable = null, bool sniStrict = false, bool letsEncrypt = false, int? port = null)
+    public void AddPolicy(string name, bool https, string? sniTable = null, bool sniStrict = false, bool letsEncrypt = false)
     {
         var certificado = name + "-cert";
         lock (_lock)
-        {
             _policies.Add(new JsonObject
             {
                 ["name"] = name, ["q_ref"] = 0, ["deployment-mode"] = "server-pool",
@@ -57,12 +52,6 @@ public sealed class FortiWebDevice : IDevice, IDisposable
                 ["sni"] = sniTable is null ? "disable" : "enable", ["sni-certificate"] = sniTable ?? "",
                 ["sni-strict"] = sniStrict ? "enable" : "disable", ["certificate-type"] = letsEncrypt ? "enable" : "disable",
             });
-            if (https && port is { } p)
-            {
-                var (cert, key) = DevicesProgram.SelfSignedPem("CN=" + certificado);
-                Ports.Bind(p, BoundTlsPorts.FromPem(cert, key));
-            }
-        }
     }
 
     /// <summary>An entry of an SNI table: a plain domain or, with <paramref name="regex"/>, a regular expression.</summary>
@@ -104,6 +93,4 @@ public sealed class FortiWebDevice : IDevice, IDisposable
             ? Results.Json(new JsonObject { ["results"] = new JsonObject { ["errcode"] = -3, ["message"] = "Entry not found." } }, statusCode: 500)
             : Results.Json(new JsonObject { ["results"] = resultados });
     }
-
-    public void Dispose() => Ports.Dispose();
 }

@@ -2,11 +2,12 @@
 // type=config action=get|set on the ssl-tls-service-profile lists of a vsys and of shared; type=import
 // category=certificate|private-key (format=pem, multipart part "file", [vsys=V]); type=commit, which enqueues a commit
 // job; type=op <show><jobs><id>N</id></jobs></show> and <show><system><info/></system></show>. A wrong key answers
-// 403 "Invalid Credential" as PAN-OS does. Imports and sets change the candidate configuration; a commit job stays ACT
-// for --commit-polls polls of its status, then validates the candidate (each profile's certificate must exist, with its
-// private key, where the profile can see it) and ends FIN/OK, making it the running configuration, or FIN/FAIL with the
-// reasons. Each profile given with a port serves, there, the certificate the running configuration names, unless
-// --keep-old-certificate yes (the data plane keeps the old one, so a verify fails).
+// 403 "Invalid Credential" as PAN-OS does. Imports and sets change the candidate configuration; a commit job runs at
+// once, polled or not: it validates the candidate (each profile's certificate must exist, with its private key, where
+// the profile can see it) and ends FIN/OK, making it the running configuration, or FIN/FAIL with the reasons; the
+// first --commit-polls polls of its status still see it ACT. Each profile given with a port serves, there, the
+// certificate the running configuration names, unless --keep-old-certificate yes (the data plane keeps the old one, so
+// a verify fails).
 //   dotnet run --project stubs/Devices -- panos [--port 8443] --api-key <k> --profiles portal:9443[:shared][,...]
 //       [--vsys vsys1] [--commit-polls 1] [--keep-old-certificate yes]
 using System.Security.Cryptography;
@@ -23,7 +24,7 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
     /// <summary>A certificate object: the certificate and, once imported, its private key (PEM).</summary>
     private sealed record Certificado(X509Certificate2 Publico, string Pem, string? ClavePem);
 
-    /// <summary>A commit job: the candidate it applies, and the status polls it still stays active for.</summary>
+    /// <summary>A commit job: the candidate it applies, and the status polls that still see it active.</summary>
     private sealed class Trabajo(int id, Dictionary<(string, string), string> perfiles, int sondeos)
     {
         public int Id { get; } = id;
@@ -207,6 +208,7 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
         var trabajo = new Trabajo(_trabajos.Count + 1, new(_candidata), _sondeosPorCommit);
         _trabajos[trabajo.Id] = trabajo;
         _cambiosSinCommit = false;
+        Ejecutar(trabajo);
         return Xml(new XElement("response", new XAttribute("status", "success"), new XAttribute("code", "19"),
             new XElement("result", new XElement("msg", new XElement("line", $"Commit job enqueued with jobid {trabajo.Id}")),
                 new XElement("job", trabajo.Id))));
@@ -226,20 +228,18 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
             JobPolls++;
             if (!int.TryParse(id, out var numero) || !_trabajos.TryGetValue(numero, out var trabajo))
                 return Error($"job {id} not found", "");
-            Avanzar(trabajo);
+            var activo = trabajo.Sondeos-- > 0;
             return Xml(new XElement("response", new XAttribute("status", "success"), new XElement("result", new XElement("job",
-                new XElement("id", trabajo.Id), new XElement("type", "Commit"), new XElement("status", trabajo.Estado),
-                new XElement("result", trabajo.Resultado), new XElement("progress", trabajo.Estado == "FIN" ? 100 : 40),
-                new XElement("details", trabajo.Detalles.Select(d => new XElement("line", d)))))));
+                new XElement("id", trabajo.Id), new XElement("type", "Commit"), new XElement("status", activo ? "ACT" : trabajo.Estado),
+                new XElement("result", activo ? "PEND" : trabajo.Resultado), new XElement("progress", activo ? 40 : 100),
+                new XElement("details", activo ? null : trabajo.Detalles.Select(d => new XElement("line", d)))))));
         }
         return Error("Invalid command", "");
     }
 
-    /// <summary>An active job stays so for its polls, then validates what it commits and ends.</summary>
-    private void Avanzar(Trabajo trabajo)
+    /// <summary>A job validates what it commits and ends.</summary>
+    private void Ejecutar(Trabajo trabajo)
     {
-        if (trabajo.Estado == "FIN") return;
-        if (trabajo.Sondeos-- > 0) return;
         foreach (var ((ubicacion, perfil), nombre) in trabajo.Perfiles)
         {
             var certificado = _certificados.GetValueOrDefault((ubicacion, nombre))

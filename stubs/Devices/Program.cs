@@ -76,7 +76,8 @@ public static class DevicesProgram
         device.Map(app);
         await app.StartAsync();
         var port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        return new RunningDevice(args[0], app, device, port, Convert.ToHexString(SHA256.HashData(certificate.RawData)));
+        return new RunningDevice(args[0], app, device, port,
+            Convert.ToHexString(SHA256.HashData(((device as IServesManagementCertificate)?.ManagementCertificate ?? certificate).RawData)));
     }
 
     /// <summary>A self-signed certificate for 127.0.0.1 and localhost, with its key.</summary>

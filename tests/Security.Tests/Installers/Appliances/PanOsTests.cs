@@ -76,11 +76,13 @@ public sealed class PanOsTests : IDisposable
         Assert.False(result.Success);
         Assert.Equal([("Backup", true), ("Install", true), ("Reload", true), ("Verify", false), ("Rollback", true)],
             result.Steps.Select(s => (s.StepName, s.Success)));
+        Assert.Equal("panos-profile-not-assigned-after-5-retries", result.Steps.Single(s => s.StepName == "Verify").Detail);
         Assert.Equal("portal-default", panOs.ProfileCertificate("portal", candidate: true));
+        Assert.Equal("portal-default", panOs.ProfileCertificate("portal"));
         Assert.Equal(before, await ServedAsync());
     }
 
-    // The commit answers a job the installer polls every 2 s until it ends: FIN/OK applies the candidate; FIN/FAIL (here
+    // The commit answers a job the installer polls every 2 s until it ends: FIN/OK, the candidate runs; FIN/FAIL (here
     // an administrator's uncommitted profile names a certificate that does not exist) fails the install, and the
     // profile names its previous certificate again.
     [Theory]

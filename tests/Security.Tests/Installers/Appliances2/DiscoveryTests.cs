@@ -77,14 +77,13 @@ public sealed class DiscoveryTests : IDisposable
     public async Task F5_lists_the_client_ssl_profiles_attached_to_virtual_servers_in_the_partition()
     {
         await using var device = await DevicesProgram.StartAsync(["f5", "--username", "admin", "--password", "f5-Adm1n",
-            "--virtuals", $"/Common/vs_web:{LoopbackPort.Free()}:/Common/web_ssl:www.example.test"]);
+            "--virtuals", "/Common/vs_web:443:/Common/web_ssl:www.example.test"]);
         var f5 = (F5Device)device.Device;
         f5.AddProfile("/Common/api_ssl", "api.example.test");
         f5.AddProfile("/Common/unused_ssl", "unused.example.test");
         f5.AddProfile("/Other/other_ssl", "other.example.test");
-        var apiPort = LoopbackPort.Free();
-        f5.AddVirtual("/Common/vs_api", apiPort, "/Common/api_ssl", "/Other/other_ssl", "/Common/http");
-        f5.AddVirtual("/Other/vs_other", LoopbackPort.Free(), "/Common/web_ssl");
+        f5.AddVirtual("/Common/vs_api", 8443, "/Common/api_ssl", "/Other/other_ssl", "/Common/http");
+        f5.AddVirtual("/Other/vs_other", 443, "/Common/web_ssl");
         object Connection(string password) => new { Host = $"127.0.0.1:{device.Port}", Username = "admin", Password = password, ManagementCertThumbprint = device.CertificateSha256 };
 
         Assert.Equal("installer-http-failed", (await DiscoverAsync("F5-BIGIP", "f5-conn:site1", Connection("wrong"))).Error);
@@ -93,7 +92,7 @@ public sealed class DiscoveryTests : IDisposable
         Assert.Equal(
             ["www.example.test clientSslProfile=web_ssl,virtualServer=vs_web", "api.example.test clientSslProfile=api_ssl,virtualServer=vs_api"],
             sites.Select(s => $"{s.Name} {Location(s)}"));
-        Assert.Equal(apiPort, sites[1].Port);
+        Assert.Equal(8443, sites[1].Port);
     }
 
     [Fact]
