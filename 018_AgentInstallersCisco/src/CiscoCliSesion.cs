@@ -122,9 +122,12 @@ public sealed class CiscoCliSesion : ITerminalDelImportCisco, IDisposable
     public void BorrarTrustpoint(string[] comandos)
     {
         var salida = new StringBuilder(Exigir(comandos.SkipLast(1).ToArray()));
-        salida.Append(Responder(Mandar(comandos[^1]), _ => "yes"));
+        var respuesta = Mandar(comandos[^1]);
+        salida.Append(Responder(respuesta, _ => "yes"));
         salida.Append(Mandar("end"));
-        SinRechazo(salida.ToString());
+        // Si preguntó, los % del IOS (Removing an enrolled trustpoint…, Be sure to ask…) son la advertencia del borrado, no un rechazo.
+        if (!UltimaLinea(respuesta).Contains("[yes/no]", StringComparison.OrdinalIgnoreCase))
+            SinRechazo(salida.ToString());
     }
 
     /// <summary>

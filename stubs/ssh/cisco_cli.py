@@ -130,8 +130,8 @@ class Shell:
                 line = read_line()
             except EOFError:
                 return
-            log(line)
             words = line.split()
+            log(" ".join(words[:-1]) if "pkcs12" in words else line)  # the import's passphrase (its last word) left out
             if words and self.handle(words) == "bye":
                 if self.goodbye:
                     say(self.goodbye)

@@ -88,6 +88,19 @@ public sealed class CiscoInstallerTests : IDisposable
             .Select(c => c!.GetValue<string>().Trim()));
         Assert.Equal(device.Running.ToJsonString(), device.Startup.ToJsonString());
         Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
+
+        // The next deploy goes into the other half, orbit-site1-b; the replaced orbit-site1 and its CA trustpoint go
+        // once it is saved, and that cleanup is saved too.
+        var (renewed, renewedThumbprint) = await _agent.IssueAsync(issuing, issuingKey,
+            string.Join("\n", new[] { issuing, upper, root }.Select(c => c.ExportCertificatePem())));
+        var redeployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(kind, device), renewed, new ExpectedCertificate("01", renewedThumbprint)));
+        Assert.True(redeployed.Success, redeployed.Error);
+        Assert.Equal("orbit-site1-b", Bound(kind, device.Running));
+        Assert.DoesNotContain("orbit-site1", Trustpoints(device.Running));
+        Assert.DoesNotContain("orbit-site1-c1", Trustpoints(device.Running));
+        Assert.Contains("orbit-site1-b-c1", Trustpoints(device.Running));
+        Assert.Equal(device.Running.ToJsonString(), device.Startup.ToJsonString());
+        Assert.Equal(renewedThumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
     }
 
     [Theory]
