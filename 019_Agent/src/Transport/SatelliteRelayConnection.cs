@@ -55,10 +55,12 @@ public sealed class SatelliteRelayConnection : IAgentTransportSession
     {
         listener.Stop();
         // The sessions end first, each telling the relay while the link is still open: a send still waiting for the
-        // link when it is disposed would never be let through. Then closing the link ends the receiver.
+        // link when it is disposed would never be let through. Then closing the link ends the receiver; a close that fails
+        // (it races the receiver) does not hold up the rest.
         await closing.CancelAsync();
         await accepting;
-        await link.DisposeAsync();
+        try { await link.DisposeAsync(); }
+        catch (System.Net.WebSockets.WebSocketException) { }
         await stop.CancelAsync();
         await Completion;
         closing.Dispose();

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Agent;
 using Agent.Handlers;
 using Agent.Security;
@@ -10,6 +11,7 @@ using ControlPlane.Core.Commands;
 using ControlPlane.Core.Security;
 using Gateway;
 using Microsoft.Extensions.DependencyInjection;
+using Orbit.Transport.Channels;
 using Relay;
 
 namespace Security.Tests.Agent;
@@ -96,6 +98,45 @@ public sealed class RelayTransportTests : IDisposable
         Assert.Equal(before, await File.ReadAllTextAsync(Configuration));
         Assert.False(File.Exists(RuntimeConfigurationTransportTrial.PreviousFileOf(Configuration)));
         Assert.Empty(relay.State.Links);
+    }
+
+    [Fact]
+    public async Task A_link_that_drops_soon_after_coming_up_is_not_reconnected_at_once()
+    {
+        string[] relayArgs = ["--gateway", $"127.0.0.1:{_gatewayPort}", "--port", LoopbackPort.Free().ToString(), "--state-dir", Path.Combine(_root, "relay")];
+        var relay = await RelayProgram.StartAsync(relayArgs);
+        await using var gateway = await ServiceUnderTest.StartGatewayAsync(Path.Combine(_root, "gateway"), "--port", _gatewayPort.ToString());
+        await EnrollAsync(gateway);
+        var json = JsonNode.Parse(File.ReadAllText(Configuration))!;
+        json["Agent"]!["TransportMode"] = AgentTransportModes.OrbitRelay;
+        json["Agent"]!["Relays"] = JsonSerializer.SerializeToNode(new[] { new AgentRelayTarget(relay.Url.AbsoluteUri, relay.PinSha256) });
+        File.WriteAllText(Configuration, json.ToJsonString());
+        // The service's log, to see each connection come up and the delay of each reconnect.
+        var (console, captured) = (Console.Out, new StringWriter());
+        Console.SetOut(captured);
+        var log = Console.Out;
+        string[] Connections() { lock (log) return captured.ToString().Split("Conectado a "); }
+        try
+        {
+            await using (await ServiceUnderTest.StartAsync(Configuration))
+            {
+                // Each link drops as soon as the connection through it is up: the relay goes down, and comes back on the same port.
+                for (var connection = 1; connection <= 2; connection++)
+                {
+                    await ServiceUnderTest.WaitUntilAsync(() => Connections().Length > connection);
+                    await relay.DisposeAsync();
+                    relay = await RelayProgram.StartAsync(relayArgs);
+                }
+                await ServiceUnderTest.WaitUntilAsync(() => Connections()[^1].Contains("Se reintenta en "));
+            }
+            var delay = TimeSpan.Parse(Regex.Match(Connections()[2], @"Se reintenta en ([\d:.]+)\.\s").Groups[1].Value);
+            Assert.True(delay >= RelayReconnectSchedule.DelayFor(2, 1), $"Tras dos conexiones breves se reintenta en {delay}.");
+        }
+        finally
+        {
+            Console.SetOut(console);
+            await relay.DisposeAsync();
+        }
     }
 
     [Theory]
