@@ -38,7 +38,8 @@ public sealed class ReprofilePackageTests : IAsyncLifetime
         _signer = new CertificateRequest("CN=clm reprofile test signer", _key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
         StubPath.Prepend(StubPath.Find("systemd-run"));
-        Environment.SetEnvironmentVariable("SYSTEMD_RUN_STUB_DIR", Path.Combine(Path.GetTempPath(), "systemd-run-stub-tests"));
+        // Units of its own: a unit name is second-precise, and the previous test's unit may still be running.
+        Environment.SetEnvironmentVariable("SYSTEMD_RUN_STUB_DIR", Path.Combine(_root, "systemd-run"));
     }
 
     private string Served => Path.Combine(_root, "served");
