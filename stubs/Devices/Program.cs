@@ -69,15 +69,14 @@ public static class DevicesProgram
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.Configure<ConsoleLoggerOptions>(console => console.LogToStandardErrorThreshold = LogLevel.Trace);
         var certificate = SelfSigned("CN=" + args[0] + " stand-in");
+        X509Certificate2 Served() => (device as IServesManagementCertificate)?.ManagementCertificate ?? certificate;
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, options.Port,
-            listen => listen.UseHttps(https => https.ServerCertificateSelector = (_, _) =>
-                (device as IServesManagementCertificate)?.ManagementCertificate ?? certificate)));
+            listen => listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => Served())));
         var app = builder.Build();
         device.Map(app);
         await app.StartAsync();
         var port = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
-        return new RunningDevice(args[0], app, device, port,
-            Convert.ToHexString(SHA256.HashData(((device as IServesManagementCertificate)?.ManagementCertificate ?? certificate).RawData)));
+        return new RunningDevice(args[0], app, device, port, Convert.ToHexString(SHA256.HashData(Served().RawData)));
     }
 
     /// <summary>A self-signed certificate for 127.0.0.1 and localhost, with its key.</summary>
