@@ -54,13 +54,14 @@ public sealed class GenericScriptTargetInstaller(IGenericScriptOps ops, ISecretS
     {
         var conn = await ConnAsync(b, ct);
         var privateKey = await vault.ResolveAsync(material.PrivateKeyLocationRef, ct);
-        var keyPath = ops.WriteTempFile(privateKey, restrictPermissions: true);
-        var certPath = ops.WriteTempFile(material.CertificatePem, restrictPermissions: false);
-        var chainPath = ops.WriteTempFile(material.ChainPem, restrictPermissions: false);
-        // The full chain is the leaf PEM, a newline, then the chain PEM.
-        var fullchainPath = ops.WriteTempFile(material.CertificatePem + "\n" + material.ChainPem, restrictPermissions: false);
+        string? keyPath = null, certPath = null, chainPath = null, fullchainPath = null;
         try
         {
+            keyPath = ops.WriteTempFile(privateKey, restrictPermissions: true);
+            certPath = ops.WriteTempFile(material.CertificatePem, restrictPermissions: false);
+            chainPath = ops.WriteTempFile(material.ChainPem, restrictPermissions: false);
+            // The full chain is the leaf PEM, a newline, then the chain PEM.
+            fullchainPath = ops.WriteTempFile(material.CertificatePem + "\n" + material.ChainPem, restrictPermissions: false);
             await RunPhaseAsync(conn, "install", b, ct, new()
             {
                 ["CLM_KEY_PATH"] = keyPath,
@@ -74,10 +75,10 @@ public sealed class GenericScriptTargetInstaller(IGenericScriptOps ops, ISecretS
             // Runs even when the script fails or is cancelled, so the temp key and cert files
             // never outlive the install phase. Deletion swallows its own errors, so the script's
             // exception is the one that propagates.
-            ops.DeleteFile(keyPath);
-            ops.DeleteFile(certPath);
-            ops.DeleteFile(chainPath);
-            ops.DeleteFile(fullchainPath);
+            if (keyPath is not null) ops.DeleteFile(keyPath);
+            if (certPath is not null) ops.DeleteFile(certPath);
+            if (chainPath is not null) ops.DeleteFile(chainPath);
+            if (fullchainPath is not null) ops.DeleteFile(fullchainPath);
         }
     }
 
@@ -202,8 +203,17 @@ public sealed class GenericScriptOps : IGenericScriptOps
         // Stderr is drained before waiting, because a script that fills the pipe buffer would
         // block while we wait for it to exit. Stdout is not redirected and goes to the agent's own
         // stdout.
-        var stderr = await p.StandardError.ReadToEndAsync(ct);   // drena ANTES de WaitForExit (anti-deadlock §5.4)
-        await p.WaitForExitAsync(ct);
+        string stderr;
+        try
+        {
+            stderr = await p.StandardError.ReadToEndAsync(ct);   // drena ANTES de WaitForExit (anti-deadlock §5.4)
+            await p.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            try { p.Kill(entireProcessTree: true); } catch { /* best effort */ }
+            throw;
+        }
         if (p.ExitCode != 0)
         {
             throw new InvalidOperationException($"'{command}' terminó con código {p.ExitCode}: {stderr}");

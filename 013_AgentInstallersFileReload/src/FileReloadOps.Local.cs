@@ -52,6 +52,8 @@ public sealed class FileReloadOps : IFileReloadOps
 
             using var p = Process.Start(psi)
                 ?? throw new TargetOperationFailedException("command-could-not-start", $"no se pudo iniciar: {command}");
+            // A cancelled run kills the command, so it does not keep running unsupervised.
+            using var alCancelar = ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch { /* best effort */ } });
             p.StandardInput.Close();
             // Both pipes are drained together, so a chatty command cannot block on a full one.
             var salida = p.StandardOutput.ReadToEndAsync(ct);

@@ -117,6 +117,8 @@ public sealed class TomcatKeystoreOps : ITomcatKeystoreOps
 
         using var p = Process.Start(psi)
             ?? throw new TargetOperationFailedException("command-could-not-start", $"no se pudo iniciar el reload: {command}");
+        // A cancelled run kills the command, so it does not keep running unsupervised.
+        using var alCancelar = ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch { /* best effort */ } });
         // stderr is drained, and its text discarded, so a chatty command cannot fill the pipe and
         // block before it exits.
         _ = await p.StandardError.ReadToEndAsync(ct).ConfigureAwait(false);
@@ -143,6 +145,7 @@ public sealed class TomcatKeystoreOps : ITomcatKeystoreOps
 
         using var p = Process.Start(psi)
             ?? throw new TargetOperationFailedException("command-could-not-start", "no se pudo iniciar la sonda");
+        using var alCancelar = ct.Register(() => { try { p.Kill(entireProcessTree: true); } catch { /* best effort */ } });
         // Both streams are read at the same time; reading one to the end first could deadlock when
         // the other pipe fills.
         var salida = p.StandardOutput.ReadToEndAsync(ct);

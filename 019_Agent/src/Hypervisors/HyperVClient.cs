@@ -32,6 +32,8 @@ public sealed class HyperVClient : IHypervisorClient
         }
         using (proceso)
         {
+            // Cancelar mata el guion, para que no siga corriendo sin nadie que lo espere.
+            using var alCancelar = ct.Register(() => { try { proceso.Kill(entireProcessTree: true); } catch { /* best effort */ } });
             var salida = proceso.StandardOutput.ReadToEndAsync(ct);
             var errores = proceso.StandardError.ReadToEndAsync(ct);
             await proceso.StandardInput.WriteAsync(HyperVWinRmClient.Guion.AsMemory(), ct);
