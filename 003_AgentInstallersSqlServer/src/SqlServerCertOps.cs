@@ -313,12 +313,17 @@ public sealed class SqlServerCertOps : ISqlServerCertOps, IAsyncDisposable
 
     private static async Task WaitForStatusAsync(ServiceController sc, ServiceControllerStatus target, CancellationToken ct)
     {
-        // Polls every 500 ms with no timeout. Only cancellation of ct ends a wait that never
-        // reaches the target.
+        // Polls every 500 ms with no timeout. A wait for Running ends with an exception if the
+        // service falls back to Stopped; otherwise only cancellation of ct ends it.
         while (true)
         {
             sc.Refresh();
-            if (sc.Status == target) return;
+            var status = sc.Status;
+            if (status == target) return;
+            if (target == ServiceControllerStatus.Running && status == ServiceControllerStatus.Stopped)
+            {
+                throw new InvalidOperationException($"El servicio {sc.ServiceName} se detuvo en lugar de iniciarse.");
+            }
             await Task.Delay(TimeSpan.FromMilliseconds(500), ct);
         }
     }
