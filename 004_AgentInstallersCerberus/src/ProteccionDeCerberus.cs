@@ -426,9 +426,15 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
     /// </summary>
     private static (byte[] Menor, byte[] Mayor)? Subred(string red, string prefijo)
     {
-        if (!IPAddress.TryParse(red, out var texto) || Estricta(red) is null)
+        if (Estricta(red) is not { } texto)
         {
             return null;
+        }
+
+        // Estricta reduce una IPv6 mapeada a IPv4, y el prefijo de ésa se cuenta sobre 128 bits.
+        if (red.Contains(':', StringComparison.Ordinal))
+        {
+            texto = IPAddress.Parse(red);
         }
 
         var bits = texto.GetAddressBytes().Length * 8;
@@ -495,7 +501,7 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
         return grupos.Length == 4
             && grupos.All(p => p.Length is > 0 and <= 3
                 && p.All(char.IsAsciiDigit) && int.Parse(p, CultureInfo.InvariantCulture) <= 255)
-            ? IPAddress.Parse(texto) : null;
+            ? new IPAddress(grupos.Select(p => byte.Parse(p, CultureInfo.InvariantCulture)).ToArray()) : null;
     }
 
     private static int? DeLaMascara(string texto, int bits)
