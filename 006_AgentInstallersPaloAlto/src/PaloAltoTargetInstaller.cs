@@ -201,6 +201,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
         if (jobId is null) return;
 
         var espera = new EsperaDeLaGestion(TechoDelCommit, conn, huellaNueva);
+        var inicio = _reloj.GetTimestamp();
 
         while (true)
         {
@@ -216,6 +217,9 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
                     "reinicia el servidor web de PAN-OS. El certificado quedó importado y enlazado al perfil, y Orbit no sabe si el commit terminó: mirá el trabajo " + jobId + " en el firewall (Tasks) antes de reintentar.",
                     ex),
                 ct);
+
+            var transcurrido = _reloj.GetElapsedTime(inicio);
+            if (transcurrido > espera.Gastado) espera.Gastado = transcurrido;
 
             // Success is checked before Termino, so a finished job only throws when its result was
             // not success.
