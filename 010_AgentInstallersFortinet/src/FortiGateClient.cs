@@ -100,15 +100,20 @@ public sealed class FortiGateClient : IFortiGateClient
 
         // These statuses are treated as "already imported" before the 500 branch is looked at, so
         // a duplicate CA never reaches the error-code check.
-        if (resp.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.Conflict) // 400 o 409: ya estaba.
+        if (resp.StatusCode == HttpStatusCode.Conflict) // 409: ya estaba.
+        {
+            return;
+        }
+
+        if (resp.StatusCode == HttpStatusCode.BadRequest &&
+            CodigoDeFortiOS(await resp.Content.ReadAsStringAsync(ct)) == CodigoCaYaExiste) // 400 con -328: ya estaba.
         {
             return;
         }
 
         if (resp.StatusCode == HttpStatusCode.InternalServerError)
         {
-            // The body is read only on a 500, because that is the only status whose FortiOS error
-            // code changes the outcome.
+            // The body is read on a 500, because its FortiOS error code changes the outcome.
             int? codigo = CodigoDeFortiOS(await resp.Content.ReadAsStringAsync(ct));
             if (codigo == CodigoCaYaExiste)
                 return;
