@@ -272,7 +272,7 @@ public sealed class HAProxyEndpointProvisioner : IEndpointProvisioner
     public static string RemoveBlock(string config, string name)
     {
         var normalized = config.Replace("\r\n", "\n", StringComparison.Ordinal);
-        var begin = normalized.IndexOf(BeginMarker(name), StringComparison.Ordinal);
+        var begin = normalized.IndexOf(BeginMarker(name) + "\n", StringComparison.Ordinal);
         if (begin < 0)
         {
             // When the begin marker is missing, the original string is returned unchanged, CRLF

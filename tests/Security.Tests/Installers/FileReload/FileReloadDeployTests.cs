@@ -121,6 +121,11 @@ public sealed class FileReloadDeployTests : IDisposable
             after[before.Length..]);
         // The deploy succeeded, so the endpoint is no longer the deploy's to undo: its record is gone.
         Assert.False(File.Exists($"/etc/haproxy/{frontend}.clmprov"));
+
+        // A failed deploy on the port whose digits begin this one's undoes its own frontend, and this one stays.
+        var failed = await DeployAsync("HAProxy", port / 10, first, Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
+        Assert.Equal(("Rollback", true), (failed.Steps[^1].StepName, failed.Steps[^1].Success));
+        Assert.Equal(after, await File.ReadAllTextAsync(systemConfig));
     }
 
     [Fact]
