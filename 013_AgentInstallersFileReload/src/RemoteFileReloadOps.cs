@@ -57,10 +57,11 @@ public sealed class RemoteFileReloadOps : IFileReloadOps
         {
             var original = Quote(path);
             var backup = Quote(path + ".clmbak");
-            // A backup means copy it back with its mode kept. No backup but a file means the file
-            // was new, so it is deleted. With neither, nothing runs.
+            // A backup means copy its contents back, keeping the existing file's mode and owner.
+            // No backup but a file means the file was new, so it is deleted. With neither,
+            // nothing runs.
             var command =
-                $"if [ -e {backup} ]; then cp -p {backup} {original}; " +
+                $"if [ -e {backup} ]; then cp {backup} {original}; " +
                 $"elif [ -e {original} ]; then rm -f {original}; fi";
             await RunOrThrowAsync(command, $"restaurar '{path}'", ct).ConfigureAwait(false);
         }
