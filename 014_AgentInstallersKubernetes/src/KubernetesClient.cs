@@ -189,7 +189,7 @@ public sealed class KubernetesClient : IKubernetesClient
     private static string BuildSecretJson(KubernetesConnection conn, string certChainPem, string privateKeyPem, string? resourceVersion)
     {
         // resourceVersion present ⇒ updating (optimistic-concurrency guard); null ⇒ creating a new one.
-        var metadata = new JsonObject { ["name"] = conn.SecretName, ["namespace"] = conn.Namespace };
+        var metadata = new JsonObject { ["name"] = conn.SecretResuelto, ["namespace"] = conn.NamespaceEfectivo };
         // A resourceVersion is included only when one is given. The only call here passes null, so
         // the body is a plain create.
         if (resourceVersion is not null)
