@@ -35,9 +35,9 @@ public sealed class TomcatKeystoreOps : ITomcatKeystoreOps
         // File.Exists a secas lo sigue como si fuera el archivo.
         foreach (var candidato in new[] { path, path + ".clmbak" })
         {
-            // Only the keystore and its backup are checked here; File.Exists is false for a
-            // dangling link, so such a link passes.
-            if (File.Exists(candidato) && new FileInfo(candidato).LinkTarget is not null)
+            // Only the keystore and its backup are checked here; LinkTarget is read without
+            // File.Exists, so a dangling link is caught as well.
+            if (new FileInfo(candidato).LinkTarget is not null)
             {
                 throw new TargetOperationFailedException(
                     "tomcat-keystore-is-a-link",
