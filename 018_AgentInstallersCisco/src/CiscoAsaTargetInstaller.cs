@@ -351,8 +351,10 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         }
 
         // Con el servicio ya arriba, el viejo se borra si ninguna otra interfaz
-        // lo sirve; si el aparato lo niega, queda.
-        if (viejo is not null && !d.LoSirveOtraInterfaz(viejo))
+        // lo sirve y el rollback no lo necesita; si el aparato lo niega, queda.
+        if (viejo is not null && !d.LoSirveOtraInterfaz(viejo)
+            && !(_atados.TryGetValue(b.SiteName, out var paraElRollback)
+                && string.Equals(paraElRollback.Trustpoint, viejo, StringComparison.Ordinal)))
         {
             // CA trustpoints that some interface serves are filtered out. BorrarElViejoAsync
             // swallows its failures, so cleanup never fails an install that already saved.

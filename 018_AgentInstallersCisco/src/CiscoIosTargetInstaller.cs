@@ -264,8 +264,10 @@ public sealed class CiscoIosTargetInstaller : ITargetInstaller, IConnectionTeste
         ex);
     }
 
-    // Después de guardar: el trustpoint reemplazado y sus trustpoints de CA (CiscoDestino.CasDe).
-    if (viejo is not null)
+    // Después de guardar: el trustpoint reemplazado y sus trustpoints de CA (CiscoDestino.CasDe),
+    // salvo que sea el que el rollback vuelve a atar.
+    if (viejo is not null
+        && !(_atados.TryGetValue(b.SiteName, out string? paraElRollback) && viejo.Equals(paraElRollback, StringComparison.Ordinal)))
     {
       // Cleanup runs last, after the save, so its failures cannot undo the install. It uses the
       // trustpoint list read before the CAs were loaded.

@@ -89,15 +89,21 @@ public sealed class CiscoInstallerTests : IDisposable
         Assert.Equal(device.Running.ToJsonString(), device.Startup.ToJsonString());
         Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
 
-        // The next deploy goes into the other half, orbit-site1-b; the replaced orbit-site1 and its CA trustpoint go
-        // once it is saved, and that cleanup is saved too.
+        // A renewal goes into the other half, orbit-site1-b. When its verify fails, the rollback binds orbit-site1 again.
         var (renewed, renewedThumbprint) = await _agent.IssueAsync(issuing, issuingKey,
             string.Join("\n", new[] { issuing, upper, root }.Select(c => c.ExportCertificatePem())));
+        var failed = await _agent.RunAsync(new DeployCertificateCommand(Binding(kind, device), renewed,
+            new ExpectedCertificate("01", Convert.ToHexString(RandomNumberGenerator.GetBytes(32)))));
+        Assert.Equal(("Rollback", true), (failed.Steps[^1].StepName, failed.Steps[^1].Success));
+        Assert.Equal("orbit-site1", Bound(kind, device.Running));
+        Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
+
+        // Verified, it stays bound; the replaced orbit-site1 and its CA trustpoint stay for a rollback.
         var redeployed = await _agent.RunAsync(new DeployCertificateCommand(Binding(kind, device), renewed, new ExpectedCertificate("01", renewedThumbprint)));
         Assert.True(redeployed.Success, redeployed.Error);
         Assert.Equal("orbit-site1-b", Bound(kind, device.Running));
-        Assert.DoesNotContain("orbit-site1", Trustpoints(device.Running));
-        Assert.DoesNotContain("orbit-site1-c1", Trustpoints(device.Running));
+        Assert.Contains("orbit-site1", Trustpoints(device.Running));
+        Assert.Contains("orbit-site1-c1", Trustpoints(device.Running));
         Assert.Contains("orbit-site1-b-c1", Trustpoints(device.Running));
         Assert.Equal(device.Running.ToJsonString(), device.Startup.ToJsonString());
         Assert.Equal(renewedThumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
@@ -127,7 +133,7 @@ public sealed class CiscoInstallerTests : IDisposable
 
     /// <summary>
     /// The ASA's pair orbit-site1 / orbit-site1-b: the certificate goes into the half that does not serve, and the
-    /// other half goes once the new one is saved. Seeded: which trustpoint the interface binds, which halves hold the
+    /// other half goes once the new one is saved, unless a rollback binds it again. Seeded: which trustpoint the interface binds, which halves hold the
     /// certificate served today (the factory one) and which hold another one.
     /// </summary>
     [Theory]
@@ -166,7 +172,8 @@ public sealed class CiscoInstallerTests : IDisposable
             return;
         }
         var otherHalf = expectedBound == "orbit-site1" ? "orbit-site1-b" : "orbit-site1";
-        Assert.DoesNotContain(otherHalf, Trustpoints(device.Running));
+        // The other half stays only when it is the bound one a rollback binds again.
+        Assert.Equal(otherHalf == bound, Trustpoints(device.Running).Contains(otherHalf));
         Assert.Contains("ASDM_TrustPoint0", Trustpoints(device.Running));
         Assert.Equal(thumbprint, await LoopbackPort.ServedAsync(device.TlsPort));
     }
