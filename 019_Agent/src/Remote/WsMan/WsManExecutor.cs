@@ -37,8 +37,8 @@ public sealed class WsManExecutor : IRemoteExecutor, IAsyncDisposable, IEntregaD
             GuionEnviado = true;
             await PostAsync(WsManSoap.SendStdin(endpoint, shellId, commandId, command), ct);
 
-            var stdout = new StringBuilder();
-            var stderr = new StringBuilder();
+            var stdout = new MemoryStream();
+            var stderr = new MemoryStream();
             WsManSoap.ReceiveChunk chunk;
             // Receive is polled until the host reports the command done, and output from every
             // chunk is concatenated.
@@ -46,15 +46,15 @@ public sealed class WsManExecutor : IRemoteExecutor, IAsyncDisposable, IEntregaD
             {
                 chunk = WsManSoap.ReadReceive(
                     await PostAsync(WsManSoap.Receive(endpoint, shellId, commandId, operationTimeout), ct));
-                stdout.Append(chunk.Stdout);
-                stderr.Append(chunk.Stderr);
+                stdout.Write(chunk.Stdout);
+                stderr.Write(chunk.Stderr);
             }
             while (!chunk.Done);
 
             // A missing exit code is read as 0.
             int exitCode = chunk.ExitCode.GetValueOrDefault();
             await PostAsync(WsManSoap.Signal(endpoint, shellId, commandId), ct);
-            return new RemoteCommandResult(exitCode, stdout.ToString(), stderr.ToString());
+            return new RemoteCommandResult(exitCode, Encoding.UTF8.GetString(stdout.ToArray()), Encoding.UTF8.GetString(stderr.ToArray()));
         }
         finally
         {

@@ -158,7 +158,7 @@ public static class WsManSoap
         return id;
     }
 
-    public sealed record ReceiveChunk(string Stdout, string Stderr, bool Done, int? ExitCode);
+    public sealed record ReceiveChunk(byte[] Stdout, byte[] Stderr, bool Done, int? ExitCode);
 
     /// <summary>
     /// Lo que devuelve un <c>Receive</c>: los trozos que hayan salido y, si el
@@ -169,12 +169,13 @@ public static class WsManSoap
     {
         var doc = XDocument.Parse(xml);
 
-        // A single Receive may carry several Stream elements per name; their decoded chunks are
-        // concatenated in document order. Empty elements are skipped because they only mark stream
-        // end.
-        string Stream(string name) => string.Concat(doc.Descendants(Rsp + "Stream")
+        // A single Receive may carry several Stream elements per name; their bytes are
+        // concatenated in document order, and the caller decodes the whole output once, so a
+        // character split between two chunks stays whole. Empty elements are skipped because they
+        // only mark stream end.
+        byte[] Stream(string name) => doc.Descendants(Rsp + "Stream")
             .Where(i => (string?)i.Attribute("Name") == name && !string.IsNullOrEmpty(i.Value))
-            .Select(l => Encoding.UTF8.GetString(Convert.FromBase64String(l.Value))));
+            .SelectMany(l => Convert.FromBase64String(l.Value)).ToArray();
 
         var state = doc.Descendants(Rsp + "CommandState").FirstOrDefault();
         // Any state other than Done, or a missing CommandState, counts as still running.
