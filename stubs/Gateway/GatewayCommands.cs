@@ -28,7 +28,8 @@ namespace Gateway;
 /// the transport it was told, or the previous one if that failed), so they travel the new way.</item>
 /// <item><c>"$stub"</c> spoils a command on purpose: <c>"bad-signature"</c> (one signature byte flipped),
 /// <c>"expired"</c> (expired ten minutes ago), <c>"replay"</c> (signed again under the sequence of the command
-/// served before it, with a new message id, nonce and idempotency key).</item>
+/// served before it, with a new message id, nonce and idempotency key), <c>"reused-id"</c> (signed again under the
+/// message id of the command served before it, with a new sequence, nonce and idempotency key).</item>
 /// </list>
 /// A printed line: <c>{"Line":n,"Type":"ping","Stub":null,"Sequence":s,"Verified":true,"Result":{"Success":…,"Error":…,"Steps":[…],"Data":…}}</c>
 /// (<c>Line</c> 0 for a pushed command). A reprofile activation the agent reports prints <c>{"AgentPublicId":…,"Acknowledged":true,"Activation":{"PluginProfile":…,"Outcome":"ACTIVATED",…}}</c>.
@@ -172,8 +173,8 @@ public sealed class GatewayCommands
         var node = JsonNode.Parse(text)?.AsObject() ?? throw new FormatException($"Línea {number}: no es un objeto JSON.");
         var type = (string?)node["$type"] ?? throw new FormatException($"Línea {number}: falta \"$type\".");
         var stub = (string?)node["$stub"];
-        if (stub is not (null or "bad-signature" or "expired" or "replay"))
-            throw new FormatException($"Línea {number}: \"$stub\" es bad-signature, expired o replay, no '{stub}'.");
+        if (stub is not (null or "bad-signature" or "expired" or "replay" or "reused-id"))
+            throw new FormatException($"Línea {number}: \"$stub\" es bad-signature, expired, replay o reused-id, no '{stub}'.");
         var connection = node["Connection"]?.DeepClone();
         var credentialType = (string?)node["CredentialType"];
         // The stand-in's own fields go; "$type" goes first, where the protocol's JSON looks for it.
@@ -209,12 +210,12 @@ public sealed class GatewayCommands
             RevokeFromInternalCaCommand r when string.IsNullOrEmpty(r.SerialNumber) && lastAdCsSerial is not null => r with { SerialNumber = lastAdCsSerial },
             var other => other,
         };
-        var messageId = Guid.NewGuid();
+        var messageId = line.Stub == "reused-id" && previous is not null ? previous.MessageId : Guid.NewGuid();
         var (issuedAt, expiresAt) = line.Stub == "expired" ? (now - 1200, now - 600) : (now, now + 600);
         var unsigned = new SignedAgentCommandEnvelope(AgentMessageProtocol.Version, AgentMessageProtocol.Algorithm, state.CommandSigningKey.KeyId,
             state.TenantPublicId, agent.AgentPublicId, messageId,
             line.Stub == "replay" && previous is not null ? previous.Sequence : state.NextSequence(), issuedAt, expiresAt,
-            Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), "stub-" + messageId.ToString("N"),
+            Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), "stub-" + Guid.NewGuid().ToString("N"),
             AgentMessageProtocol.CommandType(command), Convert.ToBase64String(AgentMessageProtocol.SerializeCommand(command)), "");
         using var key = state.OpenSigningKey();
         var envelope = AgentMessageProtocol.SignCommand(unsigned, key);

@@ -173,8 +173,8 @@ public sealed class AgentSignedCommandProcessor
             var staleFloor = Math.Max(0, ledger.HighestSequence - 1024);
             if (envelope.Sequence <= staleFloor)
             { return ReservationStep.Answered(NotRun(envelope, identity, "COMMAND_SEQUENCE_TOO_OLD")); }
-            // A new key cannot reuse a sequence already held by another entry.
-            if (ledger.Entries.Any(e => e.Sequence == envelope.Sequence))
+            // A new key cannot reuse a sequence or message ID already held by another entry.
+            if (ledger.Entries.Any(e => e.Sequence == envelope.Sequence || e.MessageId == envelope.MessageId))
             { return ReservationStep.Answered(NotRun(envelope, identity, "COMMAND_SEQUENCE_REPLAYED")); }
             // HighestSequence is raised before pruning, so a large jump drops every entry that
             // falls below the new floor.

@@ -79,7 +79,7 @@ public sealed class AgentServiceTests : IDisposable
         }
 
         Assert.All(answers, a => Assert.True(a.Verified));
-        Assert.Equal([null, "COMMAND_SEQUENCE_REPLAYED", "COMMAND_SIGNATURE_INVALID", "COMMAND_EXPIRED"],
+        Assert.Equal([null, "COMMAND_SEQUENCE_REPLAYED", null, "COMMAND_SEQUENCE_REPLAYED", "COMMAND_SIGNATURE_INVALID", "COMMAND_EXPIRED"],
             answers.Select(a => a.Result!.Error));
     }
 }
