@@ -68,7 +68,7 @@ public sealed class ArchivosDelContenedor
         }
 
         // Output longer than the cap can only come from a file that exceeded it.
-        if (trajo.StandardOutput.Length > TopeDeLectura)
+        if (System.Text.Encoding.UTF8.GetByteCount(trajo.StandardOutput) > TopeDeLectura)
         {
             throw Fallo($"«{ruta}» del contenedor pasa de {TopeDeLectura} bytes");
         }
