@@ -62,9 +62,9 @@ public sealed class CambiosDelDestino
     /// </param>
     public async Task<T> CambiarAsync<T>(TargetBinding binding, Func<Task<T>> paso, Func<Exception, bool>? rechazoSinCambios = null)
     {
-        // The flag is reset before the step runs, so a value left by an earlier step or attempt on
-        // the same site name never carries over.
-        _cambio[binding.SiteName] = false;
+        // The flag is added unset only when missing, so a change marked by an earlier step of the
+        // same attempt is kept; Empezar clears it between attempts.
+        _cambio.TryAdd(binding.SiteName, false);
         try
         {
             var resultado = await paso();
@@ -80,8 +80,8 @@ public sealed class CambiosDelDestino
         }
         catch
         {
-            // Any other failure leaves the flag at false before rethrowing.
-            _cambio[binding.SiteName] = false;
+            // Any other failure may have changed the destination, so the flag is set before rethrowing.
+            _cambio[binding.SiteName] = true;
             throw;
         }
     }
