@@ -74,6 +74,9 @@ string remoteAddress) : IRelayChannel
             catch (OperationCanceledException)
             {
             }
+            catch (WebSocketException)
+            {
+            }
         }
         // Runs even when the close timed out.
         socket.Dispose();
