@@ -8,7 +8,7 @@ using ControlPlane.Core.Security;
 namespace Agent.Installers.Cisco;
 
 /// <summary>
-/// Target installer for Cisco ASA (appliance lifecycle.md): the certificate
+/// Target installer for Cisco ASA (appliance): the certificate
 /// is imported as a PKCS#12 into a trustpoint and attached to the TLS
 /// listening interface, then the running config is written to startup-config.
 ///
@@ -20,11 +20,11 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 {
     private const string Producto = "Cisco ASA";
 
-    private ICiscoSshClient ClientJam;
+    private ICiscoSshClient _client;
 
-    private IPluginVault VaultJam;
+    private IPluginVault _vault;
 
-    // Attachment replaced per site, for rollback (lifecycle.md:241, 248-250, 520):
+    // Attachment replaced per site, for rollback:
     // the trustpoint that was attached to the interface and that interface,
     // so rollback can put it back. Lost across processes.
     private readonly ConcurrentDictionary<string, (string Trustpoint, string Interface)> _atados;
@@ -36,8 +36,8 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
     public CiscoAsaTargetInstaller(ICiscoSshClient client, IPluginVault vault)
     {
-        ClientJam = client;
-        VaultJam = vault;
+        _client = client;
+        _vault = vault;
         // Site names are matched case-sensitively.
         _atados = new(StringComparer.Ordinal);
         _servido = new(StringComparer.Ordinal);
@@ -49,7 +49,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
     private async Task<CiscoConnection> ConnAsync(string siteName, CancellationToken ct)
     {
-        string json = await VaultJam.Lease.ReadAsync($"cisco-conn:{siteName}", ct);
+        string json = await _vault.Lease.ReadAsync($"cisco-conn:{siteName}", ct);
 
         // A JSON null literal deserializes to null and is rejected here.
         return JsonSerializer.Deserialize<CiscoConnection>(json, JsonOpts)
@@ -70,7 +70,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         string configurado = CiscoDestino.Trustpoint(conn.TrustpointName, Producto);
 
         IReadOnlyList<(string Trustpoint, string Interface)> asociaciones =
-            await LeerAsync(() => ClientJam.AsociacionesAsync(conn, ct), "la lectura de las asociaciones ssl trust-point");
+            await LeerAsync(() => _client.AsociacionesAsync(conn, ct), "la lectura de las asociaciones ssl trust-point");
 
         string interfaz = await ResolverInterfazAsync(conn, asociaciones, ct);
 
@@ -96,7 +96,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         IReadOnlyList<(string Trustpoint, string Interface)> asociaciones, CancellationToken ct)
     {
         IReadOnlyList<string> existentes =
-            await LeerAsync(() => ClientJam.ListarInterfacesAsync(conn, ct), "la lectura de las interfaces (show nameif)");
+            await LeerAsync(() => _client.ListarInterfacesAsync(conn, ct), "la lectura de las interfaces (show nameif)");
 
         // The declared name is trimmed and matched case-sensitively against show nameif. A
         // mismatch throws before anything is changed.
@@ -164,7 +164,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
         // El respaldo es la huella del certificado que el aparato sirve.
         string? huella = await ControlPlane.Core.Security.ServedCertificateProbe.HuellaParaElRespaldoAsync(
-            () => ClientJam.GetServedThumbprintAsync(b.Hostname, b.Port, ct));
+            () => _client.GetServedThumbprintAsync(b.Hostname, b.Port, ct));
 
         // Overwritten on every backup. ElegirDelParAsync reads it only when both trustpoints of
         // the pair exist, to tell which one the appliance was serving.
@@ -174,7 +174,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
     }
 
     public async Task InstallAsync(
-        TargetBinding b, CertificateMaterial material, IReadOnlySet<string> a, CancellationToken ct)
+        TargetBinding b, CertificateMaterial material, IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
     {
         // Runs before the vault or appliance is read, so this rejection changes nothing.
         CiscoDestino.ExigirQueLaClaveQuepa(material.CertificatePem, Producto);
@@ -187,7 +187,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         (string trustpoint, string? viejo, bool? existeElNuevo) =
             await ElegirDelParAsync(d, b.SiteName, ct);
 
-        string keyPem = await VaultJam.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
+        string keyPem = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
 
         // Las CA intermedias no entran al trustpoint de la hoja: cada una va a
         // su trustpoint de CA.
@@ -206,14 +206,14 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
         // ElegirDelParAsync returns null here when it did not consult the appliance. Only then is
         // existence queried, so the trustpoint is never checked twice.
-        bool existe = existeElNuevo ?? await LeerAsync(() => ClientJam.TrustpointExistsAsync(conn, trustpoint, ct),
+        bool existe = existeElNuevo ?? await LeerAsync(() => _client.TrustpointExistsAsync(conn, trustpoint, ct),
             $"la consulta del trustpoint '{trustpoint}'");
 
         if (existe && deOrbitSinServir)
         {
             try
             {
-                await ClientJam.BorrarTrustpointAsync(conn, trustpoint, ct);
+                await _client.BorrarTrustpointAsync(conn, trustpoint, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
             {
@@ -237,7 +237,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
             // removed even when its trustpoint was absent.
             try
             {
-                await ClientJam.BorrarLlavesAsync(conn, trustpoint, ct);
+                await _client.BorrarLlavesAsync(conn, trustpoint, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
             {
@@ -251,7 +251,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
         // La lista se pide recién cuando algo va a necesitarla.
         IReadOnlyList<string> trustpoints = cadena.DeArriba.Count > 0 || viejo is not null
-            ? await LeerAsync(() => ClientJam.TrustpointsAsync(conn, ct), "la lista de los trustpoints")
+            ? await LeerAsync(() => _client.TrustpointsAsync(conn, ct), "la lista de los trustpoints")
             : Array.Empty<string>();
 
         // Una corrida anterior pudo fallar a la mitad y dejar trustpoints de CA
@@ -264,7 +264,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         {
             try
             {
-                await ClientJam.CrearTrustpointAsync(conn, trustpoint, ct);
+                await _client.CrearTrustpointAsync(conn, trustpoint, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
             {
@@ -287,7 +287,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
         try
         {
-            await ClientJam.ImportPkcs12Async(conn, trustpoint, certificadoB64, pkcs12Password, deOrbitSinServir, ct);
+            await _client.ImportPkcs12Async(conn, trustpoint, certificadoB64, pkcs12Password, deOrbitSinServir, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
         {
@@ -314,7 +314,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         {
             try
             {
-                await ClientJam.AsociarAsync(conn, trustpoint, d.Interfaz, ct);
+                await _client.AsociarAsync(conn, trustpoint, d.Interfaz, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
             {
@@ -329,7 +329,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
             // RollbackAsync returns without doing anything.
             if (d.Atado is { } previo)
             {
-                _atados[b.SiteName] = (previo, d.Interfaz); // lifecycle.md:248
+                _atados[b.SiteName] = (previo, d.Interfaz);
             }
         }
 
@@ -337,7 +337,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         // previous trustpoint is still on the appliance for RollbackAsync to re-attach.
         try
         {
-            await ClientJam.SaveConfigAsync(conn, ct);
+            await _client.SaveConfigAsync(conn, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
         {
@@ -407,7 +407,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         {
             try
             {
-                await ClientJam.BorrarTrustpointAsync(d.Conn, sobrante, ct);
+                await _client.BorrarTrustpointAsync(d.Conn, sobrante, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
             {
@@ -427,7 +427,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
             try
             {
-                await ClientJam.AutenticarCaAsync(d.Conn, nombre, cadena.DeArriba[i], ct);
+                await _client.AutenticarCaAsync(d.Conn, nombre, cadena.DeArriba[i], ct);
             }
             catch (Exception e) when (e is not OperationCanceledException and not TargetOperationFailedException)
             {
@@ -483,14 +483,14 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
     }
 
     private Task<bool> ExisteAsync(CiscoConnection conn, string trustpoint, CancellationToken ct)
-        => LeerAsync(() => ClientJam.TrustpointExistsAsync(conn, trustpoint, ct),
+        => LeerAsync(() => _client.TrustpointExistsAsync(conn, trustpoint, ct),
             $"la consulta del trustpoint '{trustpoint}'");
 
     private async Task<IReadOnlyList<string>> HuellasAsync(CiscoConnection conn, string trustpoint, CancellationToken ct)
     {
         try
         {
-            return await ClientJam.HuellasDelTrustpointAsync(conn, trustpoint, ct);
+            return await _client.HuellasDelTrustpointAsync(conn, trustpoint, ct);
         }
         catch (CiscoComandoRechazadoException)
         {
@@ -510,7 +510,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
     {
         try
         {
-            await ClientJam.BorrarTrustpointAsync(conn, viejo, ct);
+            await _client.BorrarTrustpointAsync(conn, viejo, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -522,7 +522,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         // El par de llaves del viejo también se borra.
         try
         {
-            await ClientJam.BorrarLlavesAsync(conn, viejo, ct);
+            await _client.BorrarLlavesAsync(conn, viejo, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -532,7 +532,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         {
             try
             {
-                await ClientJam.BorrarTrustpointAsync(conn, c, ct);
+                await _client.BorrarTrustpointAsync(conn, c, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
@@ -543,7 +543,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         // already saved by InstallAsync.
         try
         {
-            await ClientJam.SaveConfigAsync(conn, ct);
+            await _client.SaveConfigAsync(conn, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -554,7 +554,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
     public async Task<VerifyResult> VerifyAsync(TargetBinding b, ExpectedCertificate expected, CancellationToken ct)
     {
-        string? actual = await ClientJam.GetServedThumbprintAsync(b.Hostname, b.Port, ct);
+        string? actual = await _client.GetServedThumbprintAsync(b.Hostname, b.Port, ct);
         // A null thumbprint never verifies. Case is ignored because both sides are hex strings
         // that may differ only in letter case.
         bool ok = actual is not null && string.Equals(actual, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
@@ -565,7 +565,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
     public async Task RollbackAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)
     {
         // Rollback re-attaches the previous trustpoint to its interface, taken
-        // from the in-memory state (lost on restart, lifecycle.md:520). The
+        // from the in-memory state (lost on restart). The
         // state is consumed up front; with nothing to restore (no trustpoint
         // replaced) there is nothing to do.
         if (!_atados.TryRemove(b.SiteName, out var atado))
@@ -577,7 +577,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
         // Checked before re-attaching. A vanished previous trustpoint ends the rollback quietly,
         // and the rollback state is already consumed.
-        if (!await ClientJam.TrustpointExistsAsync(conn, atado.Trustpoint, ct))
+        if (!await _client.TrustpointExistsAsync(conn, atado.Trustpoint, ct))
         {
             // El trustpoint de antes ya no está en el aparato: atarlo sólo
             // habría traído un rechazo.
@@ -585,8 +585,8 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
         }
 
         // Saved so the restored attachment survives a reboot of the appliance.
-        await ClientJam.AsociarAsync(conn, atado.Trustpoint, atado.Interface, ct);
-        await ClientJam.SaveConfigAsync(conn, ct);
+        await _client.AsociarAsync(conn, atado.Trustpoint, atado.Interface, ct);
+        await _client.SaveConfigAsync(conn, ct);
     }
 
     async Task<ConnectionTestResult> IConnectionTester.TestAsync(ConnectionTestTarget target, CancellationToken ct)
@@ -606,7 +606,7 @@ public sealed class CiscoAsaTargetInstaller : ITargetInstaller, IConnectionTeste
 
         try
         {
-            await ClientJam.TestConnectionAsync(conn, ct);
+            await _client.TestConnectionAsync(conn, ct);
             return new ConnectionTestResult(Ok: true, Message: "connection-ok");
         }
         catch (CiscoComandoRechazadoException e)

@@ -93,9 +93,9 @@ public static class CiscoDestino
         ArgumentOutOfRangeException.ThrowIfLessThan(n, 1);
         // A name without the prefix gets it, so every CA name starts with "orbit-".
         var raiz = EsDeOrbit(trustpoint) ? trustpoint : Prefijo + trustpoint;
-        var ele = $"-c{n}";
+        var sufijo = $"-c{n}";
         // El tope acota el nombre entero: una raíz llena se achica sola para que el nivel quepa.
-        return (raiz.Length + ele.Length <= 128 ? raiz : raiz[..(128 - ele.Length)]) + ele;
+        return (raiz.Length + sufijo.Length <= 128 ? raiz : raiz[..(128 - sufijo.Length)]) + sufijo;
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ public static class CiscoDestino
         // Reached only when neither trustpoint of the pair is in service, so the device state must
         // be supplied here. A null state throws instead of guessing a slot.
         ArgumentNullException.ThrowIfNull(enElAparato);
-        var (existeElElegido, existeElOtro, servidoInterno) = enElAparato;
+        var (existeElElegido, existeElOtro, conLoServido) = enElAparato;
         if (!existeElElegido)
         {
             // The chosen trustpoint does not exist yet, so the import goes there. The other one is
@@ -251,12 +251,12 @@ public static class CiscoDestino
             return (otro, elegido);
         }
 
-        if (string.Equals(servidoInterno, elegido, StringComparison.Ordinal))
+        if (string.Equals(conLoServido, elegido, StringComparison.Ordinal))
         {
             return (otro, elegido);
         }
 
-        if (string.Equals(servidoInterno, otro, StringComparison.Ordinal))
+        if (string.Equals(conLoServido, otro, StringComparison.Ordinal))
         {
             return (elegido, otro);
         }
@@ -316,17 +316,17 @@ public static class CiscoDestino
     /// </remarks>
     public static void ExigirQueLaClaveQuepa(string certificadoPem, string producto)
     {
-        var tope = CiscoPkcs12.BitsRsaDe(certificadoPem);
+        var bits = CiscoPkcs12.BitsRsaDe(certificadoPem);
         // A null result means the key is not RSA, which has no limit here. Exactly 2048 bits still
         // passes.
-        if (tope is null or <= 2048)
+        if (bits is null or <= 2048)
         {
             return;
         }
 
         throw new TargetOperationFailedException(
             "cisco-key-too-large",
-            $"El certificado tiene una llave RSA de {tope} bits y un {producto} admite hasta "
+            $"El certificado tiene una llave RSA de {bits} bits y un {producto} admite hasta "
             + "2048 al importar. Cambiá la política de llaves de este "
             + "certificado a RSA 2048 —o a una curva elíptica, que no "
             + "tiene este tope— y volvé a emitir. No se abrió sesión contra el aparato.");

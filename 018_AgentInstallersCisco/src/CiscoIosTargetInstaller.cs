@@ -145,7 +145,7 @@ public sealed class CiscoIosTargetInstaller : ITargetInstaller, IConnectionTeste
   }
 
   public async Task InstallAsync(
-    TargetBinding b, CertificateMaterial material, IReadOnlySet<string> capacidades, CancellationToken ct)
+    TargetBinding b, CertificateMaterial material, IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
   {
     // This runs before the key is read from the vault and before any session opens.
     CiscoDestino.ExigirQueLaClaveQuepa(material.CertificatePem, Producto);
@@ -163,19 +163,11 @@ public sealed class CiscoIosTargetInstaller : ITargetInstaller, IConnectionTeste
     // Recién se abre sesión cuando el sobre cabe en el pegado del terminal.
     ExigirQueElSobreQuepa(sobre);
 
-    (CiscoIosConnection conn, string target, string? enServicio) destino =
+    (CiscoIosConnection conn, string target, string? enServicio) =
       await DestinoAsync(b, ct);
 
-    CiscoIosConnection conn = destino.conn;
-    string target = destino.target;  
-    string? enServicio = destino.enServicio;
-
-    (string trustpoint, string? viejo, bool? existiaElElegido) eleccion =
+    (string trustpoint, string? viejo, bool? existiaElElegido) =
       await ElegirDelParAsync(conn, target, enServicio, b.SiteName, ct);
-
-    string trustpoint = eleccion.trustpoint;
-    string? viejo = eleccion.viejo;
-    bool? existiaElElegido = eleccion.existiaElElegido;
 
     // Uno de Orbit que no es el que sirve quedó de un despliegue anterior: si está en el
     // aparato, se borra antes del import.
