@@ -30,7 +30,7 @@ namespace ControlPlane.Core.Commands;
 [JsonDerivedType(typeof(AdoptIdentityKeyCommand), "adoptIdentityKey")]
 public abstract record AgentCommand
 {
-    /// <summary>Clave de idempotencia (PRD §R1.4).</summary>
+    /// <summary>Clave de idempotencia.</summary>
     public string? IdempotencyKey { get; init; }
 
     /// <summary>Identificador de correlación del comando.</summary>

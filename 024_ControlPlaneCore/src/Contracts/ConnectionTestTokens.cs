@@ -466,8 +466,8 @@ namespace ControlPlane.Core.Contracts
                         : GestionDevolvioError;
 
             // Un fallo de operación ya trae su token.
-            if (excepcion is TargetOperationFailedException puntoRojo)
-                return puntoRojo.Published;
+            if (excepcion is TargetOperationFailedException fallo)
+                return fallo.Published;
 
             // A network cause anywhere in the chain sends the outermost exception to the TLS probe
             // classifier, not the inner one that matched.

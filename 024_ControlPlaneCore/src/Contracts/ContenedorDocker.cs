@@ -101,13 +101,13 @@ public static class ContenedorDocker
         // A null separator splits on any whitespace, so "nginx  -t" becomes ["nginx", "-t"]. Each
         // piece is then quoted on its own, so shell syntax in the declared command reaches the
         // exec as literal arguments.
-        var ownIndex = (declarada ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        var palabras = (declarada ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         // A declared command that starts with docker or sudo is discarded in favour of the product
         // default, because it would otherwise run as "docker exec <c> docker ..." inside the
         // container.
-        if (ownIndex.Length > 0 && ownIndex[0].ToLowerInvariant() is not ("docker" or "sudo"))
+        if (palabras.Length > 0 && palabras[0].ToLowerInvariant() is not ("docker" or "sudo"))
         {
-            return Exec(contenedor, ownIndex);
+            return Exec(contenedor, palabras);
         }
 
         // Only apache and nginx have a default check; haproxy, tomcat and anything else get null,

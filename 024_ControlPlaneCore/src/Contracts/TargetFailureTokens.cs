@@ -534,9 +534,9 @@ public static class TargetFailureTokens
     {
         // Any ASCII letter or digit is kept, not only hex digits. Separators such as ':' are
         // dropped.
-        var soloLasHex = new List<char>();
-        soloLasHex.AddRange((huellaEncontrada ?? string.Empty).Where(char.IsAsciiLetterOrDigit));
-        var huella = new string([.. soloLasHex]);
+        var soloLetrasYDigitos = new List<char>();
+        soloLetrasYDigitos.AddRange((huellaEncontrada ?? string.Empty).Where(char.IsAsciiLetterOrDigit));
+        var huella = new string([.. soloLetrasYDigitos]);
         // With nothing left after filtering, the bare token is returned with no "=".
         if (huella.Length == 0) return CertificadoDeNubeNoEsElSubido;
         // At most 16 characters are kept, and upper-casing happens after the cut. For example,

@@ -37,9 +37,9 @@ public static class TlsProbeTokens
     public static string HuellaDistintaCon(string huellaServida)
     {
         // Only ASCII letters and digits survive the filter. A null thumbprint is treated as empty.
-        var soloLasHex = new System.Collections.Generic.List<char>();
-        soloLasHex.AddRange((huellaServida ?? string.Empty).Where(char.IsAsciiLetterOrDigit));
-        var huella = new string([.. soloLasHex]);
+        var soloLetrasYDigitos = new System.Collections.Generic.List<char>();
+        soloLetrasYDigitos.AddRange((huellaServida ?? string.Empty).Where(char.IsAsciiLetterOrDigit));
+        var huella = new string([.. soloLetrasYDigitos]);
         // A served thumbprint with nothing usable gives the bare token.
         if (huella.Length == 0) return HuellaDistinta;
         // At most 16 characters are kept, then upper-cased. For example, "ab cd ef" gives

@@ -7,7 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 /// <summary>
-/// ¿Cubre lo que pide una orden al certificado que sustituye? (ADR-048).
+/// ¿Cubre lo que pide una orden al certificado que sustituye?
 ///
 /// La sustitución es del mismo activo con más nombres: un certificado
 /// nuevo con la misma llave pública que el anterior.

@@ -49,7 +49,7 @@ public static class CertificateEndpointSelection
         // frontera el mismo certificado lo recibiría en los dos lugares.
         //
         // El host se normaliza igual que en la comparación, y el propio
-        // endpoint del objetivo nunca cuenta como de otro lugar (§9.18).
+        // endpoint del objetivo nunca cuenta como de otro lugar.
         var deOtroSitio = UbicacionDelSitio.LaAdmite(binding.TargetType) && sitiosDeclarados is { Count: > 0 }
             ? sitiosDeclarados
                 .Where(s => s.Port != binding.Port || Normalize(s.Host) != Normalize(binding.Hostname))
@@ -106,7 +106,7 @@ public static class CertificateEndpointSelection
         }
 
         // El mismo principio que el juicio del despliegue: el propio objetivo
-        // dice en qué lugar está (§9.25); un sitio sin contenedor propio
+        // dice en qué lugar está; un sitio sin contenedor propio
         // cuenta con el de la conexión.
         var deLaConexion = UbicacionDelSitio.DeLaConexion(binding.TargetType, conexion).GetValueOrDefault("container");
 

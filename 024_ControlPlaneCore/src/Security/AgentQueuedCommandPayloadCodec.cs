@@ -16,7 +16,7 @@ public static class AgentQueuedCommandPayloadCodec
         // The type must be 1 to 80 characters with no CR or LF, and the payload 1 to 524,288
         // bytes.
         if (!AgentMessageProtocol.IsValidIdempotencyKey(idempotencyKey) || string.IsNullOrWhiteSpace(commandType) || commandType.Length > 80 ||
-            commandType.Any(c => c is '\n' or '\r') || commandPayload.Length is > 524_288 or 0) throw new AgentMessageProtocolException("OFFLINE_COMMAND_PAYLOAD_INVALID");
+            commandType.Any(c => c is '\n' or '\r') || commandPayload.Length is > AgentMessageProtocol.MaxCommandPayloadBytes or 0) throw new AgentMessageProtocolException("OFFLINE_COMMAND_PAYLOAD_INVALID");
         var keyBytes = Encoding.UTF8.GetBytes(idempotencyKey); var typeBytes = Encoding.UTF8.GetBytes(commandType);
         // Example: 3-byte key, 3-byte type and 10-byte payload give 12 + 3 + 3 + 10 = 28 bytes.
         var output = new byte[HeaderBytes + keyBytes.Length + typeBytes.Length + commandPayload.Length]; var offset = 0;
@@ -26,8 +26,8 @@ public static class AgentQueuedCommandPayloadCodec
     {
         // The cap is 12 + 200 + 320 + 524,288 = 524,820 bytes. No field may be empty, so 12 bytes
         // or fewer cannot be valid.
-        if (encoded.Length <= HeaderBytes || encoded.Length > HeaderBytes + 200 + 320 + 524_288) throw new AgentMessageProtocolException("OFFLINE_COMMAND_PAYLOAD_INVALID");
-        var offset = 0; var key = Read(encoded, ref offset, 200); var type = Read(encoded, ref offset, 320); var payload = Read(encoded, ref offset, 524_288).ToArray();
+        if (encoded.Length <= HeaderBytes || encoded.Length > HeaderBytes + AgentMessageProtocol.MaxIdempotencyKeyLength + 320 + AgentMessageProtocol.MaxCommandPayloadBytes) throw new AgentMessageProtocolException("OFFLINE_COMMAND_PAYLOAD_INVALID");
+        var offset = 0; var key = Read(encoded, ref offset, AgentMessageProtocol.MaxIdempotencyKeyLength); var type = Read(encoded, ref offset, 320); var payload = Read(encoded, ref offset, AgentMessageProtocol.MaxCommandPayloadBytes).ToArray();
         // Trailing bytes after the third field are refused, so a buffer has only one parse.
         if (offset != encoded.Length) throw new AgentMessageProtocolException("OFFLINE_COMMAND_PAYLOAD_INVALID");
         string keyText, typeText;

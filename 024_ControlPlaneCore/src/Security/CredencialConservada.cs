@@ -53,10 +53,10 @@ public static class CredencialConservada
 
     /// <summary>
     /// Qué se guarda al «Conservar la que ya usa».
-    /// <c>Exception == null</c> → <c>Resultado</c> es lo nuevo unido a lo que había.
-    /// <c>Exception != null</c> → no se conserva, y dice por qué.
+    /// <c>Error == null</c> → <c>Resultado</c> es lo nuevo unido a lo que había.
+    /// <c>Error != null</c> → no se conserva, y dice por qué.
     /// </summary>
-    public static (string? Resultado, string? Exception) Combinar(string tipo, string guardado, string nuevo)
+    public static (string? Resultado, string? Error) Combinar(string tipo, string guardado, string nuevo)
     {
         var manifiesto = PluginManifestCatalog.FindTargetType(tipo)?.Item2;
         if (manifiesto is null)

@@ -62,13 +62,13 @@ public static class PowerShellDeWindows
         "exit 0";
 
     /// <summary>
-    /// Vuelve el respaldo a su lugar. Sin respaldo, con <paramref name="restoreIfNoBackup"/> se borra el
+    /// Vuelve el respaldo a su lugar. Sin respaldo, con <paramref name="sinRespaldoSeBorra"/> se borra el
     /// archivo (no estaba antes); si no, se deja.
     /// </summary>
-    public static string Restaurar(string ruta, bool restoreIfNoBackup) =>
+    public static string Restaurar(string ruta, bool sinRespaldoSeBorra) =>
         Cabecera + Rutas(ruta) +
         "if (Test-Path -LiteralPath $bak -PathType Leaf) { Copy-Item -LiteralPath $bak -Destination $ruta -Force }\r\n" +
-        (restoreIfNoBackup ? "elseif (Test-Path -LiteralPath $ruta) { Remove-Item -LiteralPath $ruta -Force }\r\n" : string.Empty) +
+        (sinRespaldoSeBorra ? "elseif (Test-Path -LiteralPath $ruta) { Remove-Item -LiteralPath $ruta -Force }\r\n" : string.Empty) +
         "exit 0";
 
     /// <summary>Llena de ceros el respaldo, lo vuelca al disco y lo borra.</summary>

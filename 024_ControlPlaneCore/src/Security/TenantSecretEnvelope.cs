@@ -4,7 +4,7 @@ using System.Text;
 namespace ControlPlane.Core.Security;
 
 /// <summary>
-/// El sobre del vault v1 (SPEC-015 D2.13). Estos son los bytes que quedan en una base del cliente:
+/// El sobre del vault v1. Estos son los bytes que quedan en una base del cliente:
 /// su formato es CONTRATO, una versión futura no puede reinterpretarlo.
 ///
 /// Contenido cifrado: UTF-8 del valor en claro (1..8192 bytes). Parámetros fijos: AES-GCM, clave de
@@ -42,16 +42,16 @@ public static class TenantSecretEnvelope
     private const string PlatformAadVersion = "orbit-platform-secret/v1";
 
     /// <summary>
-    /// Tamaño del blob de la LLAVE DE DATOS envuelta por la llave maestra (v13):
-    /// nonce (12) + tag (16) + 32 bytes cifrados = 60. Formato v1 a partir de q2; las v2 o de
+    /// Tamaño del blob de la LLAVE DE DATOS envuelta por la llave maestra:
+    /// nonce (12) + tag (16) + 32 bytes cifrados = 60. Formato v1; las v2 o de
     /// otro tamaño se rechazan en la carga.
     /// </summary>
     public const int WrappedDataKeyBytes = NonceBytes + TagBytes + DataKeyBytes;
 
     /// <summary>
     /// Genera una llave de datos nueva (32 bytes): la del alta de cada cliente en los modos que
-    /// ya pueden dar de alta clientes reales (q2), y la de un backfill en M0–M2. Aleatoria por
-    /// cliente y por versión (SPEC-015 D2.8).
+    /// ya pueden dar de alta clientes reales, y la de un backfill. Aleatoria por
+    /// cliente y por versión.
     /// </summary>
     public static byte[] NewDataKey() => RandomNumberGenerator.GetBytes(DataKeyBytes);
 
@@ -74,7 +74,7 @@ public static class TenantSecretEnvelope
     /// <summary>
     /// Cifra el valor de un secreto de cliente con su llave de datos. Valida antes la referencia,
     /// la longitud del valor (1..8192 bytes) y la llave (32). Genera su propio nonce aleatorio.
-    /// El valor en claro pasa por un buffer transitorio que se borra al acabar (gestión DEK, 5.4).
+    /// El valor en claro pasa por un buffer transitorio que se borra al acabar.
     /// </summary>
     public static SealedTenantSecret Seal(ReadOnlySpan<byte> dataKey, long tenantId, string secretRef, string value)
     {
@@ -148,7 +148,7 @@ public static class TenantSecretEnvelope
     }
 
     /// <summary>
-    /// Envuelve una llave de datos por cliente con la llave maestra (SPEC-015 D2.5, v13): la llave
+    /// Envuelve una llave de datos por cliente con la llave maestra: la llave
     /// se almacena envuelta y jamás en claro. Solo la consume la base de plataforma; el AAD liga
     /// tenant y versión para que el wrap no se reinterprete entre ambos.
     /// </summary>
@@ -173,7 +173,7 @@ public static class TenantSecretEnvelope
     }
 
     /// <summary>
-    /// Desenvuelve la llave de datos envuelta (D2.5.5). A diferencia de Open (valores
+    /// Desenvuelve la llave de datos envuelta. A diferencia de Open (valores
     /// acotados), la longitud la fija el formato v1. Si la autenticación falla, la llave en
     /// claro se borra antes de propagar el error.
     /// </summary>
@@ -205,31 +205,31 @@ public static class TenantSecretEnvelope
     }
 
     /// <summary>
-    /// Sella bytes de plataforma (p. ej. la llave maestra) con la KEP (D2.3.1, D2.23). El
+    /// Sella bytes de plataforma (p. ej. la llave maestra) con la KEP. El
     /// purpose va a un AAD propio distinto del de los secretos de cliente: un sobre de uno no se
     /// abre como el otro. Forma del sobre: nonce(12) | tag(16) | ciphertext(len(clear)). El
-    /// llamador es dueño de borrar `clear` (SPEC sección 6.4).
+    /// llamador es dueño de borrar `clear`.
     /// </summary>
     internal static byte[] SealPlatform(ReadOnlySpan<byte> kek, string purpose, ReadOnlySpan<byte> clear)
     {
         var aad = BuildPlatformAad(purpose);
         var nonce = RandomNumberGenerator.GetBytes(NonceBytes);
         var tag = new byte[TagBytes];
-        var ct = new byte[clear.Length];
+        var ciphertext = new byte[clear.Length];
         using (var gcm = new AesGcm(kek, TagBytes))
-            gcm.Encrypt(nonce, clear, ct, tag, aad);
+            gcm.Encrypt(nonce, clear, ciphertext, tag, aad);
         // Same nonce | tag | ciphertext layout as the wrapped data key, but the length follows the
         // input: 32 clear bytes give 60.
-        var sobre = new byte[NonceBytes + TagBytes + ct.Length];
+        var sobre = new byte[NonceBytes + TagBytes + ciphertext.Length];
         nonce.CopyTo(sobre.AsSpan(0, NonceBytes));
         tag.CopyTo(sobre.AsSpan(NonceBytes, TagBytes));
-        ct.CopyTo(sobre.AsSpan(NonceBytes + TagBytes));
+        ciphertext.CopyTo(sobre.AsSpan(NonceBytes + TagBytes));
         return sobre;
     }
 
     /// <summary>
     /// Abre los bytes de plataforma sellados con <see cref="SealPlatform"/>. La llave en claro la
-    /// usa el llamador en memoria y después la borra (SPEC sección 6.4). Cualquier alteración del
+    /// usa el llamador en memoria y después la borra. Cualquier alteración del
     /// sobre, de la llave o del purpose hace fallar la autenticación GCM con
     /// CryptographicException.
     /// </summary>
@@ -295,8 +295,8 @@ public static class TenantSecretEnvelope
     }
 
     // CryptographicException (no ArgumentException): una llave de longitud imposible se detecta
-    // al abrir el sobre y debe caer en las categorías de error de cifrado del vault (SPEC-015
-    // D2.10), no en la de argumento inválido. La comprobación del Seal es explícita: el ctor de
+    // al abrir el sobre y debe caer en las categorías de error de cifrado del vault,
+    // no en la de argumento inválido. La comprobación del Seal es explícita: el ctor de
     // AesGcm admite otros tamaños (también 16).
     private static void ValidateDataKey(ReadOnlySpan<byte> dataKey)
     {

@@ -4,7 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 namespace ControlPlane.Core.Security;
 
 /// <summary>
-/// Fallback del endpoint del servidor para la sonda TLS (SPEC-015 q1-2.I8 y D2.15, H2-3).
+/// Fallback del endpoint del servidor para la sonda TLS.
 /// El flujo invocador provee la función que resuelve la dirección del servidor y las pruebas
 /// TLS solo la consumen.
 ///
@@ -26,7 +26,7 @@ public sealed class TlsProbeFallback : IDisposable
     private bool leida;
     private int usos;
     private int usosSinConexion;
-    // Ambitos D2.15 q4-fix.H4-2.1: mientras haya un ambito abierto, toda resolucion del vigente se
+    // Ambitos: mientras haya un ambito abierto, toda resolucion del vigente se
     // trata como resolucion contra el servidor. Contador, no bandera: los anidados cierran sin competir.
     private int ambitosContraElServidor;
 
@@ -60,7 +60,7 @@ public sealed class TlsProbeFallback : IDisposable
     public int Usos => Volatile.Read(ref usos);
 
     /// <summary>
-    /// Usos del fallback que han acabado SIN CONEXIÓN (SPEC-015 q1-2.P3), anotados por el
+    /// Usos del fallback que han acabado SIN CONEXIÓN, anotados por el
     /// consumidor cuando no obtuvo dirección; alimenta la telemetría de desenlace.
     /// </summary>
     public int UsosSinConexion => Volatile.Read(ref usosSinConexion);
@@ -106,7 +106,7 @@ public sealed class TlsProbeFallback : IDisposable
         => Vigente.Value?.AnotarUso(sinConexion);
 
     /// <summary>
-    /// Abre un ámbito D2.15 (q4-fix.H4-2.1): mientras esté abierto, la resolución TLS se trata
+    /// Abre un ámbito: mientras esté abierto, la resolución TLS se trata
     /// como resolución contra el SERVIDOR. Dispóngalo en un finally alrededor de la resolución.
     /// </summary>
     public IDisposable ContraElServidor()
@@ -118,7 +118,7 @@ public sealed class TlsProbeFallback : IDisposable
     }
 
     /// <summary>
-    /// Verdad si hay algún ámbito D2.15 contra el servidor abierto en este fallback.
+    /// Verdad si hay algún ámbito contra el servidor abierto en este fallback.
     /// </summary>
     internal bool VaAlServidor => Volatile.Read(ref ambitosContraElServidor) > 0;
 

@@ -5,7 +5,7 @@ namespace ControlPlane.Core.Security;
 /// <summary>
 /// Vault por cliente DECLARADO pero no operable en este arranque: falta la configuración de KEK o
 /// la materialización inicial de tenant_kek ha fallado. Mantiene vivas las subidas de la cola de
-/// migración (SPEC-001 salida 5A): los secretos en claro de tenant_database_migration_queue nunca
+/// migración: los secretos en claro de tenant_database_migration_queue nunca
 /// se pierden aunque el vault no pueda cifrarlos todavía. Toda escritura, lectura o borrado falla
 /// con <see cref="TenantSecretVaultConfigurationException"/> hasta que el servidor se reinicie con
 /// la configuración. No es el modo de desarrollo sin llave: allí el vault no se registra.

@@ -17,7 +17,7 @@ namespace ControlPlane.Core.Contracts.Models;
 public sealed record InstallBackup(string BackupReference, string PreviousThumbprint, bool SinCertificadoAnterior = false);
 
 /// <summary>
-/// Ventana válida sugerida para iniciar una renovación manual (PRD §6.1.2).
+/// Ventana válida sugerida para iniciar una renovación manual.
 /// </summary>
 public sealed record VentanaDeRenovacionSugerida(
     DateTime DesdeUtc,
@@ -25,7 +25,7 @@ public sealed record VentanaDeRenovacionSugerida(
     Uri Explicacion);
 
 /// <summary>
-/// Un extremo candidato para el escaneo acotado (PRD R4.e). El panel decide siempre
+/// Un extremo candidato para el escaneo acotado. El panel decide siempre
 /// los extremos; el agente nunca amplía este conjunto. Un host puede traer varios
 /// puertos (la malla descubre endpoints, no solo los 443 por defecto).
 /// </summary>

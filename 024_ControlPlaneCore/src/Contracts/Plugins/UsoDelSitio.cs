@@ -1,7 +1,7 @@
 namespace ControlPlane.Core.Contracts.Plugins;
 
 /// <summary>
-/// Devolución de la inscripción de un sitio-uso al enlazar (DL-029-ter): en qué <b>plataforma</b> quedó
+/// Devolución de la inscripción de un sitio-uso al enlazar: en qué <b>plataforma</b> quedó
 /// publicado (<c>'iis'</c> / <c>'caddy'</c> — resolucíón de la llave de
 /// <see cref="IPlataformaSitio"/>, respaldada además por la columna
 /// <c>binding_implementations.platform</c>) y bajo qué <b>lugar</b> del host
