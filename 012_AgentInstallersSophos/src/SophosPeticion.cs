@@ -110,10 +110,10 @@ public static class SophosPeticion
         var web = reglaProps.Element("HTTPBasedPolicy")
                   ?? throw new TargetOperationFailedException("sophos-rule-not-waf",
                       $"La regla '{regla.Nombre}' no es de servidor web. No se tocó nada.");
-        var autenticar = web.Element("Certificate");
+        var certificadoActual = web.Element("Certificate");
         // Overwrites an existing Certificate element or adds one; every other field of the rule
         // goes back unchanged.
-        if (autenticar is not null) autenticar.Value = certificado; else web.Add(new XElement("Certificate", certificado));
+        if (certificadoActual is not null) certificadoActual.Value = certificado; else web.Add(new XElement("Certificate", certificado));
 
         return new XElement("Request", Login(credencial),
             new XElement("Set", new XAttribute("operation", "update"), reglaProps)).ToString();
@@ -144,13 +144,13 @@ public static class SophosPeticion
             {
                 // Works on a copy so that the parsed group stays as read, which a rollback can
                 // send back.
-                var con = new XElement(g);
-                con.Attribute("transactionid")?.Remove();
-                var lista = con.Element("SecurityPolicyList");
+                var copia = new XElement(g);
+                copia.Attribute("transactionid")?.Remove();
+                var lista = copia.Element("SecurityPolicyList");
                 // A group with no SecurityPolicyList gets one created to hold the rule.
-                if (lista is null) con.Add(lista = new XElement("SecurityPolicyList"));
+                if (lista is null) copia.Add(lista = new XElement("SecurityPolicyList"));
                 lista.Add(new XElement("SecurityPolicy", regla));
-                devueltos.Add(con);
+                devueltos.Add(copia);
             }
         return devueltos;
     }

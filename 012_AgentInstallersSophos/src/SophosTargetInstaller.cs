@@ -66,21 +66,21 @@ public sealed class SophosTargetInstaller(ISophosClient client, IPluginVault vau
         // Con una regla WAF: el respaldo mira en la regla en vivo el nombre
         // de su certificado y la lista de los grupos a los que estaba
         // conectada.
-        var regladeElPortal = conn.ReglaWafResuelta;
-        if (regladeElPortal is not null)
+        var nombreDeLaRegla = conn.ReglaWafResuelta;
+        if (nombreDeLaRegla is not null)
         {
-            var regla = await ReglaWafAsync(conn, regladeElPortal, ct);
+            var regla = await ReglaWafAsync(conn, nombreDeLaRegla, ct);
             // The groups are recorded before anything is written, because repointing the
             // certificate can detach the rule from its groups; InstallAsync reads them again and
             // merges both lists.
             var grupos = Recordar(b, await client.GruposDeLaReglaAsync(conn, regla.Nombre, ct));
-            var re = new RespaldoDeLaRegla(
+            var respaldo = new RespaldoDeLaRegla(
                 R: regla.Nombre,
                 C: regla.Certificado,
                 G: grupos);
             // The reference holds the rule name, the certificate and every group name, so long or
             // numerous group names can push it past the 256-character limit.
-            var backupRef = $"{PrefijoDelRespaldoDeLaRegla}{JsonSerializer.Serialize(re)}";
+            var backupRef = $"{PrefijoDelRespaldoDeLaRegla}{JsonSerializer.Serialize(respaldo)}";
             // Una referencia que no entra no se puede guardar: no se sigue.
             if (backupRef.Length > LargoDelRespaldo)
             {
@@ -143,7 +143,7 @@ public sealed class SophosTargetInstaller(ISophosClient client, IPluginVault vau
     /// WAF si la conexión nombra una, y si no en los ajustes del portal.
     /// </summary>
     public async Task InstallAsync(
-        TargetBinding b, CertificateMaterial material, IReadOnlySet<string> c, CancellationToken ct)
+        TargetBinding b, CertificateMaterial material, IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
     {
         var conn = await ConnAsync(b, ct);
         // A connection that resolves to a WAF rule never touches the portal settings.

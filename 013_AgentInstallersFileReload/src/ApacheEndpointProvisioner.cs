@@ -42,18 +42,18 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
     /// <summary>Puerto del sitio HTTP cuyo contenido se copia al endpoint TLS.</summary>
     public const int PuertoHttp = 80;
 
-    private readonly IFileReloadOps du;
+    private readonly IFileReloadOps _ops;
 
     public ApacheEndpointProvisioner(IFileReloadOps ops)
     {
-        du = ops;
+        _ops = ops;
     }
 
     public async Task<bool> EnsureAsync(string hostname, int port, CertificateFileSet files, CancellationToken ct)
     {
         EndpointNames.ExigirNombreValido(hostname, port);
 
-        var dump = await du.RunProbeAsync(VhostDumpCommand, ct);
+        var dump = await _ops.RunProbeAsync(VhostDumpCommand, ct);
         // A failed listing aborts before any tool check or write, so nothing is left behind.
         if (dump.ExitCode != 0)
         {
@@ -78,7 +78,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
 
         // ...y las herramientas se comprueban antes del marcador, sin dejar un
         // marcador de un despliegue que no creó nada.
-        if ((await du.RunProbeAsync("command -v a2enmod a2ensite a2dismod a2dissite a2query", ct)).ExitCode != 0)
+        if ((await _ops.RunProbeAsync("command -v a2enmod a2ensite a2dismod a2dissite a2query", ct)).ExitCode != 0)
         {
             throw new TargetOperationFailedException(
                 "server-site-layout-missing",
@@ -98,12 +98,12 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
 
         // mod_ssl, si falta: sin él, el vhost anunciaría SSLEngine en un
         // servidor que no lo conoce. Si se habilita acá, deshacer lo revierte.
-        var sslLoaded = await du.RunProbeAsync(ModSslQueryCommand, ct);
+        var sslLoaded = await _ops.RunProbeAsync(ModSslQueryCommand, ct);
         // a2query returning non-zero is taken to mean mod_ssl is not enabled; only then is it
         // enabled, and only then is undo allowed to disable it.
         if (sslLoaded.ExitCode != 0)
         {
-            var loaded = await du.RunProbeAsync("a2enmod ssl", ct);
+            var loaded = await _ops.RunProbeAsync("a2enmod ssl", ct);
             if (loaded.ExitCode != 0)
             {
                 throw new TargetOperationFailedException(
@@ -115,22 +115,22 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
 
         // The first marker write happens only after mod_ssl is handled, so a failed a2enmod leaves
         // no marker and undo has nothing to revert.
-        await du.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
+        await _ops.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
 
         // The chain directive is emitted only when a chain path is given and its file has
         // non-blank content; an empty chain file is treated as absent.
         var chainPresent = !string.IsNullOrWhiteSpace(files.ChainPath)
-            && !string.IsNullOrWhiteSpace(await du.ReadTextAsync(files.ChainPath!, ct));
+            && !string.IsNullOrWhiteSpace(await _ops.ReadTextAsync(files.ChainPath!, ct));
 
         // El Listen no se da por hecho, pero tampoco se duplica: una segunda
         // declaración rompería la carga por <i>Duplicate Listen directive</i>.
-        await du.WriteFileAsync(
+        await _ops.WriteFileAsync(
             vhostPath,
             VhostContent(hostname, port, files, await NeedsListenAsync(port, ct), chainPresent, copia),
             restrictPermissions: false,
             ct);
 
-        var enabled = await du.RunProbeAsync($"a2ensite {name}.conf", ct);
+        var enabled = await _ops.RunProbeAsync($"a2ensite {name}.conf", ct);
         if (enabled.ExitCode != 0)
         {
             throw new TargetOperationFailedException(
@@ -141,14 +141,14 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         marker.Add(SiteEnabledByUs);
         // The marker is rewritten whole rather than appended, so it always lists exactly the steps
         // finished so far; site=enabled is added only after a2ensite succeeds.
-        await du.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
+        await _ops.WriteFileAsync(markerPath, string.Join("\n", marker) + "\n", restrictPermissions: false, ct);
         return true;
     }
 
     public async Task<bool> UndoAsync(string hostname, int port, CancellationToken ct)
     {
         var markerPath = MarkerPath(hostname, port);
-        var marker = await du.ReadTextAsync(markerPath, ct);
+        var marker = await _ops.ReadTextAsync(markerPath, ct);
         if (marker is null)
         {
             // No creó nada: no se toca un endpoint que venía de la configuración del destino.
@@ -167,7 +167,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         {
             // The site is disabled before its file is removed, so sites-enabled never keeps a link
             // to a missing file.
-            var disabled = await du.RunProbeAsync($"a2dissite {name}.conf", ct);
+            var disabled = await _ops.RunProbeAsync($"a2dissite {name}.conf", ct);
             if (disabled.ExitCode != 0)
             {
                 throw new TargetOperationFailedException(
@@ -177,7 +177,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         }
 
         // rm -f, no WriteFileAsync con texto vacío: un archivo vacío quedaría como residuo.
-        var removed = await du.RunProbeAsync($"rm -f {Quote(vhostPath)}", ct);
+        var removed = await _ops.RunProbeAsync($"rm -f {Quote(vhostPath)}", ct);
         if (removed.ExitCode != 0)
         {
             throw new TargetOperationFailedException(
@@ -189,18 +189,18 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         // on it once it was already on.
         if (facts.Contains(ModSslEnabledByUs))
         {
-            var loaded = await du.RunProbeAsync("a2dismod ssl", ct);
-            if (loaded.ExitCode != 0)
+            var unloaded = await _ops.RunProbeAsync("a2dismod ssl", ct);
+            if (unloaded.ExitCode != 0)
             {
                 throw new TargetOperationFailedException(
                     "tls-module-not-reverted",
-                    $"No se pudo devolver mod_ssl a su estado anterior (a2dismod devolvió {loaded.ExitCode}).");
+                    $"No se pudo devolver mod_ssl a su estado anterior (a2dismod devolvió {unloaded.ExitCode}).");
             }
         }
 
         // The marker is removed last and its exit code is ignored: if any earlier step throws, the
         // marker stays and a later undo can retry.
-        await du.RunProbeAsync($"rm -f {Quote(markerPath)}", ct);
+        await _ops.RunProbeAsync($"rm -f {Quote(markerPath)}", ct);
         return true;
     }
 
@@ -210,7 +210,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
         {
             // Cancellation still propagates; any other failure is swallowed because forgetting is
             // best effort.
-            await du.RunProbeAsync($"rm -f {Quote(MarkerPath(hostname, port))}", ct);
+            await _ops.RunProbeAsync($"rm -f {Quote(MarkerPath(hostname, port))}", ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -225,7 +225,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
     /// </summary>
     private async Task<bool> NeedsListenAsync(int port, CancellationToken ct)
     {
-        var declared = await du.RunProbeAsync(ListenDeclaredCommand(port), ct);
+        var declared = await _ops.RunProbeAsync(ListenDeclaredCommand(port), ct);
         return declared.ExitCode != 0;
     }
 
@@ -323,7 +323,7 @@ public sealed class ApacheEndpointProvisioner : IEndpointProvisioner
 
         // Sólo se lee lo de adentro del bloque; el nombre, el TLS y la
         // redirección a HTTPS no viajan (<see cref="SinLoDelPuerto"/>).
-        var leido = await du.ReadTextAsync(http.ConfigFile, ct);
+        var leido = await _ops.ReadTextAsync(http.ConfigFile, ct);
         var cuerpo = leido is null
             ? null
             : ApacheVhostTlsDirectives.CuerpoDelBloque(leido, http.ConfigLine);

@@ -3,10 +3,10 @@ using ControlPlane.Core.Domain;
 namespace Agent.Installers.FileReload;
 
 /// <summary>
-/// Ktoré Apache VirtualHosty treba prepísať na nový certifikát.
+/// Qué VirtualHosts de Apache hay que reescribir al certificado nuevo.
 ///
-/// Čistá, bez I/O. Vstup sú už naparsované vhosty; stav každého určuje
-/// <see cref="SitiosCubiertos"/>. Tu je len rozhodnutie.
+/// Pura, sin E/S. La entrada son vhosts ya parseados; el estado de cada uno lo decide
+/// <see cref="SitiosCubiertos"/>. Aquí sólo está la decisión.
 /// </summary>
 public sealed record VhostRewritePlan(
     IReadOnlyList<VhostRewrite> ToRewrite,
@@ -17,15 +17,15 @@ public sealed record VhostRewritePlan(
 
 public static class ApacheVhostRewritePlan
 {
-    /// Dôvod odmietnutia: cesta certa alebo kľúča je zdieľaná s vhostom, ktorého meno
-    /// certifikát nepokrýva.
+    /// Motivo del rechazo: la ruta del cert o de la llave la comparte un vhost cuyo nombre
+    /// el certificado no cubre.
     public const string SharedPathRefusal = "vhost-path-shared-with-uncovered-name";
 
     public static VhostRewritePlan Build(
         IReadOnlyList<(ApacheVirtualHost Vhost, VhostTlsDirectives? Tls)> vhosts,
         IReadOnlyList<string> certificateNames,
         string canonicalName,
-        // Cesty certa, ktorý sa nasadzuje. Slúžia len na odmietnutie zdieľanej cesty.
+        // Rutas del cert que se despliega. Sólo sirven para rechazar una ruta compartida.
         string certificateFile,
         string certificateKeyFile,
         string hostnameDelDestino,
@@ -62,7 +62,7 @@ public static class ApacheVhostRewritePlan
                 continue;
             }
 
-            // Operátor si vhost nastavil sám; zaznamená sa ako adoptovaný, neprepisuje sa.
+            // El operador configuró el vhost él mismo; se anota como adoptado y no se reescribe.
             if (estado is EstadoDelSitio.Adoptado)
             {
                 // The tls! here and in the next branch rely on adopted and rewritable states only
@@ -109,8 +109,8 @@ public static class ApacheVhostRewritePlan
         NamesOf(v).Any(n => CertificateEndpointSelection.Covers(certificateNames, n));
 
     /// <summary>
-    /// Vhost už slúži konkrétnejší cert: ideme s wildcard certom a vhost nesie iný,
-    /// nie-wildcard cert.
+    /// El vhost ya sirve un cert más específico: vamos con un cert wildcard y el vhost lleva otro
+    /// cert, no wildcard.
     /// </summary>
     private static bool AMoreSpecificCertificateAlreadyServesIt(string? marker, string canonicalName)
     {

@@ -1,8 +1,8 @@
 namespace Agent.Installers.FileReload;
 
 /// <summary>
-/// Aplikuje plán z <see cref="ApacheVhostRewritePlan"/> na súbory Apache:
-/// prepis, návrat a zabudnutie prepísaných vhostov jedného endpointu.
+/// Aplica el plan de <see cref="ApacheVhostRewritePlan"/> a los archivos de Apache:
+/// reescribir, volver atrás y olvidar los vhosts reescritos de un endpoint.
 /// </summary>
 public sealed class ApacheVhostRewriter
 {
@@ -12,7 +12,7 @@ public sealed class ApacheVhostRewriter
 
     public ApacheVhostRewriter(IFileReloadOps ops) => _ops = ops;
 
-    /// Cesta k značke, v ktorej <see cref="ConfigBlockRewriter"/> drží prepísané vhosty endpointu.
+    /// Ruta de la marca en la que <see cref="ConfigBlockRewriter"/> guarda los vhosts reescritos del endpoint.
     public static string MarkerPath(string hostname, int port) =>
         StateDirectory + "/" + ApacheEndpointProvisioner.VhostName(hostname, port) + ".clmvhosts";
 

@@ -42,14 +42,14 @@ public static class ApacheVirtualHostDump
 
     public static IReadOnlyList<ApacheVirtualHost> Parse(string? dump)
     {
-        var out_ = new List<ApacheVirtualHost>();
+        var vhosts = new List<ApacheVirtualHost>();
         if (string.IsNullOrWhiteSpace(dump))
         {
-            return out_;
+            return vhosts;
         }
 
         var enSeccion = false;
-        string? puertoActual = null;
+        string? direccionActual = null;
         var aliases = null as List<string>;
         // CRLF is reduced to LF so TrimEnd and the anchored patterns see the same text on every
         // platform.
@@ -89,8 +89,8 @@ public static class ApacheVirtualHostDump
                 // This list is stored in the record and then filled by the alias lines that
                 // follow, so the record's Aliases keeps growing after it is added.
                 aliases = new List<string>();
-                out_.Add(new ApacheVirtualHost(
-                    puertoActual ?? "*",
+                vhosts.Add(new ApacheVirtualHost(
+                    direccionActual ?? "*",
                     int.Parse(named.Groups["port"].Value, System.Globalization.CultureInfo.InvariantCulture),
                     NombreDe(named.Groups["name"].Value, named.Groups["file"].Value, named.Groups["port"].Value),
                     aliases,
@@ -110,7 +110,7 @@ public static class ApacheVirtualHostDump
             var nameVhostHeader = NameVirtualHostHeader.Match(line);
             if (nameVhostHeader.Success)
             {
-                puertoActual = nameVhostHeader.Groups["addr"].Value;
+                direccionActual = nameVhostHeader.Groups["addr"].Value;
                 aliases = null;
                 continue;
             }
@@ -118,9 +118,9 @@ public static class ApacheVirtualHostDump
             var simple = Simple.Match(line);
             if (simple.Success)
             {
-                puertoActual = null;
+                direccionActual = null;
                 aliases = null;
-                out_.Add(new ApacheVirtualHost(
+                vhosts.Add(new ApacheVirtualHost(
                     simple.Groups["addr"].Value,
                     int.Parse(simple.Groups["port"].Value, System.Globalization.CultureInfo.InvariantCulture),
                     NombreDe(simple.Groups["name"].Value, simple.Groups["file"].Value, simple.Groups["port"].Value),
@@ -139,7 +139,7 @@ public static class ApacheVirtualHostDump
             }
         }
 
-        return out_;
+        return vhosts;
     }
 
     private static string NombreDe(string nombreDelVolcado, string archivo, string puerto)

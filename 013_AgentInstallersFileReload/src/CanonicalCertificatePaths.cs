@@ -270,10 +270,10 @@ public static class CanonicalCertificatePaths
 
 
 
-        var certGuid = Directory(connection.CertDirectory, DefaultCertDirectory);
+        var certDirectory = Directory(connection.CertDirectory, DefaultCertDirectory);
         // Paths are joined with '/', so they are POSIX-style. Example: the name example.com gives
         // /etc/orbit/certs/example.com.pem.
-        var certPath = $"{certGuid}/{canonicalName}.pem";
+        var certPath = $"{certDirectory}/{canonicalName}.pem";
 
 
 
@@ -289,9 +289,9 @@ public static class CanonicalCertificatePaths
 
 
 
-        var keyGuid = Directory(connection.KeyDirectory, DefaultKeyDirectory);
+        var keyDirectory = Directory(connection.KeyDirectory, DefaultKeyDirectory);
 
-        return new CertificateFileSet(certPath, $"{keyGuid}/{canonicalName}.key", ChainPath: null, IsCanonical: true);
+        return new CertificateFileSet(certPath, $"{keyDirectory}/{canonicalName}.key", ChainPath: null, IsCanonical: true);
     }
 
 

@@ -72,9 +72,9 @@ public sealed class FileReloadTargetInstaller(
             // clears that path instead of inheriting the target's.
             conn = conn with
             {
-                CertPath = Nada(sitio.CertPath),
-                KeyPath = Nada(sitio.KeyPath) ?? string.Empty,
-                ChainPath = Nada(sitio.ChainPath),
+                CertPath = NullSiEnBlanco(sitio.CertPath),
+                KeyPath = NullSiEnBlanco(sitio.KeyPath) ?? string.Empty,
+                ChainPath = NullSiEnBlanco(sitio.ChainPath),
             };
         }
 
@@ -327,11 +327,11 @@ public sealed class FileReloadTargetInstaller(
             // Nginx has no "endpoint served" check. An empty rewrite list does not abort here.
             if (files.IsCanonical && EsNginx)
             {
-                var envuelto = await PlanServerBlocksAsync(
+                var plan = await PlanServerBlocksAsync(
                     ops, material, canonicalName!, files, b.Hostname, sitiosAdoptados, ct);
-                serverPlan = envuelto;
+                serverPlan = plan;
 
-                if (envuelto?.RefusalReason is { } refused)
+                if (plan?.RefusalReason is { } refused)
                     throw new TargetOperationFailedException("path-shared-with-uncovered-site",
                         $"{refused}: hay un bloque `server` que este certificado NO cubre apuntando a la ruta " +
                         "que este despliegue iba a escribir. Escribirla le cambiaría el certificado a un sitio " +
@@ -354,13 +354,13 @@ public sealed class FileReloadTargetInstaller(
             if (string.Equals(files.CertPath, files.KeyPath, StringComparison.Ordinal))
             {
                 // Una sola ruta, tres partes en orden: certificado, cadena y llave.
-                var presente = new List<string> { material.CertificatePem };
+                var partes = new List<string> { material.CertificatePem };
                 // An empty chain (for example, only roots were supplied) is left out, rather than
                 // adding a blank part.
                 if (!string.IsNullOrEmpty(chainPem))
-                    presente.Add(chainPem);
-                presente.Add(keyPem);
-                await ops.WriteFileAsync(files.CertPath, string.Join("\n", presente), restrictPermissions: true, ct);
+                    partes.Add(chainPem);
+                partes.Add(keyPem);
+                await ops.WriteFileAsync(files.CertPath, string.Join("\n", partes), restrictPermissions: true, ct);
             }
             else
             {
@@ -373,10 +373,10 @@ public sealed class FileReloadTargetInstaller(
                 {
                     // For example, a leaf PEM plus one intermediate gives "leaf\nintermediate" in
                     // the certificate file.
-                    var leaf = string.IsNullOrEmpty(chainPem)
+                    var certificateWithChain = string.IsNullOrEmpty(chainPem)
                         ? material.CertificatePem
                         : material.CertificatePem + "\n" + chainPem;
-                    await ops.WriteFileAsync(files.CertPath, leaf, restrictPermissions: false, ct);
+                    await ops.WriteFileAsync(files.CertPath, certificateWithChain, restrictPermissions: false, ct);
                 }
                 else
                 {
@@ -952,5 +952,5 @@ public sealed class FileReloadTargetInstaller(
     private static string Quote(string value) => "'" + value.Replace("'", "'\\''", StringComparison.Ordinal) + "'";
 
     // Una ruta en blanco cuenta como ausente.
-    internal static string? Nada(string? r) => string.IsNullOrWhiteSpace(r) ? null : r;
+    internal static string? NullSiEnBlanco(string? r) => string.IsNullOrWhiteSpace(r) ? null : r;
 }

@@ -36,8 +36,8 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
 
     private const int PuertoHttp = 80;
 
-    private readonly IFileReloadOps gx;
-    public NginxEndpointProvisioner(IFileReloadOps ops) { gx = ops; }
+    private readonly IFileReloadOps _ops;
+    public NginxEndpointProvisioner(IFileReloadOps ops) { _ops = ops; }
 
     /// <summary>
     /// Returns false when the endpoint is already served and true when a block was written and
@@ -49,7 +49,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         EndpointNames.ExigirNombreValido(hostname, port);
 
         // Primero se lee el servidor: sin poder mirar la configuración efectiva no se escribe nada.
-        RemoteCommandResult listado = await gx.RunProbeAsync(ConfigDumpCommand, ct);
+        RemoteCommandResult listado = await _ops.RunProbeAsync(ConfigDumpCommand, ct);
         // Any nonzero exit stops here before anything is written; stderr was discarded, so only
         // the exit code is reported.
         if (listado.ExitCode != 0)
@@ -70,7 +70,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
 
         // The layout is checked after the twin copy, so an unreadable twin fails with its own
         // error even on a server without sites-available.
-        RemoteCommandResult tooling = await gx.RunProbeAsync(ToolingCommand, ct);
+        RemoteCommandResult tooling = await _ops.RunProbeAsync(ToolingCommand, ct);
         if (tooling.ExitCode != 0)
         {
             throw new TargetOperationFailedException("server-site-layout-missing",
@@ -86,12 +86,12 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         string linkPath = SitesEnabled   + "/" + name + ".conf";
 
         // 1) La marca, antes que el artefacto: así el deshacer encuentra lo que se haya creado.
-        await gx.WriteFileAsync(MarkerPath(hostname, port), "site=" + name + "\n", restrictPermissions: false, ct);
+        await _ops.WriteFileAsync(MarkerPath(hostname, port), "site=" + name + "\n", restrictPermissions: false, ct);
 
         // 2) El bloque server, con el cuerpo copiado del sitio HTTP si lo hay.
-        await gx.WriteFileAsync(sitePath, ServerBlockContent(hostname, port, files, copia), restrictPermissions: false, ct);
+        await _ops.WriteFileAsync(sitePath, ServerBlockContent(hostname, port, files, copia), restrictPermissions: false, ct);
 
-        RemoteCommandResult enabled = await gx.RunProbeAsync(
+        RemoteCommandResult enabled = await _ops.RunProbeAsync(
             "ln -sfn " + EndpointNames.Quote(sitePath) + " " + EndpointNames.Quote(linkPath), ct);
         if (enabled.ExitCode != 0)
         {
@@ -100,7 +100,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         }
 
         // La marca pasa a registrar que el despliegue habilitó el enlace.
-        await gx.WriteFileAsync(MarkerPath(hostname, port),
+        await _ops.WriteFileAsync(MarkerPath(hostname, port),
             "site=" + name + "\n" + SiteEnabledByUs + "\n", restrictPermissions: false, ct);
         return true;
     }
@@ -108,7 +108,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
     public async Task<bool> UndoAsync(string hostname, int port, CancellationToken ct)
     {
         string markerPath = MarkerPath(hostname, port);
-        string? marker    = await gx.ReadTextAsync(markerPath, ct);
+        string? marker    = await _ops.ReadTextAsync(markerPath, ct);
         // No marker means this endpoint was not provisioned here; returning false leaves any file
         // with the same slug untouched.
         if (marker is null) { return false; }        // no es nuestro: nunca se borra lo ajeno
@@ -123,7 +123,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         {
             // rm -f succeeds when the link is already gone, so only a real failure such as
             // permissions reaches this throw.
-            RemoteCommandResult disabled = await gx.RunProbeAsync(
+            RemoteCommandResult disabled = await _ops.RunProbeAsync(
                 "rm -f " + EndpointNames.Quote(SitesEnabled + "/" + name + ".conf"), ct);
             if (disabled.ExitCode != 0)
             {
@@ -132,7 +132,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
             }
         }
 
-        RemoteCommandResult removed = await gx.RunProbeAsync(
+        RemoteCommandResult removed = await _ops.RunProbeAsync(
             "rm -f " + EndpointNames.Quote(SitesAvailable + "/" + name + ".conf"), ct);
         if (removed.ExitCode != 0)
         {
@@ -142,7 +142,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         }
         // The marker goes last and its exit code is not checked: if it survives, a later undo
         // finds no block and the rm -f calls still succeed.
-        await gx.RunProbeAsync("rm -f " + EndpointNames.Quote(markerPath), ct);
+        await _ops.RunProbeAsync("rm -f " + EndpointNames.Quote(markerPath), ct);
         return true;
     }
 
@@ -153,7 +153,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         {
             // Any failure other than cancellation is swallowed, so a forget never fails the
             // caller.
-            await gx.RunProbeAsync("rm -f " + EndpointNames.Quote(MarkerPath(hostname, port)), ct);
+            await _ops.RunProbeAsync("rm -f " + EndpointNames.Quote(MarkerPath(hostname, port)), ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -238,7 +238,7 @@ public sealed class NginxEndpointProvisioner : IEndpointProvisioner
         if (http is null) { return null; }
 
         // El cuerpo se toma del archivo y la línea que reportó la carga efectiva.
-        string? texto = http.ConfigFile is null ? null : await gx.ReadTextAsync(http.ConfigFile, ct);
+        string? texto = http.ConfigFile is null ? null : await _ops.ReadTextAsync(http.ConfigFile, ct);
         IReadOnlyList<string>? cuerpo = texto is null ? null
             : NginxServerTlsDirectives.CuerpoDelBloque(texto, http.ConfigLine);
         if (cuerpo is null)

@@ -4,7 +4,7 @@ using ControlPlane.Core.Domain;
 namespace Agent.Installers.FileReload;
 
 /// <summary>
-/// Qué bloque `server` hay que reescribir cuando nginx sirve con ficheros (#200).
+/// Qué bloque `server` hay que reescribir cuando nginx sirve con ficheros.
 ///
 /// Vive aquí y no dentro de un volcador para poder probarlo: reescribir un bloque que no toca a
 /// Orbit deja al servidor sin poder recargar y a todo lo que escucha en él sin servicio.
@@ -16,11 +16,11 @@ public static class NginxServerRewritePlan
     ///
     /// Un bloque se avisa y nunca se reescribe cuando no tiene `listen ... ssl` (sirve en claro y
     /// no tiene nada que cambiar), cuando lo toca otro operador, o cuando el certificado sirve a
-    /// otro sitio que además comparte el fichero (#297).
+    /// otro sitio que además comparte el fichero.
     /// </summary>
     /// <param name="nombresDelCertificado">
     /// Los nombres del certificado en claro: el CN y los SAN compuestos. Una entrada comodín cubre a
-    /// los nombres de su dominio (#299), de modo que esa regla vale por el nombre que el operador anotó.
+    /// los nombres de su dominio, de modo que esa regla vale por el nombre que el operador anotó.
     /// </param>
     public static NginxRewritePlan Build(
         IReadOnlyList<(NginxServerBlock Bloque, NginxTlsDirectives? Tls)> bloques,
@@ -35,7 +35,7 @@ public static class NginxServerRewritePlan
 
         // Un fichero compartido por vhosts que este certificado no cubre no es un vhost que se
         // reescriba en su lugar: es el fichero que ese vhost usa, y el directorio entero pasaría a
-        // ser propiedad del agente (#303). Se valida antes de decidir ningún bloque.
+        // ser propiedad del agente. Se valida antes de decidir ningún bloque.
         foreach (var (bloque, tls) in bloques)
         {
             // Only blocks that no certificate name covers are checked, and only when they already
@@ -75,7 +75,7 @@ public static class NginxServerRewritePlan
                 case EstadoDelSitio.SinTls:
                 // Sus nombres se cuentan más abajo entre los huérfanos.
                 case EstadoDelSitio.CubreUnBloqueAbierto:
-                // Servido por otro operador: no se le cambia el certificado en silencio (#210, #217).
+                // Servido por otro operador: no se le cambia el certificado en silencio.
                 case EstadoDelSitio.PertenecenAOtroOperador:
                     continue;
 
@@ -92,7 +92,7 @@ public static class NginxServerRewritePlan
             rewrites.Add(new NginxServerRewrite(bloque, tls!));
         }
 
-        // Los nombres que el agente prometió servir y que ningún sitio de estos ficheros acepta (#232):
+        // Los nombres que el agente prometió servir y que ningún sitio de estos ficheros acepta:
         // el endpoint queda desligado explicando cuáles son. Un nombre que ya se sirve en TLS cuenta
         // como cubierto.
         var conTlsAhora = new HashSet<string>(
@@ -122,7 +122,7 @@ public static class NginxServerRewritePlan
     /// lo que signifique que importe, y nada en los bloques que no lo son.
     ///
     /// Clasificar por el conjunto de su fichero cobraba el terminador del virtual por defecto al sitio
-    /// vecino sólo por compartir fichero (#315).
+    /// vecino sólo por compartir fichero.
     /// </summary>
     private static SitioObservado Observado(NginxServerBlock bloque, NginxTlsDirectives? tls) => new(
         bloque.ServerName ?? string.Empty,

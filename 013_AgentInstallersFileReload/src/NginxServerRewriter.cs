@@ -3,7 +3,7 @@ namespace Agent.Installers.FileReload;
 /// <summary>
 /// Reemplaza el certificado de los bloques `server` de un fichero por el del endpoint, con marcador.
 ///
-/// Son los mismos dos objetivos que las ligaduras de IIS (#208, #209): la cara que sirve HTTPS y
+/// Son los mismos dos objetivos que las ligaduras de IIS: la cara que sirve HTTPS y
 /// un `defaultServer` declarado explícitamente, que por ser tal caza las conexiones sin `Host`.
 /// La decisión de cuáles tocar y su validación viven en el plan; lo que queda aquí es la
 /// transacción sobre el fichero.

@@ -6,7 +6,7 @@ namespace Agent.Installers.FileReload;
 /// Localiza y reescribe las directivas de certificado dentro de un bloque `server` de nginx.
 ///
 /// En vhosts el bloque es claro: la línea de `listen` del volcado se corresponde con su `server`.
-/// En un bloque `defaultServer` declarado explícitamente (#209) esa línea es, a menudo, la única del
+/// En un bloque `defaultServer` declarado explícitamente esa línea es, a menudo, la única del
 /// `listen` y puede abrir la granja (`listen 80 default_server` de corrido); el bloque que la
 /// contiene no es el que toca, y por eso el volcado trae además el número de línea del terminador.
 /// Es cojo a propósito: no hay un parser de la gramática de nginx en el repo, y esto cubre las dos
@@ -14,7 +14,7 @@ namespace Agent.Installers.FileReload;
 /// </summary>
 public static class NginxServerTlsDirectives
 {
-    /// <summary>Prefijo permanente de la línea que dice que el terminador lo puso la CLM (#308).</summary>
+    /// <summary>Prefijo permanente de la línea que dice que el terminador lo puso la CLM.</summary>
     public const string MarkerPrefix = "# orbit-clm-cert:";
 
     /// <summary>
@@ -114,7 +114,7 @@ public static class NginxServerTlsDirectives
             }
             else if (line.TrimStart().StartsWith(MarkerPrefix, StringComparison.Ordinal))
             {
-                // Un terminador del agente de antes se reescribe con su propio marcador (#308).
+                // Un terminador del agente de antes se reescribe con su propio marcador.
                 if (!sawMarker) rewritten.Add(indent + MarkerPrefix + " " + orbitCertificateName);
                 sawMarker = true;
             }
@@ -260,5 +260,5 @@ public static class NginxServerTlsDirectives
 /// Las directivas TLS de un bloque `server`, tal y como están escritas. Están sin normalizar a
 /// propósito: al reescribir hay que localizarlas byte a byte.
 /// </summary>
-/// <remarks>Pueden faltar las dos: problema del terminador del operador, no del endpoint (#222).</remarks>
+/// <remarks>Pueden faltar las dos: problema del terminador del operador, no del endpoint.</remarks>
 public sealed record NginxTlsDirectives(string? CertificateFile, string? CertificateKeyFile, string? OrbitCertificateName);

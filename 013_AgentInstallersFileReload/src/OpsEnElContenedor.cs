@@ -3,7 +3,7 @@ using ControlPlane.Core.Contracts;
 namespace Agent.Installers.FileReload;
 
 /// <summary>
-/// Las operaciones sobre el servidor web dentro de un contenedor (#305): los ficheros y el respaldo
+/// Las operaciones sobre el servidor web dentro de un contenedor: los ficheros y el respaldo
 /// van por <see cref="ArchivosDelContenedor"/> y las órdenes se delegan en las operaciones del host.
 /// </summary>
 public sealed class OpsEnElContenedor : IFileReloadOps

@@ -68,7 +68,7 @@ public sealed class WindowsFileReloadOps : IFileReloadOps
         {
             // Restores every file before any backup is discarded. A failure throws before the
             // discard, so the copies are kept.
-            await ExigirAsync(PowerShellDeWindows.Restaurar(path, restoreIfNoBackup: true), $"restaurar '{path}'", ct)
+            await ExigirAsync(PowerShellDeWindows.Restaurar(path, sinRespaldoSeBorra: true), $"restaurar '{path}'", ct)
                 .ConfigureAwait(false);
         }
         await DiscardBackupsAsync(lista, ct).ConfigureAwait(false);
