@@ -100,9 +100,9 @@ public static class AgentCommandLine
         var request = new AgentEnrollmentRequest(enrollOptions.GatewayUrl, enrollOptions.AgentName, token, enrollOptions.VaultDirectory, enrollOptions.ConfigurationPath, enrollOptions.DevTrustServer);
         try
         {
-            var deviceId = await enrollCoordinator.EnrollAsync(request, ct);
-            Console.WriteLine($"Agent enrolled as {deviceId}. Runtime configuration: {enrollOptions.ConfigurationPath}");
-            Environment.ExitCode = 0;
+            var agentId = await enrollCoordinator.EnrollAsync(request, ct);
+            Console.WriteLine($"Agent enrolled as {agentId}. Runtime configuration: {enrollOptions.ConfigurationPath}");
+            Environment.ExitCode = AgentEnrollmentExitCode.Enrolled;
         }
         // A gateway rejection that can be described gets its own message and exit code
         // an operator can act on.
@@ -131,7 +131,7 @@ public static class AgentCommandLine
         if (audit.RecordsRead == 0)
             return $"La auditoría del vault está vacía: {read}. El head es el génesis ({head.Hash}).";
 
-        var head_ = $"El head es el registro nº {head.Sequence} ({head.Hash}).";
+        var headLine = $"El head es el registro nº {head.Sequence} ({head.Hash}).";
         // Zero links with at least one record means no record in the window could be checked
         // against its predecessor, e.g. a single retained record.
         if (audit.LinksVerified == 0)
@@ -142,13 +142,13 @@ public static class AgentCommandLine
             // they chain to each other, because nothing here had anything to chain to.
             return $"La auditoría del vault NO se pudo encadenar: {read}. El primero que quedó es el registro " +
                 $"nº {audit.FirstSequence} y lo anterior ya no está en el archivo, así que de lo que hay sólo " +
-                $"se validó la forma.\n{head_} Si la cadena está intacta o no, hoy sólo lo dice el ancla remota del control plane.";
+                $"se validó la forma.\n{headLine} Si la cadena está intacta o no, hoy sólo lo dice el ancla remota del control plane.";
         }
         // Anchored and non-anchored windows both verified their links; they differ only in whether
         // the first retained record follows genesis directly.
         if (audit.AnchoredAtGenesis)
-            return $"La auditoría del vault encadena bien desde el génesis: {read}. {head_}";
-        return $"La auditoría del vault encadena bien desde el registro nº {audit.FirstSequence}: {read}. {head_}\n" +
+            return $"La auditoría del vault encadena bien desde el génesis: {read}. {headLine}";
+        return $"La auditoría del vault encadena bien desde el registro nº {audit.FirstSequence}: {read}. {headLine}\n" +
             $"El archivo se archivó por delante: este comando no verifica nada anterior al " +
             $"registro nº {audit.FirstSequence}.";
     }

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Logging;
 namespace Agent.Handlers;
 
 /// <summary>
-/// La vía de reporte y el reanudador de las activaciones que acabaron o quedaron diferidas (E5b/D7).
+/// La vía de reporte y el reanudador de las activaciones que acabaron o quedaron diferidas.
 /// </summary>
 public sealed class ReprofileActivationPump(
     ReprofileStagingOptions staging,

@@ -31,7 +31,7 @@ public static class ReprofileActivationRunner
     private static string BuildLinux(TimeSpan grace, string scriptPath,
         string slotDirectory, string pluginProfile, string version) => $$"""
         #!/usr/bin/env bash
-        # CLM Platform - arnes de activacion de un re-perfilado (E5b/D7).
+        # CLM Platform - arnes de activacion de un re-perfilado.
         # Corre el script de mantenimiento que emitio el control plane y deja escrito COMO TERMINO, porque el
         # proceso que lo lanzo -el agente- es justamente el que ese script va a detener y reemplazar.
         #

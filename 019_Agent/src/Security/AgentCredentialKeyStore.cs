@@ -58,8 +58,7 @@ public sealed class AgentCredentialKeyStore(ISecretStore secrets)
             var now = DateTimeOffset.UtcNow;
             // The new key carries a handover signed by the old one whenever the old private key
             // still loads.
-            var destroyed = NewKey(previous, now);
-            await secrets.PutNamedAsync(SecretName, JsonSerializer.Serialize(destroyed), ct);
+            await secrets.PutNamedAsync(SecretName, JsonSerializer.Serialize(NewKey(previous, now)), ct);
         }
         finally { KeyLock.Release(); }
     }

@@ -1,12 +1,12 @@
 namespace Agent.Transport;
 
 /// <summary>
-/// The agent's episode-end channel (architecture.md C.1.1/C.1.3): one outstanding request to
+/// The agent's episode-end channel: one outstanding request to
 /// force a fresh relay hello AND restart the episode every attempt's event stream is scoped to.
 /// Re-armed each time it is observed, so repeated requests are never lost (concurrent callers
 /// coalesce into a single restart). The throw-on-transport-down policy is deliberately untouched —
 /// a forced restart still needs a live relay connection, and the retained replay store keeps that
-/// restart lossless (architecture.md C.1.1); SignalR's dropped-hub-invocation warning under ladder
+/// restart lossless; SignalR's dropped-hub-invocation warning under ladder
 /// outage is still possible for a not-yet-retained batch.
 /// </summary>
 public sealed class AgentEpisodeEndSignal

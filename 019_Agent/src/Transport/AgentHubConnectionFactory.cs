@@ -6,7 +6,7 @@ using Orbit.Transport.Channels;
 namespace Agent.Transport;
 
 /// <summary>
-/// The agent's relay hub connection (architecture.md C.1.3): authenticated with the agent's
+/// The agent's relay hub connection: authenticated with the agent's
 /// client certificate, optionally routed through a proxy, and — when automatic reconnect is
 /// requested — reconnecting on the schedule of <see cref="ResilientRetryPolicy"/>.
 /// </summary>
@@ -16,8 +16,8 @@ public static class AgentHubConnectionFactory
     /// (<see cref="RelayReconnectSchedule.DelayFor"/>).</summary>
     public static readonly TimeSpan SlowestReconnectDelay = RelayReconnectSchedule.SlowestDelay;
 
-    /// <param name="trustDevServerCertificate">Loopback only (architecture.md A.1.2,
-    /// <see cref="DevServerCertificateTrust"/>).</param>
+    /// <param name="trustDevServerCertificate">Loopback only
+    /// (<see cref="DevServerCertificateTrust"/>).</param>
     public static HubConnection Create(Uri hubUrl, X509Certificate2 identity, IWebProxy? proxy,
                                        bool automaticReconnect, bool trustDevServerCertificate = false)
     {
