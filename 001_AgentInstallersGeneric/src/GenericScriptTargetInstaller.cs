@@ -21,7 +21,7 @@ public interface IGenericScriptOps
     Task<string?> GetServedThumbprintAsync(string host, int port, CancellationToken ct);
 }
 
-/// <summary>contrato-no-firma §8.4 target "Generic": tu pipeline es una caja negra —lo orquestamos,
+/// <summary>Target "Generic": tu pipeline es una caja negra —lo orquestamos,
 /// nunca leemos su config—. Delega cada fase a un script del cliente y verifica por thumbprint.</summary>
 public sealed class GenericScriptTargetInstaller(IGenericScriptOps ops, ISecretStore vault)
     : ITargetInstaller, IConnectionTester
@@ -206,7 +206,7 @@ public sealed class GenericScriptOps : IGenericScriptOps
         string stderr;
         try
         {
-            stderr = await p.StandardError.ReadToEndAsync(ct);   // drena ANTES de WaitForExit (anti-deadlock §5.4)
+            stderr = await p.StandardError.ReadToEndAsync(ct);   // drena ANTES de WaitForExit (anti-deadlock)
             await p.WaitForExitAsync(ct);
         }
         catch (OperationCanceledException)

@@ -48,8 +48,7 @@ public sealed class SqlServerTargetInstaller : ITargetInstaller, IConnectionTest
 
     private async Task<SqlServerConnection> ConnAsync(string siteName, CancellationToken ct)
     {
-        var j = await _vault.Lease.ReadAsync("sqlserver-conn:" + siteName, ct);
-        return SqlServerConnection.FromVaultJson(j)
+        return SqlServerConnection.FromVaultJson(await _vault.Lease.ReadAsync("sqlserver-conn:" + siteName, ct))
             ?? throw new InvalidOperationException("Conexión SQL Server inválida en el vault.");
     }
 

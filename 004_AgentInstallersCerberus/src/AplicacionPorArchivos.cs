@@ -36,8 +36,8 @@ public sealed class AplicacionPorArchivos : IAplicacionDelCertificado
     {
         // The .par file has to be written before it is assigned: assigning it first would point
         // the service at a file that does not exist yet.
-        var (par, nombre) = ArchivoDelPar.Armar(material);
-        var nombreConExtensión = CerberusPowerShell.NombreDelPar(nombre);
+        var (par, huella) = ArchivoDelPar.Armar(material);
+        var nombreConExtensión = CerberusPowerShell.NombreDelPar(huella);
         await ops.EscribirArchivoDelParAsync(nombreConExtensión, par, servicio.CuentaQueLee, ct);
         await ops.EscribirParAsync(servicio.Nombre, nombreConExtensión, ct);
     }

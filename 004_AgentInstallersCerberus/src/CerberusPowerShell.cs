@@ -508,12 +508,12 @@ $__items | ForEach-Object {{ '{MarcaBloqueo}' + (A64 ([string]$_.address)) + '|'
         // password, which prints as "True" or "False".
         var campos = ValorDe(salida, MarcaPar)?.Split('|');
         if (campos is not { Length: 4 } ||
-            De64(campos[0]) is not { } antes ||
-            De64(campos[1]) is not { } despues ||
-            De64(campos[2]) is not { } archivo)
+            De64(campos[0]) is not { } certificado ||
+            De64(campos[1]) is not { } llave ||
+            De64(campos[2]) is not { } cadena)
             throw new InvalidOperationException(
                 "El Windows de Cerberus no contestó el par TLS de settings.xml al tomar el respaldo.");
-        return new ParDeCerberus(antes, despues, archivo,
+        return new ParDeCerberus(certificado, llave, cadena,
             string.Equals(campos[3], "True", StringComparison.OrdinalIgnoreCase));
     }
 

@@ -26,7 +26,7 @@ public sealed partial class CerberusTargetInstaller
             IReadOnlySet<IPAddress> delSitio;
             try
             {
-                delSitio = await ops.ResolverAsync(nombre, ct);
+                delSitio = await opsFactory.ResolverAsync(nombre, ct);
             }
             catch (Exception exc) when (!ct.IsCancellationRequested && ServedCertificateProbe.NoLlegoAConectar(exc))
             {

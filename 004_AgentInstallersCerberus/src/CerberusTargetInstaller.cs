@@ -33,7 +33,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
     /// </summary>
     readonly ConcurrentDictionary<string, (IReadOnlySet<IPAddress> Direcciones, DateTimeOffset Vence)> direccionesDelServidor;
 
-    ICerberusOpsFactory ops;
+    ICerberusOpsFactory opsFactory;
     IAplicacionDelCertificado strategy;
     IPluginVault vault;
     readonly GuardianDeSondas guardian;
@@ -41,7 +41,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
     public CerberusTargetInstaller(ICerberusOpsFactory opsFactory,
         IAplicacionDelCertificado aplicacion, IPluginVault vault, GuardianDeSondas? guardianDeSondas = null)
     {
-        ops = opsFactory;
+        this.opsFactory = opsFactory;
         strategy = aplicacion;
         this.vault = vault;
         // With no guardian injected, a private one on the system clock is used, so probe limits
@@ -65,7 +65,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
         => conexion.ManagementHost?.Trim() ?? string.Empty;
 
     string DireccionPropia(CerberusConnection conexion, int port)
-        => ops.DireccionPropiaHacia(Servidor(conexion), Puerto(port));
+        => opsFactory.DireccionPropiaHacia(Servidor(conexion), Puerto(port));
 
     public async Task<string?> ManagedHostAddressAsync(TargetBinding binding, CancellationToken ct)
         => ServidorAdministrado.Limpia((await ConexionAsync(binding.SiteName, ct)).ManagementHost);
@@ -81,7 +81,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
             return cache.Direcciones;
         }
 
-        var deGestion = await ops.ResolverAsync(servidor, ct);
+        var deGestion = await opsFactory.ResolverAsync(servidor, ct);
 
         // Returning null without caching means the next call retries resolution instead of holding
         // a failure for five minutes.
@@ -97,7 +97,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
         try
         {
-            await using var ops = await this.ops.OpenAsync(conexion, ct);
+            await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
             deLasInterfaces = await ops.LeerDireccionesPropiasAsync(ct);
         }
@@ -124,10 +124,10 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
         InicioDeTls inicio, TimeSpan plazo, bool conReserva, CancellationToken ct)
         => guardian.ObservarAsync(
             Servidor(conexion), nombre, puerto, inicio,
-            observar: c => ops.ObservarAsync(direccion, nombre, puerto, inicio, plazo, c),
+            observar: c => opsFactory.ObservarAsync(direccion, nombre, puerto, inicio, plazo, c),
             conocerLimites: async c =>
             {
-                await using var ops = await this.ops.OpenAsync(conexion, c);
+                await using var ops = await opsFactory.OpenAsync(conexion, c);
                 guardian.Anotar(Servidor(conexion), await ops.LeerProteccionAsync(c), DireccionPropia(conexion, puerto));
             },
             conReserva: conReserva, ct: ct);
@@ -161,7 +161,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
         CerberusServicio servicio;
 
-        await using (var inicial = await ops.OpenAsync(conexion, ct))
+        await using (var inicial = await opsFactory.OpenAsync(conexion, ct))
         {
             servicio = await inicial.ResolverServicioAsync(conexion.ServiceName, ct);
 
@@ -169,7 +169,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
             // Three probes are reserved while the session still holds the freshly read protection;
             // every failure path below releases them again.
-            guardian.Reservar(Servidor(conexion), 3);
+            guardian.Reservar(Servidor(conexion), GuardianDeSondas.SondasDeUnCiclo);
         }
 
         try
@@ -179,7 +179,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
                 async () => (await ObservarAsync(conexion, binding.Hostname, binding.Port, conReserva: true, ct)).Sha256Thumbprint);
 
             //                     El respaldo se abre de nuevo a propósito.
-            await using var ops = await this.ops.OpenAsync(conexion, ct);
+            await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
             var backup = await strategy.RespaldarAsync(ops, servicio, ct);
 
@@ -229,7 +229,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
         // untouched.
         var privateKeyPem = await vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
 
-        await using var ops = await this.ops.OpenAsync(conexion, ct);
+        await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
         var servicio = await ops.ResolverServicioAsync(conexion.ServiceName, ct);
 
@@ -255,7 +255,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
         var conexion = await ConexionAsync(binding.SiteName, ct);
 
-        await using var ops = await this.ops.OpenAsync(conexion, ct);
+        await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
         //     El nombre viene del servicio que Cerberus reporta, no del que el solicitante envía
         var servicio = await ops.ResolverServicioAsync(conexion.ServiceName, ct);
@@ -274,11 +274,11 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
         {
             served = (await ObservarAsync(conexion, binding.Hostname, binding.Port, conReserva: true, ct)).Sha256Thumbprint;
         }
-        catch (TargetOperationFailedException norteado) when (EsDelGuardian(norteado.Published))
+        catch (TargetOperationFailedException exc) when (EsDelGuardian(exc.Published))
         {
             //         Distinto de una huella mala: ahí el deployment falla, acá la corrida no
             //         puede terminar y el trabajo queda en vuelo.
-            return new VerifyResult(false, null, norteado.Published);
+            return new VerifyResult(false, null, exc.Published);
         }
 
         if (served is null)
@@ -299,7 +299,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
     public async Task RollbackAsync(TargetBinding binding, InstallBackup backup, CancellationToken ct)
     {
         // A malformed reference throws before any connection is made.
-        var (backupEstrategia, aplicado) = LeerRespaldo(backup.BackupReference);
+        var (backupEstrategia, respaldo) = LeerRespaldo(backup.BackupReference);
 
         //     Antes de tocar nada: un respaldo ajeno que se aplique como si fuera de esta
         //     estrategia borra el certificado del sitio sin más que un aviso de cambio de config.
@@ -311,12 +311,12 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
         var conexion = await ConexionAsync(binding.SiteName, ct);
 
-        await using var ops = await this.ops.OpenAsync(conexion, ct);
+        await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
         var servicio = await ops.ResolverServicioAsync(conexion.ServiceName, ct);
         try
         {
-            await strategy.RestaurarAsync(ops, servicio, aplicado, ct);
+            await strategy.RestaurarAsync(ops, servicio, respaldo, ct);
 
             if (strategy.PideReiniciarElServicio)
             {
@@ -341,7 +341,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
     public async Task DiscardCheckpointAsync(TargetBinding binding, InstallBackup backup, CancellationToken ct)
     {
-        var (backupEstrategia, aplicado) = LeerRespaldo(backup.BackupReference);
+        var (backupEstrategia, respaldo) = LeerRespaldo(backup.BackupReference);
 
         // A backup from another strategy is left alone silently here, unlike in RollbackAsync,
         // which throws.
@@ -354,12 +354,12 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
         // The reservation taken in BackupAsync is released before the session opens, so it is
         // freed even if opening or discarding fails.
         guardian.Liberar(Servidor(conexion));
-        await using var ops = await this.ops.OpenAsync(conexion, ct);
+        await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
-        await strategy.DescartarAsync(ops, aplicado, ct);
+        await strategy.DescartarAsync(ops, respaldo, ct);
     }
 
-    static (string Estrategia, string Aplicado) LeerRespaldo(string referencia)
+    static (string Estrategia, string Respaldo) LeerRespaldo(string referencia)
     {
         if (referencia.StartsWith(PrefijoDelRespaldo, StringComparison.Ordinal))
         {
@@ -393,7 +393,7 @@ public sealed partial class CerberusTargetInstaller : ITargetInstaller, IConnect
 
         try
         {
-            await using var ops = await this.ops.OpenAsync(conexion, ct);
+            await using var ops = await opsFactory.OpenAsync(conexion, ct);
 
             // A stopped service is reported before protection is read, and no probe is attempted.
             if (!(await ops.ResolverServicioAsync(conexion.ServiceName, ct)).Corriendo)

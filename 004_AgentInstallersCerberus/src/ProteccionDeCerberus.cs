@@ -367,12 +367,12 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
     private static bool Abarca(string entrada, string direccion)
     {
         var propia = direccion.Trim();
-        if (!IPAddress.TryParse(propia, out var dirección))
+        if (!IPAddress.TryParse(propia, out var ip))
         {
             return string.Equals(entrada.Trim(), propia, StringComparison.OrdinalIgnoreCase);
         }
 
-        var esta = Canonica(dirección).GetAddressBytes();
+        var esta = Canonica(ip).GetAddressBytes();
         // An entry that cannot be read as a range falls back to an exact, case-insensitive text
         // match.
         if (Leer(entrada) is not (var menor, var mayor))
@@ -426,7 +426,7 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
     /// </summary>
     private static (byte[] Menor, byte[] Mayor)? Subred(string red, string prefijo)
     {
-        if (Estricta(red) is not { } texto)
+        if (Estricta(red) is not { } direccion)
         {
             return null;
         }
@@ -434,10 +434,10 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
         // Estricta reduce una IPv6 mapeada a IPv4, y el prefijo de ésa se cuenta sobre 128 bits.
         if (red.Contains(':', StringComparison.Ordinal))
         {
-            texto = IPAddress.Parse(red);
+            direccion = IPAddress.Parse(red);
         }
 
-        var bits = texto.GetAddressBytes().Length * 8;
+        var bits = direccion.GetAddressBytes().Length * 8;
         int cuantos;
         // NumberStyles.None accepts digits only, so a prefix with a sign or spaces inside it is
         // not a number. It then gets a chance to be read as a dotted mask.
@@ -459,7 +459,7 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
             return null;
         }
 
-        if (texto.IsIPv4MappedToIPv6)
+        if (direccion.IsIPv4MappedToIPv6)
         {
             if (cuantos < 96)
             {
@@ -469,7 +469,7 @@ public sealed class GuardianDeSondas(TimeProvider reloj)
             cuantos -= 96; // el prefijo cuenta sobre 128 bits y la dirección se compara como IPv4
         }
 
-        var inicio = Canonica(texto).GetAddressBytes();
+        var inicio = Canonica(direccion).GetAddressBytes();
         var fin = (byte[])inicio.Clone();
         for (var i = 0; i < inicio.Length; i++)
         {

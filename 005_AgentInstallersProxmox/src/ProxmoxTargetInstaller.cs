@@ -49,7 +49,7 @@ public sealed class ProxmoxTargetInstaller : ITargetInstaller, IConnectionTester
         return new InstallBackup("proxmox:" + b.SiteName, previa, false);
     }
 
-    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, IReadOnlySet<string> existingAuthorityThumbprints, CancellationToken ct)
+    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
     {
         var conn = await DestinoAsync(b, ct);
         // La llave se lee de la bóveda y el cuerpo se le pasa al cliente ya armado.

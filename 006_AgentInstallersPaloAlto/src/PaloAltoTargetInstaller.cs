@@ -72,8 +72,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
         _instaladas.TryRemove(b.SiteName, out _);
         var conn = await ConnAsync(b.SiteName, ct);
         var (perfil, nuevo) = await ResolverPerfilAsync(conn, b, ct);
-        var nombreActual = nuevo ? null : await _client.GetProfileCertificateNameAsync(conn, perfil.Nombre, perfil.Ubicacion, ct);
-        var anterior = nombreActual;
+        var anterior = nuevo ? null : await _client.GetProfileCertificateNameAsync(conn, perfil.Nombre, perfil.Ubicacion, ct);
         var servingNow = await _client.GetServedThumbprintAsync(b.Hostname, b.Port, ct);
         var sufijo = perfil.Ubicacion == PanOsUbicacion.Shared ? ":" + MarcaDeShared : string.Empty;
         // Reference format is "paloalto:<profile>:<previous cert>[:shared]". For a profile still
@@ -86,7 +85,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
     /// <summary>Marca dentro de la referencia de copia que dice que el perfil se tomó de la configuración compartida.</summary>
     private const string MarcaDeShared = "shared";
 
-    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, IReadOnlySet<string> otros, CancellationToken ct)
+    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
     {
         var conn = await ConnAsync(b.SiteName, ct);
         var keyPem = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
@@ -226,9 +225,8 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
             if (job.SalioBien) return;
             if (job.Termino)
             {
-                const string codigo = "panos-commit-failed";
                 throw new TargetOperationFailedException(
-                    codigo,
+                    "panos-commit-failed",
                     $"El firewall aceptó el certificado pero el commit {jobId} terminó en " +
                     $"'{job.Resultado ?? job.Estado}': el cambio no quedó aplicado y el aparato sigue sirviendo " +
                     "el certificado anterior. Mirá el detalle del trabajo en el firewall.");
@@ -238,9 +236,8 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
             // Techo minus 1 s, the next poll is skipped and the timeout is thrown.
             if (espera.Gastado + EntreSondeos > espera.Techo)
             {
-                const string codigo = "panos-commit-timeout";
                 throw new TargetOperationFailedException(
-                    codigo,
+                    "panos-commit-timeout",
                     $"El commit {jobId} de este firewall no terminó en {TechoDelCommit.TotalSeconds:0} s. El " +
                     "certificado quedó importado y enlazado al perfil; el cambio puede aplicarse solo cuando el trabajo termine. Revisá el trabajo en el firewall (Tasks) antes de reintentar.");
             }

@@ -64,8 +64,7 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
     /// </summary>
     private async Task<IisConnection> ConnectionAsync(string siteName, CancellationToken ct)
     {
-        var connection = IisConnection.FromVaultJson(await ConexionGuardadaAsync(siteName, ct)) ?? new IisConnection();
-        return connection;
+        return IisConnection.FromVaultJson(await ConexionGuardadaAsync(siteName, ct)) ?? new IisConnection();
     }
 
     /// <summary>
@@ -76,9 +75,8 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
         var guardada = await ConexionGuardadaAsync(b.SiteName, ct);
         // An empty or missing stored connection is replaced by "{}" before the binding's site
         // location is merged in, so the merge always gets a JSON object to work on.
-        var conSultimoSitio = UbicacionDelSitio.ConLaDelSitio(guardada is { Length: > 0 } ? guardada : "{}", b);
-        var connection = IisConnection.FromVaultJson(conSultimoSitio) ?? new IisConnection();
-        return connection;
+        var conLaDelSitio = UbicacionDelSitio.ConLaDelSitio(guardada is { Length: > 0 } ? guardada : "{}", b);
+        return IisConnection.FromVaultJson(conLaDelSitio) ?? new IisConnection();
     }
 
     /// <summary>
@@ -107,10 +105,8 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
 
     private async Task<IIisOps> AbrirAsync(string siteName, CancellationToken ct)
     {
-        var ops = _ops;
         var connection = await ConnectionAsync(siteName, ct);
-        var session = await ops.OpenAsync(connection, ct);
-        return session;
+        return await _ops.OpenAsync(connection, ct);
     }
 
     /// <summary>
@@ -183,7 +179,7 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
     public async Task InstallAsync(
         TargetBinding b,
         CertificateMaterial material,
-        IReadOnlySet<string> _policyEnforced,
+        IReadOnlySet<string> sitiosAdoptados,
         CancellationToken ct)
     {
         var (ops, sitio) = await AbrirAsync(b, ct);
@@ -230,15 +226,13 @@ public sealed class IisTargetInstaller : ITargetInstaller, IRollbackStateVerifie
                     "después reintentá. No se importó ningún certificado ni se tocó nada.");
             }
 
-            var pem = material.CertificatePem;
             // La clave privada se lee de la bóveda.
             var privateKeyPem = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
 
-            using var cert = X509Certificate2.CreateFromPem(pem, privateKeyPem);
+            using var cert = X509Certificate2.CreateFromPem(material.CertificatePem, privateKeyPem);
             byte[] pfx = cert.Export(X509ContentType.Pfx, password: string.Empty);
-            var now = DateTimeOffset.UtcNow;
             // Los intermedios de la cadena se importan antes que la hoja.
-            await ops.ImportIntermediatesAsync(ArmadorDeCadena.EslabonesQueSeSirven(material.CertificatePem, material.ChainPem, now), ct);
+            await ops.ImportIntermediatesAsync(ArmadorDeCadena.EslabonesQueSeSirven(material.CertificatePem, material.ChainPem, DateTimeOffset.UtcNow), ct);
             var thumbprint = await ops.ImportPfxAsync(pfx, password: string.Empty, ct);
             // La entrada que ESTE binding toma ANTES de enlazarse: si el binding propio no queda, es la que hay
             // que volver a enlazar.

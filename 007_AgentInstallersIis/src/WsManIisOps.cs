@@ -37,7 +37,7 @@ public sealed class WsManIisOps : IIisOps
         // 65 y 66 son un binding sin certificado que devolver; cualquier otro exit distinto de
         // cero es un error, no "el sitio no existe".
         var code = r.ExitCode;
-        if (code == 65 || code == 66)
+        if (code == IisPowerShell.ExitSinSitio || code == IisPowerShell.ExitSinBinding)
         {
             return null;
         }
@@ -59,7 +59,7 @@ public sealed class WsManIisOps : IIisOps
 
         // El exit ES el dato: sólo 65 dice que el sitio no existe; cualquier otro exit distinto
         // de cero es un script que falló.
-        if (r.ExitCode == 65)
+        if (r.ExitCode == IisPowerShell.ExitSinSitio)
         {
             return false;
         }
@@ -115,7 +115,7 @@ public sealed class WsManIisOps : IIisOps
 
         // Exit 68 becomes the same "iis-shared-binding" error the local adapter raises, so callers
         // handle both modes alike.
-        if (r.ExitCode == 68)
+        if (r.ExitCode == IisPowerShell.ExitSinSni)
         {
             throw new TargetOperationFailedException(
                 "iis-shared-binding",
@@ -149,7 +149,7 @@ public sealed class WsManIisOps : IIisOps
 
     private static void FrenarSinIis(int exitCode)
     {
-        if (exitCode == 67)
+        if (exitCode == IisPowerShell.ExitSinIis)
         {
             throw new TargetOperationFailedException(
                 "iis-not-installed",

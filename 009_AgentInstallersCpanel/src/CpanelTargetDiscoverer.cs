@@ -39,7 +39,6 @@ public sealed class CpanelTargetDiscoverer : ITargetDiscoverer
         var hosts = inventory.OrderBy(v => v.ServerName, System.StringComparer.Ordinal).Take(MaxVirtualHosts)
             .Select(v =>
             {
-                var names = v.ServerName;
                 // Every virtual host is reported on the binding's port, not on the API port the
                 // connection uses.
                 var port = binding.Port;
@@ -49,7 +48,7 @@ public sealed class CpanelTargetDiscoverer : ITargetDiscoverer
                 aliases.AddRange(v.Domains.Where(d => !string.Equals(d, v.ServerName, System.StringComparison.Ordinal))
                     .Take(MaxAliasesPerVirtualHost));
                 return new DiscoveredVirtualHost(
-                    names,
+                    v.ServerName,
                     port,
                     aliases);
             }).ToList();

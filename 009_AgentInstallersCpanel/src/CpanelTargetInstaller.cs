@@ -76,7 +76,7 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
     public async Task InstallAsync(
         TargetBinding binding,
         CertificateMaterial material,
-        IReadOnlySet<string> changedComponents,
+        IReadOnlySet<string> sitiosAdoptados,
         CancellationToken ct)
     {
         var domain = CpanelRequest.ValidSiteDomain(binding.Hostname);
@@ -167,7 +167,7 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
             await _client.ExcluirDeAutoSslAsync(connection, domain, ct);
             return true;
         }
-        catch (Exception candidate) when (candidate is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return false;
         }
@@ -179,10 +179,10 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
         // Uses the same trim, trailing-dot and lowercase form as the other lookups, but does no
         // validation, so a bad or null hostname just finds no backup instead of throwing.
         var domain = binding.Hostname?.Trim().TrimEnd('.').ToLowerInvariant() ?? string.Empty;
-        IReadOnlyList<string> el = _backups.TryGetValue(KeyOf(binding.SiteName, domain), out var b) && b.ExcluidosPorOrbit.Count > 0
+        IReadOnlyList<string> changes = _backups.TryGetValue(KeyOf(binding.SiteName, domain), out var b) && b.ExcluidosPorOrbit.Count > 0
             ? new[] { "cpanel-autossl-excluded" }
             : Array.Empty<string>();
-        return Task.FromResult(el);
+        return Task.FromResult(changes);
     }
 
     /// <summary>On cPanel accounts, puts the domain back under AutoSSL when the site is released.</summary>
@@ -221,11 +221,10 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
 
         // Says whether the vhost's installed certificate has since been replaced by another one. A reading error only
         // downgrades this to "some other certificate" rather than failing verification.
-        var servedPem = served;
         // Only consulted on a mismatch, to tell a replaced installed certificate apart from one
         // that is installed but not yet served.
         var replaced = await ReplacedAsync(connection, domain, expected, ct);
-        return new VerifyResult(false, servedPem,
+        return new VerifyResult(false, served,
             replaced ? "cpanel-installed-cert-replaced" : TlsProbeTokens.HuellaDistintaCon(served), null);
     }
 
@@ -241,7 +240,7 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
             var installed = await _client.GetInstalledThumbprintAsync(connection, vhost.ServerName, ct);
             return installed is not null && !string.Equals(installed, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
         }
-        catch (Exception candidate) when (candidate is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return false;
         }
@@ -291,7 +290,7 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
             {
                 await _client.IncluirEnAutoSslAsync(connection, excluded, ct);
             }
-            catch (Exception candidate) when (candidate is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // A name that can't be put back under AutoSSL doesn't fail the rollback.
             }
@@ -308,7 +307,7 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
         {
             return await _client.GetInstalledThumbprintAsync(connection, serverName, ct);
         }
-        catch (Exception candidate) when (candidate is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return null;
         }
@@ -357,7 +356,7 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
         {
             return await _client.GetServedThumbprintAsync(connection, domain, port, ct);
         }
-        catch (Exception candidate) when (candidate is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return null;
         }
@@ -388,9 +387,9 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
         {
             connection = await ConnectionAsync(target.SiteName, ct);
         }
-        catch (Exception candidate) when (candidate is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new ConnectionTestResult(false, "no-connection-record") { Causa = candidate };
+            return new ConnectionTestResult(false, "no-connection-record") { Causa = ex };
         }
 
         // The version query comes first so bad credentials or an unreachable host fail before any
@@ -433,9 +432,9 @@ public sealed class CpanelTargetInstaller : ITargetInstaller, IConnectionTester,
         {
             return new ConnectionTestResult(false, "management-endpoint-error") { Causa = configuration };
         }
-        catch (Exception candidate) when (candidate is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return new ConnectionTestResult(false, ConnectionTestTokens.Clasificar(candidate)) { Causa = candidate };
+            return new ConnectionTestResult(false, ConnectionTestTokens.Clasificar(ex)) { Causa = ex };
         }
     }
 

@@ -258,8 +258,7 @@ public sealed class FortiGateClient : IFortiGateClient
     private static async Task<bool> ExisteCertificadoAsync(
         HttpClient http, FortiGateConnection conn, FortiGateConsumidor consumidor, string certName, CancellationToken ct)
     {
-        var ruta = RutaDelCertificado(certName, conn, consumidor);
-        var resp = await http.GetAsync(ruta, ct);
+        var resp = await http.GetAsync(RutaDelCertificado(certName, conn, consumidor), ct);
         return resp.IsSuccessStatusCode;
     }
 

@@ -30,12 +30,10 @@ public static class FortiGateConsumidores
     public static FortiGateConsumidor PorCodigo(string codigo)
     {
         // A null code falls through to the null return below, the same as an empty or blank one.
-        var buscado = codigo;
-
         // The check keeps a blank code from being compared at all, so no consumer can ever match
         // by blank code.
-        if (!string.IsNullOrWhiteSpace(buscado))
-            return Todos.FirstOrDefault(c => string.Equals(c.Codigo, buscado, StringComparison.OrdinalIgnoreCase));
+        if (!string.IsNullOrWhiteSpace(codigo))
+            return Todos.FirstOrDefault(c => string.Equals(c.Codigo, codigo, StringComparison.OrdinalIgnoreCase));
 
         // Callers must handle null here, since an unknown code is not an error.
         return null;

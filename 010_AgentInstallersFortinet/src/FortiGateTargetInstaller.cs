@@ -69,18 +69,18 @@ public sealed class FortiGateTargetInstaller : ITargetInstaller, IConnectionTest
         var libres = LargoDelNombre - "orbit-".Length - 1 - LargoDeLaHuella;
         // Dashes at either end are trimmed, so the part is never followed by the separator dash
         // that is added below.
-        var caja = sb.ToString().Trim('-');
-        if (caja.Length > libres)
+        var saneado = sb.ToString().Trim('-');
+        if (saneado.Length > libres)
         {
             // Four hex characters of the hash of the whole sanitized name are appended, so two
             // long hostnames that share their first characters still get different names.
-            var huella = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(caja)))[..4].ToLowerInvariant();
+            var huella = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(saneado)))[..4].ToLowerInvariant();
             // A hostname part longer than 16 characters is cut to 16 - 4 - 1 = 11 characters, with
             // trailing dashes removed, and then gets "-" and the 4-character hash. The result is
             // at most 16 characters.
-            caja = caja[..(libres - huella.Length - 1)].TrimEnd('-') + "-" + huella;
+            saneado = saneado[..(libres - huella.Length - 1)].TrimEnd('-') + "-" + huella;
         }
-        return "orbit-" + caja + "-";
+        return "orbit-" + saneado + "-";
     }
 
     /// <summary>
@@ -170,7 +170,7 @@ public sealed class FortiGateTargetInstaller : ITargetInstaller, IConnectionTest
         return new InstallBackup($"fortigate:{consumidor.Codigo}:{actual ?? "sin-cert"}", null, actual is null);
     }
 
-    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, IReadOnlySet<string> pending, CancellationToken ct)
+    public async Task InstallAsync(TargetBinding b, CertificateMaterial material, IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
     {
         var (conn, consumidor) = await DestinoAsync(b, ct);
 
@@ -349,8 +349,8 @@ public sealed class FortiGateTargetInstaller : ITargetInstaller, IConnectionTest
         if (anterior is null || !anterior.StartsWith("orbit-", StringComparison.Ordinal)) return;
         try
         {
-            var (conn, codigoConsumidor) = await DestinoAsync(b, ct);
-            await _fortigate.TryDeleteCertificateAsync(conn, codigoConsumidor, anterior, ct);
+            var (conn, consumidor) = await DestinoAsync(b, ct);
+            await _fortigate.TryDeleteCertificateAsync(conn, consumidor, anterior, ct);
         }
         catch (Exception ex) when (ex is not OperationCanceledException) { }
     }
