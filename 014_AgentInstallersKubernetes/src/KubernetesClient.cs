@@ -89,12 +89,11 @@ public sealed class KubernetesClient : IKubernetesClient
             }
         }
 
-        var http = new HttpClient(_handlerFactory?.Invoke(conn) ?? HandlerDeProduccion(conn))
+        return new HttpClient(_handlerFactory?.Invoke(conn) ?? HandlerDeProduccion(conn))
         {
             Timeout = TimeSpan.FromSeconds(100),
             DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", conn.Token) }
         };
-        return http;
     }
 
     private HttpMessageHandler HandlerDeProduccion(KubernetesConnection conn)

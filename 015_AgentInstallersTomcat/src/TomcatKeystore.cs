@@ -66,9 +66,9 @@ public static class TomcatKeystore
 
         var llaves = new Pkcs12SafeContents();
         // The shroud uses the store password, so the key password equals the store password.
-        var pasiva = llaves.AddShroudedKey(privada, password, Pbe);
-        pasiva.Attributes.Add(new Pkcs9LocalKeyId(idDeLlave));
-        pasiva.Attributes.Add(NombreAmistoso(alias));
+        var entradaDeLlave = llaves.AddShroudedKey(privada, password, Pbe);
+        entradaDeLlave.Attributes.Add(new Pkcs9LocalKeyId(idDeLlave));
+        entradaDeLlave.Attributes.Add(NombreAmistoso(alias));
 
         var builder = new Pkcs12Builder();
 

@@ -53,14 +53,14 @@ public sealed class TomcatTargetInstaller : ITargetInstaller, IConnectionTester,
 
     private static async Task<string> KeystoreAsync(ITomcatKeystoreOps sesion, TomcatConnection conn, TargetBinding b, CancellationToken ct)
     {
-        var host = conn.RutaDelKeystore(b.SiteName);
+        var ruta = conn.RutaDelKeystore(b.SiteName);
         // For a container, the path is resolved against the container as inspected. The path that
         // is returned is still the host path from the connection.
         if (conn.Contenedor is { } contenedor)
             ContenedorDocker.EnElHost(
                 await ContenedorDocker.InspeccionarAsync(contenedor, sesion.RunProbeAsync, true, ct),
-                contenedor, host);
-        return host;
+                contenedor, ruta);
+        return ruta;
     }
 
     // Tomcat carga el keystore al arrancar: recargar no es solo reiniciar.
@@ -103,7 +103,7 @@ public sealed class TomcatTargetInstaller : ITargetInstaller, IConnectionTester,
         await using var sesion = await AbrirAsync(conn, ct);
         // On Windows the reload command is checked before the backup is taken. A command that
         // cannot run fails here, while the keystore is still untouched.
-        if (sesion is WindowsTomcatKeystoreOps va) await va.ComprobarComandoAsync(conn.ReloadCommand, ct);
+        if (sesion is WindowsTomcatKeystoreOps windows) await windows.ComprobarComandoAsync(conn.ReloadCommand, ct);
         var keystore = await KeystoreAsync(sesion, conn, b, ct);
         // The keystore location is checked before every backup, write, restore or discard, so a
         // wrong path stops the step before the file is changed.
@@ -118,13 +118,13 @@ public sealed class TomcatTargetInstaller : ITargetInstaller, IConnectionTester,
     /// operación.
     /// </summary>
     public async Task InstallAsync(TargetBinding b, CertificateMaterial material,
-        IReadOnlySet<string> capacidades, CancellationToken ct)
+        IReadOnlySet<string> sitiosAdoptados, CancellationToken ct)
     {
         var conn = await ConnAsync(b, ct);
-        var klucz = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
+        var clave = await _vault.Lease.ReadAsync(material.PrivateKeyLocationRef, ct);
         // The keystore is built before any session opens. Bad key or certificate material fails
         // without touching the server.
-        var keystore = TomcatKeystore.Armar(material.CertificatePem, klucz, material.ChainPem,
+        var keystore = TomcatKeystore.Armar(material.CertificatePem, clave, material.ChainPem,
             conn.ResolvedKeyAlias, conn.KeystorePassword);
         await using var sesion = await AbrirAsync(conn, ct);
         var ruta = await KeystoreAsync(sesion, conn, b, ct);

@@ -61,36 +61,36 @@ public sealed class F5TargetDiscoverer : ITargetDiscoverer
             {
                 // La lista trae el perfil tal como lo escribió el colgante. Se casa entero, o CORTO (sin partición)
                 // cuando al menos uno de los dos viene sin partición.
-                var cert = perfiles.FirstOrDefault(p =>
+                var perfil = perfiles.FirstOrDefault(p =>
                     string.Equals(p.Name, colgado, StringComparison.Ordinal)
                     || ((!p.Name.Contains('/') || !colgado.Contains('/')) && F5ProfileResolver.MismoNombre(p.Name, colgado)));
                 // Attached entries that are not client-ssl profiles, or that are unknown, are
                 // skipped.
-                if (cert is null) continue;
+                if (perfil is null) continue;
 
                 // El segmento de partición con el que se publica, NO el nombre completo: el campo del orden
                 // (<c>virtualServer</c>/<c>clientSslProfile</c>) es así — la partición va aparte, en la conexión.
-                var nombreCert = EnLaParticion(cert.Name, particion);
+                var nombrePerfil = EnLaParticion(perfil.Name, particion);
                 // A profile from another partition is skipped even when a virtual server in this
                 // partition uses it.
-                if (nombreCert is null) continue;
+                if (nombrePerfil is null) continue;
 
                 var claves = new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["virtualServer"]    = nombreVs,
-                    ["clientSslProfile"] = nombreCert,
+                    ["clientSslProfile"] = nombrePerfil,
                 };
                 // Fuente única de la ubicación: no se ofrece nada cuya ubicación tenga un motivo de rechazo.
                 if (UbicacionDelSitio.MotivoDelComando(TargetType, claves) is not null) continue;
                 // The profile is marked as offered only after its location passes validation, so a
                 // rejected pairing does not block a later valid one.
-                if (!ofrecidos.Add(nombreCert)) continue;
+                if (!ofrecidos.Add(nombrePerfil)) continue;
 
                 // A virtual server with no known port is offered on 443.
                 var puerto = vs.Port ?? 443;
                 // El nombre del sitio es el servername del perfil si vale como nombre de sitio; si no, queda en blanco.
-                var nombre = NombreDeSitio.Motivo(cert.ServerName, puerto, TargetType) is null
-                    ? cert.ServerName
+                var nombre = NombreDeSitio.Motivo(perfil.ServerName, puerto, TargetType) is null
+                    ? perfil.ServerName
                     : null;
                 sitios.Add(new DiscoveredVirtualHost(nombre, puerto, Array.Empty<string>(), null, null, claves));
             }

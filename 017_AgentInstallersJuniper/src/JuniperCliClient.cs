@@ -103,7 +103,7 @@ public sealed class JuniperCliClient : IJuniperCliClient
         await JuniperCommit.ExigirAsync(
             conn.Host,
             commitDeEquipo,
-            _ => JWebApuntaAAsync(conn, id, _),
+            c => JWebApuntaAAsync(conn, id, c),
             ct);
     }
 

@@ -218,10 +218,10 @@ public static class JuniperComandos
             // Junos ends configuration lines with ';', which is stripped before comparing.
             var hoja = linea.Trim().TrimEnd(';').Trim();
 
-            const string sia = "pki-local-certificate";
-            if (hoja.StartsWith(sia, StringComparison.Ordinal))
+            const string pkiLocal = "pki-local-certificate";
+            if (hoja.StartsWith(pkiLocal, StringComparison.Ordinal))
             {
-                var id = hoja[sia.Length..].Trim();
+                var id = hoja[pkiLocal.Length..].Trim();
                 // A bare "pki-local-certificate" with no id is skipped and the search goes on.
                 if (id.Length > 0)
                     return id;
@@ -246,12 +246,12 @@ public static class JuniperComandos
         {
             var hoja = linea.Trim().TrimEnd(';').Trim();
 
-            const string sia = "pki-local-certificate";
-            if (!hoja.StartsWith(sia, StringComparison.Ordinal))
+            const string pkiLocal = "pki-local-certificate";
+            if (!hoja.StartsWith(pkiLocal, StringComparison.Ordinal))
                 continue;
             // Only pki-local-certificate lines count, so a system-generated certificate never
             // matches any id.
-            if (string.Equals(hoja[sia.Length..].Trim(), id, StringComparison.Ordinal))
+            if (string.Equals(hoja[pkiLocal.Length..].Trim(), id, StringComparison.Ordinal))
                 return true;
         }
         return false;

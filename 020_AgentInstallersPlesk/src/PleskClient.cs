@@ -22,7 +22,7 @@ public sealed class PleskClient : IPleskClient
     private readonly TimeSpan _timeout;
 
     /// <summary>Tamaño máximo de una respuesta que se lee.</summary>
-    private const long MaxRespuestaBytes = 8 * 1024 * 1024;
+    private const long MaxRespuestaBytes = PleskXml.MaxResponseBytes;
 
     /// <summary>Ruta del punto de petición XML.</summary>
     public const string Ruta = "/enterprise/control/agent.php";
@@ -178,7 +178,7 @@ public sealed class PleskClient : IPleskClient
         // Code 1013 does not raise an error, but those results are still dropped below because
         // they are not OK. A response made only of 1013 results yields an empty list.
         var error = resultados.FirstOrDefault(r => !PleskXml.EsOk(r)
-            && PleskXml.Codigo(r) != 1013);
+            && PleskXml.Codigo(r) != PleskXml.NoExiste);
         if (error != null)
         {
             throw PleskXml.Fallo(PleskXml.Codigo(error), paso, false);

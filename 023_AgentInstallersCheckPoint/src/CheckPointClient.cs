@@ -91,14 +91,14 @@ public sealed class CheckPointClient : ICheckPointClient
                 ["offset"] = objetos.Count,
             };
             var respuesta = await PostAsync(http, sesion.Sid, "show-gateways-and-servers", pedido, conn, ct);
-            var pagIn = respuesta?["objects"]?.AsArray() ?? new JsonArray();
-            objetos.AddRange(pagIn);
+            var deLaPagina = respuesta?["objects"]?.AsArray() ?? new JsonArray();
+            objetos.AddRange(deLaPagina);
             // The loop stops on an empty page, when "to" reaches "total", or after 20 pages of
             // 500, so at most 10,000 objects are read. A response that lacks "to" and "total"
             // reads both as 0 and ends the loop after the first page.
             var hasta = respuesta?["to"]?.GetValue<int>() ?? 0;
             var total = respuesta?["total"]?.GetValue<int>() ?? 0;
-            if (pagIn.Count == 0 || hasta >= total) break;
+            if (deLaPagina.Count == 0 || hasta >= total) break;
         }
 
         var gateways = new List<CheckPointGateway>();
@@ -298,7 +298,7 @@ public sealed class CheckPointClient : ICheckPointClient
 
         // Any 4xx status (400 to 499) marks the failure as the device having refused it; 5xx and
         // other non-success codes leave ElEquipoLoRechazo false.
-        var reintentable = (int)codigo is >= 400 and < 500;
+        var elEquipoLoRechazo = (int)codigo is >= 400 and < 500;
 
         return CheckPointPeticion.ClaseDeFallo((int)codigo, cuerpo) switch
         {
@@ -306,24 +306,24 @@ public sealed class CheckPointClient : ICheckPointClient
                 "checkpoint-object-locked",
                 $"El objeto '{conn.GatewayName}' está bloqueado por otra sesión del API o de SmartConsole " +
                 $"({comando}): {detalle}")
-                { ElEquipoLoRechazo = reintentable },
+                { ElEquipoLoRechazo = elEquipoLoRechazo },
 
             "checkpoint-permission-denied" => new TargetOperationFailedException(
                 "checkpoint-permission-denied",
                 $"El API de gestión de '{conn.ManagementHost}' rechazó la credencial o el permiso para " +
                 $"'{comando}': {detalle}")
-                { ElEquipoLoRechazo = reintentable },
+                { ElEquipoLoRechazo = elEquipoLoRechazo },
 
             "checkpoint-management-not-ready" => new TargetOperationFailedException(
                 "checkpoint-management-not-ready",
                 $"La gestión de '{conn.ManagementHost}' todavía no está lista: sus procesos están arrancando y el API no " +
                 $"atendió '{comando}' ({(int)codigo}). No se hizo nada; reintentá en unos minutos. El API dijo: {detalle}")
-                { ElEquipoLoRechazo = reintentable },
+                { ElEquipoLoRechazo = elEquipoLoRechazo },
 
             _ => new TargetOperationFailedException(
                 "checkpoint-cert-rejected",
                 $"El API de gestión de '{conn.ManagementHost}' rechazó '{comando}' ({(int)codigo}): {detalle}")
-                { ElEquipoLoRechazo = reintentable },
+                { ElEquipoLoRechazo = elEquipoLoRechazo },
         };
     }
 

@@ -380,7 +380,7 @@ public sealed class CheckPointTargetInstaller : ITargetInstaller, IConnectionTes
     public async Task InstallAsync(
         TargetBinding b,
         CertificateMaterial material,
-        IReadOnlySet<string> expectedHostnameOverlap,
+        IReadOnlySet<string> sitiosAdoptados,
         CancellationToken ct
     )
     {

@@ -7,8 +7,8 @@ using ControlPlane.Core.Contracts.Models;
 namespace Agent.Installers.DigitalOcean;
 
 /// <summary>
-/// Instalador DigitalOcean (FASE-109): sube el cert por la Certificates API y guarda su ID por destino (necesario
-/// para el rollback). El verify lee el thumbprint del endpoint servido. Spec-class T.
+/// Instalador DigitalOcean: sube el cert por la Certificates API y guarda su ID por destino (necesario
+/// para el rollback). El verify lee el thumbprint del endpoint servido.
 /// </summary>
 public sealed class DigitalOceanTargetInstaller : ITargetInstaller, IConnectionTester
 {
@@ -54,7 +54,7 @@ public sealed class DigitalOceanTargetInstaller : ITargetInstaller, IConnectionT
         var prevId = await TryResolveAsync(IdPointer(b.SiteName), ct) ?? "";
         // With no earlier ID the reference ends in ":", e.g. "digitalocean:shop:". Rollback treats
         // that as nothing to restore.
-        var backupRef = "digitalocean:" + b.SiteName + ":" + prevId; // A2
+        var backupRef = "digitalocean:" + b.SiteName + ":" + prevId;
         var prev = await _client.GetServedThumbprintAsync(b.Hostname, b.Port, ct);
         return new InstallBackup(backupRef, prev);
     }
@@ -70,7 +70,7 @@ public sealed class DigitalOceanTargetInstaller : ITargetInstaller, IConnectionT
         var id = await _client.CreateCertificateAsync(conn, name, material.CertificatePem, key, material.ChainPem, ct);
         // The pointer is written only after the upload returns an ID, so a failed upload leaves
         // the earlier ID in place.
-        await _vault.PutNamedAsync(IdPointer(b.SiteName), id, ct); // el puntero: A+E
+        await _vault.PutNamedAsync(IdPointer(b.SiteName), id, ct); // el puntero
     }
 
     public Task ReloadAsync(TargetBinding b, CancellationToken ct) => Task.CompletedTask; // el enlace del listener va aparte
@@ -81,7 +81,7 @@ public sealed class DigitalOceanTargetInstaller : ITargetInstaller, IConnectionT
         // A null fingerprint never matches. Case is ignored because ToHexString produces
         // uppercase.
         var serving = served is not null && string.Equals(served, expected.Sha256Thumbprint, StringComparison.OrdinalIgnoreCase);
-        return new VerifyResult(serving, served, serving ? null : "served=" + served + " expected=" + expected.Sha256Thumbprint); // D
+        return new VerifyResult(serving, served, serving ? null : "served=" + served + " expected=" + expected.Sha256Thumbprint);
     }
 
     public async Task RollbackAsync(TargetBinding b, InstallBackup backup, CancellationToken ct)

@@ -4,14 +4,14 @@ using Orbit.Transport.Protocol;
 namespace Orbit.Transport.Channels;
 
 /// <summary>
-/// Handshake en 4 mensajes del que se presenta ante el salón.
+/// Handshake en 4 mensajes del que se presenta ante el relay.
 /// </summary>
 public sealed class RelayClientHandshake(
     ECDsa identityKey,
     string role,
     Func<DateTimeOffset> clock)
 {
-    /// <returns>null si el salón acepta; en otro caso, el código de error.</returns>
+    /// <returns>null si el relay acepta; en otro caso, el código de error.</returns>
     public async Task<string?> RunAsync(
         IRelayChannel channel,
         ReadOnlyMemory<byte> expectedChannelBinding,
@@ -54,7 +54,7 @@ public sealed class RelayClientHandshake(
         if (challengeBytes.Length != 32)
             return "RELAY_CHALLENGE_MISMATCH";
 
-        // Si el salón no puede mostrar su identidad de canal, no se firma nada.
+        // Si el relay no puede mostrar su identidad de canal, no se firma nada.
         if (!ChannelBindingMatches(
                 challenge.ChannelBindingBase64,
                 expectedChannelBinding.Span))

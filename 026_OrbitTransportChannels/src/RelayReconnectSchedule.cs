@@ -1,7 +1,7 @@
 namespace Orbit.Transport.Channels;
 
 /// <summary>
-/// Decide cuánto se espera antes de reintentar contactar con el salón.
+/// Decide cuánto se espera antes de reintentar contactar con el relay.
 /// </summary>
 public static class RelayReconnectSchedule
 {
@@ -29,8 +29,8 @@ public static class RelayReconnectSchedule
             : SlowestDelay;
 
     /// <summary>
-    /// Igual que <see cref="DelayFor(int)"/>, pero dispersado para que las forjas
-    /// encendidas a la vez no se presenten juntas. El primer intento se reparte
+    /// Igual que <see cref="DelayFor(int)"/>, pero dispersado para que los agentes
+    /// encendidos a la vez no se presenten juntos. El primer intento se reparte
     /// en <see cref="FirstAttemptSpread"/>; el resto conserva al menos la mitad
     /// del tiempo previsto.
     /// <para><paramref name="spread"/>: fracción de 0 a 1.</para>

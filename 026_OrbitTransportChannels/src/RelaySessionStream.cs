@@ -81,7 +81,7 @@ public sealed class RelaySessionStream(
         {
             // 65528 bytes per frame, so the encoded frame fits the peer's 65536-byte receive
             // buffer with its header.
-            var take = Math.Min(buffer.Length, 65528);
+            var take = Math.Min(buffer.Length, OrbitRelayFrameCodec.MaxPayloadSize);
             await channel.SendAsync(new OrbitRelayFrame(
                 OrbitRelayFrameType.SessionData, channelId, buffer[..take]), cancellationToken);
             // Counted only after the send succeeds; a failed send stops the loop and leaves the

@@ -15,7 +15,7 @@ string remoteAddress) : IRelayChannel
     /// One receive buffer per channel; at most one ReceiveAsync may run at a time, and a message
     /// filling all 65536 bytes is rejected.
     /// </summary>
-    private readonly byte[] buffer = new byte[65536];
+    private readonly byte[] buffer = new byte[OrbitRelayFrameCodec.MaxFrameSize];
     /// <summary>
     /// WebSocket allows only one send in flight, so the gate serialises sessions that share the
     /// link.
