@@ -226,7 +226,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
             if (job.Termino)
             {
                 throw new TargetOperationFailedException(
-                    "panos-commit-failed",
+                    TargetFailureTokens.CommitDePanOsFallo,
                     $"El firewall aceptó el certificado pero el commit {jobId} terminó en " +
                     $"'{job.Resultado ?? job.Estado}': el cambio no quedó aplicado y el aparato sigue sirviendo " +
                     "el certificado anterior. Mirá el detalle del trabajo en el firewall.");
@@ -237,7 +237,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
             if (espera.Gastado + EntreSondeos > espera.Techo)
             {
                 throw new TargetOperationFailedException(
-                    "panos-commit-timeout",
+                    TargetFailureTokens.CommitDePanOsNoTermino,
                     $"El commit {jobId} de este firewall no terminó en {TechoDelCommit.TotalSeconds:0} s. El " +
                     "certificado quedó importado y enlazado al perfil; el cambio puede aplicarse solo cuando el trabajo termine. Revisá el trabajo en el firewall (Tasks) antes de reintentar.");
             }

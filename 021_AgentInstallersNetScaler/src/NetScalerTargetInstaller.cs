@@ -101,7 +101,7 @@ public sealed class NetScalerTargetInstaller : ITargetInstaller, IConnectionTest
         if (atados.Count == 0) return null;
         if (atados.Count == 1) return atados[0].CertKeyName;
 
-        throw new TargetOperationFailedException("netscaler-multiple-certkeys",
+        throw new TargetOperationFailedException(TargetFailureTokens.VariosCertKeysEnElVServer,
             $"El SSL vserver '{vserver}' tiene {atados.Count} certificados atados como certificado de servidor " +
             $"({string.Join(", ", atados.Select(x => x.CertKeyName))}) y el destino no dice cuál renovar. Orbit " +
             "no elige: renovar el que no era le cambia el certificado a un servicio que no nombraste. Escribí el " +
@@ -116,7 +116,7 @@ public sealed class NetScalerTargetInstaller : ITargetInstaller, IConnectionTest
         var vservers = await nitro.ListarVServersAsync(conn, ct);
         if (vservers.Any(v => string.Equals(v.Name, pedido, StringComparison.Ordinal))) return pedido;
 
-        throw new TargetOperationFailedException("netscaler-vserver-not-found",
+        throw new TargetOperationFailedException(TargetFailureTokens.VServerDeNetScalerNoExiste,
             $"Este NetScaler no tiene ningún SSL vserver llamado '{pedido}'. Los que tiene son: {(vservers.Count == 0 ? "ninguno" : string.Join(", ", vservers.Select(v => v.Name)))}. " +
             "Corregí el vserver en el destino y reintentá. No se subió nada.");
     }
