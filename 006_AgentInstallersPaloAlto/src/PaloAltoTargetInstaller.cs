@@ -58,8 +58,8 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
     public static readonly TimeSpan TechoDeLaGestionCaida = TimeSpan.FromSeconds(45);
 
     /// <summary>
-    /// Limit on the total time spent, counted in Gastado, after which a dropped connection is no
-    /// longer retried, whatever Techo allows.
+    /// Limit on the time spent in restart pauses, counted by Intentos, after which a dropped
+    /// connection is no longer retried, whatever Techo allows.
     /// </summary>
     private static readonly TimeSpan EsperaMaximaDeLaGestion = TimeSpan.FromSeconds(15);
 
@@ -316,7 +316,7 @@ public sealed class PaloAltoTargetInstaller : ITargetInstaller, IConnectionTeste
             // Pausar salvo que ya se haya esperado lo suficiente, o que no quede tiempo para una espera entera (los
             // segundos de margen final son para verificar y escribir la respuesta): en ambos casos el siguiente paso es
             // irse con la falla explícita y no sacudirse contra un aparato caído.
-            if (espera.Gastado >= EsperaMaximaDeLaGestion
+            if (espera.Intentos * PanOsClient.PausaTrasReinicio >= EsperaMaximaDeLaGestion
                 || espera.Gastado + PanOsClient.PausaTrasReinicio > espera.Techo)
             {
                 throw sinVolver(ultimo);

@@ -7,9 +7,11 @@
 // the profile can see it) and ends FIN/OK, making it the running configuration, or FIN/FAIL with the reasons; the
 // first --commit-polls polls of its status still see it ACT. Each profile given with a port serves, there, the
 // certificate the running configuration names, unless --keep-old-certificate yes (the data plane keeps the old one, so
-// a verify fails).
+// a verify fails). With --management-profile P the API itself serves the certificate of profile P, and a commit that
+// changes it restarts the web server as it ends: the status poll that would first see the job ended drops its
+// connection, and the API serves the new certificate from then on.
 //   dotnet run --project stubs/Devices -- panos [--port 8443] --api-key <k> --profiles portal:9443[:shared][,...]
-//       [--vsys vsys1] [--commit-polls 1] [--keep-old-certificate yes]
+//       [--vsys vsys1] [--commit-polls 1] [--keep-old-certificate yes] [--management-profile portal]
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
@@ -17,7 +19,7 @@ using System.Xml.Linq;
 
 namespace Devices;
 
-public sealed partial class PanOsDevice : IDevice, IDisposable
+public sealed partial class PanOsDevice : IDevice, IServesManagementCertificate, IDisposable
 {
     private const string Shared = "shared";
 
@@ -33,6 +35,8 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
         public string Estado { get; set; } = "ACT";
         public string Resultado { get; set; } = "PEND";
         public List<string> Detalles { get; } = [];
+        /// <summary>The management certificate the web server restarts with when the job ends, if it changes.</summary>
+        public X509Certificate2? Reinicio { get; set; }
     }
 
     private readonly object _lock = new();
@@ -46,6 +50,8 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
     private readonly Dictionary<(string Ubicacion, string Nombre), int> _puertos = [];
     private readonly Dictionary<int, Trabajo> _trabajos = [];
     private bool _cambiosSinCommit;
+    private readonly string? _perfilDeGestion;
+    private X509Certificate2? _deGestion;
 
     public PanOsDevice(DeviceOptions o)
     {
@@ -53,6 +59,7 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
         _vsys = o.Get("vsys", "vsys1");
         _sondeosPorCommit = int.Parse(o.Get("commit-polls", "1"));
         KeepOldCertificate = o.Get("keep-old-certificate", "no") == "yes";
+        _perfilDeGestion = o.Get("management-profile", "") is { Length: > 0 } gestion ? gestion : null;
         foreach (var entry in o.RequireList("profiles"))
         {
             var parts = entry.Split(':');
@@ -66,6 +73,7 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
             _puertos[perfil] = port;
         }
         _activa = new(_candidata);
+        _deGestion = DeGestion();
         lock (_lock) Servir();
     }
 
@@ -73,6 +81,8 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
 
     /// <summary>When set, a commit leaves the TLS ports serving what they served.</summary>
     public bool KeepOldCertificate { get; set; }
+
+    public X509Certificate2? ManagementCertificate { get { lock (_lock) return _deGestion; } }
 
     /// <summary>How many times a job's status was asked for.</summary>
     public int JobPolls { get; private set; }
@@ -121,7 +131,7 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
                 ("import", _, "certificate") => ImportarCertificado(q["certificate-name"].ToString(), Ubicacion(q["vsys"]), archivo),
                 ("import", _, "private-key") => ImportarClave(q["certificate-name"].ToString(), Ubicacion(q["vsys"]), archivo, q["passphrase"].ToString()),
                 ("commit", _, _) => Commit(q["cmd"].ToString()),
-                ("op", _, _) => Operacion(q["cmd"].ToString()),
+                ("op", _, _) => Operacion(q["cmd"].ToString(), request.HttpContext),
                 _ => Error("Illegal value for parameter \"type\""),
             };
         }
@@ -214,7 +224,7 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
                 new XElement("job", trabajo.Id))));
     }
 
-    private IResult Operacion(string cmd)
+    private IResult Operacion(string cmd, HttpContext contexto)
     {
         XElement comando;
         try { comando = XElement.Parse(cmd); }
@@ -229,6 +239,12 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
             if (!int.TryParse(id, out var numero) || !_trabajos.TryGetValue(numero, out var trabajo))
                 return Error($"job {id} not found", "");
             var activo = trabajo.Sondeos-- > 0;
+            if (!activo && trabajo.Reinicio is { } nuevo)
+            {
+                (_deGestion, trabajo.Reinicio) = (nuevo, null);
+                contexto.Abort();
+                return Results.Empty;
+            }
             return Xml(new XElement("response", new XAttribute("status", "success"), new XElement("result", new XElement("job",
                 new XElement("id", trabajo.Id), new XElement("type", "Commit"), new XElement("status", activo ? "ACT" : trabajo.Estado),
                 new XElement("result", activo ? "PEND" : trabajo.Resultado), new XElement("progress", activo ? 40 : 100),
@@ -259,8 +275,14 @@ public sealed partial class PanOsDevice : IDevice, IDisposable
         trabajo.Resultado = "OK";
         trabajo.Detalles.Add("Configuration committed successfully");
         _activa = new(trabajo.Perfiles);
+        if (DeGestion() is { } deGestion && deGestion.Thumbprint != _deGestion?.Thumbprint) trabajo.Reinicio = deGestion;
         if (!KeepOldCertificate) Servir();
     }
+
+    /// <summary>The certificate, with its key, that the running configuration names for the management profile.</summary>
+    private X509Certificate2? DeGestion() =>
+        _perfilDeGestion is { } perfil && _activa.TryGetValue((_vsys, perfil), out var nombre) && _certificados.GetValueOrDefault((_vsys, nombre)) is { ClavePem: { } clave } c
+            ? BoundTlsPorts.FromPem(c.Pem, clave) : null;
 
     /// <summary>Each profile's port serves the certificate (with its key) that the running configuration names.</summary>
     private void Servir()

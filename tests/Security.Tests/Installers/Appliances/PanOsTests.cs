@@ -84,13 +84,16 @@ public sealed class PanOsTests : IDisposable
 
     // The commit answers a job the installer polls every 2 s until it ends: FIN/OK, the candidate runs; FIN/FAIL (here
     // an administrator's uncommitted profile names a certificate that does not exist) fails the install, and the
-    // profile names its previous certificate again.
+    // profile names its previous certificate again. When the profile is the management one, the commit ends restarting
+    // the web server with the new certificate, here after 16 s of polls: the installer waits for it and polls again.
     [Theory]
-    [InlineData(3, false, null)]
-    [InlineData(0, true, "panos-commit-failed")]
-    public async Task Deploy_waits_on_the_commit_job(int pollsActive, bool brokenCandidate, string? error)
+    [InlineData(3, false, null, "")]
+    [InlineData(0, true, "panos-commit-failed", "")]
+    [InlineData(8, false, null, "portal")]
+    public async Task Deploy_waits_on_the_commit_job(int pollsActive, bool brokenCandidate, string? error, string managementProfile)
     {
-        var (device, panOs) = await StartAsync(profile: "portal", options: ["--commit-polls", pollsActive.ToString()]);
+        var (device, panOs) = await StartAsync(profile: "portal",
+            options: ["--commit-polls", pollsActive.ToString(), "--management-profile", managementProfile]);
         await using var _ = device;
         if (brokenCandidate) panOs.SetCandidateProfile("other", "missing-cert");
         var before = await ServedAsync();
@@ -99,7 +102,7 @@ public sealed class PanOsTests : IDisposable
         var result = await DeployAsync(material, thumbprint);
 
         Assert.Equal(error, result.Error);
-        Assert.Equal(pollsActive + 1, panOs.JobPolls);
+        Assert.Equal(pollsActive + (managementProfile == "" ? 1 : 2), panOs.JobPolls);
         Assert.Equal(error is null ? thumbprint : before, await ServedAsync());
         Assert.Equal(error is null ? "site1-" + thumbprint[..12] : "portal-default", panOs.ProfileCertificate("portal", candidate: true));
     }
